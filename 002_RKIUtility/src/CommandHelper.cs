@@ -16,6 +16,7 @@ namespace RKIUtility
         private const string GET_CERTS = "0x32";
         private const string SIGN_KEYREQUEST = "0x35";
         private const string SET_KEYS = "0x36";
+        private const string GET_KEYREQUEST = "0x34";
         /// <summary>
         /// Host-defined byte 0x76. The package methods also append it as the last item of a framed
         /// packet and put it after the PCB in every header.

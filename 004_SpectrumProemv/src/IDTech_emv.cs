@@ -299,7 +299,7 @@ namespace SpectrumPro_emv
             // prefix 07. AIDs longer than 255 bytes cannot be expressed this way.
             byte[] _tags = Common.getByteArray(AID.Length.ToString("X2") + "" + Common.getHexStringFromBytes(AID));
 
-            int length = IDT_Device.sharedController.commandLength(_data, _tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(_data, _tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -393,7 +393,7 @@ namespace SpectrumPro_emv
             // E341
             byte[] _data = Common.getByteArray("E341");
 
-            int length = IDT_Device.sharedController.commandLength(_data, capk, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(_data, capk, ref cmdBuffer);
 
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -440,7 +440,7 @@ namespace SpectrumPro_emv
             byte[] data = Common.getByteArray("E302");
             byte[] tags = Common.getByteArray(crlList.Length.ToString("X2") + "" + Common.getHexStringFromBytes(crlList));
 
-            int length = IDT_Device.sharedController.commandLength(data, tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -950,7 +950,7 @@ namespace SpectrumPro_emv
             // one-byte count ahead of the raw TLV.
             byte[] data = Common.getByteArray(name.Length.ToString("X2") + "" + Common.getHexStringFromBytes(name) + dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
 
-            int length = IDT_Device.sharedController.commandLength(tempCommand, data, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(tempCommand, data, ref cmdBuffer);
 
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1000,7 +1000,7 @@ namespace SpectrumPro_emv
             byte[] data = Common.getByteArray("E305");
             byte[] tags = System.Text.Encoding.ASCII.GetBytes(terminalID);
 
-            int length = IDT_Device.sharedController.commandLength(data, tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1091,7 +1091,7 @@ namespace SpectrumPro_emv
             byte[] temp = Common.getByteArray("E601");
             byte[] tags = (new byte[2] { 0x01, (byte)(0x30 + configuration) });
 
-            int length = IDT_Device.sharedController.commandLength(temp, tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(temp, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1744,7 +1744,7 @@ namespace SpectrumPro_emv
             // The parsed tag count is sent as a one-byte prefix to the raw TLV.
             byte[] temp = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
 
-            int length = IDT_Device.sharedController.commandLength(data, temp, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, temp, ref cmdBuffer);
 
             if (cmdBuffer.Length < 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1840,7 +1840,7 @@ namespace SpectrumPro_emv
             // E340
             byte[] data = Common.getByteArray("E340");
 
-            int length = IDT_Device.sharedController.commandLength(data, key, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, key, ref cmdBuffer);
 
             if (cmdBuffer.Length < 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1893,7 +1893,7 @@ namespace SpectrumPro_emv
             byte[] data = Common.getByteArray("E309");
             byte[] tags = Common.getByteArray(lengthLow.ToString("X2") + lengthHigh.ToString("X2") + Common.getHexStringFromBytes(list));
 
-            int length = IDT_Device.sharedController.commandLength(data, tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -3162,7 +3162,7 @@ namespace SpectrumPro_emv
         /// <returns></returns>
         public static RETURN_CODE emv_cancelTransaction()
         {
-            return IDT_Device.sharedController.device_cancelTransaction();
+            return IDT_Device.SharedController.device_cancelTransaction();
         }
 
         /// <summary>
