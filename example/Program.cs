@@ -3,6 +3,7 @@
 using System;
 using IDTechSDK;
 using RKIUtility;
+using SpectrumPro_ctls;
 
 namespace Example
 {
@@ -11,6 +12,16 @@ namespace Example
         static int Main()
         {
             IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, ID_AUGUSTA_CONNECTION_Types.ID_AUGUSTA_CONNECTION_USB, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, "");
+
+            // Part 001: the contactless AIDs the device reports (21 header bytes, status 00, data from [27]).
+            StandInDevice.QueueReply(new string('0', 54)
+                + "DFEF2713" + "4F07A0000000031010" + "DFEF260100" + "DFDF230101"
+                + "DFEF2713" + "4F07A0000000041010" + "DFEF260100" + "DFDF230102");
+            byte[][] aids = null;
+            RETURN_CODE rc = IDTech_ctls.ctls_retrieveAIDList(ref aids);
+            Console.WriteLine("Contactless AID list: " + rc);
+            foreach (byte[] aid in aids ?? new byte[0][])
+                Console.WriteLine("  " + Common.getHexStringFromBytes(aid));
 
             // Part 002: a nonce request packet.
             string packet = "";

@@ -40,7 +40,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[384];
 
-            byte[] cmdMessage = new byte[400];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D104" + Common.getHexStringFromBytes(AID)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -72,11 +72,10 @@ namespace SpectrumPro_ctls
                         addition = 4;
                     }
                 }
-                // A nonzero status byte becomes an error code. The first argument is always read
-                // at index 22, with no shift.
+                // A nonzero status byte becomes an error code, read from the two bytes after it.
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -119,7 +118,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -171,7 +170,7 @@ namespace SpectrumPro_ctls
         // threshold than the other commands use.
         if (resMessage != null && resMessage.Length > 22 + 5 && resMessage[21 + addition] != 0)
         {
-          return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+          return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
         }
 
       }
@@ -215,7 +214,7 @@ namespace SpectrumPro_ctls
 
                 if (resMessage != null && resMessage.Length > 22 + 1 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                 
       }
@@ -258,7 +257,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                
                 // The first chunk drops a header of 23 + addition bytes. Example: a 100-byte reply
@@ -483,7 +482,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -534,7 +533,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                 // The TLV starts after 25 + addition header bytes.
                 tlv = new byte[resMessage.Length - (25 + addition)];
@@ -551,7 +550,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[384];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D102" + Common.getHexStringFromBytes(AID)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -579,7 +578,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                 byte[] message = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, message, 0, message.Length);
@@ -641,7 +640,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[768];
 
-            byte[] cmdMessage = new byte[20];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D103"));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -670,7 +669,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                 byte[] message = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, message, 0, message.Length);
@@ -687,7 +686,7 @@ namespace SpectrumPro_ctls
                         {
                             string disableAID = null;
                             // TryGetValue sets SttsIn to null when DFEF26 is missing, so it is
-                            // reset to "" before conversion.
+                            // reset to "00" (not skipped) before conversion.
                             string SttsIn = "";
                             bool test = messages.TryGetValue("DFEF26", out SttsIn);
                             if (messages.TryGetValue("CA", out disableAID))
@@ -699,22 +698,21 @@ namespace SpectrumPro_ctls
                                 int disableAID_1 = Convert.ToInt32(disableAID, 16);
                                 if (SttsIn == null)
                                 {
-                                    SttsIn = "";
+                                    SttsIn = "00";
                                 }
                                 int SttsIn_int = Convert.ToInt32(SttsIn, 16);
-                                // When CA is present, only entries with CA equal to 0x08 are
-                                // listed. Entries with DFEF26 equal to 0xFF are always skipped.
-                                if (disableAID_1 == 0x08 && SttsIn_int != 0xFF)
+                                // When CA is present, entries with CA equal to 0x08 (disabled) are
+                                // not listed. Entries with DFEF26 equal to 0xFF are always skipped.
+                                if (disableAID_1 != 0x08 && SttsIn_int != 0xFF)
                                 {
                                     string stringAID = null;
                                     if (messages.TryGetValue("4F", out stringAID))
                                     {
                                         bool test2 = messages.TryGetValue("DFDF23", out disableAID);
-                                        byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + stringAID);
-                                        // Index 5 gets the AID byte length, which is half its hex
-                                        // length. Example: "A0000000031010" has 14 hex digits, so
-                                        // 7 bytes.
-                                        AID[5] = (byte)(stringAID.Length / 2);
+                                        // The length byte after 9F06 is the AID byte length, which is
+                                        // half its hex length. Example: "A0000000031010" has 14 hex
+                                        // digits, so 7 bytes.
+                                        byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + (stringAID.Length / 2).ToString("X2") + stringAID);
                                         response[count++] = AID;
                                     }
                                 }
@@ -724,14 +722,13 @@ namespace SpectrumPro_ctls
                                 string stringAID = null;
                                 if (SttsIn == null)
                                 {
-                                    SttsIn = "";
+                                    SttsIn = "00";
                                 }
                                 int SttsIn_int = Convert.ToInt32(SttsIn, 16);
                                 if (messages.TryGetValue("4F", out stringAID) && SttsIn_int != 0xFF)
                                 {
                                     bool test2 = messages.TryGetValue("DFDF23", out disableAID);
-                                    byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + stringAID);
-                                    AID[5] = (byte)(stringAID.Length / 2);
+                                    byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + (stringAID.Length / 2).ToString("X2") + stringAID);
                                     response[count++] = AID;
                                 }
                             }
@@ -769,7 +766,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D101" + Common.getHexStringFromBytes(tlv)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -798,7 +795,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -846,7 +843,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -886,7 +883,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -934,7 +931,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -985,7 +982,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1036,7 +1033,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
                 key = new byte[resMessage.Length - (26 + addition)];
@@ -1092,7 +1089,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                 // Length = byte24 × 5 + byte25 − 5, each byte shifted by addition. Example: 2 and
                 // 5 give 10.
@@ -1151,7 +1148,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                 // The key list starts after 27 + addition header bytes.
                 keys = new byte[resMessage.Length - (27 + addition)];
@@ -1201,7 +1198,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1246,7 +1243,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1292,7 +1289,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                
             }
@@ -1333,7 +1330,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1373,7 +1370,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1413,7 +1410,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1453,7 +1450,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
             }
@@ -1494,7 +1491,7 @@ namespace SpectrumPro_ctls
                 }
                 if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[22], resMessage[23 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
                 // Length = byte24 + byte25 × 4, shifted by addition. Example: 10 and 2 give 18

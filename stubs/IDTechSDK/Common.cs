@@ -64,8 +64,12 @@ namespace IDTechSDK
             return l;
         }
 
+        /// <summary>The size of the device's reports: a framed command fills whole reports.</summary>
+        public const int REPORT_SIZE = 64;
+
         /// <summary>
-        /// Frames a raw command for the device: 7E, length (2 bytes, big-endian), the command, its LRC, 7E.
+        /// Frames a raw command for the device: 7E, length (2 bytes, big-endian), the command, its
+        /// LRC, 7E, then zeros up to a whole number of reports.
         /// </summary>
         public static byte[] makeCommand(byte[] command)
         {
@@ -74,6 +78,7 @@ namespace IDTechSDK
             f.AddRange(command);
             f.Add(lrc(command));
             f.Add(0x7E);
+            while (f.Count % REPORT_SIZE != 0) f.Add(0);
             return f.ToArray();
         }
 
