@@ -41,8 +41,8 @@ namespace RKIUtility
             int h = (count_DATA & 0xFF00) >> 8;     // higher order byte
             int l = count_DATA & 0x00FF;        // lower order byte
 
-            _lenCommand_H = h.ToString("X");
-            _lenCommand_L = l.ToString("X");
+            _lenCommand_H = h.ToString("X2");
+            _lenCommand_L = l.ToString("X2");
 
             _result = true;
 
@@ -50,21 +50,19 @@ namespace RKIUtility
         }
 
         /// <summary>
-        /// Same split as getLenCommand, but 3 is added to each byte on its own. Example: 10 items
-        /// gives high "3" and low "D".
+        /// Same split as getLenCommand, but of the item count plus 3. Example: 10 items gives high
+        /// "00" and low "0D".
         /// </summary>
         private bool getLenCommandWithSignature(string[] command_DATA, ref string _lenCommand_H, ref string _lenCommand_L)
         {
             bool _result = false;
-            int count_DATA = (new List<string>(command_DATA)).Count;
+            int count_DATA = (new List<string>(command_DATA)).Count + 0x03;
 
             int h = (count_DATA & 0xFF00) >> 8;     // higher order byte
-            h = h + 0x03;
             int l = count_DATA & 0x00FF;        // lower order byte
-            l = l + 0x03;
 
-            _lenCommand_H = h.ToString("X");
-            _lenCommand_L = l.ToString("X");
+            _lenCommand_H = h.ToString("X2");
+            _lenCommand_L = l.ToString("X2");
 
             _result = true;
 
@@ -84,15 +82,14 @@ namespace RKIUtility
             int h = (cnt & 0xFF00) >> 8;     // higher order byte
             int l = cnt & 0x00FF;        // lower order byte
 
-            string hex_LENGTH_HIGH = h.ToString("X");
+            string hex_LENGTH_HIGH = h.ToString("X2");
 
-            string hex_LENGTH_LOW = l.ToString("X");
+            string hex_LENGTH_LOW = l.ToString("X2");
 
-            // Index 6 is filled first so the later insert at 5 does not shift it. Result: high
-            // byte at index 5, low byte at index 6. Example: 8 items gives "0x0" at 5 and "0x8" at
-            // 6.
-            arrayList.Insert(6, string.Format("0x{0}", hex_LENGTH_LOW));
-            arrayList.Insert(5, string.Format("0x{0}", hex_LENGTH_HIGH));
+            // The length goes in front of the items, high byte first. Example: 8 items gives "00"
+            // then "08", then the items.
+            arrayList.Insert(0, hex_LENGTH_LOW);
+            arrayList.Insert(0, hex_LENGTH_HIGH);
 
             arrayResponse = arrayList.ToArray<string>();
 
@@ -103,8 +100,8 @@ namespace RKIUtility
 
         /// <summary>
         /// Converts each module string and appends the results with no separator. An entry whose
-        /// conversion returns false is skipped. Any exception, such as an entry shorter than 6
-        /// items, turns into false and a message in responselog.
+        /// conversion returns false is skipped. Any exception, such as a null array, turns into
+        /// false and a message in responselog.
         /// </summary>
         public bool create_IDGCommandString(string[] arrayString, ref string _commandString, ref string responselog)
         {
@@ -149,12 +146,12 @@ namespace RKIUtility
             int h = (cnt & 0xFF00) >> 8;     // higher order byte
             int l = cnt & 0x00FF;        // lower order byte
 
-            string hex_LENGTH_HIGH = h.ToString("X");
+            string hex_LENGTH_HIGH = h.ToString("X2");
 
-            string hex_LENGTH_LOW = l.ToString("X");
+            string hex_LENGTH_LOW = l.ToString("X2");
 
-            arrayList.Insert(6, string.Format("0x{0}", hex_LENGTH_LOW));
-            arrayList.Insert(5, string.Format("0x{0}", hex_LENGTH_HIGH));
+            arrayList.Insert(0, hex_LENGTH_LOW);
+            arrayList.Insert(0, hex_LENGTH_HIGH);
 
             string[] my_array = arrayList.ToArray<string>();
 
@@ -181,12 +178,12 @@ namespace RKIUtility
             int h = (cnt & 0xFF00) >> 8;     // higher order byte
             int l = cnt & 0x00FF;        // lower order byte
 
-            string hex_LENGTH_LOW = h.ToString("X");
+            string hex_LENGTH_LOW = l.ToString("X2");
 
-            string hex_LENGTH_HIGH = l.ToString("X");
+            string hex_LENGTH_HIGH = h.ToString("X2");
 
-            arrayList.Insert(6, string.Format("0x{0}", hex_LENGTH_LOW));
-            arrayList.Insert(5, string.Format("0x{0}", hex_LENGTH_HIGH));
+            arrayList.Insert(0, string.Format("0x{0}", hex_LENGTH_LOW));
+            arrayList.Insert(0, string.Format("0x{0}", hex_LENGTH_HIGH));
 
             arrayResponse = arrayList.ToArray<string>();
 
@@ -210,12 +207,12 @@ namespace RKIUtility
             int h = (cnt & 0xFF00) >> 8;     // higher order byte
             int l = cnt & 0x00FF;        // lower order byte
 
-            string hex_LENGTH_LOW = h.ToString("X");
+            string hex_LENGTH_LOW = l.ToString("X2");
 
-            string hex_LENGTH_HIGH = l.ToString("X");
+            string hex_LENGTH_HIGH = h.ToString("X2");
 
-            arrayList.Insert(6, string.Format("0x{0}", hex_LENGTH_LOW));
-            arrayList.Insert(5, string.Format("0x{0}", hex_LENGTH_HIGH));
+            arrayList.Insert(0, string.Format("0x{0}", hex_LENGTH_LOW));
+            arrayList.Insert(0, string.Format("0x{0}", hex_LENGTH_HIGH));
 
 
             arrayResponse = arrayList.ToArray<string>();
@@ -375,14 +372,14 @@ namespace RKIUtility
         }
 
         /// <summary>
-        /// Returns a fixed sequence with commas and "0x" prefixes.
+        /// Returns a fixed sequence with commas, without the "0x" prefixes.
         /// </summary>
         public bool getCMD_UMFG_FWVersion1(ref string _commandString)
         {
             bool result = false;
 
             _commandString = "0x7f,0x21,0x02,0x10,0x51";
-            _commandString.Replace("0x", "");
+            _commandString = _commandString.Replace("0x", "");
             result = true;
 
             return result;
@@ -476,7 +473,7 @@ namespace RKIUtility
                             arrayCount6 = _RDs.Count();
                             arrayCount7 = _SIGNHosts.Count();
 
-                            int totalCount = arrayCount2 + arrayCount2 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
+                            int totalCount = arrayCount2 + arrayCount3 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
 
 
                             int i = 0;
@@ -581,7 +578,7 @@ namespace RKIUtility
                             arrayCount6 = _RDs.Count();
                             arrayCount7 = _SIGNHosts.Count();
 
-                            int totalCount = arrayCount2 + arrayCount2 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
+                            int totalCount = arrayCount2 + arrayCount3 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
 
 
                             int i = 0;
@@ -666,7 +663,7 @@ namespace RKIUtility
                             arrayCount6 = _RDs.Count();
                             arrayCount7 = _SIGNHosts.Count();
 
-                            int totalCount = arrayCount2 + arrayCount2 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
+                            int totalCount = arrayCount2 + arrayCount3 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
 
 
                             int i = 0;
@@ -933,7 +930,7 @@ namespace RKIUtility
             }
             else
             {
-                _commandString = packageCommandDataWithSignature("", _function, _task, _signdata);
+                _commandString = packageCommandDataWithSignature("", _task, _function, _signdata);
                 return false;
             }
 
@@ -947,7 +944,7 @@ namespace RKIUtility
         {
            bool result = false;
 
-            if (!string.IsNullOrEmpty(_signCert) || !string.IsNullOrEmpty(_encrCert))
+            if (!string.IsNullOrEmpty(_signCert) && !string.IsNullOrEmpty(_encrCert))
             {
                 string command_DATA = "";
                 string[] _signCertificate = null;
@@ -1211,14 +1208,14 @@ namespace RKIUtility
 
             // Final order: marker, outer length low, outer length high, inner items, LRC, CS,
             // 0x76. The output is uppercased.
-            string cmdString = "\x05" +  ","+_packetLen_L + "," + _packetLen_H + "," + _commandString;
+            string cmdString = "05" +  ","+_packetLen_L + "," + _packetLen_H + "," + _commandString;
 
             string[] allPackets_version = cmdString.Split(',');
 
             List<string> _commandPacket = allPackets_version.ToList<string>();
-            _commandPacket.Add(string.Format("0x{0}", resLRC));      // end of packet LRC
-            _commandPacket.Add(string.Format("0x{0}", resCS));      // end of packet CS
-            _commandPacket.Add(string.Format("0x{0}", HOST_TO_CHIPCARDREADER));
+            _commandPacket.Add(string.Format("{0:X2}", resLRC));      // end of packet LRC
+            _commandPacket.Add(string.Format("{0:X2}", resCS));      // end of packet CS
+            _commandPacket.Add(string.Format("{0:X2}", HOST_TO_CHIPCARDREADER));
 
             StringBuilder strBuilder = new StringBuilder();
             foreach (string str in _commandPacket)
@@ -1367,7 +1364,7 @@ namespace RKIUtility
             }
             else
             {
-                _commandString = _PCB + "," + _hostDefined + "," + _functionID_t + "," + _lenCommand_H + "," + _lenCommand_L;
+                _commandString = _PCB + "," + _hostDefined + "," + _functionID_t + "," + stringUtil.Formatx2(_lenCommand_H) + "," + stringUtil.Formatx2(_lenCommand_L);
             }
 
             string[] allPackets = _commandString.Split(',');
@@ -1432,14 +1429,14 @@ namespace RKIUtility
             long resLRC = calculateLRC(allPackets);
             long resCS = calculateCS(allPackets);
 
-            string cmdString = "\x05" + "," + _packetLen_L + "," + _packetLen_H + "," + _commandString;
+            string cmdString = "05" + "," + _packetLen_L + "," + _packetLen_H + "," + _commandString;
 
             string[] allPackets_version = cmdString.Split(',');
 
             List<string> _commandPacket = allPackets_version.ToList<string>();
-            _commandPacket.Add(string.Format("0x{0}", resLRC));      // end of packet LRC
-            _commandPacket.Add(string.Format("0x{0}", resCS));      // end of packet CS
-            _commandPacket.Add(string.Format("0x{0}", HOST_TO_CHIPCARDREADER));
+            _commandPacket.Add(string.Format("{0:X2}", resLRC));      // end of packet LRC
+            _commandPacket.Add(string.Format("{0:X2}", resCS));      // end of packet CS
+            _commandPacket.Add(string.Format("{0:X2}", HOST_TO_CHIPCARDREADER));
 
             StringBuilder strBuilder = new StringBuilder();
             foreach (string str in _commandPacket)
