@@ -16,6 +16,12 @@ namespace Example
             string packet = "";
             new CommandHelper().getCMDGetNonce("0102030405060708", ref packet);
             Console.WriteLine("RKI nonce request packet: " + packet);
+
+            // Part 005: create a screen; the device answers with its ID.
+            ushort screenID = 0;
+            StandInDevice.QueueReply("0200000000000000000000000005");
+            RETURN_CODE rc = SpectrumPro_lcd.IDTech_lcd.lcd_createScreen("Main", ref screenID, "");
+            Console.WriteLine("Display screen \"Main\" created: " + rc + ", ID " + screenID);
             return 0;
         }
     }

@@ -283,7 +283,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_cloneScreen(string screenName, string cloneName, ref ushort cloneID, string ip, IDTechComm comm)
         {
             byte[] response = new byte[12];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D103" + cHex(screenName) + cHex(cloneName));
 
             // An empty or null source name is rejected locally, without a round trip to the
             // device.
@@ -312,7 +312,7 @@ namespace SpectrumPro_lcd
 
             // The clone ID is big-endian at bytes 10–11. For example, 0x01 0x2C gives 300. If the
             // reply is shorter than that, cloneID keeps the caller's value.
-            if (response.Length > 10)
+            if (response.Length > 11)
                 cloneID = (ushort)((response[10] * 256) + response[11]);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -333,6 +333,17 @@ namespace SpectrumPro_lcd
             // terminator explicit whatever the copy above wrote.
             cString[cString.Length - 1] = (byte)'\0';	//Verify NULL termination
             return cString;
+        }
+
+        /// <summary>
+        /// A name or text as the commands carry it: the hex of its zero-terminated ASCII bytes. A
+        /// null string goes out as an empty one. Each command starts with its own two-byte code:
+        /// D1 screens, D2 objects, D3 stored screen info, D4 queries, D5 backlight, D6 input,
+        /// D7 drawing, D8 line text and prompts, D9 images; the second byte names the operation.
+        /// </summary>
+        private static string cHex(string str)
+        {
+            return Common.getHexStringFromBytes(convertCString(str ?? ""));
         }
 
         /// <summary>
@@ -368,7 +379,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_createScreen(string screenName, ref ushort screenID, string ip, IDTechComm comm)
         {
             byte[] response = new byte[14];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D101" + cHex(screenName));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -392,7 +403,7 @@ namespace SpectrumPro_lcd
 
             // The screen ID is big-endian at bytes 12–13. For example, 0x00 0x05 gives ID 5. If
             // the reply is too short, screenID is left untouched.
-            if (response.Length > 12)
+            if (response.Length > 13)
                 screenID = (ushort)((response[12] * 256) + response[13]);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -429,7 +440,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_destroyScreen(string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D102" + cHex(screenName));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -484,7 +495,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_getActiveScreen(ref string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[266];
-            byte[] payload = new byte[2];
+            byte[] payload = Common.getByteArray("D105");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -550,7 +561,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_showScreen(string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D104" + cHex(screenName));
 
             // A name is required before anything is sent.
             if (screenName == null || screenName.Length == 0)
@@ -917,7 +928,7 @@ namespace SpectrumPro_lcd
             if (comm == null)
                 return RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS;
 
-            return classDict(ip).lcd_showScreen(screenName, ip, comm);
+            return classDict(ip).lcd_addItem(screenName, objectName, type, alignment, xCord, yCord, width, height, fontID, color, label, ref returnItem, callback, ip, callback2, LED, comm);
         }
 
         private RETURN_CODE lcd_addItem(string screenName, string objectName, byte type, byte alignment, ushort xCord, ushort yCord, ushort width, ushort height, byte fontID, byte[] color, string label, ref lcdItem returnItem, buttonCallback callback = null, string ip = "", tenKeyCallback callback2 = null, byte[] LED = null, IDTechComm comm = null)
@@ -928,7 +939,9 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[16];
-            byte[] payload = new byte[2048];
+            // Screen and object names, type, alignment, x, y, width, height, font, colour (6 bytes), LED (2 bytes), label.
+            byte[] payload = Common.getByteArray("D201" + cHex(screenName) + cHex(objectName) + type.ToString("X2") + alignment.ToString("X2") + xCord.ToString("X4") + yCord.ToString("X4")
+                + width.ToString("X4") + height.ToString("X4") + fontID.ToString("X2") + Common.getHexStringFromBytes(color ?? new byte[6]) + Common.getHexStringFromBytes(LED ?? new byte[2]) + cHex(label));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -959,24 +972,24 @@ namespace SpectrumPro_lcd
             // Each field is a big-endian ushort at a fixed offset: screen ID at 12, object ID at
             // 14, then top-left x and y and bottom-right x and y. A field is filled only if the
             // reply reaches that offset.
-            if(response.Length > 12)
+            if(response.Length > 13)
                 returnItem.screenID = (ushort)((response[12] * 256) + response[13]);
-            if(response.Length > 14)
+            if(response.Length > 15)
                 returnItem.objectID = (ushort)((response[14] * 256) + response[15]);
-            if(response.Length > 16)
+            if(response.Length > 17)
                 returnItem.topLeftX = (ushort)((response[16] * 256) + response[17]);
-            if(response.Length > 18)
+            if(response.Length > 19)
                 returnItem.topLeftY = (ushort)((response[18] * 256) + response[19]);
-            if(response.Length > 20)
+            if(response.Length > 21)
                 returnItem.bottomRightX = (ushort)((response[20] * 256) + response[21]);
-            if(response.Length > 22)
+            if(response.Length > 23)
                 returnItem.bottomRightY = (ushort)((response[22] * 256) + response[23]);
 
             // Only plain, start and end buttons get a callback entry. The key is screenName and
             // objectName joined with no separator, so "ab"+"c" and "a"+"bc" map to the same key.
             if ((type == (byte)LCD_OBJ_STATUS.LCD_BUTTON) || (type == (byte)LCD_OBJ_STATUS.LCD_BUTTON_START) || (type == (byte)LCD_OBJ_STATUS.LCD_BUTTON_END))
             {
-                IDTechComm.currentComm(ip).addButtonToDict((screenName + objectName), callback);
+                comm.addButtonToDict((screenName + objectName), callback);
             }
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -1023,7 +1036,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D202" + cHex(screenName) + cHex(objectName) + cHex(label));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1089,7 +1102,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D203" + cHex(screenName) + cHex(objectName) + Common.getHexStringFromBytes(color));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1162,7 +1175,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D204" + cHex(screenName) + cHex(objectName) + alignment.ToString("X2") + new_xCord.ToString("X4") + new_yCord.ToString("X4"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1222,7 +1235,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_removeItem(string screenName, string objectName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D205" + cHex(screenName) + cHex(objectName));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1247,8 +1260,8 @@ namespace SpectrumPro_lcd
             // Once the device confirms the removal, the local callbacks are dropped. Button
             // callbacks use the same joined key as when they were added. Ten-key callbacks are
             // keyed by screen name only, so every ten-key entry for that screen is removed.
-            IDTechComm.currentComm(ip).removeButtonFromDict(screenName + objectName);
-            IDTechComm.currentComm(ip).removeTenKeyFromDict(screenName);
+            comm.removeButtonFromDict(screenName + objectName);
+            comm.removeTenKeyFromDict(screenName);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -1397,7 +1410,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_storeScreenInfo(string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[16];
+            byte[] payload = Common.getByteArray("D301");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1451,7 +1464,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_loadScreenInfo(string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[16];
+            byte[] payload = Common.getByteArray("D302");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1505,7 +1518,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_clearScreenInfo(string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[16];
+            byte[] payload = Common.getByteArray("D303");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1561,7 +1574,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_getAllScreens(ref Byte screenNumbers, ref Dictionary<ushort, string> returnScreens, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D401");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1651,7 +1664,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_getAllObjects(string screenName, ref Byte objectNumbers, ref Dictionary<ushort, string> returnObjects, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D402" + cHex(screenName));
 
             if (screenName == null || screenName.Length == 0)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
@@ -1737,7 +1750,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryScreenbyName(string screenName, ref byte result, string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D403" + cHex(screenName));
 
             if (screenName == null || screenName.Length == 0)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
@@ -1800,7 +1813,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryObjectbyName(string screenName, ref Byte objectNumbers, ref List<string> returnItems, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D404" + cHex(screenName));
 
             if (screenName == null || screenName.Length == 0)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
@@ -1885,7 +1898,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryScreenbyID(ushort screenID, ref byte result, ref string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[134];
-            byte[] payload = new byte[64];
+            byte[] payload = Common.getByteArray("D405" + screenID.ToString("X4"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1957,7 +1970,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryObjectbyID(ushort objectID, ref byte objectNumbers, ref List<string> returnItems, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[64];
+            byte[] payload = Common.getByteArray("D406" + objectID.ToString("X4"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);

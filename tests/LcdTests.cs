@@ -1,0 +1,173 @@
+using System.Collections.Generic;
+using IDTechSDK;
+using SpectrumPro_lcd;
+using Xunit;
+
+namespace Tests
+{
+    public class LcdTests : DeviceTest
+    {
+        const RETURN_CODE OK = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+        const string Done = "02000000000000000000"; // status 00 at byte 8
+
+        /// <summary>A name as the commands carry it: ASCII hex, zero-terminated.</summary>
+        internal static string C(string s) => Common.stringToHexString(s) + "00";
+
+        static string Last => StandInDevice.Last.Hex;
+
+        [Fact]
+        public void DllVersionNamesTheProductAndVersion()
+        {
+            Assert.Matches(@"^DLL Version: .+ \d+(\.\d+)+$", IDTech_lcd.DLL_Version());
+        }
+
+        [Fact]
+        public void ScreensAreCreatedDestroyedClonedShownAndRead()
+        {
+            ushort id = 0, cloneID = 0;
+            StandInDevice.QueueReply("0200000000000000000000000005", Done, "020000000000000000000105", Done, Done + "506179");
+            Assert.Equal(OK, IDTech_lcd.lcd_createScreen("Main", ref id, ""));
+            Assert.Equal("D101" + C("Main"), Last);
+            Assert.Equal(5, id);
+            Assert.Equal(OK, IDTech_lcd.lcd_destroyScreen("Old", ""));
+            Assert.Equal("D102" + C("Old"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_cloneScreen("Main", "Copy", ref cloneID, ""));
+            Assert.Equal("D103" + C("Main") + C("Copy"), Last);
+            Assert.Equal(0x0105, cloneID);
+            Assert.Equal(OK, IDTech_lcd.lcd_showScreen("Main", ""));
+            Assert.Equal("D104" + C("Main"), Last);
+            string active = "";
+            Assert.Equal(OK, IDTech_lcd.lcd_getActiveScreen(ref active, ""));
+            Assert.Equal("D105", Last);
+            Assert.Equal("Pay", active);
+        }
+
+        [Fact]
+        public void AddItemAddsTheItemAndReturnsIt()
+        {
+            lcdItem item = null;
+            StandInDevice.QueueReply("0200000000000000000000000005" + "0009000A001400640028");
+            Assert.Equal(OK, IDTech_lcd.lcd_addItem("Main", "Total", 3, 1, 10, 20, 200, 30, 2, Common.getByteArray("FF0000FFFFFF"), "9.99", ref item));
+            Assert.Equal("D201" + C("Main") + C("Total") + "03" + "01" + "000A0014" + "00C8001E" + "02" + "FF0000FFFFFF" + "0000" + C("9.99"), Last);
+            Assert.Equal(new object[] { "Main", "Total", (ushort)5, (ushort)9, (ushort)10, (ushort)20, (ushort)100, (ushort)40 },
+                new object[] { item.screenName, item.objectName, item.screenID, item.objectID, item.topLeftX, item.topLeftY, item.bottomRightX, item.bottomRightY });
+        }
+
+        [Fact]
+        public void EachAddMethodSendsItsObjectTypeAndInputs()
+        {
+            lcdItem item = null;
+            string place = "01" + "000A0014";
+            StandInDevice.QueueReply(Done, Done, Done, Done, Done);
+            Assert.Equal(OK, IDTech_lcd.lcd_addLED("Main", "Led", 1, 10, 20, ref item, new byte[] { 0x01, 0x02 }, ""));
+            Assert.Equal("D201" + C("Main") + C("Led") + "04" + place + "00000000" + "00" + "000000000000" + "0102" + C(""), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_addEthernet("Main", "Eth", 1, 10, 20, ref item, ""));
+            Assert.Equal("D201" + C("Main") + C("Eth") + "05" + place + "00000000" + "00" + "000000000000" + "0000" + C(""), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_addButton("Main", "Go", 0, 1, 10, 20, "Pay now", ref item, null, ""));
+            Assert.Equal("D201" + C("Main") + C("Go") + "00" + place + "00000000" + "00" + "000000000000" + "0000" + C("Pay now"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_addText("Main", "Txt", 1, 10, 20, 100, 30, 1, Common.getByteArray("000000FFFFFF"), "Hi", ref item, ""));
+            Assert.Equal("D201" + C("Main") + C("Txt") + "03" + place + "0064001E" + "01" + "000000FFFFFF" + "0000" + C("Hi"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_addImage("Main", "Logo", 1, 10, 20, "logo.bmp", ref item, ""));
+            Assert.Equal("D201" + C("Main") + C("Logo") + "01" + place + "00000000" + "00" + "000000000000" + "0000" + C("logo.bmp"), Last);
+            Assert.Equal("Logo", item.objectName);
+        }
+
+        [Fact]
+        public void ObjectsAreRelabelledRecolouredMovedAndRemoved()
+        {
+            StandInDevice.QueueReply(Done, Done, Done, Done);
+            Assert.Equal(OK, IDTech_lcd.lcd_updateLabel("Main", "Go", "Next", ""));
+            Assert.Equal("D202" + C("Main") + C("Go") + C("Next"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_updateColor("Main", "Go", Common.getByteArray("00FF00000000"), ""));
+            Assert.Equal("D203" + C("Main") + C("Go") + "00FF00000000", Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_updatePosition("Main", "Go", 2, 300, 150, ""));
+            Assert.Equal("D204" + C("Main") + C("Go") + "02" + "012C0096", Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_removeItem("Main", "Go", ""));
+            Assert.Equal("D205" + C("Main") + C("Go"), Last);
+        }
+
+        [Fact]
+        public void StoreLoadAndClearAreThreeOperations()
+        {
+            StandInDevice.QueueReply(Done, Done, Done);
+            Assert.Equal(OK, IDTech_lcd.lcd_storeScreenInfo(""));
+            Assert.Equal(OK, IDTech_lcd.lcd_loadScreenInfo(""));
+            Assert.Equal(OK, IDTech_lcd.lcd_clearScreenInfo(""));
+            Assert.Equal(new[] { "D301", "D302", "D303" }, StandInDevice.Sent.ConvertAll(f => f.Hex));
+        }
+
+        [Fact]
+        public void QueriesListScreensAndObjectsByNameAndID()
+        {
+            string head = "02000000000000000000";
+            StandInDevice.QueueReply(head + "0200000D0000" + "00014D61696E00" + "0002506179" + "00",
+                head + "0200000C0000" + "0007476F00" + "00084261636B00",
+                head + "01",
+                head + "0200000800004F4B004261636B00",
+                head + "0100" + "4D61696E",
+                head + "0100000300004F4B00");
+            byte count = 0, result = 0;
+            Dictionary<ushort, string> found = null;
+            List<string> names = null;
+            Assert.Equal(OK, IDTech_lcd.lcd_getAllScreens(ref count, ref found, ""));
+            Assert.Equal("D401", Last);
+            Assert.Equal(2, count);
+            Assert.Equal(new Dictionary<ushort, string> { { 1, "Main" }, { 2, "Pay" } }, found);
+            Assert.Equal(OK, IDTech_lcd.lcd_getAllObjects("Main", ref count, ref found, ""));
+            Assert.Equal("D402" + C("Main"), Last);
+            Assert.Equal(new Dictionary<ushort, string> { { 7, "Go" }, { 8, "Back" } }, found);
+            Assert.Equal(OK, IDTech_lcd.lcd_queryScreenbyName("Main", ref result, ""));
+            Assert.Equal("D403" + C("Main"), Last);
+            Assert.Equal(1, result);
+            Assert.Equal(OK, IDTech_lcd.lcd_queryObjectbyName("Main", ref count, ref names, ""));
+            Assert.Equal("D404" + C("Main"), Last);
+            Assert.Equal(new[] { "OK", "Back" }, names);
+            string screen = "";
+            Assert.Equal(OK, IDTech_lcd.lcd_queryScreenbyID(0x0102, ref result, ref screen, ""));
+            Assert.Equal("D4050102", Last);
+            Assert.Equal("Main", screen);
+            Assert.Equal(OK, IDTech_lcd.lcd_queryObjectbyID(7, ref count, ref names, ""));
+            Assert.Equal("D4060007", Last);
+            Assert.Equal(new[] { "OK" }, names);
+        }
+
+        [Fact]
+        public void EmptyNamesAreRefusedBeforeAnythingIsSent()
+        {
+            ushort id = 0;
+            byte n = 0;
+            Dictionary<ushort, string> d = null;
+            List<string> l = null;
+            RETURN_CODE bad = RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
+            Assert.Equal(bad, IDTech_lcd.lcd_cloneScreen("", "Copy", ref id, ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_showScreen(null, ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_getAllObjects("", ref n, ref d, ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_queryScreenbyName("", ref n, ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_queryObjectbyName("", ref n, ref l, ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_updateLabel("Main", "Go", "", ""));
+            Assert.Empty(StandInDevice.Sent);
+        }
+
+        [Fact]
+        public void DeviceErrorsComeBackInBothForms()
+        {
+            ushort id = 7;
+            StandInDevice.QueueReply("02000000F00A00000A00", "02006467F0000000000B00000A00");
+            Assert.Equal(Common.getIDGError(0xF0, 0x0A), IDTech_lcd.lcd_createScreen("Main", ref id, ""));
+            Assert.Equal(Common.getIDGError(0xF0, 0x0B), IDTech_lcd.lcd_destroyScreen("Main", ""));
+            Assert.Equal(7, id);
+        }
+
+        [Fact]
+        public void OddLengthRepliesReadOnlyWholeFields()
+        {
+            ushort id = 7, cloneID = 8;
+            lcdItem item = null;
+            StandInDevice.QueueReply("02000000000000000000000000", "0200000000000000000001", "0200000000000000000000000005000900");
+            Assert.Equal(OK, IDTech_lcd.lcd_createScreen("Main", ref id, ""));
+            Assert.Equal(OK, IDTech_lcd.lcd_cloneScreen("Main", "Copy", ref cloneID, ""));
+            Assert.Equal(OK, IDTech_lcd.lcd_addItem("Main", "Go", 0, 0, 0, 0, 0, 0, 0, null, "Go", ref item));
+            Assert.Equal(new ushort[] { 7, 8, 5, 9, 0 }, new[] { id, cloneID, item.screenID, item.objectID, item.topLeftX });
+        }
+    }
+}
