@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text;
 using IDTechSDK;
 using SpectrumPro_lcd;
 using Xunit;
@@ -14,6 +15,12 @@ namespace Tests
         internal static string C(string s) => Common.stringToHexString(s) + "00";
 
         static string Last => StandInDevice.Last.Hex;
+
+        /// <summary>A frame sent by the static sendCommand: the command and its LRC.</summary>
+        static string F(string hex) => hex + Common.lrc(Common.getByteArray(hex)).ToString("X2");
+
+        /// <summary>A button event: screen 2 "Main", object 7 "OK", a long press.</summary>
+        const string Press = "D206000000000002000700010009" + "4D61696E00" + "00" + "4F4B00" + "0100";
 
         [Fact]
         public void DllVersionNamesTheProductAndVersion()
@@ -168,6 +175,132 @@ namespace Tests
             Assert.Equal(OK, IDTech_lcd.lcd_cloneScreen("Main", "Copy", ref cloneID, ""));
             Assert.Equal(OK, IDTech_lcd.lcd_addItem("Main", "Go", 0, 0, 0, 0, 0, 0, 0, null, "Go", ref item));
             Assert.Equal(new ushort[] { 7, 8, 5, 9, 0 }, new[] { id, cloneID, item.screenID, item.objectID, item.topLeftX });
+        }
+
+        [Fact]
+        public void ButtonEventsAreReturnedAndReachTheCallbackThatAddButtonRegistered()
+        {
+            ushort screenID = 0, objectID = 0;
+            string screen = "", obj = "";
+            bool longPress = false;
+            StandInDevice.QueueReply(Press);
+            Assert.Equal(OK, IDTech_lcd.lcd_getButtonEvent(ref screenID, ref objectID, ref screen, ref obj, ref longPress, ""));
+            Assert.Equal("D206", Last);
+            Assert.Equal("2 7 Main OK True", screenID + " " + objectID + " " + screen + " " + obj + " " + longPress);
+
+            lcdItem item = null;
+            List<string> pressed = new List<string>();
+            StandInDevice.QueueReply(Done, Done);
+            IDTech_lcd.lcd_addButton("Main", "OK", 0, 1, 10, 20, "OK", ref item, (s, o, sn, on, l) => pressed.Add(s + " " + o + " " + sn + " " + on + " " + l), "");
+            StandInDevice.SendUnasked(Press);
+            IDTech_lcd.lcd_removeItem("Main", "OK", "");
+            StandInDevice.SendUnasked(Press);
+            Assert.Equal(new[] { "2 7 Main OK True" }, pressed);
+        }
+
+        [Fact]
+        public void InputEventsAndSignaturesReachTheApp()
+        {
+            List<string> got = new List<string>();
+            IDT_Device.setCallback((t, state, data, card, ip) => got.Add(state + " " + Common.getHexStringFromBytes(data)));
+            StandInDevice.QueueReply("D6020000000000003333", Done);
+            Assert.Equal(OK, IDTech_lcd.lcd_getInputEvent(10));
+            Assert.Equal(F("D6021E"), Last); // the wait is at least 30 s
+            StandInDevice.QueueUnasked("5349474E");
+            Assert.Equal(OK, IDTech_lcd.lcd_captureSignature(20, 1));
+            Assert.Equal(F("D603001401"), Last);
+            IDT_Device.setCallback(null);
+            Assert.Equal(new[] { "InputEvent D6020000000000003333", "Signature 5349474E" }, got);
+        }
+
+        [Fact]
+        public void ClearInputEventsReportsTheDevicesFailure()
+        {
+            StandInDevice.QueueReply("000000000000000000", "000000000000000A0B");
+            Assert.Equal(OK, IDTech_lcd.lcd_clearInputEvents());
+            Assert.Equal(F("D601"), Last);
+            Assert.Equal(Common.getIDGError(0x0A, 0x0B), IDTech_lcd.lcd_clearInputEvents());
+        }
+
+        [Fact]
+        public void DrawingCommandsCarryTheirInputs()
+        {
+            byte[] id = null;
+            string fore = "FFFFFF000000", back = "000000FFFFFF";
+            StandInDevice.QueueReply(Done + "41424344", Done + "31323334", Done, "00", Done, Done);
+            Assert.Equal(OK, IDTech_lcd.lcd_displayText(10, 20, 100, 30, 1, 0, 0, "Hello", ref id));
+            Assert.Equal(F("D701" + "000A00140064001E" + "010000" + C("Hello")), Last);
+            Assert.Equal("ABCD", Encoding.ASCII.GetString(id));
+            Assert.Equal(OK, IDTech_lcd.lcd_displayButton(10, 20, 100, 30, 2, 1, 4, "Pay", ref id, Common.getByteArray(fore), Common.getByteArray(back)));
+            Assert.Equal(F("D702" + "000A00140064001E" + "020104" + C("Pay") + fore + back), Last);
+            Assert.Equal("1234", Encoding.ASCII.GetString(id));
+            Assert.Equal(OK, IDTech_lcd.lcd_setForeBackColor(Common.getByteArray(fore), Common.getByteArray(back)));
+            Assert.Equal(F("D703" + fore + back), StandInDevice.Sent[2].Hex);
+            Assert.Equal(F("D80100"), Last); // then the display is cleared
+            Assert.Equal(OK, IDTech_lcd.lcd_resetInitialState());
+            Assert.Equal(F("D704"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_customDisplayMode(true));
+            Assert.Equal(F("D70501"), Last);
+        }
+
+        [Fact]
+        public void LinesAndPromptsCarryTheirInputs()
+        {
+            StandInDevice.QueueReply("00", "00", "00", "00", "00", "0100646701020000");
+            Assert.Equal(OK, IDTech_lcd.lcd_clearDisplay(2));
+            Assert.Equal(F("D80102"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_clearAllLines());
+            Assert.Equal(F("D802"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_savePrompt(3, "Hi"));
+            Assert.Equal(F("D80303" + C("Hi")), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_displayPrompt(3, 1));
+            Assert.Equal(F("D8040301"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_displayMessage(2, "Bye"));
+            Assert.Equal(F("D80502" + C("Bye")), Last);
+            Assert.Equal((RETURN_CODE)0x0102, IDTech_lcd.lcd_displayMessage(1, "x"));
+        }
+
+        [Fact]
+        public void BacklightIsSetEnabledAndRead()
+        {
+            bool on = false;
+            StandInDevice.QueueReply(Done, "00", "0001");
+            Assert.Equal(OK, IDTech_lcd.lcd_setBacklight(80, ""));
+            Assert.Equal("D50150", Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_enableBacklight(false));
+            Assert.Equal(F("D50200"), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_getBacklightStatus(ref on));
+            Assert.Equal(F("D503"), Last);
+            Assert.True(on);
+        }
+
+        [Fact]
+        public void ImagesAndSlideShowsSendTheirOptions()
+        {
+            StandInDevice.QueueReply(Done, Done, Done);
+            Assert.Equal(OK, IDTech_lcd.lcd_setBackgroundImage("bg.bmp", true));
+            Assert.Equal(F("D901" + Common.stringToHexString("true,bg.bmp,0")), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_setDisplayImage("a.bmp", 1, 2, 1, true, true));
+            Assert.Equal(F("D902" + Common.stringToHexString("1,2,98,a.bmp,")), Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_startSlideShow("a.jpg,b.jpg", 1, 2, 2, false, false, true, 5000, 0, false));
+            Assert.Equal(F("D903" + Common.stringToHexString("1,2,142,5000,0,a.jpg,b.jpg,")), Last);
+        }
+
+        [Fact]
+        public void RangeAndColourChecksAndDeviceErrors()
+        {
+            byte[] id = null;
+            RETURN_CODE bad = RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
+            Assert.Equal(bad, IDTech_lcd.lcd_displayText(391, 0, 10, 10, 0, 0, 0, "x", ref id));
+            Assert.Equal(bad, IDTech_lcd.lcd_setBacklight(101, ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_updateColor("Main", "Go", new byte[5], ""));
+            Assert.Equal(bad, IDTech_lcd.lcd_startSlideShow("a.jpg", 0, 0, 12, false, false, false, 5000, 0, false));
+            Assert.Equal(bad, IDTech_lcd.lcd_setBackgroundImage("", true));
+            Assert.Empty(StandInDevice.Sent);
+            // A colour that is not six bytes: the button goes out without colours.
+            StandInDevice.QueueReply("02000000F00A00000A00");
+            Assert.Equal(Common.getIDGError(0xF0, 0x0A), IDTech_lcd.lcd_displayButton(0, 0, 10, 10, 0, 0, 0, "x", ref id, new byte[5], new byte[6]));
+            Assert.Equal(F("D702" + "00000000000A000A" + "000000" + C("x")), Last);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_customDisplayMode(bool enable)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D705" + (enable ? "01" : "00"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -104,12 +104,12 @@ namespace SpectrumPro_lcd
         /// The peripheral has an input event buffer that keeps a record of the last peripheral event that occurred. 
         /// Clearing the buffer will remove this history stored in the SATURN LCD. 
         /// </summary>	
-        /// <returns>RETURN_CODE_DO_SUCCESS if the operation is successful, otherwise RETURN_CODE_DO_NOT_SUCCESS.</returns>
+        /// <returns>RETURN_CODE_DO_SUCCESS if the operation is successful, otherwise the device's error (Common.getIDGError).</returns>
         /// <remarks>Function updated, version 5.2.1</remarks>
         public static RETURN_CODE lcd_clearInputEvents()
         {
             byte[] response = new byte[9];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D601");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -123,7 +123,7 @@ namespace SpectrumPro_lcd
                 if (response[7] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                 {
                     byte ecByte = (byte)response[8];
-                    //Not a known IDG tag, return error..for these command raw EC is placed in the first byte
+                    return Common.getIDGError(response[7], ecByte); //Device error: its status and raw error code
                 }
             }
 
@@ -158,11 +158,11 @@ namespace SpectrumPro_lcd
             // A two-byte buffer is enough for the immediate acknowledgement. Event data that
             // arrives later is handed to the parser below.
             byte[] response = new byte[2] { 0, 0 };
-            byte[] payload = new byte[1] { timeout };
+            byte[] payload = Common.getByteArray("D60200");
 
-            response[1] = timeout;
             if (timeout < 30)
                 timeout = 30;
+            payload[2] = timeout;
 
             // The comm layer has to be told to expect a reply and further data before the command
             // goes out. If the order is reversed, an event that arrives quickly can be missed.
@@ -222,7 +222,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_captureSignature(int timeout, int format)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[4];
+            byte[] payload = Common.getByteArray("D603" + Common.getTimeout(timeout) + ((byte)format).ToString("X2"));
 
             // The listen timeout is set in milliseconds to the signature timeout plus the device's
             // own timeout. For example, timeout 30 with DEVICE_TIMEOUT 5 gives 35000 ms.
@@ -1309,7 +1309,7 @@ namespace SpectrumPro_lcd
 
             byte[] screenInfo = new byte[128];
 
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D206");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2036,7 +2036,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_setBacklight(byte backlightVal, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D501" + backlightVal.ToString("X2"));
 
             // The brightness must be 0–100. Zero is raised to 1, so this call cannot turn the
             // light fully off; the code's own comment treats 1 as the lowest setting.
@@ -2130,7 +2130,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[12];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D701" + xCord.ToString("X4") + yCord.ToString("X4") + xWidth.ToString("X4") + yWidth.ToString("X4") + font.ToString("X2") + style.ToString("X2") + displayProp.ToString("X2") + cHex(text));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2157,14 +2157,11 @@ namespace SpectrumPro_lcd
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
-            // The 4-byte identifier is taken from bytes 8–11 only when byte 10 is zero. Otherwise
-            // the caller's identifier is left as it was.
-            if (response.Length > 10)
+            // The 4-byte identifier follows the status, at bytes 10–13. A shorter reply leaves the
+            // caller's identifier as it was.
+            if (response.Length > 13)
             {
-                if (response[10] == 0)
-                {
-                    identifier = new byte[] { response[8], response[9], response[10], response[11] };
-                }
+                identifier = new byte[] { response[10], response[11], response[12], response[13] };
             }
 
             return rt;
@@ -2241,7 +2238,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[12];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D702" + xCord.ToString("X4") + yCord.ToString("X4") + xWidth.ToString("X4") + yWidth.ToString("X4") + font.ToString("X2") + style.ToString("X2") + displayProp.ToString("X2") + cHex(text) + Common.getHexStringFromBytes(foreRGB) + Common.getHexStringFromBytes(backRGB));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2266,12 +2263,9 @@ namespace SpectrumPro_lcd
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
-            if (response.Length > 10)
+            if (response.Length > 13)
             {
-                if (response[10] == 0)
-                {
-                    identifier = new byte[] { response[8], response[9], response[10], response[11] };
-                }
+                identifier = new byte[] { response[10], response[11], response[12], response[13] };
             }
 
             return rt;
@@ -2280,7 +2274,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_setForeBackColor(byte[] foreRGB, byte[] backRGB)
         {
             byte[] response = new byte[128];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D703" + Common.getHexStringFromBytes(foreRGB) + Common.getHexStringFromBytes(backRGB));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2324,7 +2318,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_resetInitialState()
         {
             byte[] response = new byte[12];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D704");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2367,7 +2361,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_clearDisplay(int lineNumber)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D801" + ((byte)lineNumber).ToString("X2"));
             // clearFlag marks that a clear is in progress. The retry sends below happen only while
             // it is set, and it is reset before returning.
             clearFlag = true;
@@ -2419,7 +2413,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_clearAllLines()
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D802");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2464,7 +2458,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_savePrompt(int promptNumber, string prompt)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D803" + ((byte)promptNumber).ToString("X2") + cHex(prompt));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2501,7 +2495,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_displayPrompt(int promptNumber, int lineNumber)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D804" + ((byte)promptNumber).ToString("X2") + ((byte)lineNumber).ToString("X2"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2544,7 +2538,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_displayMessage(int lineNumber, string message)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D805" + ((byte)lineNumber).ToString("X2") + cHex(message));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2580,7 +2574,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_enableBacklight(bool enable)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D502" + (enable ? "01" : "00"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2619,7 +2613,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_getBacklightStatus(ref bool enabled)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D503");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2637,8 +2631,9 @@ namespace SpectrumPro_lcd
                 return RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS;
             }
 
-            // Any non-zero first byte is read as enabled.
-            enabled = (response[0] == 0) ? false : true;
+            // The state is the byte after the status: non-zero is enabled.
+            if (response.Length > 1)
+                enabled = (response[1] == 0) ? false : true;
 
             return rt;
         }
@@ -2674,11 +2669,11 @@ namespace SpectrumPro_lcd
                 if (file.Length == 0 || file.Length > 128)
                     return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
 
-                payload = Common.EncodeStringToBytes(("true," + file + ",0"));
+                payload = Common.getByteArray("D901" + Common.stringToHexString("true," + file + ",0"));
             }
             else
             {
-                payload = Common.EncodeStringToBytes("false");
+                payload = Common.getByteArray("D901" + Common.stringToHexString("false"));
             }
 
             if (payload.Length < 1)
@@ -2765,8 +2760,8 @@ namespace SpectrumPro_lcd
                 mixedValue += 0x8;
 
             string mixedValueStr = "";
-            // Values below 16 are sent as a single hex digit. For example, 0 gives "0" and 15
-            // gives "f".
+            // The value is sent as lower-case hex text. For example, 0 gives "0", 15 gives "f" and
+            // posMode 1 with clear screen gives "90".
             if (mixedValue < 10)
             {
                 mixedValueStr = System.Convert.ToString(mixedValue);
@@ -2794,12 +2789,13 @@ namespace SpectrumPro_lcd
                         mixedValueStr = "f";
                         break;
                     default:
+                        mixedValueStr = mixedValue.ToString("x");
                         break;
                 }
             }
 
-            // The request text is "x,y,option,file," with a trailing comma.
-            payload = Common.EncodeStringToBytes(("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + file + ","));
+            // After the code D9 02, the request text is "x,y,option,file," with a trailing comma.
+            payload = Common.getByteArray("D902" + Common.stringToHexString(("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + file + ",")));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2925,14 +2921,13 @@ namespace SpectrumPro_lcd
 
             mixedValue += 128 * posMode;
 
-            // The byte cast keeps only the low eight bits. For example, posMode 1 with clear
-            // screen and touch enable gives 64 + 16 + 8 + 128 = 216, sent as "D8".
-            byte[] mixedValueBytes = new byte[] { (byte)mixedValue };
-            string mixedValueStr = Common.getHexStringFromBytes(mixedValueBytes);
+            // It is sent as upper-case hex, at least two digits. For example, posMode 1 with clear
+            // screen and touch enable gives 64 + 16 + 8 + 128 = 216, sent as "D8"; posMode 2 gives "140".
+            string mixedValueStr = mixedValue.ToString("X2");
 
-            // The request text is "x,y,option,delay,loops,files,". The delay is in milliseconds,
-            // and loops of 0 or less means loop forever.
-            payload = Common.EncodeStringToBytes("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + System.Convert.ToString(delay) + "," + System.Convert.ToString(loops) + "," + files + ",");
+            // After the code D9 03, the request text is "x,y,option,delay,loops,files,". The delay
+            // is in milliseconds, and loops of 0 or less means loop forever.
+            payload = Common.getByteArray("D903" + Common.stringToHexString("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + System.Convert.ToString(delay) + "," + System.Convert.ToString(loops) + "," + files + ","));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);

@@ -25,6 +25,7 @@ namespace IDTechSDK
         /// </summary>
         public void processReceivedData(IDT_DEVICE_Types type, byte[] data, IDTechComm comm)
         {
+            if (ButtonEvent.deliver(data, comm)) return; // a button press: to its button callback
             string ip = comm?.IP ?? "";
             if (IDT_Device.sigEvent)
             {
