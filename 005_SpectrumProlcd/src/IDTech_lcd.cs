@@ -71,7 +71,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_customDisplayMode(bool enable)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D705" + (enable ? "01" : "00"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -104,12 +104,12 @@ namespace SpectrumPro_lcd
         /// The peripheral has an input event buffer that keeps a record of the last peripheral event that occurred. 
         /// Clearing the buffer will remove this history stored in the SATURN LCD. 
         /// </summary>	
-        /// <returns>RETURN_CODE_DO_SUCCESS if the operation is successful, otherwise RETURN_CODE_DO_NOT_SUCCESS.</returns>
+        /// <returns>RETURN_CODE_DO_SUCCESS if the operation is successful, otherwise the device's error (Common.getIDGError).</returns>
         /// <remarks>Function updated, version 5.2.1</remarks>
         public static RETURN_CODE lcd_clearInputEvents()
         {
             byte[] response = new byte[9];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D601");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -123,7 +123,7 @@ namespace SpectrumPro_lcd
                 if (response[7] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                 {
                     byte ecByte = (byte)response[8];
-                    //Not a known IDG tag, return error..for these command raw EC is placed in the first byte
+                    return Common.getIDGError(response[7], ecByte); //Device error: its status and raw error code
                 }
             }
 
@@ -158,11 +158,11 @@ namespace SpectrumPro_lcd
             // A two-byte buffer is enough for the immediate acknowledgement. Event data that
             // arrives later is handed to the parser below.
             byte[] response = new byte[2] { 0, 0 };
-            byte[] payload = new byte[1] { timeout };
+            byte[] payload = Common.getByteArray("D60200");
 
-            response[1] = timeout;
             if (timeout < 30)
                 timeout = 30;
+            payload[2] = timeout;
 
             // The comm layer has to be told to expect a reply and further data before the command
             // goes out. If the order is reversed, an event that arrives quickly can be missed.
@@ -222,7 +222,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_captureSignature(int timeout, int format)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[4];
+            byte[] payload = Common.getByteArray("D603" + Common.getTimeout(timeout) + ((byte)format).ToString("X2"));
 
             // The listen timeout is set in milliseconds to the signature timeout plus the device's
             // own timeout. For example, timeout 30 with DEVICE_TIMEOUT 5 gives 35000 ms.
@@ -283,7 +283,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_cloneScreen(string screenName, string cloneName, ref ushort cloneID, string ip, IDTechComm comm)
         {
             byte[] response = new byte[12];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D103" + cHex(screenName) + cHex(cloneName));
 
             // An empty or null source name is rejected locally, without a round trip to the
             // device.
@@ -312,7 +312,7 @@ namespace SpectrumPro_lcd
 
             // The clone ID is big-endian at bytes 10–11. For example, 0x01 0x2C gives 300. If the
             // reply is shorter than that, cloneID keeps the caller's value.
-            if (response.Length > 10)
+            if (response.Length > 11)
                 cloneID = (ushort)((response[10] * 256) + response[11]);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -333,6 +333,17 @@ namespace SpectrumPro_lcd
             // terminator explicit whatever the copy above wrote.
             cString[cString.Length - 1] = (byte)'\0';	//Verify NULL termination
             return cString;
+        }
+
+        /// <summary>
+        /// A name or text as the commands carry it: the hex of its zero-terminated ASCII bytes. A
+        /// null string goes out as an empty one. Each command starts with its own two-byte code:
+        /// D1 screens, D2 objects, D3 stored screen info, D4 queries, D5 backlight, D6 input,
+        /// D7 drawing, D8 line text and prompts, D9 images; the second byte names the operation.
+        /// </summary>
+        private static string cHex(string str)
+        {
+            return Common.getHexStringFromBytes(convertCString(str ?? ""));
         }
 
         /// <summary>
@@ -368,7 +379,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_createScreen(string screenName, ref ushort screenID, string ip, IDTechComm comm)
         {
             byte[] response = new byte[14];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D101" + cHex(screenName));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -392,7 +403,7 @@ namespace SpectrumPro_lcd
 
             // The screen ID is big-endian at bytes 12–13. For example, 0x00 0x05 gives ID 5. If
             // the reply is too short, screenID is left untouched.
-            if (response.Length > 12)
+            if (response.Length > 13)
                 screenID = (ushort)((response[12] * 256) + response[13]);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -429,7 +440,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_destroyScreen(string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D102" + cHex(screenName));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -484,7 +495,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_getActiveScreen(ref string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[266];
-            byte[] payload = new byte[2];
+            byte[] payload = Common.getByteArray("D105");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -550,7 +561,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_showScreen(string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D104" + cHex(screenName));
 
             // A name is required before anything is sent.
             if (screenName == null || screenName.Length == 0)
@@ -917,7 +928,7 @@ namespace SpectrumPro_lcd
             if (comm == null)
                 return RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS;
 
-            return classDict(ip).lcd_showScreen(screenName, ip, comm);
+            return classDict(ip).lcd_addItem(screenName, objectName, type, alignment, xCord, yCord, width, height, fontID, color, label, ref returnItem, callback, ip, callback2, LED, comm);
         }
 
         private RETURN_CODE lcd_addItem(string screenName, string objectName, byte type, byte alignment, ushort xCord, ushort yCord, ushort width, ushort height, byte fontID, byte[] color, string label, ref lcdItem returnItem, buttonCallback callback = null, string ip = "", tenKeyCallback callback2 = null, byte[] LED = null, IDTechComm comm = null)
@@ -928,7 +939,9 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[16];
-            byte[] payload = new byte[2048];
+            // Screen and object names, type, alignment, x, y, width, height, font, colour (6 bytes), LED (2 bytes), label.
+            byte[] payload = Common.getByteArray("D201" + cHex(screenName) + cHex(objectName) + type.ToString("X2") + alignment.ToString("X2") + xCord.ToString("X4") + yCord.ToString("X4")
+                + width.ToString("X4") + height.ToString("X4") + fontID.ToString("X2") + Common.getHexStringFromBytes(color ?? new byte[6]) + Common.getHexStringFromBytes(LED ?? new byte[2]) + cHex(label));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -959,24 +972,24 @@ namespace SpectrumPro_lcd
             // Each field is a big-endian ushort at a fixed offset: screen ID at 12, object ID at
             // 14, then top-left x and y and bottom-right x and y. A field is filled only if the
             // reply reaches that offset.
-            if(response.Length > 12)
+            if(response.Length > 13)
                 returnItem.screenID = (ushort)((response[12] * 256) + response[13]);
-            if(response.Length > 14)
+            if(response.Length > 15)
                 returnItem.objectID = (ushort)((response[14] * 256) + response[15]);
-            if(response.Length > 16)
+            if(response.Length > 17)
                 returnItem.topLeftX = (ushort)((response[16] * 256) + response[17]);
-            if(response.Length > 18)
+            if(response.Length > 19)
                 returnItem.topLeftY = (ushort)((response[18] * 256) + response[19]);
-            if(response.Length > 20)
+            if(response.Length > 21)
                 returnItem.bottomRightX = (ushort)((response[20] * 256) + response[21]);
-            if(response.Length > 22)
+            if(response.Length > 23)
                 returnItem.bottomRightY = (ushort)((response[22] * 256) + response[23]);
 
             // Only plain, start and end buttons get a callback entry. The key is screenName and
             // objectName joined with no separator, so "ab"+"c" and "a"+"bc" map to the same key.
             if ((type == (byte)LCD_OBJ_STATUS.LCD_BUTTON) || (type == (byte)LCD_OBJ_STATUS.LCD_BUTTON_START) || (type == (byte)LCD_OBJ_STATUS.LCD_BUTTON_END))
             {
-                IDTechComm.currentComm(ip).addButtonToDict((screenName + objectName), callback);
+                comm.addButtonToDict((screenName + objectName), callback);
             }
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -1023,7 +1036,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D202" + cHex(screenName) + cHex(objectName) + cHex(label));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1089,7 +1102,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D203" + cHex(screenName) + cHex(objectName) + Common.getHexStringFromBytes(color));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1162,7 +1175,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D204" + cHex(screenName) + cHex(objectName) + alignment.ToString("X2") + new_xCord.ToString("X4") + new_yCord.ToString("X4"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1222,7 +1235,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_removeItem(string screenName, string objectName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D205" + cHex(screenName) + cHex(objectName));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1247,8 +1260,8 @@ namespace SpectrumPro_lcd
             // Once the device confirms the removal, the local callbacks are dropped. Button
             // callbacks use the same joined key as when they were added. Ten-key callbacks are
             // keyed by screen name only, so every ten-key entry for that screen is removed.
-            IDTechComm.currentComm(ip).removeButtonFromDict(screenName + objectName);
-            IDTechComm.currentComm(ip).removeTenKeyFromDict(screenName);
+            comm.removeButtonFromDict(screenName + objectName);
+            comm.removeTenKeyFromDict(screenName);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -1296,7 +1309,7 @@ namespace SpectrumPro_lcd
 
             byte[] screenInfo = new byte[128];
 
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D206");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1397,7 +1410,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_storeScreenInfo(string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[16];
+            byte[] payload = Common.getByteArray("D301");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1451,7 +1464,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_loadScreenInfo(string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[16];
+            byte[] payload = Common.getByteArray("D302");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1505,7 +1518,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_clearScreenInfo(string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[16];
+            byte[] payload = Common.getByteArray("D303");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1561,7 +1574,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_getAllScreens(ref Byte screenNumbers, ref Dictionary<ushort, string> returnScreens, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D401");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1651,7 +1664,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_getAllObjects(string screenName, ref Byte objectNumbers, ref Dictionary<ushort, string> returnObjects, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D402" + cHex(screenName));
 
             if (screenName == null || screenName.Length == 0)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
@@ -1737,7 +1750,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryScreenbyName(string screenName, ref byte result, string ip, IDTechComm comm)
         {
             byte[] response = new byte[8];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D403" + cHex(screenName));
 
             if (screenName == null || screenName.Length == 0)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
@@ -1800,7 +1813,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryObjectbyName(string screenName, ref Byte objectNumbers, ref List<string> returnItems, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[256];
+            byte[] payload = Common.getByteArray("D404" + cHex(screenName));
 
             if (screenName == null || screenName.Length == 0)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
@@ -1885,7 +1898,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryScreenbyID(ushort screenID, ref byte result, ref string screenName, string ip, IDTechComm comm)
         {
             byte[] response = new byte[134];
-            byte[] payload = new byte[64];
+            byte[] payload = Common.getByteArray("D405" + screenID.ToString("X4"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -1957,7 +1970,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_queryObjectbyID(ushort objectID, ref byte objectNumbers, ref List<string> returnItems, string ip, IDTechComm comm)
         {
             byte[] response = new byte[512];
-            byte[] payload = new byte[64];
+            byte[] payload = Common.getByteArray("D406" + objectID.ToString("X4"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2023,7 +2036,7 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_setBacklight(byte backlightVal, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D501" + backlightVal.ToString("X2"));
 
             // The brightness must be 0–100. Zero is raised to 1, so this call cannot turn the
             // light fully off; the code's own comment treats 1 as the lowest setting.
@@ -2117,7 +2130,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[12];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D701" + xCord.ToString("X4") + yCord.ToString("X4") + xWidth.ToString("X4") + yWidth.ToString("X4") + font.ToString("X2") + style.ToString("X2") + displayProp.ToString("X2") + cHex(text));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2144,14 +2157,11 @@ namespace SpectrumPro_lcd
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
-            // The 4-byte identifier is taken from bytes 8–11 only when byte 10 is zero. Otherwise
-            // the caller's identifier is left as it was.
-            if (response.Length > 10)
+            // The 4-byte identifier follows the status, at bytes 10–13. A shorter reply leaves the
+            // caller's identifier as it was.
+            if (response.Length > 13)
             {
-                if (response[10] == 0)
-                {
-                    identifier = new byte[] { response[8], response[9], response[10], response[11] };
-                }
+                identifier = new byte[] { response[10], response[11], response[12], response[13] };
             }
 
             return rt;
@@ -2228,7 +2238,7 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[12];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D702" + xCord.ToString("X4") + yCord.ToString("X4") + xWidth.ToString("X4") + yWidth.ToString("X4") + font.ToString("X2") + style.ToString("X2") + displayProp.ToString("X2") + cHex(text) + Common.getHexStringFromBytes(foreRGB) + Common.getHexStringFromBytes(backRGB));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2253,12 +2263,9 @@ namespace SpectrumPro_lcd
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
-            if (response.Length > 10)
+            if (response.Length > 13)
             {
-                if (response[10] == 0)
-                {
-                    identifier = new byte[] { response[8], response[9], response[10], response[11] };
-                }
+                identifier = new byte[] { response[10], response[11], response[12], response[13] };
             }
 
             return rt;
@@ -2267,7 +2274,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_setForeBackColor(byte[] foreRGB, byte[] backRGB)
         {
             byte[] response = new byte[128];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D703" + Common.getHexStringFromBytes(foreRGB) + Common.getHexStringFromBytes(backRGB));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2311,7 +2318,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_resetInitialState()
         {
             byte[] response = new byte[12];
-            byte[] payload = new byte[512];
+            byte[] payload = Common.getByteArray("D704");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2354,7 +2361,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_clearDisplay(int lineNumber)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D801" + ((byte)lineNumber).ToString("X2"));
             // clearFlag marks that a clear is in progress. The retry sends below happen only while
             // it is set, and it is reset before returning.
             clearFlag = true;
@@ -2406,7 +2413,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_clearAllLines()
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D802");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2451,7 +2458,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_savePrompt(int promptNumber, string prompt)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D803" + ((byte)promptNumber).ToString("X2") + cHex(prompt));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2488,7 +2495,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_displayPrompt(int promptNumber, int lineNumber)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D804" + ((byte)promptNumber).ToString("X2") + ((byte)lineNumber).ToString("X2"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2531,7 +2538,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_displayMessage(int lineNumber, string message)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D805" + ((byte)lineNumber).ToString("X2") + cHex(message));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2567,7 +2574,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_enableBacklight(bool enable)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D502" + (enable ? "01" : "00"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2606,7 +2613,7 @@ namespace SpectrumPro_lcd
         public static RETURN_CODE lcd_getBacklightStatus(ref bool enabled)
         {
             byte[] response = new byte[10];
-            byte[] payload = new byte[128];
+            byte[] payload = Common.getByteArray("D503");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2624,8 +2631,9 @@ namespace SpectrumPro_lcd
                 return RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS;
             }
 
-            // Any non-zero first byte is read as enabled.
-            enabled = (response[0] == 0) ? false : true;
+            // The state is the byte after the status: non-zero is enabled.
+            if (response.Length > 1)
+                enabled = (response[1] == 0) ? false : true;
 
             return rt;
         }
@@ -2661,11 +2669,11 @@ namespace SpectrumPro_lcd
                 if (file.Length == 0 || file.Length > 128)
                     return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
 
-                payload = Common.EncodeStringToBytes(("true," + file + ",0"));
+                payload = Common.getByteArray("D901" + Common.stringToHexString("true," + file + ",0"));
             }
             else
             {
-                payload = Common.EncodeStringToBytes("false");
+                payload = Common.getByteArray("D901" + Common.stringToHexString("false"));
             }
 
             if (payload.Length < 1)
@@ -2752,8 +2760,8 @@ namespace SpectrumPro_lcd
                 mixedValue += 0x8;
 
             string mixedValueStr = "";
-            // Values below 16 are sent as a single hex digit. For example, 0 gives "0" and 15
-            // gives "f".
+            // The value is sent as lower-case hex text. For example, 0 gives "0", 15 gives "f" and
+            // posMode 1 with clear screen gives "90".
             if (mixedValue < 10)
             {
                 mixedValueStr = System.Convert.ToString(mixedValue);
@@ -2781,12 +2789,13 @@ namespace SpectrumPro_lcd
                         mixedValueStr = "f";
                         break;
                     default:
+                        mixedValueStr = mixedValue.ToString("x");
                         break;
                 }
             }
 
-            // The request text is "x,y,option,file," with a trailing comma.
-            payload = Common.EncodeStringToBytes(("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + file + ","));
+            // After the code D9 02, the request text is "x,y,option,file," with a trailing comma.
+            payload = Common.getByteArray("D902" + Common.stringToHexString(("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + file + ",")));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2912,14 +2921,13 @@ namespace SpectrumPro_lcd
 
             mixedValue += 128 * posMode;
 
-            // The byte cast keeps only the low eight bits. For example, posMode 1 with clear
-            // screen and touch enable gives 64 + 16 + 8 + 128 = 216, sent as "D8".
-            byte[] mixedValueBytes = new byte[] { (byte)mixedValue };
-            string mixedValueStr = Common.getHexStringFromBytes(mixedValueBytes);
+            // It is sent as upper-case hex, at least two digits. For example, posMode 1 with clear
+            // screen and touch enable gives 64 + 16 + 8 + 128 = 216, sent as "D8"; posMode 2 gives "140".
+            string mixedValueStr = mixedValue.ToString("X2");
 
-            // The request text is "x,y,option,delay,loops,files,". The delay is in milliseconds,
-            // and loops of 0 or less means loop forever.
-            payload = Common.EncodeStringToBytes("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + System.Convert.ToString(delay) + "," + System.Convert.ToString(loops) + "," + files + ",");
+            // After the code D9 03, the request text is "x,y,option,delay,loops,files,". The delay
+            // is in milliseconds, and loops of 0 or less means loop forever.
+            payload = Common.getByteArray("D903" + Common.stringToHexString("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + System.Convert.ToString(delay) + "," + System.Convert.ToString(loops) + "," + files + ","));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
