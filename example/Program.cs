@@ -4,6 +4,7 @@ using System;
 using IDTechSDK;
 using RKIUtility;
 using SpectrumPro_ctls;
+using SpectrumPro_lcd;
 
 namespace Example
 {
@@ -31,7 +32,7 @@ namespace Example
             // Part 005: create a screen; the device answers with its ID.
             ushort screenID = 0;
             StandInDevice.QueueReply("0200000000000000000000000005");
-            RETURN_CODE rc = SpectrumPro_lcd.IDTech_lcd.lcd_createScreen("Main", ref screenID, "");
+            rc = IDTech_lcd.lcd_createScreen("Main", ref screenID, "");
             Console.WriteLine("Display screen \"Main\" created: " + rc + ", ID " + screenID);
             return 0;
         }

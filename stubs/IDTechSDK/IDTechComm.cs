@@ -167,5 +167,8 @@ namespace IDTechSDK
         }
 
         public static void resumeListen(IDTechComm comm) => comm?.resumeListen();
+
+        /// <summary>Drops every connection (the device stand-in's Reset starts afresh).</summary>
+        internal static void clear() { lock (comms) comms.Clear(); }
     }
 }

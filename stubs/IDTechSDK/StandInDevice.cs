@@ -64,10 +64,11 @@ namespace IDTechSDK
             lock (sync) return addresses.Contains(ip);
         }
 
-        /// <summary>Forgets every frame, reply, chunk and unasked frame.</summary>
+        /// <summary>Forgets every frame, reply, chunk, unasked frame and connection.</summary>
         public static void Reset()
         {
             lock (sync) { sent.Clear(); replies.Clear(); chunks.Clear(); unasked.Clear(); addresses.Clear(); }
+            Profile.clear();
         }
 
         /// <summary>Records a frame that expects no answer.</summary>
