@@ -8,11 +8,11 @@ namespace Tests
     {
         // A contactless reply: 21 header bytes, the status at [21], two error bytes, 3 more header
         // bytes, then the data from [27].
-        static string Reply(string data = "", string status = "00", string error = "0000") =>
+        internal static string Reply(string data = "", string status = "00", string error = "0000") =>
             new string('0', 42) + status + error + "000000" + data;
 
         // The frame that carries a command: 7E, length, command, data, LRC, 7E, zero padding.
-        static string Frame(string body) => "7E00" + (body.Length / 2).ToString("X2") + body;
+        internal static string Frame(string body) => "7E00" + (body.Length / 2).ToString("X2") + body;
 
         const string Visa = "DFEF2713" + "4F07A0000000031010" + "DFEF260100" + "DFDF230101";
         const string Disabled = "DFEF2716" + "4F07A0000000041010" + "CA0108" + "DFEF260100" + "DFDF230102";

@@ -90,7 +90,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[384];
 
-            byte[] cmdMessage = new byte[400];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D503" + (isOK ? "01" : "00") + Common.getHexStringFromBytes(TLV)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -140,7 +140,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[384];
             
-      byte[] cmdMessage = new byte[20];
+      byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D405" + Common.getHexStringFromBytes(capk)));
       if (cmdMessage.Length < 21 + 16)
       {
         return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -166,9 +166,8 @@ namespace SpectrumPro_ctls
             addition = 4;
           }
         } 
-        // The status byte is read only when the reply is longer than 27 bytes, which is a higher
-        // threshold than the other commands use.
-        if (resMessage != null && resMessage.Length > 22 + 5 && resMessage[21 + addition] != 0)
+        // The status byte is read when the reply is longer than 22 bytes, as in the other commands.
+        if (resMessage != null && resMessage.Length > 22 && resMessage[21 + addition] != 0)
         {
           return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
         }
@@ -184,7 +183,7 @@ namespace SpectrumPro_ctls
             byte[] resMessage = new byte[21];
             resMessage[20] = 0xFF;
 
-            byte[] cmdMessage = new byte[384];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D406"));
       if (cmdMessage.Length < 21 + 1)
       {
         return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -228,7 +227,7 @@ namespace SpectrumPro_ctls
         public static RETURN_CODE ctls_getAllConfigurationGroups(ref byte[][] response)
         {
             byte[] resMessage = new byte[512];
-      byte[] cmdMessage = new byte[20];
+      byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D203"));
 
       if (cmdMessage.Length < 20)
       {
@@ -260,92 +259,90 @@ namespace SpectrumPro_ctls
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
                
-                // The first chunk drops a header of 23 + addition bytes. Example: a 100-byte reply
-                // with addition 0 yields 77 payload bytes.
-                byte[] message_1 = new byte[resMessage.Length - (23 + addition)];
-                Array.Copy(resMessage, 23 + addition, message_1, 0, message_1.Length);
+                // The first chunk drops a header of 27 + addition bytes. Example: a 100-byte reply
+                // with addition 0 yields 73 payload bytes.
+                byte[] message_1 = new byte[resMessage.Length - (27 + addition)];
+                Array.Copy(resMessage, 27 + addition, message_1, 0, message_1.Length);
                 resMessage = new byte[256];
                 // Each follow-up read replaces resMessage. An empty read stops the chain.
                 IDTechComm.readAdditionalData(ref resMessage, 256);
-                // A chunk that was never read stays as 64 zero bytes, and those zeros are still
-                // concatenated into the message.
-                byte[] message_2 = new byte[64];
-                byte[] message_3 = new byte[64];
-                byte[] message_4 = new byte[64];
-                byte[] message_5 = new byte[64];
-                byte[] message_6 = new byte[64];
-                byte[] message_7 = new byte[64];
-                byte[] message_8 = new byte[64];
-                byte[] message_9 = new byte[64];
-                byte[] message_10 = new byte[64];
-                byte[] message_11 = new byte[64];
-                byte[] message_12 = new byte[64];
+                // A chunk that was never read stays empty and adds nothing to the message.
+                byte[] message_2 = new byte[0];
+                byte[] message_3 = new byte[0];
+                byte[] message_4 = new byte[0];
+                byte[] message_5 = new byte[0];
+                byte[] message_6 = new byte[0];
+                byte[] message_7 = new byte[0];
+                byte[] message_8 = new byte[0];
+                byte[] message_9 = new byte[0];
+                byte[] message_10 = new byte[0];
+                byte[] message_11 = new byte[0];
+                byte[] message_12 = new byte[0];
                 if (resMessage.Length != 0)
                 {
-                    // Each further chunk skips 4 more header bytes than the one before: 27, 31, 35
-                    // and so on up to 67, each plus addition.
+                    // Each further chunk carries the same header as the first: 27 + addition bytes.
                     message_2 = new byte[resMessage.Length - (27 + addition)];
                     Array.Copy(resMessage, 27 + addition, message_2, 0, message_2.Length);
                     resMessage = new byte[256];
                     IDTechComm.readAdditionalData(ref resMessage, 256);
                     if (resMessage.Length != 0)
                     {
-                        message_3 = new byte[resMessage.Length - (31 + addition)];
-                        Array.Copy(resMessage, 31 + addition, message_3, 0, message_3.Length);
+                        message_3 = new byte[resMessage.Length - (27 + addition)];
+                        Array.Copy(resMessage, 27 + addition, message_3, 0, message_3.Length);
                         resMessage = new byte[256];
                         IDTechComm.readAdditionalData(ref resMessage, 256);
                         if (resMessage.Length != 0)
                         {
-                            message_4 = new byte[resMessage.Length - (35 + addition)];
-                            Array.Copy(resMessage, 35 + addition, message_4, 0, message_4.Length);
+                            message_4 = new byte[resMessage.Length - (27 + addition)];
+                            Array.Copy(resMessage, 27 + addition, message_4, 0, message_4.Length);
                             resMessage = new byte[256];
                             IDTechComm.readAdditionalData(ref resMessage, 256);
                             if (resMessage.Length != 0)
                             {
-                                message_5 = new byte[resMessage.Length - (39 + addition)];
-                                Array.Copy(resMessage, 39 + addition, message_5, 0, message_5.Length);
+                                message_5 = new byte[resMessage.Length - (27 + addition)];
+                                Array.Copy(resMessage, 27 + addition, message_5, 0, message_5.Length);
                                 resMessage = new byte[256];
                                 IDTechComm.readAdditionalData(ref resMessage, 256);
                                 if (resMessage.Length != 0)
                                 {
-                                    message_6 = new byte[resMessage.Length - (43 + addition)];
-                                    Array.Copy(resMessage, 43 + addition, message_6, 0, message_6.Length);
+                                    message_6 = new byte[resMessage.Length - (27 + addition)];
+                                    Array.Copy(resMessage, 27 + addition, message_6, 0, message_6.Length);
                                     resMessage = new byte[256];
                                     IDTechComm.readAdditionalData(ref resMessage, 256);
                                     if (resMessage.Length != 0)
                                     {
-                                        message_7 = new byte[resMessage.Length - (47 + addition)];
-                                        Array.Copy(resMessage, 47 + addition, message_7, 0, message_7.Length);
+                                        message_7 = new byte[resMessage.Length - (27 + addition)];
+                                        Array.Copy(resMessage, 27 + addition, message_7, 0, message_7.Length);
                                         resMessage = new byte[256];
                                         IDTechComm.readAdditionalData(ref resMessage, 256);
                                         if (resMessage.Length != 0)
                                         {
-                                            message_8 = new byte[resMessage.Length - (51 + addition)];
-                                            Array.Copy(resMessage, 51 + addition, message_8, 0, message_8.Length);
+                                            message_8 = new byte[resMessage.Length - (27 + addition)];
+                                            Array.Copy(resMessage, 27 + addition, message_8, 0, message_8.Length);
                                             resMessage = new byte[256];
                                             IDTechComm.readAdditionalData(ref resMessage, 256);
                                             if (resMessage.Length != 0)
                                             {
-                                                message_9 = new byte[resMessage.Length - (55 + addition)];
-                                                Array.Copy(resMessage, 55 + addition, message_9, 0, message_9.Length);
+                                                message_9 = new byte[resMessage.Length - (27 + addition)];
+                                                Array.Copy(resMessage, 27 + addition, message_9, 0, message_9.Length);
                                                 resMessage = new byte[256];
                                                 IDTechComm.readAdditionalData(ref resMessage, 256);
                                                 if (resMessage.Length != 0)
                                                 {
-                                                    message_10 = new byte[resMessage.Length - (59 + addition)];
-                                                    Array.Copy(resMessage, 59 + addition, message_10, 0, message_10.Length);
+                                                    message_10 = new byte[resMessage.Length - (27 + addition)];
+                                                    Array.Copy(resMessage, 27 + addition, message_10, 0, message_10.Length);
                                                     resMessage = new byte[256];
                                                     IDTechComm.readAdditionalData(ref resMessage, 256);
                                                     if (resMessage.Length != 0)
                                                     {
-                                                        message_11 = new byte[resMessage.Length - (63 + addition)];
-                                                        Array.Copy(resMessage, 63 + addition, message_11, 0, message_11.Length);
+                                                        message_11 = new byte[resMessage.Length - (27 + addition)];
+                                                        Array.Copy(resMessage, 27 + addition, message_11, 0, message_11.Length);
                                                         resMessage = new byte[256];
                                                         IDTechComm.readAdditionalData(ref resMessage, 256);
                                                         if (resMessage.Length != 0)
                                                         {
-                                                            message_12 = new byte[resMessage.Length - (67 + addition)];
-                                                            Array.Copy(resMessage, 67 + addition, message_12, 0, message_12.Length);
+                                                            message_12 = new byte[resMessage.Length - (27 + addition)];
+                                                            Array.Copy(resMessage, 27 + addition, message_12, 0, message_12.Length);
                                                         }
                                                     }
                                                 }
@@ -387,9 +384,8 @@ namespace SpectrumPro_ctls
                 Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
                 if (devices.Count() > 0)
                 {
-                    // The array is sized to every parsed entry. Entries without DFEF27 leave null
-                    // slots at the end.
-                    response = new byte[devices.Count()][];
+                    // The array is sized to the DFEF27 entries, so no null slots are returned.
+                    response = new byte[devices.Count(d => d.ContainsKey("DFEF27"))][];
                     int count = 0;
                     foreach (Dictionary<string, Dictionary<string, string>> device in devices)
                     {
@@ -451,9 +447,9 @@ namespace SpectrumPro_ctls
             {
                 cmd = cmd + "03" + Common.getHexStringFromBytes(time);
             }
-            byte[] resMessage = Common.getByteArray(cmd);
+            byte[] resMessage = new byte[6];
 
-            byte[] cmdMessage = new byte[6];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D504" + cmd));
             if (cmdMessage.Length < 1 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -814,7 +810,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D201" + Common.getHexStringFromBytes(tlv)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -854,7 +850,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[33];
 
-            byte[] cmdMessage = new byte[20];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D206"));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -902,7 +898,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D301" + Common.getHexStringFromBytes(tlv)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -953,7 +949,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[33];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D401" + Common.getHexStringFromBytes(key)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -990,7 +986,7 @@ namespace SpectrumPro_ctls
         }
 
         /// <summary>
-        /// capk must be exactly 5 bytes. The key is read from offset 26 + addition.
+        /// capk must be exactly 5 bytes. The key is read from offset 27 + addition.
         /// </summary>
         public static RETURN_CODE ctls_retrieveCAPK(byte[] capk, ref byte[] key)
         {
@@ -1004,7 +1000,7 @@ namespace SpectrumPro_ctls
             }
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[21];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D402" + Common.getHexStringFromBytes(capk)));
             if (cmdMessage.Length < 21 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1036,8 +1032,8 @@ namespace SpectrumPro_ctls
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
-                key = new byte[resMessage.Length - (26 + addition)];
-                Array.Copy(resMessage, 26 + addition, key, 0, key.Length);
+                key = new byte[resMessage.Length - (27 + addition)];
+                Array.Copy(resMessage, 27 + addition, key, 0, key.Length);
                 // Bytes 32 and 33 of the returned key are swapped before it is handed back. This
                 // needs a key of at least 34 bytes.
                 byte[] temp = new byte[1];
@@ -1051,7 +1047,7 @@ namespace SpectrumPro_ctls
         private static RETURN_CODE ctls_retrieveCAPKRIDIndexes(byte[] RID, ref byte[] indexes)
         {
             byte[] resMessage = new byte[256];
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D404" + Common.getHexStringFromBytes(RID)));
             if (RID == null)
             {
                 return RETURN_CODE.INVALID_DATA_RETURN;
@@ -1091,16 +1087,15 @@ namespace SpectrumPro_ctls
                 {
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
-                // Length = byte24 × 5 + byte25 − 5, each byte shifted by addition. Example: 2 and
-                // 5 give 10.
-                indexes = new byte[resMessage[24 + addition] * 5 + resMessage[25 + addition] - (4 + 1)];
+                // Length = byte24 + byte25 × 256 − 5 (the RID comes first), each byte shifted by
+                // addition. Example: 8 and 0 give 3.
+                indexes = new byte[resMessage[24 + addition] + resMessage[25 + addition] * 256 - (4 + 1)];
                 if (resMessage.Length > 24)
                 {
-                    // Only every fifth slot is filled, from the reply at count + 27 + addition.
-                    // The slots in between stay zero.
-                    for (int count = 0; count < indexes.Length; count += 5)
+                    // One index a byte, from the reply at count + 27 + addition, after the RID.
+                    for (int count = 0; count < indexes.Length; count += 1)
                     {
-                        indexes[count] = resMessage[count + 26 + addition + 1];
+                        indexes[count] = resMessage[count + 27 + addition + 5];
                     }
                 }
                 else
@@ -1119,7 +1114,7 @@ namespace SpectrumPro_ctls
             byte[] resMessage = new byte[6];
             resMessage[5] = (byte)2;
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D403"));
             if (cmdMessage.Length < 21 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1160,16 +1155,34 @@ namespace SpectrumPro_ctls
 
         public static RETURN_CODE ctls_retrieveCAPKList(ref byte[] keys)
         {
-            // Returns INVALID_DATA_RETURN without contacting the reader, and keys is left
-            // untouched.
-            return RETURN_CODE.INVALID_DATA_RETURN; ;
+            // The RIDs come first, 5 bytes each, then the indexes of each RID. keys gets the RID
+            // and one index (6 bytes) for each key.
+            byte[] rids = null;
+            RETURN_CODE result = ctls_retrieveCAPKRIDList(ref rids);
+            List<byte> list = new List<byte>();
+            for (int i = 0; result == RETURN_CODE.EXEC_SUCCESS && i + 5 <= rids.Length; i += 5)
+            {
+                byte[] RID = rids.Skip(i).Take(5).ToArray();
+                byte[] indexes = null;
+                result = ctls_retrieveCAPKRIDIndexes(RID, ref indexes);
+                foreach (byte index in indexes ?? new byte[0])
+                {
+                    list.AddRange(RID);
+                    list.Add(index);
+                }
+            }
+            if (result == RETURN_CODE.EXEC_SUCCESS)
+            {
+                keys = list.ToArray();
+            }
+            return result;
         }
 
         public static RETURN_CODE ctls_removeConfigurationGroup(int group)
         {
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[512];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D204" + group.ToString("X4")));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1209,7 +1222,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[5];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D205" + group.ToString("X4")));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1254,7 +1267,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[128];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D701" + Common.getHexStringFromBytes(key)));
             // The key must be exactly 6 bytes. Anything else, null included, gives
             // INVALID_DATA_RETURN.
             if (key == null || key.Length != 6)
@@ -1301,7 +1314,7 @@ namespace SpectrumPro_ctls
             // The reply buffer is blockList.Length + 23 bytes, so blockList must not be null.
             byte[] resMessage = new byte[blockList.Length + 23];
 
-            byte[] cmdMessage = new byte[20];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D704" + Common.getHexStringFromBytes(blockList)));
             if (cmdMessage.Length < 20)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1332,16 +1345,19 @@ namespace SpectrumPro_ctls
                 {
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
+                // The blocks read follow the 27 + addition header bytes.
+                blocks = new byte[resMessage.Length - (27 + addition)];
+                Array.Copy(resMessage, 27 + addition, blocks, 0, blocks.Length);
 
             }
             return result;
         }
 
-        public static RETURN_CODE fls_writeWithMac(byte blockNum, byte[] blockData, byte[] response)
+        public static RETURN_CODE fls_writeWithMac(byte blockNum, byte[] blockData, ref byte[] response)
         {
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D705" + blockNum.ToString("X2") + Common.getHexStringFromBytes(blockData)));
             if (cmdMessage.Length < 20 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1372,16 +1388,18 @@ namespace SpectrumPro_ctls
                 {
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
+                response = new byte[resMessage.Length - (27 + addition)];
+                Array.Copy(resMessage, 27 + addition, response, 0, response.Length);
 
             }
             return result;
         }
 
-        public static RETURN_CODE fls_read(byte[] blockList)
+        public static RETURN_CODE fls_read(byte[] blockList, ref byte[] blocks)
         {
             byte[] resMessage = new byte[128];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D702" + Common.getHexStringFromBytes(blockList)));
             if (cmdMessage.Length < 3 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1412,6 +1430,8 @@ namespace SpectrumPro_ctls
                 {
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
+                blocks = new byte[resMessage.Length - (27 + addition)];
+                Array.Copy(resMessage, 27 + addition, blocks, 0, blocks.Length);
 
             }
             return result;
@@ -1421,7 +1441,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D703" + Common.getHexStringFromBytes(blockList) + Common.getHexStringFromBytes(blockData)));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1462,7 +1482,7 @@ namespace SpectrumPro_ctls
 
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[20];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D202" + group.ToString("X4")));
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1494,9 +1514,9 @@ namespace SpectrumPro_ctls
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
-                // Length = byte24 + byte25 × 4, shifted by addition. Example: 10 and 2 give 18
+                // Length = byte24 + byte25 × 256, shifted by addition. Example: 10 and 2 give 522
                 // bytes, copied from offset 27 + addition.
-                tlv = new byte[resMessage[24 + addition] + resMessage[25 + addition] * 4];
+                tlv = new byte[resMessage[24 + addition] + resMessage[25 + addition] * 256];
                 Array.Copy(resMessage, 27 + addition, tlv, 0, tlv.Length);
             }
             return result;
@@ -1506,7 +1526,7 @@ namespace SpectrumPro_ctls
         {
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[8];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D302"));
             if (cmdMessage.Length < 21 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
@@ -1533,15 +1553,15 @@ namespace SpectrumPro_ctls
                         addition = 4;
                     }
                 }
-                // Here the status is read one byte later than in the other commands: at 22, with
-                // the error bytes at 23 and 24.
-                if (resMessage[22 + addition] != 0)
+                // The status is read where the other commands read it: at 21, with the error
+                // bytes at 22 and 23.
+                if (resMessage[21 + addition] != 0)
                 {
-                    return Common.getIDGError(resMessage[23], resMessage[24 + addition]);
+                    return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
 
-                // Length = byte25 + byte26 × 4, shifted by addition. Example: 12 and 1 give 16.
-                tlv = new byte[resMessage[25 + addition] + resMessage[26 + addition] * 4];
+                // Length = byte24 + byte25 × 256, shifted by addition. Example: 12 and 1 give 268.
+                tlv = new byte[resMessage[24 + addition] + resMessage[25 + addition] * 256];
                 Array.Copy(resMessage, 27 + addition, tlv, 0, tlv.Length);
             }
             return result;
@@ -1549,7 +1569,7 @@ namespace SpectrumPro_ctls
 
         public static RETURN_CODE ctls_enableL2Application(bool enable)
         {
-            byte[] cmdMessage = new byte[4];
+            byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D601" + (enable ? "01" : "00")));
             byte[] resMessage = new byte[256];
 
             if (cmdMessage.Length < 4)
@@ -1604,7 +1624,7 @@ namespace SpectrumPro_ctls
             IDTechComm comm = IDTechComm.currentComm();
             byte[] resMessage = new byte[256];
 
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = transactionCommand("D502", timeout, tags, forceOnline);
             bool result = false;
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
@@ -1627,11 +1647,11 @@ namespace SpectrumPro_ctls
 
         public static RETURN_CODE ctls_activateTransactionKIII(int timeout, byte[] tags, bool forceOnline)
         {
-            byte[] cmdMessage = new byte[256];
             byte[] resMessage = new byte[256];
             bool result = false;
             // The timeout passed in is always replaced with 999.
             timeout = 999;
+            byte[] cmdMessage = transactionCommand("D502", timeout, tags, forceOnline);
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
 
             if (cmdMessage.Length < 5 + 16)
@@ -1686,7 +1706,7 @@ namespace SpectrumPro_ctls
             IDTechComm.setFastEMV(isFastEMV);
             IDTechComm comm = IDTechComm.currentComm();
             byte[] resMessage = new byte[256];
-            byte[] cmdMessage = new byte[256];
+            byte[] cmdMessage = transactionCommand("D501", timeout, tags, forceOnline, "DF31", amountDigits(amount, exponent), "DF0B", amountDigits(amtOther, exponent), "9C", type.ToString("X2"));
             bool result = false;
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
@@ -1715,12 +1735,12 @@ namespace SpectrumPro_ctls
 
         public static RETURN_CODE ctls_startTransactionKIII(double amount, double amtOther, int exponent, int type, int timeout, byte[] tags, bool forceOnline)
         {
-            byte[] cmdMessage = new byte[256];
             byte[] resMessage = new byte[256];
             bool result = false;
             // The timeout passed in is always replaced with 999. A response timeout is treated as
             // success below.
             timeout = 999;
+            byte[] cmdMessage = transactionCommand("D501", timeout, tags, forceOnline, "DF31", amountDigits(amount, exponent), "DF0B", amountDigits(amtOther, exponent), "9C", type.ToString("X2"));
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
             {
@@ -1751,6 +1771,27 @@ namespace SpectrumPro_ctls
                 }
             }
             return value;
+        }
+
+        // A transaction command: its code, the timeout (2 bytes), then the caller's tags followed by
+        // each tag/value pair given and DF23 (01 when forced online) that the caller's tags lack.
+        private static byte[] transactionCommand(string code, int timeout, byte[] tags, bool forceOnline, params string[] tagValues)
+        {
+            Dictionary<string, string> dict = Common.processTLVUnencrypted(tags ?? new byte[0]);
+            for (int i = 0; i + 1 < tagValues.Length; i += 2)
+            {
+                if (!dict.ContainsKey(tagValues[i]))
+                    dict.Add(tagValues[i], tagValues[i + 1]);
+            }
+            if (!dict.ContainsKey("DF23"))
+                dict.Add("DF23", forceOnline ? "01" : "00");
+            return Common.makeCommand(Common.getByteArray(code + Common.getTimeout(timeout) + Common.getHexStringFromBytes(Common.encodeTags(dict))));
+        }
+
+        // An amount as 12 digits in minor units. Example: 12.34 with exponent 2 gives 000000001234.
+        private static string amountDigits(double amount, int exponent)
+        {
+            return ((long)Math.Round(amount * Math.Pow(10, exponent))).ToString("D12");
         }
 
     }
