@@ -16,6 +16,12 @@ namespace Example
             string packet = "";
             new CommandHelper().getCMDGetNonce("0102030405060708", ref packet);
             Console.WriteLine("RKI nonce request packet: " + packet);
+
+            // Part 004: the terminal ID the device reports.
+            StandInDevice.QueueReply("7E00017C000800" + Common.stringToHexString("TERM0001") + "7E");
+            string terminalID = "";
+            RETURN_CODE rc = SpectrumPro_emv.IDTech_emv.emv_getTerminalID(ref terminalID);
+            Console.WriteLine("EMV terminal ID: " + terminalID + " (" + rc + ")");
             return 0;
         }
     }

@@ -104,14 +104,13 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // i ends at 1. The buffer is then the response length minus 6. For example, 258
-                // gives 252.
-                int i = 5 - 2;
-                i = 3 - 2;
+                // The check value length is a 2-byte little-endian value at bytes 5–6, and the
+                // check value starts at byte 7.
+                int i = 5 + 2;
 
-                byte[] buffer = new byte[responseBuffer.Length - 5 - i];
+                byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 2; x < responseBuffer.Length - 3 - i; x++)
+                for (int x = 0; x < buffer.Length; x++)
                     buffer[x] = responseBuffer[x + i + 0];
 
                 response = Common.getHexStringFromBytes(buffer);
@@ -155,12 +154,11 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                int i = 5 - 2;
-                i = 3 - 2;
+                int i = 5 + 2;
 
-                byte[] buffer = new byte[responseBuffer.Length - 5 - i];
+                byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 2; x < responseBuffer.Length - 3 - i; x++)
+                for (int x = 0; x < buffer.Length; x++)
                     buffer[x] = responseBuffer[x + i + 0];
 
                 response = Common.getHexStringFromBytes(buffer);
@@ -343,6 +341,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E343
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E343"), capk, ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -512,6 +513,9 @@ namespace SpectrumPro_emv
             byte[] responseBuffer = new byte[258];
 
             byte[] cmdBuffer = new byte[1024];
+
+            // 1115
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1115"), Common.getByteArray("0000"), ref cmdBuffer);
 
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -813,13 +817,12 @@ namespace SpectrumPro_emv
 
                 int index = 5 + 2;
 
-                for (int i = (0 + 3); i < responseBuffer[5]; i += (1 + 1 + 1 + 1))
+                // Each AID follows as its one-byte length, then its bytes.
+                for (int i = 0; i < responseBuffer[5]; i++)
                 {
                     response[i] = new byte[responseBuffer[index++]];
 
-                    index += 2 + 1;
-
-                    for (int x = (2 + 1); x < response[i].Length; x += (1 + 1 + 1 + 1))
+                    for (int x = 0; x < response[i].Length; x++)
                     {
                         response[i][x] = responseBuffer[index++];
                     }
@@ -945,7 +948,7 @@ namespace SpectrumPro_emv
             if (dict.Count == 0)
                 return RETURN_CODE.RETURN_CODE_NG_EMPTY_VALUE;
 
-            byte[] tempCommand = Common.getByteArray("E3080000");
+            byte[] tempCommand = Common.getByteArray("E3030000");
             // The name gets a one-byte length prefix. The number of parsed tags is sent as a
             // one-byte count ahead of the raw TLV.
             byte[] data = Common.getByteArray(name.Length.ToString("X2") + "" + Common.getHexStringFromBytes(name) + dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
@@ -988,16 +991,16 @@ namespace SpectrumPro_emv
             if (terminalID == null)
                 return RETURN_CODE.RETURN_CODE_NG_EMPTY;
 
-            // The terminal ID must be exactly 4 characters. It is sent as ASCII.
-            if (terminalID.Length != 4)
+            // The terminal ID (EMV tag 9F1C) must be exactly 8 characters. It is sent as ASCII.
+            if (terminalID.Length != 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL_INPUT;
 
             byte[] responseBuffer = new byte[256];
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E305
-            byte[] data = Common.getByteArray("E305");
+            // E306
+            byte[] data = Common.getByteArray("E306");
             byte[] tags = System.Text.Encoding.ASCII.GetBytes(terminalID);
 
             int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
@@ -1041,7 +1044,7 @@ namespace SpectrumPro_emv
 
             // 7E000200E60001618D7E
             cmdBuffer = Common.getByteArray("7E000200E60001618D7E");
-            if (cmdBuffer.Length < 11)
+            if (cmdBuffer.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             RETURN_CODE rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
@@ -1051,8 +1054,8 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // The configuration comes back as an ASCII digit. For example, '3' (0x33) gives 3.
-                configuration = responseBuffer[5] - 0x30;
+                // The configuration comes back as an ASCII digit at byte 7. For example, '3' (0x33) gives 3.
+                configuration = responseBuffer[7] - 0x30;
 
                 return rt;
             }
@@ -1224,6 +1227,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E350
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E350"), exception, ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1271,6 +1277,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E351
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E351"), exception, ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1310,6 +1319,9 @@ namespace SpectrumPro_emv
             byte[] responseBuffer = new byte[256];
 
             byte[] cmdBuffer = new byte[1024];
+
+            // E352
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E352"), new byte[0], ref cmdBuffer);
 
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1400,6 +1412,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E353
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E353"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1434,7 +1449,7 @@ namespace SpectrumPro_emv
 
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                list = new byte[responseBuffer.Length - (6 + size)];
+                list = new byte[responseBuffer.Length - (7 + size)];
                 Array.Copy(responseBuffer, 6 + size + 1, list, 0, list.Length);
             }
 
@@ -1505,6 +1520,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // 1112
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1112"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1536,9 +1554,8 @@ namespace SpectrumPro_emv
 
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                // The record length subtracts only 6, not 6 plus the header size, while the copy
-                // starts at 7 plus the header size.
-                record = new byte[responseBuffer.Length - 6];
+                // The record runs from 7 plus the header size to the end of the reply.
+                record = new byte[responseBuffer.Length - (7 + size)];
                 Array.Copy(responseBuffer, 6 + size + 1, record, 0, record.Length);
 
                 // The remaining count is a 32-bit little-endian value. For example, bytes 05 00 00
@@ -1560,6 +1577,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E30B
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E30B"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1586,7 +1606,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            status = new byte[responseBuffer.Length - (6 + size)];
+            status = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, status, 0, status.Length);
 
@@ -1603,6 +1623,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // 1113
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1113"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1629,7 +1652,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            status = new byte[responseBuffer.Length - (6 + size)];
+            status = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, status, 0, status.Length);
 
@@ -1646,6 +1669,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // 1114
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1114"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1672,7 +1698,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            status = new byte[responseBuffer.Length - (6 + size)];
+            status = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, status, 0, status.Length);
 
@@ -1740,7 +1766,7 @@ namespace SpectrumPro_emv
             if (dict.Count == 0)
                 return RETURN_CODE.RETURN_CODE_NG_EMPTY_VALUE;
 
-            byte[] data = Common.getByteArray("E30E");
+            byte[] data = Common.getByteArray("E30A");
             // The parsed tag count is sent as a one-byte prefix to the raw TLV.
             byte[] temp = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
 
@@ -1837,8 +1863,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E340
-            byte[] data = Common.getByteArray("E340");
+            // E342
+            byte[] data = Common.getByteArray("E342");
 
             int length = IDT_Device.SharedController.commandLength(data, key, ref cmdBuffer);
 
@@ -2008,7 +2034,7 @@ namespace SpectrumPro_emv
                 // The TLV length is a 2-byte little-endian value at bytes 5–6. For example, 10 01
                 // gives 272.
                 tlv = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
-                Array.Copy(responseBuffer, 5 + 3, tlv, 0 + 4, tlv.Length);
+                Array.Copy(responseBuffer, 5 + 2, tlv, 0, tlv.Length);
 
                 return rt;
             }
@@ -2093,8 +2119,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E340
-            cmdBuffer = Common.getByteArray("E340" + Common.getHexStringFromBytes(capk));
+            // E440
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E440" + Common.getHexStringFromBytes(capk)));
 
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -2255,8 +2281,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E341
-            cmdBuffer = Common.getByteArray("E341");
+            // E441
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E441"));
             if (cmdBuffer.Length < 5)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -2269,7 +2295,7 @@ namespace SpectrumPro_emv
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
                 keys = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
-                Array.Copy(responseBuffer, 5 + 3, keys, 0 + 4, keys.Length);
+                Array.Copy(responseBuffer, 5 + 2, keys, 0, keys.Length);
 
                 return rt;
             }
@@ -2298,7 +2324,7 @@ namespace SpectrumPro_emv
             byte[] cmdBuffer = new byte[1024];
 
             // E307
-            cmdBuffer = Common.getByteArray("E307");
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E307"));
             if (cmdBuffer.Length < 5)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -2309,14 +2335,13 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // plus3 ends at 6. The output is the response length minus 6, and the copy reads 6
-                // bytes further into the response.
-                int plus3 = 5 + 3;
-                plus3 = 3 + 3;
+                // The list length is a 2-byte little-endian value at bytes 5–6, and the list
+                // starts at byte 7.
+                int plus3 = 5 + 2;
 
-                list = new byte[responseBuffer.Length - plus3];
+                list = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 0 + 3; x < list.Length; x++)
+                for (int x = 0; x < list.Length; x++)
                     list[x] = responseBuffer[x + plus3];
 
                 return rt;
@@ -2345,8 +2370,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E30E
-            cmdBuffer = Common.getByteArray("E30E");
+            // E40E
+            cmdBuffer = Common.getByteArray("E40E");
             if (cmdBuffer.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -2357,12 +2382,11 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                int plus3 = 5 + 3;
-                plus3 = 3 + 3;
+                int plus3 = 5 + 2;
 
-                tlv = new byte[responseBuffer.Length - plus3];
+                tlv = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 0 + 3; x < tlv.Length; x++)
+                for (int x = 0; x < tlv.Length; x++)
                     tlv[x] = responseBuffer[x + plus3];
 
                 return rt;
