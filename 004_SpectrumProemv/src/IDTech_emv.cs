@@ -865,7 +865,7 @@ namespace SpectrumPro_emv
 
             // The parameter length is the tag bytes plus 3. For example, 4 tag bytes give 07,
             // followed by the one-byte tag count 04.
-            cmdBuffer = Common.getByteArray("E802" + paramLength.ToString("X2") + "" + tags.Length.ToString("X2") + "" + Common.getHexStringFromBytes(tags));
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E802" + paramLength.ToString("X2") + "" + tags.Length.ToString("X2") + "" + Common.getHexStringFromBytes(tags)));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -878,12 +878,11 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // doubleFF ends at 1. The copy starts at byte 8 and takes the response length
-                // minus 6 bytes.
-                int doubleFF = 5 - 2;
-                doubleFF = 3 - 2;
+                // The TLV length is a 2-byte little-endian value at bytes 5–6, and the TLV starts
+                // at byte 7.
+                int doubleFF = 0;
 
-                tempBuffer = new byte[responseBuffer.Length - 5 - doubleFF];
+                tempBuffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
                 Array.Copy(responseBuffer, 5 + 2 + doubleFF, tempBuffer, 0, tempBuffer.Length);
             }
             else
@@ -2423,8 +2422,6 @@ namespace SpectrumPro_emv
 
             // Without a PIN block, the parameter is the result byte followed by 8 zero bytes. With
             // a PIN block, it is 10 bytes: the result byte, one zero byte, then the PIN block.
-            // Note that the copy loop places the PIN block starting at index 1, so the last index
-            // stays 0.
             byte[] paramBuffer = new byte[1 + 8];
             paramBuffer[0] = (byte)result;
 
@@ -2435,14 +2432,14 @@ namespace SpectrumPro_emv
 
                 paramBuffer = new byte[1 + 1 + 8];
                 paramBuffer[0] = (byte)result;
-                paramBuffer[0 + 1] = pinblock[0];
-                paramBuffer[1 + 1] = pinblock[1];
-                paramBuffer[2 + 1] = pinblock[2];
-                paramBuffer[3 + 1] = pinblock[3];
-                paramBuffer[4 + 1] = pinblock[4];
-                paramBuffer[5 + 1] = pinblock[5];
-                paramBuffer[6 + 1] = pinblock[6];
-                paramBuffer[7 + 1] = pinblock[7];
+                paramBuffer[0 + 2] = pinblock[0];
+                paramBuffer[1 + 2] = pinblock[1];
+                paramBuffer[2 + 2] = pinblock[2];
+                paramBuffer[3 + 2] = pinblock[3];
+                paramBuffer[4 + 2] = pinblock[4];
+                paramBuffer[5 + 2] = pinblock[5];
+                paramBuffer[6 + 2] = pinblock[6];
+                paramBuffer[7 + 2] = pinblock[7];
             }
 
             if (paramBuffer.Length < 9)
@@ -2453,7 +2450,8 @@ namespace SpectrumPro_emv
             if (paramBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-            rt = IDTechComm.sendCommand(paramBuffer, ref responseBuffer, false, 0, "");
+            // E204
+            rt = IDTechComm.sendCommand(Common.getByteArray("E204" + Common.getHexStringFromBytes(paramBuffer)), ref responseBuffer, false, 0, "");
 
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -2470,7 +2468,7 @@ namespace SpectrumPro_emv
                 if (responseBuffer != null && IDT_Device.clearArrays)
                     Array.Clear(responseBuffer, 0, responseBuffer.Length);
 
-                return RETURN_CODE.RETURN_CODE_DO;
+                return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
 
             // The library's generic timeout code is reported as a contactless timeout.
@@ -2568,33 +2566,33 @@ namespace SpectrumPro_emv
             if (dict.TryGetValue("DF31", out value) == false)
             {
                 // The amount is split at '.' into its whole and decimal parts and laid out
-                // right-aligned in a 12-character field of '0's. The decimal digits are written
-                // first, then the exponent-width block on the far right. For example, amount 12.34
-                // with exponent 2 gives the whole part "12" and the decimal part "34". Here "34"
-                // lands at positions 8–9 and "12" at 10–11.
-                string[] sepAmount = amount.ToString().Split(sepValues);
+                // right-aligned in a 12-character field of '0's. The whole digits are written
+                // first, then the exponent-width block of decimal digits on the far right. For
+                // example, amount 12.34 with exponent 2 gives the whole part "12" and the decimal
+                // part "34". Here "12" lands at positions 8–9 and "34" at 10–11.
+                string[] sepAmount = amount.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(sepValues);
 
                 char[] _Amount = new char[0];
-                if (sepAmount.Length == 2)
+                if (sepAmount.Length > 0)
                     _Amount = sepAmount[0].ToCharArray();
 
                 // The exponent block is exponent characters wide and pre-filled with '0'. It then
-                // takes the leading whole-part digits, up to its own width.
+                // takes the leading decimal digits, up to its own width.
                 char[] _Exponent = new char[exponent];
 
-                char[] _AmountDecimal = sepAmount[1].ToCharArray();
+                char[] _AmountDecimal = (sepAmount.Length == 2 ? sepAmount[1] : "").ToCharArray();
 
                 for (int i = 0; i < exponent; i += 1)
                     _Exponent[i] = '0';
 
                 int leastLengthFormat = _Exponent.Length;
 
-                if (_Amount.Length < leastLengthFormat)
-                    leastLengthFormat = _Amount.Length;
+                if (_AmountDecimal.Length < leastLengthFormat)
+                    leastLengthFormat = _AmountDecimal.Length;
 
                 for (int x = 0; x < leastLengthFormat; x += 1)
                 {
-                    _Exponent[x] = _Amount[x];
+                    _Exponent[x] = _AmountDecimal[x];
                 }
 
                 char[] final = new char[12];
@@ -2602,12 +2600,12 @@ namespace SpectrumPro_emv
                     final[i] = '0';
 
                 int cc = 0;
-                // The start index is 12 minus the decimal length minus the exponent width.
+                // The start index is 12 minus the whole-part length minus the exponent width.
                 // Together those parts must fit in 12 characters, or the index goes negative.
-                int where = 12 - _AmountDecimal.Length - _Exponent.Length;
-                while (cc < _AmountDecimal.Length)
+                int where = 12 - _Amount.Length - _Exponent.Length;
+                while (cc < _Amount.Length)
                 {
-                    final[where] = _AmountDecimal[cc++];
+                    final[where] = _Amount[cc++];
                     where += 1;
                 }
 
@@ -2628,27 +2626,27 @@ namespace SpectrumPro_emv
             // the two blocks in step if either one changes.
             if (dict.TryGetValue("DF0B", out value) == false)
             {
-                string[] sepAmountOther = amtOther.ToString().Split(sepValues);
+                string[] sepAmountOther = amtOther.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(sepValues);
 
                 char[] _Amount = new char[0];
-                if (sepAmountOther.Length == 2)
+                if (sepAmountOther.Length > 0)
                     _Amount = sepAmountOther[0].ToCharArray();
 
                 char[] _Exponent = new char[exponent];
 
-                char[] _AmountDecimal = sepAmountOther[1].ToCharArray();
+                char[] _AmountDecimal = (sepAmountOther.Length == 2 ? sepAmountOther[1] : "").ToCharArray();
 
                 for (int i = 0; i < exponent; i += 1)
                     _Exponent[i] = '0';
 
                 int leastLengthFormat = _Exponent.Length;
 
-                if (_Amount.Length < leastLengthFormat)
-                    leastLengthFormat = _Amount.Length;
+                if (_AmountDecimal.Length < leastLengthFormat)
+                    leastLengthFormat = _AmountDecimal.Length;
 
                 for (int x = 0; x < leastLengthFormat; x += 1)
                 {
-                    _Exponent[x] = _Amount[x];
+                    _Exponent[x] = _AmountDecimal[x];
                 }
 
                 char[] final = new char[12];
@@ -2656,10 +2654,10 @@ namespace SpectrumPro_emv
                     final[i] = '0';
 
                 int cc = 0;
-                int where = 12 - _AmountDecimal.Length - _Exponent.Length;
-                while (cc < _AmountDecimal.Length)
+                int where = 12 - _Amount.Length - _Exponent.Length;
+                while (cc < _Amount.Length)
                 {
-                    final[where] = _AmountDecimal[cc++];
+                    final[where] = _Amount[cc++];
                     where += 1;
                 }
 
@@ -2734,10 +2732,10 @@ namespace SpectrumPro_emv
             byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
             byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
 
-            // The field order is: command, the 2-byte length, the optional fallback, two 4-byte
-            // timeouts, the 2-byte TLV length, then the TLV. Each multi-byte number is low byte
-            // first.
-            cmdBuffer = Common.getByteArray("E2" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            // The field order is: command (E2 00 for a start), the 2-byte length, the optional
+            // fallback, two 4-byte timeouts, the 2-byte TLV length, then the TLV. Each multi-byte
+            // number is low byte first.
+            cmdBuffer = Common.getByteArray("E200" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -2860,7 +2858,7 @@ namespace SpectrumPro_emv
             byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
             byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
 
-            cmdBuffer = Common.getByteArray("E2" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            cmdBuffer = Common.getByteArray("E203" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -2931,7 +2929,7 @@ namespace SpectrumPro_emv
                 }
 
                 response = Common.makeCommand(Common.getByteArray(("E2010D" + sb.ToString())));
-                if (response.Length < 100)
+                if (response.Length < 10)
                     return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
                 if (device.injectEMVCommand(response))
@@ -2982,11 +2980,11 @@ namespace SpectrumPro_emv
             else
             {
                 // PIN modes 0x80, 0x81 and 0x82 carry the PIN as DF75 with no KSN. For example, a
-                // 4-byte PIN gives the length byte 06. The other modes send the KSN, then the PIN,
-                // each with a one-byte length.
+                // 4-byte PIN gives the length byte 08. The other modes send the KSN, then the PIN,
+                // each with a one-byte length. The length byte counts the bytes that follow it.
                 if ((int)type == 0x80 || (int)type == 0x81 || (int)type == 0x82)
                 {
-                    len = 2 + PIN.Length;
+                    len = 4 + PIN.Length;
                     sb.Append(len.ToString("X2") + "");
                     sb.Append(mode.ToString("X2"));
                     sb.Append("DF75");
@@ -2994,7 +2992,7 @@ namespace SpectrumPro_emv
                 }
                 else
                 {
-                    len = 2 + KSN.Length + 3 + PIN.Length;
+                    len = 3 + KSN.Length + PIN.Length;
                     sb.Append(len.ToString("X2") + "");
                     sb.Append(mode.ToString("X2"));
                     sb.Append(KSN.Length.ToString("X2") + "" + Common.getHexStringFromBytes(KSN));
@@ -3002,7 +3000,7 @@ namespace SpectrumPro_emv
                 }
             }
 
-            response = Common.getByteArray("E20179" + sb.ToString());
+            response = Common.makeCommand(Common.getByteArray("E20179" + sb.ToString()));
             if (response.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -3129,9 +3127,8 @@ namespace SpectrumPro_emv
 
             IDTechComm.waitForAdditionalData();
 
-            // Here the optional "00" byte follows the forceOnline setting stored by the start
-            // call, not the fallback setting.
-            string fallback = IDT_Device._forceOnline ? "00" : "";
+            // As in the start, the optional "00" byte follows the fallback setting.
+            string fallback = IDT_Device._allowFallback ? "00" : "";
 
             // The timeout is the one saved by the last start or activate call.
             string sendingTo = Common.getTimeout(IDT_Device._timeout);
@@ -3152,7 +3149,7 @@ namespace SpectrumPro_emv
                  (cur_length & 0xFF);
             int pl3e1 = (cur_length >> 8) & 0xFF;
 
-            cmdBuffer = Common.getByteArray("E2" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
+            cmdBuffer = Common.getByteArray("E202" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -3278,7 +3275,7 @@ namespace SpectrumPro_emv
             byte pl3e = (byte)(Last_PER_Length & 0xFF);
 
             cmdBuffer = Common.getByteArray("E2" + "01" + pl3e.ToString("X2") + pl3e1.ToString("X2") + Params + temp);
-            if (cmdBuffer.Length < 11)
+            if (cmdBuffer.Length < 4)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             bool temp5 = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).pauseEMVListen();

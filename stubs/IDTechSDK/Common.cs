@@ -53,8 +53,8 @@ namespace IDTechSDK
 
         public const int IDG_ERROR_BASE = 0x10000;
 
-        /// <summary>A timeout in seconds as the two-byte big-endian hex the commands carry.</summary>
-        public static string getTimeout(int seconds) => (seconds & 0xFFFF).ToString("X4");
+        /// <summary>A timeout in seconds as the 4-byte field the transaction commands carry: low byte first, the last two bytes 0.</summary>
+        public static string getTimeout(int seconds) => (seconds & 0xFF).ToString("X2") + ((seconds >> 8) & 0xFF).ToString("X2") + "0000";
 
         /// <summary>XOR of all bytes: the check byte the SDK appends when a command asks for an LRC.</summary>
         public static byte lrc(byte[] data)

@@ -111,11 +111,18 @@ namespace IDTechSDK
             return cmdBuffer.Length;
         }
 
-        /// <summary>Cancels the transaction in progress.</summary>
+        /// <summary>Cancels the transaction in progress: once the device takes the cancel, the connection leaves EMV processing.</summary>
         public RETURN_CODE device_cancelTransaction()
         {
             byte[] reply = new byte[0];
-            return IDTechComm.sendCommand(Common.makeCommand(new byte[] { 0x05, 0x01 }), ref reply, false, "");
+            RETURN_CODE rc = IDTechComm.sendCommand(Common.makeCommand(new byte[] { 0x05, 0x01 }), ref reply, false, "");
+            IDTechComm comm = IDTechComm.currentComm();
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && comm != null)
+            {
+                comm.processingEMV = false;
+                IDTechComm.cancelWaitForAdditionalData();
+            }
+            return rc;
         }
 
         /// <summary>Reads the device's serial number: the reply carries it as ASCII text.</summary>
