@@ -4,6 +4,7 @@ using System;
 using IDTechSDK;
 using RKIUtility;
 using SpectrumPro_ctls;
+using SpectrumPro_emv;
 using SpectrumPro_lcd;
 
 namespace Example
@@ -34,6 +35,12 @@ namespace Example
             StandInDevice.QueueReply("0200000000000000000000000005");
             rc = IDTech_lcd.lcd_createScreen("Main", ref screenID, "");
             Console.WriteLine("Display screen \"Main\" created: " + rc + ", ID " + screenID);
+
+            // Part 004: the terminal ID the device reports.
+            StandInDevice.QueueReply("7E00017C000800" + Common.stringToHexString("TERM0001") + "7E");
+            string terminalID = "";
+            rc = IDTech_emv.emv_getTerminalID(ref terminalID);
+            Console.WriteLine("EMV terminal ID: " + terminalID + " (" + rc + ")");
             return 0;
         }
     }

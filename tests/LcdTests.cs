@@ -208,7 +208,7 @@ namespace Tests
             Assert.Equal(F("D6021E"), Last); // the wait is at least 30 s
             StandInDevice.QueueUnasked("5349474E");
             Assert.Equal(OK, IDTech_lcd.lcd_captureSignature(20, 1));
-            Assert.Equal(F("D603001401"), Last);
+            Assert.Equal(F("D6031400000001"), Last);
             IDT_Device.setCallback(null);
             Assert.Equal(new[] { "InputEvent D6020000000000003333", "Signature 5349474E" }, got);
         }

@@ -104,14 +104,13 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // i ends at 1. The buffer is then the response length minus 6. For example, 258
-                // gives 252.
-                int i = 5 - 2;
-                i = 3 - 2;
+                // The check value length is a 2-byte little-endian value at bytes 5–6, and the
+                // check value starts at byte 7.
+                int i = 5 + 2;
 
-                byte[] buffer = new byte[responseBuffer.Length - 5 - i];
+                byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 2; x < responseBuffer.Length - 3 - i; x++)
+                for (int x = 0; x < buffer.Length; x++)
                     buffer[x] = responseBuffer[x + i + 0];
 
                 response = Common.getHexStringFromBytes(buffer);
@@ -155,12 +154,11 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                int i = 5 - 2;
-                i = 3 - 2;
+                int i = 5 + 2;
 
-                byte[] buffer = new byte[responseBuffer.Length - 5 - i];
+                byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 2; x < responseBuffer.Length - 3 - i; x++)
+                for (int x = 0; x < buffer.Length; x++)
                     buffer[x] = responseBuffer[x + i + 0];
 
                 response = Common.getHexStringFromBytes(buffer);
@@ -343,6 +341,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E343
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E343"), capk, ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -512,6 +513,9 @@ namespace SpectrumPro_emv
             byte[] responseBuffer = new byte[258];
 
             byte[] cmdBuffer = new byte[1024];
+
+            // 1115
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1115"), Common.getByteArray("0000"), ref cmdBuffer);
 
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -813,13 +817,12 @@ namespace SpectrumPro_emv
 
                 int index = 5 + 2;
 
-                for (int i = (0 + 3); i < responseBuffer[5]; i += (1 + 1 + 1 + 1))
+                // Each AID follows as its one-byte length, then its bytes.
+                for (int i = 0; i < responseBuffer[5]; i++)
                 {
                     response[i] = new byte[responseBuffer[index++]];
 
-                    index += 2 + 1;
-
-                    for (int x = (2 + 1); x < response[i].Length; x += (1 + 1 + 1 + 1))
+                    for (int x = 0; x < response[i].Length; x++)
                     {
                         response[i][x] = responseBuffer[index++];
                     }
@@ -862,7 +865,7 @@ namespace SpectrumPro_emv
 
             // The parameter length is the tag bytes plus 3. For example, 4 tag bytes give 07,
             // followed by the one-byte tag count 04.
-            cmdBuffer = Common.getByteArray("E802" + paramLength.ToString("X2") + "" + tags.Length.ToString("X2") + "" + Common.getHexStringFromBytes(tags));
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E802" + paramLength.ToString("X2") + "" + tags.Length.ToString("X2") + "" + Common.getHexStringFromBytes(tags)));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -875,12 +878,11 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // doubleFF ends at 1. The copy starts at byte 8 and takes the response length
-                // minus 6 bytes.
-                int doubleFF = 5 - 2;
-                doubleFF = 3 - 2;
+                // The TLV length is a 2-byte little-endian value at bytes 5–6, and the TLV starts
+                // at byte 7.
+                int doubleFF = 0;
 
-                tempBuffer = new byte[responseBuffer.Length - 5 - doubleFF];
+                tempBuffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
                 Array.Copy(responseBuffer, 5 + 2 + doubleFF, tempBuffer, 0, tempBuffer.Length);
             }
             else
@@ -945,7 +947,7 @@ namespace SpectrumPro_emv
             if (dict.Count == 0)
                 return RETURN_CODE.RETURN_CODE_NG_EMPTY_VALUE;
 
-            byte[] tempCommand = Common.getByteArray("E3080000");
+            byte[] tempCommand = Common.getByteArray("E3030000");
             // The name gets a one-byte length prefix. The number of parsed tags is sent as a
             // one-byte count ahead of the raw TLV.
             byte[] data = Common.getByteArray(name.Length.ToString("X2") + "" + Common.getHexStringFromBytes(name) + dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
@@ -988,16 +990,16 @@ namespace SpectrumPro_emv
             if (terminalID == null)
                 return RETURN_CODE.RETURN_CODE_NG_EMPTY;
 
-            // The terminal ID must be exactly 4 characters. It is sent as ASCII.
-            if (terminalID.Length != 4)
+            // The terminal ID (EMV tag 9F1C) must be exactly 8 characters. It is sent as ASCII.
+            if (terminalID.Length != 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL_INPUT;
 
             byte[] responseBuffer = new byte[256];
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E305
-            byte[] data = Common.getByteArray("E305");
+            // E306
+            byte[] data = Common.getByteArray("E306");
             byte[] tags = System.Text.Encoding.ASCII.GetBytes(terminalID);
 
             int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
@@ -1041,7 +1043,7 @@ namespace SpectrumPro_emv
 
             // 7E000200E60001618D7E
             cmdBuffer = Common.getByteArray("7E000200E60001618D7E");
-            if (cmdBuffer.Length < 11)
+            if (cmdBuffer.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             RETURN_CODE rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
@@ -1051,8 +1053,8 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // The configuration comes back as an ASCII digit. For example, '3' (0x33) gives 3.
-                configuration = responseBuffer[5] - 0x30;
+                // The configuration comes back as an ASCII digit at byte 7. For example, '3' (0x33) gives 3.
+                configuration = responseBuffer[7] - 0x30;
 
                 return rt;
             }
@@ -1224,6 +1226,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E350
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E350"), exception, ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1271,6 +1276,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E351
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E351"), exception, ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1310,6 +1318,9 @@ namespace SpectrumPro_emv
             byte[] responseBuffer = new byte[256];
 
             byte[] cmdBuffer = new byte[1024];
+
+            // E352
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E352"), new byte[0], ref cmdBuffer);
 
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1400,6 +1411,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E353
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E353"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1434,7 +1448,7 @@ namespace SpectrumPro_emv
 
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                list = new byte[responseBuffer.Length - (6 + size)];
+                list = new byte[responseBuffer.Length - (7 + size)];
                 Array.Copy(responseBuffer, 6 + size + 1, list, 0, list.Length);
             }
 
@@ -1505,6 +1519,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // 1112
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1112"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1536,9 +1553,8 @@ namespace SpectrumPro_emv
 
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                // The record length subtracts only 6, not 6 plus the header size, while the copy
-                // starts at 7 plus the header size.
-                record = new byte[responseBuffer.Length - 6];
+                // The record runs from 7 plus the header size to the end of the reply.
+                record = new byte[responseBuffer.Length - (7 + size)];
                 Array.Copy(responseBuffer, 6 + size + 1, record, 0, record.Length);
 
                 // The remaining count is a 32-bit little-endian value. For example, bytes 05 00 00
@@ -1560,6 +1576,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // E30B
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("E30B"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1586,7 +1605,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            status = new byte[responseBuffer.Length - (6 + size)];
+            status = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, status, 0, status.Length);
 
@@ -1603,6 +1622,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // 1113
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1113"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1629,7 +1651,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            status = new byte[responseBuffer.Length - (6 + size)];
+            status = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, status, 0, status.Length);
 
@@ -1646,6 +1668,9 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
+            // 1114
+            int length = IDT_Device.SharedController.commandLength(Common.getByteArray("1114"), new byte[0], ref cmdBuffer);
+
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -1672,7 +1697,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            status = new byte[responseBuffer.Length - (6 + size)];
+            status = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, status, 0, status.Length);
 
@@ -1740,7 +1765,7 @@ namespace SpectrumPro_emv
             if (dict.Count == 0)
                 return RETURN_CODE.RETURN_CODE_NG_EMPTY_VALUE;
 
-            byte[] data = Common.getByteArray("E30E");
+            byte[] data = Common.getByteArray("E30A");
             // The parsed tag count is sent as a one-byte prefix to the raw TLV.
             byte[] temp = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
 
@@ -1837,8 +1862,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E340
-            byte[] data = Common.getByteArray("E340");
+            // E342
+            byte[] data = Common.getByteArray("E342");
 
             int length = IDT_Device.SharedController.commandLength(data, key, ref cmdBuffer);
 
@@ -2008,7 +2033,7 @@ namespace SpectrumPro_emv
                 // The TLV length is a 2-byte little-endian value at bytes 5–6. For example, 10 01
                 // gives 272.
                 tlv = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
-                Array.Copy(responseBuffer, 5 + 3, tlv, 0 + 4, tlv.Length);
+                Array.Copy(responseBuffer, 5 + 2, tlv, 0, tlv.Length);
 
                 return rt;
             }
@@ -2093,8 +2118,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E340
-            cmdBuffer = Common.getByteArray("E340" + Common.getHexStringFromBytes(capk));
+            // E440
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E440" + Common.getHexStringFromBytes(capk)));
 
             if (cmdBuffer.Length < 7)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -2255,8 +2280,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E341
-            cmdBuffer = Common.getByteArray("E341");
+            // E441
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E441"));
             if (cmdBuffer.Length < 5)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -2269,7 +2294,7 @@ namespace SpectrumPro_emv
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
                 keys = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
-                Array.Copy(responseBuffer, 5 + 3, keys, 0 + 4, keys.Length);
+                Array.Copy(responseBuffer, 5 + 2, keys, 0, keys.Length);
 
                 return rt;
             }
@@ -2298,7 +2323,7 @@ namespace SpectrumPro_emv
             byte[] cmdBuffer = new byte[1024];
 
             // E307
-            cmdBuffer = Common.getByteArray("E307");
+            cmdBuffer = Common.makeCommand(Common.getByteArray("E307"));
             if (cmdBuffer.Length < 5)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -2309,14 +2334,13 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                // plus3 ends at 6. The output is the response length minus 6, and the copy reads 6
-                // bytes further into the response.
-                int plus3 = 5 + 3;
-                plus3 = 3 + 3;
+                // The list length is a 2-byte little-endian value at bytes 5–6, and the list
+                // starts at byte 7.
+                int plus3 = 5 + 2;
 
-                list = new byte[responseBuffer.Length - plus3];
+                list = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 0 + 3; x < list.Length; x++)
+                for (int x = 0; x < list.Length; x++)
                     list[x] = responseBuffer[x + plus3];
 
                 return rt;
@@ -2345,8 +2369,8 @@ namespace SpectrumPro_emv
 
             byte[] cmdBuffer = new byte[1024];
 
-            // E30E
-            cmdBuffer = Common.getByteArray("E30E");
+            // E40E
+            cmdBuffer = Common.getByteArray("E40E");
             if (cmdBuffer.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -2357,12 +2381,11 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                int plus3 = 5 + 3;
-                plus3 = 3 + 3;
+                int plus3 = 5 + 2;
 
-                tlv = new byte[responseBuffer.Length - plus3];
+                tlv = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
-                for (int x = 0 + 3; x < tlv.Length; x++)
+                for (int x = 0; x < tlv.Length; x++)
                     tlv[x] = responseBuffer[x + plus3];
 
                 return rt;
@@ -2399,8 +2422,6 @@ namespace SpectrumPro_emv
 
             // Without a PIN block, the parameter is the result byte followed by 8 zero bytes. With
             // a PIN block, it is 10 bytes: the result byte, one zero byte, then the PIN block.
-            // Note that the copy loop places the PIN block starting at index 1, so the last index
-            // stays 0.
             byte[] paramBuffer = new byte[1 + 8];
             paramBuffer[0] = (byte)result;
 
@@ -2411,14 +2432,14 @@ namespace SpectrumPro_emv
 
                 paramBuffer = new byte[1 + 1 + 8];
                 paramBuffer[0] = (byte)result;
-                paramBuffer[0 + 1] = pinblock[0];
-                paramBuffer[1 + 1] = pinblock[1];
-                paramBuffer[2 + 1] = pinblock[2];
-                paramBuffer[3 + 1] = pinblock[3];
-                paramBuffer[4 + 1] = pinblock[4];
-                paramBuffer[5 + 1] = pinblock[5];
-                paramBuffer[6 + 1] = pinblock[6];
-                paramBuffer[7 + 1] = pinblock[7];
+                paramBuffer[0 + 2] = pinblock[0];
+                paramBuffer[1 + 2] = pinblock[1];
+                paramBuffer[2 + 2] = pinblock[2];
+                paramBuffer[3 + 2] = pinblock[3];
+                paramBuffer[4 + 2] = pinblock[4];
+                paramBuffer[5 + 2] = pinblock[5];
+                paramBuffer[6 + 2] = pinblock[6];
+                paramBuffer[7 + 2] = pinblock[7];
             }
 
             if (paramBuffer.Length < 9)
@@ -2429,7 +2450,8 @@ namespace SpectrumPro_emv
             if (paramBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-            rt = IDTechComm.sendCommand(paramBuffer, ref responseBuffer, false, 0, "");
+            // E204
+            rt = IDTechComm.sendCommand(Common.getByteArray("E204" + Common.getHexStringFromBytes(paramBuffer)), ref responseBuffer, false, 0, "");
 
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -2446,7 +2468,7 @@ namespace SpectrumPro_emv
                 if (responseBuffer != null && IDT_Device.clearArrays)
                     Array.Clear(responseBuffer, 0, responseBuffer.Length);
 
-                return RETURN_CODE.RETURN_CODE_DO;
+                return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
 
             // The library's generic timeout code is reported as a contactless timeout.
@@ -2544,33 +2566,33 @@ namespace SpectrumPro_emv
             if (dict.TryGetValue("DF31", out value) == false)
             {
                 // The amount is split at '.' into its whole and decimal parts and laid out
-                // right-aligned in a 12-character field of '0's. The decimal digits are written
-                // first, then the exponent-width block on the far right. For example, amount 12.34
-                // with exponent 2 gives the whole part "12" and the decimal part "34". Here "34"
-                // lands at positions 8–9 and "12" at 10–11.
-                string[] sepAmount = amount.ToString().Split(sepValues);
+                // right-aligned in a 12-character field of '0's. The whole digits are written
+                // first, then the exponent-width block of decimal digits on the far right. For
+                // example, amount 12.34 with exponent 2 gives the whole part "12" and the decimal
+                // part "34". Here "12" lands at positions 8–9 and "34" at 10–11.
+                string[] sepAmount = amount.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(sepValues);
 
                 char[] _Amount = new char[0];
-                if (sepAmount.Length == 2)
+                if (sepAmount.Length > 0)
                     _Amount = sepAmount[0].ToCharArray();
 
                 // The exponent block is exponent characters wide and pre-filled with '0'. It then
-                // takes the leading whole-part digits, up to its own width.
+                // takes the leading decimal digits, up to its own width.
                 char[] _Exponent = new char[exponent];
 
-                char[] _AmountDecimal = sepAmount[1].ToCharArray();
+                char[] _AmountDecimal = (sepAmount.Length == 2 ? sepAmount[1] : "").ToCharArray();
 
                 for (int i = 0; i < exponent; i += 1)
                     _Exponent[i] = '0';
 
                 int leastLengthFormat = _Exponent.Length;
 
-                if (_Amount.Length < leastLengthFormat)
-                    leastLengthFormat = _Amount.Length;
+                if (_AmountDecimal.Length < leastLengthFormat)
+                    leastLengthFormat = _AmountDecimal.Length;
 
                 for (int x = 0; x < leastLengthFormat; x += 1)
                 {
-                    _Exponent[x] = _Amount[x];
+                    _Exponent[x] = _AmountDecimal[x];
                 }
 
                 char[] final = new char[12];
@@ -2578,12 +2600,12 @@ namespace SpectrumPro_emv
                     final[i] = '0';
 
                 int cc = 0;
-                // The start index is 12 minus the decimal length minus the exponent width.
+                // The start index is 12 minus the whole-part length minus the exponent width.
                 // Together those parts must fit in 12 characters, or the index goes negative.
-                int where = 12 - _AmountDecimal.Length - _Exponent.Length;
-                while (cc < _AmountDecimal.Length)
+                int where = 12 - _Amount.Length - _Exponent.Length;
+                while (cc < _Amount.Length)
                 {
-                    final[where] = _AmountDecimal[cc++];
+                    final[where] = _Amount[cc++];
                     where += 1;
                 }
 
@@ -2604,27 +2626,27 @@ namespace SpectrumPro_emv
             // the two blocks in step if either one changes.
             if (dict.TryGetValue("DF0B", out value) == false)
             {
-                string[] sepAmountOther = amtOther.ToString().Split(sepValues);
+                string[] sepAmountOther = amtOther.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(sepValues);
 
                 char[] _Amount = new char[0];
-                if (sepAmountOther.Length == 2)
+                if (sepAmountOther.Length > 0)
                     _Amount = sepAmountOther[0].ToCharArray();
 
                 char[] _Exponent = new char[exponent];
 
-                char[] _AmountDecimal = sepAmountOther[1].ToCharArray();
+                char[] _AmountDecimal = (sepAmountOther.Length == 2 ? sepAmountOther[1] : "").ToCharArray();
 
                 for (int i = 0; i < exponent; i += 1)
                     _Exponent[i] = '0';
 
                 int leastLengthFormat = _Exponent.Length;
 
-                if (_Amount.Length < leastLengthFormat)
-                    leastLengthFormat = _Amount.Length;
+                if (_AmountDecimal.Length < leastLengthFormat)
+                    leastLengthFormat = _AmountDecimal.Length;
 
                 for (int x = 0; x < leastLengthFormat; x += 1)
                 {
-                    _Exponent[x] = _Amount[x];
+                    _Exponent[x] = _AmountDecimal[x];
                 }
 
                 char[] final = new char[12];
@@ -2632,10 +2654,10 @@ namespace SpectrumPro_emv
                     final[i] = '0';
 
                 int cc = 0;
-                int where = 12 - _AmountDecimal.Length - _Exponent.Length;
-                while (cc < _AmountDecimal.Length)
+                int where = 12 - _Amount.Length - _Exponent.Length;
+                while (cc < _Amount.Length)
                 {
-                    final[where] = _AmountDecimal[cc++];
+                    final[where] = _Amount[cc++];
                     where += 1;
                 }
 
@@ -2710,10 +2732,10 @@ namespace SpectrumPro_emv
             byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
             byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
 
-            // The field order is: command, the 2-byte length, the optional fallback, two 4-byte
-            // timeouts, the 2-byte TLV length, then the TLV. Each multi-byte number is low byte
-            // first.
-            cmdBuffer = Common.getByteArray("E2" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            // The field order is: command (E2 00 for a start), the 2-byte length, the optional
+            // fallback, two 4-byte timeouts, the 2-byte TLV length, then the TLV. Each multi-byte
+            // number is low byte first.
+            cmdBuffer = Common.getByteArray("E200" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -2836,7 +2858,7 @@ namespace SpectrumPro_emv
             byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
             byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
 
-            cmdBuffer = Common.getByteArray("E2" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            cmdBuffer = Common.getByteArray("E203" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -2907,7 +2929,7 @@ namespace SpectrumPro_emv
                 }
 
                 response = Common.makeCommand(Common.getByteArray(("E2010D" + sb.ToString())));
-                if (response.Length < 100)
+                if (response.Length < 10)
                     return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
                 if (device.injectEMVCommand(response))
@@ -2958,11 +2980,11 @@ namespace SpectrumPro_emv
             else
             {
                 // PIN modes 0x80, 0x81 and 0x82 carry the PIN as DF75 with no KSN. For example, a
-                // 4-byte PIN gives the length byte 06. The other modes send the KSN, then the PIN,
-                // each with a one-byte length.
+                // 4-byte PIN gives the length byte 08. The other modes send the KSN, then the PIN,
+                // each with a one-byte length. The length byte counts the bytes that follow it.
                 if ((int)type == 0x80 || (int)type == 0x81 || (int)type == 0x82)
                 {
-                    len = 2 + PIN.Length;
+                    len = 4 + PIN.Length;
                     sb.Append(len.ToString("X2") + "");
                     sb.Append(mode.ToString("X2"));
                     sb.Append("DF75");
@@ -2970,7 +2992,7 @@ namespace SpectrumPro_emv
                 }
                 else
                 {
-                    len = 2 + KSN.Length + 3 + PIN.Length;
+                    len = 3 + KSN.Length + PIN.Length;
                     sb.Append(len.ToString("X2") + "");
                     sb.Append(mode.ToString("X2"));
                     sb.Append(KSN.Length.ToString("X2") + "" + Common.getHexStringFromBytes(KSN));
@@ -2978,7 +3000,7 @@ namespace SpectrumPro_emv
                 }
             }
 
-            response = Common.getByteArray("E20179" + sb.ToString());
+            response = Common.makeCommand(Common.getByteArray("E20179" + sb.ToString()));
             if (response.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -3105,9 +3127,8 @@ namespace SpectrumPro_emv
 
             IDTechComm.waitForAdditionalData();
 
-            // Here the optional "00" byte follows the forceOnline setting stored by the start
-            // call, not the fallback setting.
-            string fallback = IDT_Device._forceOnline ? "00" : "";
+            // As in the start, the optional "00" byte follows the fallback setting.
+            string fallback = IDT_Device._allowFallback ? "00" : "";
 
             // The timeout is the one saved by the last start or activate call.
             string sendingTo = Common.getTimeout(IDT_Device._timeout);
@@ -3128,7 +3149,7 @@ namespace SpectrumPro_emv
                  (cur_length & 0xFF);
             int pl3e1 = (cur_length >> 8) & 0xFF;
 
-            cmdBuffer = Common.getByteArray("E2" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
+            cmdBuffer = Common.getByteArray("E202" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -3254,7 +3275,7 @@ namespace SpectrumPro_emv
             byte pl3e = (byte)(Last_PER_Length & 0xFF);
 
             cmdBuffer = Common.getByteArray("E2" + "01" + pl3e.ToString("X2") + pl3e1.ToString("X2") + Params + temp);
-            if (cmdBuffer.Length < 11)
+            if (cmdBuffer.Length < 4)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             bool temp5 = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).pauseEMVListen();
