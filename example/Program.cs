@@ -16,6 +16,12 @@ namespace Example
             string packet = "";
             new CommandHelper().getCMDGetNonce("0102030405060708", ref packet);
             Console.WriteLine("RKI nonce request packet: " + packet);
+
+            // Part 003: the firmware version the device reports (AA 02 len UID status version LRC).
+            StandInDevice.QueueReply("AA020D0102030400" + Common.stringToHexString("1.01.010") + "A0");
+            string version = "";
+            SpectrumPro_device.IDTech_device.device_getFirmwareVersion(ref version);
+            Console.WriteLine("Device firmware version: " + version);
             return 0;
         }
     }

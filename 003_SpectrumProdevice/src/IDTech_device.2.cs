@@ -444,6 +444,7 @@ namespace SpectrumPro_device
             byte[] command = new byte[0];
 
             command = Common.getByteArray ("01E3" + type.ToString("X2") );
+            command = Common.makeCommand(command);
             if (command.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
@@ -456,7 +457,7 @@ namespace SpectrumPro_device
             }
             else if (response[4] != (byte)0x00 || response.Length < 13)
             {
-                if (response.Length == 12 || response.Length == 16)
+                if (response.Length == 15 || response.Length == 16)
                 {
                     if (response[12] == (byte)0xF0)
                     {
@@ -477,7 +478,7 @@ namespace SpectrumPro_device
             }
             else
             {
-                KSN = new byte[response[5]];
+                KSN = new byte[Math.Min(response[5], response.Length - 6)];
                 if (KSN.Length != 0)
                 {
                     Array.Copy(response, 6, KSN, 0, KSN.Length);
@@ -506,6 +507,7 @@ namespace SpectrumPro_device
             bool debug = false;
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01D7" + type.ToString("X2") + slot.ToString("X2")));
 
             if (command.Length < 7)
             {
@@ -513,6 +515,12 @@ namespace SpectrumPro_device
             }
 
             RETURN_CODE result = IDTechComm.sendCommand ( command, ref response, debug);
+            // As for the KSN above: status at byte 4, length at byte 5, the KSN from byte 6.
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
+            {
+                KSN = new byte[Math.Min(response[5], response.Length - 6)];
+                Array.Copy(response, 6, KSN, 0, KSN.Length);
+            }
 
             return result;
         }
@@ -522,6 +530,7 @@ namespace SpectrumPro_device
             bool debug = false;
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01D8"));
 
             if (command.Length < 7)
             {
@@ -529,6 +538,12 @@ namespace SpectrumPro_device
             }
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, debug);
+            // Status at byte 4, length at byte 5, the DRS code from byte 6.
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
+            {
+                codeDRS = new byte[Math.Min(response[5], response.Length - 6)];
+                Array.Copy(response, 6, codeDRS, 0, codeDRS.Length);
+            }
 
             return result;
         }
@@ -537,6 +552,7 @@ namespace SpectrumPro_device
         {
             byte[] resp = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01D9"));
             if (command.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
@@ -563,7 +579,7 @@ namespace SpectrumPro_device
             if (resp != null && resp.Length > (4 + tlvOffset) && resp[4 + tlvOffset] != 0)
             {
 
-                return Common.getIDGError(resp[5], resp[6 + tlvOffset]);
+                return Common.getIDGError(resp[5 + tlvOffset], resp[6 + tlvOffset]);
             }
 
             // The TLV payload excludes the 6-byte header (plus the offset) and 2 trailing bytes.
@@ -584,13 +600,11 @@ namespace SpectrumPro_device
                         if (innerTags.TryGetValue("9F09_APP_VERSION", out tag_9F09))
                         {
                                 bool gotTag = innerTags.TryGetValue ("5F2A_TRANS_CURRENCY_CODE", out tag_5F2A);
-                                // Each entry is laid out as 0F, the 9F06 tag, the currency code,
-                                // then 9F09 and the version. An AID with no version tag is
-                                // skipped.
-                                byte[] cur = Common.getByteArray ("0F" + "9F06" + tag_5F2A + "9F09" + tag_9F09);
-                                // Byte 2 is overwritten with the version length in bytes: hex
-                                // characters divided by 2, so "0002" gives 2.
-                                cur[2] = (byte)(tag_9F09.Length / 2);
+                                string tag_9F06 = innerTags["9F06_AID"];
+                                // Each entry is laid out as 0F, then 9F06 with the AID, 5F2A with
+                                // the currency code when there is one, and 9F09 with the version,
+                                // each tag with its length. An AID with no version tag is skipped.
+                                byte[] cur = Common.getByteArray ("0F" + "9F06" + (tag_9F06.Length / 2).ToString("X2") + tag_9F06 + (gotTag ? "5F2A" + (tag_5F2A.Length / 2).ToString("X2") + tag_5F2A : "") + "9F09" + (tag_9F09.Length / 2).ToString("X2") + tag_9F09);
                                 response[count++] = cur;
                         }
 				    }
@@ -616,6 +630,7 @@ namespace SpectrumPro_device
         {
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01DA"));
 
             if (command.Length < 7)
             {
@@ -629,6 +644,7 @@ namespace SpectrumPro_device
         {
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01DB"));
 
             if (command.Length < 7)
             {
@@ -658,9 +674,9 @@ namespace SpectrumPro_device
             {
                 return result;
             }
-            else if (response[4] != (byte)0x00 || response.Length < 13)
+            else if (response[4] != (byte)0x00 || response.Length < 56)
             {
-                if (response.Length == 12 || response.Length == 16)
+                if (response.Length == 15 || response.Length == 16)
                 {
                     if (response[12] == (byte)0xF0)
                     {
@@ -685,6 +701,40 @@ namespace SpectrumPro_device
 
             }
 
+            return result;
+        }
+
+        /// <summary>
+        /// Reads the device's certificate (command 1A86000102): status at byte 4, the certificate
+        /// length little-endian at bytes 5 and 6, the certificate from byte 7. The signature is
+        /// left as it is.
+        /// </summary>
+        private static RETURN_CODE GetDeviceCert2(ref byte[] certificate, ref byte[] signature)
+        {
+            byte[] response = new byte[0];
+            byte[] command = Common.getByteArray("1A86000102");
+
+            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, IDT_Device.debug);
+            if (result != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return result;
+            }
+            if (response.Length < 7 || response[4] != (byte)0x00)
+            {
+                if ((response.Length == 15 || response.Length == 16) && response[12] == (byte)0xF0)
+                {
+                    return (RETURN_CODE)((response[13] << 8) + response[14]);
+                }
+                return RETURN_CODE.RETURN_CODE_DO_FAILURE;
+            }
+
+            int certLength = response[5] + response[6] * 256;
+            if (7 + certLength > response.Length)
+            {
+                return RETURN_CODE.RETURN_CODE_DO_FAILURE;
+            }
+            certificate = new byte[certLength];
+            Array.Copy(response, 7, certificate, 0, certLength);
             return result;
         }
 
@@ -800,5 +850,11 @@ namespace SpectrumPro_device
             }
         }
         
+    }
+
+    /// <summary>The KSN types device_getSpectrumProKSN takes: the byte sent after 01 E3.</summary>
+    public enum SpectrumProTransactionKSNType
+    {
+        ENCRYPT_AES_DUKPT = 1,
     }
 }

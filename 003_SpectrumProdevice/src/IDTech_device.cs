@@ -526,7 +526,7 @@ namespace SpectrumPro_device
             string dllName = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
             string dllVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
-            return string.Format("{0} v{1}.0", dllName, dllVersion);
+            return string.Format("{0} v{1}", dllName, dllVersion);
         }
 
         // MIGRATION: device_cardNotification (SpectrumPro)
@@ -547,6 +547,7 @@ namespace SpectrumPro_device
             }
 
             sendPacket = Common.getByteArray("5302");
+            sendPacket = Common.makeCommand(sendPacket);
 
             addLRC = true;
             RETURN_CODE status = RETURN_CODE.RETURN_CODE_OK;
@@ -568,9 +569,8 @@ namespace SpectrumPro_device
             {
                 option = 0x00;
             }
-            // This writes index 5 of the packet built from "5303", so that packet must be at least
-            // 6 bytes long.
-            sendPacket[5] = option;
+            // The option follows the "5303" code in the framed command.
+            sendPacket = Common.makeCommand(new byte[] { sendPacket[0], sendPacket[1], option });
             addLRC = true;
             status = IDTechComm.sendCommand(sendPacket, ref recv, addLRC, 2000, "");
             if (status != RETURN_CODE.RETURN_CODE_OK)
@@ -624,6 +624,7 @@ namespace SpectrumPro_device
             byte[] sendPacket = new byte[1024];
 
             sendPacket = Common.getByteArray("1906");
+            sendPacket = Common.makeCommand(sendPacket);
 
             addLRC = true;
             RETURN_CODE status = RETURN_CODE.RETURN_CODE_OK;
@@ -731,6 +732,8 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
             }
 
+            // 6201, min, max, timeout (2 bytes) and the 12 digits as ASCII.
+            sendPacket = Common.makeCommand(Common.getByteArray("6201" + min.ToString("X2") + max.ToString("X2") + Common.getTimeout(timeout) + Common.stringToHexString(last12)));
             if (sendPacket.Length < 5)
             {
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
@@ -763,6 +766,7 @@ namespace SpectrumPro_device
             byte[] recv = new byte[1024];
             byte[] sendPacket = new byte[1024];
 
+            sendPacket = Common.makeCommand(Common.getByteArray("1907"));
             if (sendPacket.Length < 5)
             {
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
@@ -780,7 +784,8 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_FAIL;
             }
 
-            int start = 2;
+            // Without the TLV marker the reply is: length high byte, status (x2), length, version.
+            int start = 4;
             if (recv.Length > 8)
             {
                 if (recv[1] == 0x0A || recv[5] == 0x0A)		// This is bootloader data and TLV data is present
@@ -790,8 +795,6 @@ namespace SpectrumPro_device
                 }
             }
 
-            // With the default start of 2 this check always fails, so only responses with the TLV
-            // marker get past it.
             if (start < 4 || recv.Length < start)
             {
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -845,6 +848,54 @@ namespace SpectrumPro_device
                     {
                         return (RETURN_CODE)((recv[1] << 8) + recv[2]);
                     }
+                }
+                return RETURN_CODE.RETURN_CODE_DO_FAIL;
+            }
+
+            var info = new SpectrumInfo();
+            IDT_Device.processSpectrumGUID(recv, ref info);
+            version = info.firmwareVersion;
+            return status;
+        }
+
+        // NEW CODE: device_getRT1050FirmwareVersion (SpectrumPro)
+        public static RETURN_CODE device_getRT1050FirmwareVersion(ref string version, string ip = "")
+        {
+            if (ip != null)
+            {
+                if (ip.Length == 0)
+                {
+                    ip = IDTechSDK.IDT_Device._ip;
+                }
+            }
+
+            var comm = IDTechSDK.Profile.getComm(IDTechSDK.IDT_Device.getDeviceType(), IDTechSDK.IDT_Device.getConnectionType(), ip);
+            if (comm == null)
+            {
+                return RETURN_CODE.RETURN_CODE_NO_DEVICE;
+            }
+
+            return classDict(ip).device_getRT1050FirmwareVersion(ref version, ip, comm);
+        }
+
+        private RETURN_CODE device_getRT1050FirmwareVersion(ref string version, string ip, IDTechComm comm)
+        {
+            byte[] recv = new byte[1024];
+
+            // The RT1050 processor answers the firmware version query addressed by the UID, with
+            // sub-command 10 in place of 0f.
+            byte[] sendPacket = Common.getByteArray("aa0207" + IDTechSDK.IDT_Device.Spectrum_UID + "6810");
+            RETURN_CODE status = comm.executeCommand(sendPacket, ref recv, true, 2000);
+            if (status != RETURN_CODE.RETURN_CODE_OK)
+            {
+                return status;
+            }
+
+            if (recv.Length < 9 || recv[7] != 0x00)
+            {
+                if ((recv.Length == 9 || recv.Length == 10) && recv[0] == 0x1b)
+                {
+                    return (RETURN_CODE)((recv[1] << 8) + recv[2]);
                 }
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
@@ -916,7 +967,7 @@ namespace SpectrumPro_device
 
             if (recv[0 + start] != 0x00)
             {
-                return IDTechSDK.Common.getIDGError(recv[-2], recv[start]);
+                return IDTechSDK.Common.getIDGError(recv[start], recv[1 + start]);
             }
 
             // Big-endian 16-bit length; e.g. 0x00 0x13 gives 19 bytes of time data.
@@ -928,9 +979,9 @@ namespace SpectrumPro_device
 
             byte[] send = new byte[length];
             Array.Copy(recv, 3 + start, send, 0, send.Length);
-            // The time bytes are turned into a hex string and then parsed against the date
-            // pattern; a parse failure sets MinValue but still returns the command status.
-            var stime = IDTechSDK.Common.getHexStringFromBytes(send);
+            // The time bytes are ASCII text parsed against the date pattern; a parse failure sets
+            // MinValue but still returns the command status.
+            var stime = Encoding.ASCII.GetString(send);
             if (string.IsNullOrEmpty(stime))
             {
                 time = DateTime.MinValue;

@@ -126,8 +126,13 @@ namespace IDTechSDK
                 bool constructed = (data[i] & 0x20) != 0;
                 if ((data[i++] & 0x1F) == 0x1F)
                 {
-                    while (i < data.Length && (data[i] & 0x80) != 0) i++;
-                    i++;
+                    // FFE4, the device's group tag, is two bytes though E4 has the continuation bit.
+                    if (data[start] == 0xFF && i < data.Length && data[i] == 0xE4) i++;
+                    else
+                    {
+                        while (i < data.Length && (data[i] & 0x80) != 0) i++;
+                        i++;
+                    }
                 }
                 if (i >= data.Length) return null;
                 string tag = getHexStringFromBytes(data.Skip(start).Take(i - start).ToArray());
