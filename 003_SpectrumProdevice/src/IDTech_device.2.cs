@@ -26,6 +26,8 @@ namespace SpectrumPro_device
             {
                 fwComm.firmwareUpdate = true;
             }
+            // The callbacks name the updated connection's address, under which the app registered.
+            string fwIp = fwComm != null ? fwComm.IP : "";
             byte[] response_1 = new byte[260];
             byte[] command2 = new byte[512];
 
@@ -61,7 +63,7 @@ namespace SpectrumPro_device
             // counters still zero in the callback header.
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                 if (fwComm != null)
                 {
                     fwComm.firmwareUpdate = false;
@@ -71,7 +73,7 @@ namespace SpectrumPro_device
             /* successfully got version. Firmware can be update if response[4] == 0 */
             if (response_1[4] != (byte)0x00 || response_1.Length < 13)
             {
-                if (response_1.Length == 12 || response_1.Length == 16)
+                if (response_1.Length == 15 || response_1.Length == 16)
                 {
                     // A device status reply carries 0xF0 at byte 12, followed by a big-endian
                     // error code in bytes 13 and 14. Example: 0x01 0x02 gives code 0x0102.
@@ -88,7 +90,7 @@ namespace SpectrumPro_device
                 {
                     rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                 }
-                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                 if (fwComm != null)
                 {
                     fwComm.firmwareUpdate = false;
@@ -100,7 +102,7 @@ namespace SpectrumPro_device
                 // This success callback, with byte 6 still zero, tells the caller the version was
                 // accepted and block transfer is starting.
                 IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, 
-                    RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                    RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             }
             
             int i = 0;
@@ -116,7 +118,7 @@ namespace SpectrumPro_device
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
                 /*try send continue 4 times if time out */
-                command2 = Common.getByteArray(deviceType + "01E4" + i.ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
+                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
                 // The first attempt uses an explicit 0x3e8 timeout. Up to three more attempts
                 // follow with the default timeout, and only a timeout triggers a retry. Any other
                 // failure ends the update at once.
@@ -130,7 +132,7 @@ namespace SpectrumPro_device
             
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -139,7 +141,7 @@ namespace SpectrumPro_device
                 }
                 if (response_1[4] != (byte)0x00 || response_1.Length < 13)
                 {
-                    if (response_1.Length == 12 || response_1.Length == 16)
+                    if (response_1.Length == 15 || response_1.Length == 16)
                     {
                         if (response_1[12] == (byte)0xF0)
                         {
@@ -154,7 +156,7 @@ namespace SpectrumPro_device
                     {
                         rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                     }
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -166,7 +168,7 @@ namespace SpectrumPro_device
                     // A success callback after each block lets the caller compute progress from
                     // bytes 6 and 2 of the header.
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
-                        RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                        RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
                 }
             }
 
@@ -182,15 +184,9 @@ namespace SpectrumPro_device
                 i = i + 1;
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
-                command2 = Common.getByteArray(deviceType + "01E4" + i.ToString("X2") + "01F0" +
+                // The length field carries the remaining byte count, e.g. 58 gives 003A.
+                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
                         Common.getHexStringFromBytes(cmd_data));
-                // The command string still carries the full-block length 01F0, so these bytes are
-                // overwritten with values derived from remain. Example: remain 58 (0x3A) gives
-                // byte 5 = 0x5A, byte 6 = 0x06, byte 9 = 0x3A and byte 10 = 0x03.
-                command2[5] = (byte)(remain + 0x20 & 0x7f);
-                command2[6] = (byte)((remain + 0x30) >> 4 & 0x7F);
-                command2[9] = (byte)((remain & 0x7F));
-                command2[10] = (byte)((remain >> 4) & 0x7f);
                 
                 rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
@@ -201,7 +197,7 @@ namespace SpectrumPro_device
                     rt = IDTechComm.sendCommand(command2, ref response_1, true);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -210,7 +206,7 @@ namespace SpectrumPro_device
                 }
                 if (response_1[4] != (byte)0x00 || response_1.Length < 13)
                 {
-                    if (response_1.Length == 12 || response_1.Length == 16)
+                    if (response_1.Length == 15 || response_1.Length == 16)
                     {
                         if (response_1[12] == (byte)0xF0)
                         {
@@ -225,7 +221,7 @@ namespace SpectrumPro_device
                     {
                         rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                     }
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -235,20 +231,20 @@ namespace SpectrumPro_device
                 else
                 {
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
-                        RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                        RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
                 }
             }
             // Reported after all data is sent, before the final 01E5 command is issued.
             IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
-                                RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                                RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             /* finally send FFE5 */
             command2 = Common.getByteArray(deviceType + "01E5");
             rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
-            // The reply is decoded even when the send returns an error, and the callback below
-            // reports the resulting code in either case.
-            if (response_1[4] != (byte)0x00 || response_1.Length < 13)
+            // The reply is decoded only when the send succeeded; the callback below reports the
+            // resulting code in either case.
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && (response_1[4] != (byte)0x00 || response_1.Length < 13))
             {
-                if (response_1.Length == 12 || response_1.Length == 16)
+                if (response_1.Length == 15 || response_1.Length == 16)
                 {
                     if (response_1[12] == (byte)0xF0)
                     {
@@ -264,7 +260,7 @@ namespace SpectrumPro_device
                     rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                 }
             }
-            IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+            IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
             if (fwComm != null)
             {
                 fwComm.firmwareUpdate = false;
@@ -291,13 +287,17 @@ namespace SpectrumPro_device
             byte[] command = new byte[0];
             byte[] response = new byte[0];
 
-            // Data under 7 bytes is rejected. Any longer array returns success without a command
-            // being sent.
+            // Data under 7 bytes is rejected. Any longer array goes to the device in blocks on a
+            // background task (version check, blocks, end), as in _device_updateFirmware.
             if (firmwareData == null || firmwareData.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_INCOMPLETE_CERTIFICATE_ERROR;
             }
 
+            deviceType = "01";
+            firmwareFile = (byte[])firmwareData.Clone();
+            fwComm = comm;
+            Task.Factory.StartNew(() => { updateFirmware(); }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
         }
@@ -312,7 +312,7 @@ namespace SpectrumPro_device
             }
  
 
-            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            return _device_updateDeviceFirmware(firmwareData, ip, comm);
 
         }
 
@@ -403,7 +403,7 @@ namespace SpectrumPro_device
              }
              else if (response[4] != (byte)0x00 || response.Length < 13)
              {
-                 if (response.Length == 12 || response.Length == 16)
+                 if (response.Length == 15 || response.Length == 16)
                  {
                      if (response[12] == (byte)0xF0)
                      {

@@ -206,7 +206,8 @@ namespace SpectrumPro_device
                             transferPath = path;
                             transferType = IDTechSDK.IDT_Device.getDeviceType();
                             byte[] recv = null;
-                            byte[] data = new byte[5];
+                            // 01E1 readies the device for the firmware that follows over TFTP.
+                            byte[] data = Common.makeCommand(Common.getByteArray("01E1"));
 
                             IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(transferType, null, RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, transferIP);
 
@@ -215,7 +216,7 @@ namespace SpectrumPro_device
                                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
                             }
 
-                            RETURN_CODE status = IDTechComm.sendCommand(data, ref recv, false, "");
+                            RETURN_CODE status = IDTechComm.sendCommand(data, ref recv, false, transferIP);
                             if (status != RETURN_CODE.RETURN_CODE_OK)
                             {
                                 return status;
@@ -336,8 +337,8 @@ namespace SpectrumPro_device
             try
             {
                 // Only one transfer per instance runs at a time; a call while one is active does
-                // nothing, and the continuation clears task when the transfer ends.
-                if (task == null)
+                // nothing, and a task that has ended (even one that failed at once) no longer counts.
+                if (task == null || task.IsCompleted)
                 {
                     var endpoint = ResolveServer(transferIP);
                     string localFilename = transferPath;
@@ -412,13 +413,6 @@ namespace SpectrumPro_device
                                 transferComm.firmwareUpdate = false;
                                 transferComm.fwResponseCode = 0;
                                 return;
-                            }
-                            else if (transferComm.fwResponseCode == 0)
-                            {
-                                // A zero code is changed to 0x7f, so on the next pass the loop
-                                // treats it as a response and reports 0x7f unless the device set a
-                                // real code in between.
-                                transferComm.fwResponseCode = 0x7f;
                             }
                         }
 

@@ -19,9 +19,10 @@ namespace IDTechSDK
     public class IDTech_parse
     {
         /// <summary>
-        /// A captured signature while one is awaited; transaction data while a transaction is in
-        /// progress (the reply form: status at [4], length at [5..6] little-endian, TLV from [7]);
-        /// anything else is an input event.
+        /// A captured signature while one is awaited; the firmware update's status (first byte) while
+        /// the connection takes an update, kept in fwResponseCode; transaction data while a
+        /// transaction is in progress (the reply form: status at [4], length at [5..6] little-endian,
+        /// TLV from [7]); anything else is an input event.
         /// </summary>
         public void processReceivedData(IDT_DEVICE_Types type, byte[] data, IDTechComm comm)
         {
@@ -30,6 +31,10 @@ namespace IDTechSDK
             {
                 IDT_Device.sigEvent = false;
                 IDT_Device.raise(type, DeviceState.Signature, data, null, ip);
+            }
+            else if (comm != null && comm.firmwareUpdate && data != null && data.Length > 0)
+            {
+                comm.fwResponseCode = data[0];
             }
             else if (comm != null && comm.processingEMV && data != null && data.Length >= 7)
             {
