@@ -824,17 +824,17 @@ namespace SpectrumPro_device
                     RKIWeb.API.ProcessRKIPKI(IDT_Device.getProtocolType(), deviceSerialNum, certificate, ref regType, ref regResposeData);
 
                     // The server's reply type decides the callback. "Abort" and "Error" map to
-                    // distinct codes, and any other type is passed on as success with the response
+                    // distinct codes, and any other type is success; each passes on the response
                     // data.
                     if (regType == "Abort")
                     {
-                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(responseString), RETURN_CODE.RETURN_CODE_ERR_REGISTRATION_GENERAL_FAILURE, _ip);
+                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(regResposeData), RETURN_CODE.RETURN_CODE_ERR_REGISTRATION_GENERAL_FAILURE, _ip);
                         return;
                     }
 
                     if (regType == "Error")
                     {
-                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(responseString), RETURN_CODE.RETURN_CODE_ERR_RKI_UNKNOWN, _ip);
+                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(regResposeData), RETURN_CODE.RETURN_CODE_ERR_RKI_UNKNOWN, _ip);
                         return;
                     }
 
