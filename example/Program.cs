@@ -4,6 +4,7 @@ using System;
 using IDTechSDK;
 using RKIUtility;
 using SpectrumPro_ctls;
+using SpectrumPro_device;
 using SpectrumPro_emv;
 using SpectrumPro_lcd;
 
@@ -41,6 +42,12 @@ namespace Example
             string terminalID = "";
             rc = IDTech_emv.emv_getTerminalID(ref terminalID);
             Console.WriteLine("EMV terminal ID: " + terminalID + " (" + rc + ")");
+
+            // Part 003: the firmware version the device reports (AA 02 len UID status version LRC).
+            StandInDevice.QueueReply("AA020D0102030400" + Common.stringToHexString("1.01.010") + "A0");
+            string version = "";
+            rc = IDTech_device.device_getFirmwareVersion(ref version);
+            Console.WriteLine("Device firmware version: " + version + " (" + rc + ")");
             return 0;
         }
     }

@@ -26,6 +26,8 @@ namespace SpectrumPro_device
             {
                 fwComm.firmwareUpdate = true;
             }
+            // The callbacks name the updated connection's address, under which the app registered.
+            string fwIp = fwComm != null ? fwComm.IP : "";
             byte[] response_1 = new byte[260];
             byte[] command2 = new byte[512];
 
@@ -61,7 +63,7 @@ namespace SpectrumPro_device
             // counters still zero in the callback header.
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                 if (fwComm != null)
                 {
                     fwComm.firmwareUpdate = false;
@@ -71,7 +73,7 @@ namespace SpectrumPro_device
             /* successfully got version. Firmware can be update if response[4] == 0 */
             if (response_1[4] != (byte)0x00 || response_1.Length < 13)
             {
-                if (response_1.Length == 12 || response_1.Length == 16)
+                if (response_1.Length == 15 || response_1.Length == 16)
                 {
                     // A device status reply carries 0xF0 at byte 12, followed by a big-endian
                     // error code in bytes 13 and 14. Example: 0x01 0x02 gives code 0x0102.
@@ -88,7 +90,7 @@ namespace SpectrumPro_device
                 {
                     rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                 }
-                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                 if (fwComm != null)
                 {
                     fwComm.firmwareUpdate = false;
@@ -100,7 +102,7 @@ namespace SpectrumPro_device
                 // This success callback, with byte 6 still zero, tells the caller the version was
                 // accepted and block transfer is starting.
                 IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, 
-                    RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                    RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             }
             
             int i = 0;
@@ -116,7 +118,7 @@ namespace SpectrumPro_device
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
                 /*try send continue 4 times if time out */
-                command2 = Common.getByteArray(deviceType + "01E4" + i.ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
+                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
                 // The first attempt uses an explicit 0x3e8 timeout. Up to three more attempts
                 // follow with the default timeout, and only a timeout triggers a retry. Any other
                 // failure ends the update at once.
@@ -130,7 +132,7 @@ namespace SpectrumPro_device
             
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -139,7 +141,7 @@ namespace SpectrumPro_device
                 }
                 if (response_1[4] != (byte)0x00 || response_1.Length < 13)
                 {
-                    if (response_1.Length == 12 || response_1.Length == 16)
+                    if (response_1.Length == 15 || response_1.Length == 16)
                     {
                         if (response_1[12] == (byte)0xF0)
                         {
@@ -154,7 +156,7 @@ namespace SpectrumPro_device
                     {
                         rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                     }
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -166,7 +168,7 @@ namespace SpectrumPro_device
                     // A success callback after each block lets the caller compute progress from
                     // bytes 6 and 2 of the header.
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
-                        RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                        RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
                 }
             }
 
@@ -182,15 +184,9 @@ namespace SpectrumPro_device
                 i = i + 1;
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
-                command2 = Common.getByteArray(deviceType + "01E4" + i.ToString("X2") + "01F0" +
+                // The length field carries the remaining byte count, e.g. 58 gives 003A.
+                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
                         Common.getHexStringFromBytes(cmd_data));
-                // The command string still carries the full-block length 01F0, so these bytes are
-                // overwritten with values derived from remain. Example: remain 58 (0x3A) gives
-                // byte 5 = 0x5A, byte 6 = 0x06, byte 9 = 0x3A and byte 10 = 0x03.
-                command2[5] = (byte)(remain + 0x20 & 0x7f);
-                command2[6] = (byte)((remain + 0x30) >> 4 & 0x7F);
-                command2[9] = (byte)((remain & 0x7F));
-                command2[10] = (byte)((remain >> 4) & 0x7f);
                 
                 rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
@@ -201,7 +197,7 @@ namespace SpectrumPro_device
                     rt = IDTechComm.sendCommand(command2, ref response_1, true);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -210,7 +206,7 @@ namespace SpectrumPro_device
                 }
                 if (response_1[4] != (byte)0x00 || response_1.Length < 13)
                 {
-                    if (response_1.Length == 12 || response_1.Length == 16)
+                    if (response_1.Length == 15 || response_1.Length == 16)
                     {
                         if (response_1[12] == (byte)0xF0)
                         {
@@ -225,7 +221,7 @@ namespace SpectrumPro_device
                     {
                         rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                     }
-                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+                    IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
                     if (fwComm != null)
                     {
                         fwComm.firmwareUpdate = false;
@@ -235,20 +231,20 @@ namespace SpectrumPro_device
                 else
                 {
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
-                        RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                        RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
                 }
             }
             // Reported after all data is sent, before the final 01E5 command is issued.
             IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
-                                RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                                RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             /* finally send FFE5 */
             command2 = Common.getByteArray(deviceType + "01E5");
             rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
-            // The reply is decoded even when the send returns an error, and the callback below
-            // reports the resulting code in either case.
-            if (response_1[4] != (byte)0x00 || response_1.Length < 13)
+            // The reply is decoded only when the send succeeded; the callback below reports the
+            // resulting code in either case.
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && (response_1[4] != (byte)0x00 || response_1.Length < 13))
             {
-                if (response_1.Length == 12 || response_1.Length == 16)
+                if (response_1.Length == 15 || response_1.Length == 16)
                 {
                     if (response_1[12] == (byte)0xF0)
                     {
@@ -264,7 +260,7 @@ namespace SpectrumPro_device
                     rt = RETURN_CODE.RETURN_CODE_DO_FAILURE;
                 }
             }
-            IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt);
+            IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header, rt, fwIp);
             if (fwComm != null)
             {
                 fwComm.firmwareUpdate = false;
@@ -291,13 +287,17 @@ namespace SpectrumPro_device
             byte[] command = new byte[0];
             byte[] response = new byte[0];
 
-            // Data under 7 bytes is rejected. Any longer array returns success without a command
-            // being sent.
+            // Data under 7 bytes is rejected. Any longer array goes to the device in blocks on a
+            // background task (version check, blocks, end), as in _device_updateFirmware.
             if (firmwareData == null || firmwareData.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_INCOMPLETE_CERTIFICATE_ERROR;
             }
 
+            deviceType = "01";
+            firmwareFile = (byte[])firmwareData.Clone();
+            fwComm = comm;
+            Task.Factory.StartNew(() => { updateFirmware(); }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
         }
@@ -312,7 +312,7 @@ namespace SpectrumPro_device
             }
  
 
-            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            return _device_updateDeviceFirmware(firmwareData, ip, comm);
 
         }
 
@@ -403,7 +403,7 @@ namespace SpectrumPro_device
              }
              else if (response[4] != (byte)0x00 || response.Length < 13)
              {
-                 if (response.Length == 12 || response.Length == 16)
+                 if (response.Length == 15 || response.Length == 16)
                  {
                      if (response[12] == (byte)0xF0)
                      {
@@ -444,6 +444,7 @@ namespace SpectrumPro_device
             byte[] command = new byte[0];
 
             command = Common.getByteArray ("01E3" + type.ToString("X2") );
+            command = Common.makeCommand(command);
             if (command.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
@@ -456,7 +457,7 @@ namespace SpectrumPro_device
             }
             else if (response[4] != (byte)0x00 || response.Length < 13)
             {
-                if (response.Length == 12 || response.Length == 16)
+                if (response.Length == 15 || response.Length == 16)
                 {
                     if (response[12] == (byte)0xF0)
                     {
@@ -477,7 +478,7 @@ namespace SpectrumPro_device
             }
             else
             {
-                KSN = new byte[response[5]];
+                KSN = new byte[Math.Min(response[5], response.Length - 6)];
                 if (KSN.Length != 0)
                 {
                     Array.Copy(response, 6, KSN, 0, KSN.Length);
@@ -506,6 +507,7 @@ namespace SpectrumPro_device
             bool debug = false;
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01D7" + type.ToString("X2") + slot.ToString("X2")));
 
             if (command.Length < 7)
             {
@@ -513,6 +515,12 @@ namespace SpectrumPro_device
             }
 
             RETURN_CODE result = IDTechComm.sendCommand ( command, ref response, debug);
+            // As for the KSN above: status at byte 4, length at byte 5, the KSN from byte 6.
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
+            {
+                KSN = new byte[Math.Min(response[5], response.Length - 6)];
+                Array.Copy(response, 6, KSN, 0, KSN.Length);
+            }
 
             return result;
         }
@@ -522,6 +530,7 @@ namespace SpectrumPro_device
             bool debug = false;
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01D8"));
 
             if (command.Length < 7)
             {
@@ -529,6 +538,12 @@ namespace SpectrumPro_device
             }
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, debug);
+            // Status at byte 4, length at byte 5, the DRS code from byte 6.
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
+            {
+                codeDRS = new byte[Math.Min(response[5], response.Length - 6)];
+                Array.Copy(response, 6, codeDRS, 0, codeDRS.Length);
+            }
 
             return result;
         }
@@ -537,6 +552,7 @@ namespace SpectrumPro_device
         {
             byte[] resp = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01D9"));
             if (command.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
@@ -563,7 +579,7 @@ namespace SpectrumPro_device
             if (resp != null && resp.Length > (4 + tlvOffset) && resp[4 + tlvOffset] != 0)
             {
 
-                return Common.getIDGError(resp[5], resp[6 + tlvOffset]);
+                return Common.getIDGError(resp[5 + tlvOffset], resp[6 + tlvOffset]);
             }
 
             // The TLV payload excludes the 6-byte header (plus the offset) and 2 trailing bytes.
@@ -584,13 +600,11 @@ namespace SpectrumPro_device
                         if (innerTags.TryGetValue("9F09_APP_VERSION", out tag_9F09))
                         {
                                 bool gotTag = innerTags.TryGetValue ("5F2A_TRANS_CURRENCY_CODE", out tag_5F2A);
-                                // Each entry is laid out as 0F, the 9F06 tag, the currency code,
-                                // then 9F09 and the version. An AID with no version tag is
-                                // skipped.
-                                byte[] cur = Common.getByteArray ("0F" + "9F06" + tag_5F2A + "9F09" + tag_9F09);
-                                // Byte 2 is overwritten with the version length in bytes: hex
-                                // characters divided by 2, so "0002" gives 2.
-                                cur[2] = (byte)(tag_9F09.Length / 2);
+                                string tag_9F06 = innerTags["9F06_AID"];
+                                // Each entry is laid out as 0F, then 9F06 with the AID, 5F2A with
+                                // the currency code when there is one, and 9F09 with the version,
+                                // each tag with its length. An AID with no version tag is skipped.
+                                byte[] cur = Common.getByteArray ("0F" + "9F06" + (tag_9F06.Length / 2).ToString("X2") + tag_9F06 + (gotTag ? "5F2A" + (tag_5F2A.Length / 2).ToString("X2") + tag_5F2A : "") + "9F09" + (tag_9F09.Length / 2).ToString("X2") + tag_9F09);
                                 response[count++] = cur;
                         }
 				    }
@@ -616,6 +630,7 @@ namespace SpectrumPro_device
         {
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01DA"));
 
             if (command.Length < 7)
             {
@@ -629,6 +644,7 @@ namespace SpectrumPro_device
         {
             byte[] response = new byte[0];
             byte[] command = new byte[0];
+            command = Common.makeCommand(Common.getByteArray("01DB"));
 
             if (command.Length < 7)
             {
@@ -658,9 +674,9 @@ namespace SpectrumPro_device
             {
                 return result;
             }
-            else if (response[4] != (byte)0x00 || response.Length < 13)
+            else if (response[4] != (byte)0x00 || response.Length < 56)
             {
-                if (response.Length == 12 || response.Length == 16)
+                if (response.Length == 15 || response.Length == 16)
                 {
                     if (response[12] == (byte)0xF0)
                     {
@@ -685,6 +701,40 @@ namespace SpectrumPro_device
 
             }
 
+            return result;
+        }
+
+        /// <summary>
+        /// Reads the device's certificate (command 1A86000102): status at byte 4, the certificate
+        /// length little-endian at bytes 5 and 6, the certificate from byte 7. The signature is
+        /// left as it is.
+        /// </summary>
+        private static RETURN_CODE GetDeviceCert2(ref byte[] certificate, ref byte[] signature)
+        {
+            byte[] response = new byte[0];
+            byte[] command = Common.getByteArray("1A86000102");
+
+            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, IDT_Device.debug);
+            if (result != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return result;
+            }
+            if (response.Length < 7 || response[4] != (byte)0x00)
+            {
+                if ((response.Length == 15 || response.Length == 16) && response[12] == (byte)0xF0)
+                {
+                    return (RETURN_CODE)((response[13] << 8) + response[14]);
+                }
+                return RETURN_CODE.RETURN_CODE_DO_FAILURE;
+            }
+
+            int certLength = response[5] + response[6] * 256;
+            if (7 + certLength > response.Length)
+            {
+                return RETURN_CODE.RETURN_CODE_DO_FAILURE;
+            }
+            certificate = new byte[certLength];
+            Array.Copy(response, 7, certificate, 0, certLength);
             return result;
         }
 
@@ -774,17 +824,17 @@ namespace SpectrumPro_device
                     RKIWeb.API.ProcessRKIPKI(IDT_Device.getProtocolType(), deviceSerialNum, certificate, ref regType, ref regResposeData);
 
                     // The server's reply type decides the callback. "Abort" and "Error" map to
-                    // distinct codes, and any other type is passed on as success with the response
+                    // distinct codes, and any other type is success; each passes on the response
                     // data.
                     if (regType == "Abort")
                     {
-                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(responseString), RETURN_CODE.RETURN_CODE_ERR_REGISTRATION_GENERAL_FAILURE, _ip);
+                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(regResposeData), RETURN_CODE.RETURN_CODE_ERR_REGISTRATION_GENERAL_FAILURE, _ip);
                         return;
                     }
 
                     if (regType == "Error")
                     {
-                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(responseString), RETURN_CODE.RETURN_CODE_ERR_RKI_UNKNOWN, _ip);
+                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(regResposeData), RETURN_CODE.RETURN_CODE_ERR_RKI_UNKNOWN, _ip);
                         return;
                     }
 
@@ -800,5 +850,11 @@ namespace SpectrumPro_device
             }
         }
         
+    }
+
+    /// <summary>The KSN types device_getSpectrumProKSN takes: the byte sent after 01 E3.</summary>
+    public enum SpectrumProTransactionKSNType
+    {
+        ENCRYPT_AES_DUKPT = 1,
     }
 }
