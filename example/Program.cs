@@ -16,6 +16,13 @@ namespace Example
             string packet = "";
             new CommandHelper().getCMDGetNonce("0102030405060708", ref packet);
             Console.WriteLine("RKI nonce request packet: " + packet);
+
+            // Part 006: a key request; the device answers with 3 keys, its nonce and signature.
+            StandInDevice.QueueReply("7C8E820000030400AABBCCDD0002001122");
+            int keys = 0;
+            byte[] sign1 = null, nonceD = null;
+            RETURN_CODE rc = SpectrumPro_ws.IDTech_ws.ws_keyRequest(new byte[] { 1, 2, 3, 4 }, ref keys, ref sign1, ref nonceD);
+            Console.WriteLine("Key request: " + rc + ", keys: " + keys + ", device nonce: " + Common.getHexStringFromBytes(nonceD));
             return 0;
         }
     }

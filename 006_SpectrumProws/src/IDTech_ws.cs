@@ -101,12 +101,12 @@ namespace SpectrumPro_ws
             byte[] resp = new byte[0];
             byte[] cmd = new byte[0];
             RETURN_CODE errCode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            // For a 14-character yyyyMMddHHmmss stamp, Substring(8, 6) is the HHmmss part that is
-            // appended to the command.
+            // The whole yyyyMMddHHmmss stamp (7 bytes, its digits read as hex) is appended to the
+            // command.
             String dt = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             //Sends command to initialize the device (x31)
-            cmd = IDTechSDK.Common.getByteArray("128031" + dt.Substring(8, 6));
+            cmd = IDTechSDK.Common.getByteArray("128031" + dt);
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -117,11 +117,11 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            // The status byte sits at resp[4]. A 6–8 byte reply whose resp[3] is 0x10 carries a
+            // The status byte sits at resp[4]. A 7–8 byte reply whose resp[3] is 0x10 carries a
             // device error code in resp[5..6], read big-endian: 0x01 and 0x23 give 0x0123.
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -145,7 +145,7 @@ namespace SpectrumPro_ws
             System.DateTime dt = System.DateTime.Now;
             String theDT = dt.ToString("yyyyMMddHHmmss");
 
-            cmd = IDTechSDK.Common.getByteArray("0380008B8400");
+            cmd = IDTechSDK.Common.getByteArray("0380008B8400" + theDT);
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -155,9 +155,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -193,9 +193,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -223,6 +223,8 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
+            // The name goes as ASCII and the certificate (DER, as hex) as bytes.
+            cmd = certCommand("7B8A82", Encoding.ASCII.GetBytes(name), IDTechSDK.Common.getByteArray(dataDER));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -247,6 +249,7 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
+            cmd = certCommand("7D8A82", Encoding.ASCII.GetBytes(name));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -272,6 +275,7 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
+            cmd = certCommand("7F8A82", Encoding.ASCII.GetBytes(name));
 
             if (cmd.Length < 8)
             {
@@ -289,11 +293,30 @@ namespace SpectrumPro_ws
         {
             byte[] resp = new byte[1];
             byte[] cmd = new byte[0];
+            // A command with no data goes framed (7E, length, command, LRC, 7E).
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("5D8A82"));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, "");
+            if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return errCode;
+            }
+            if (resp.Length < 8 || resp[4] != 0x00)
+            {
+                if (resp.Length == 7 || resp.Length == 8)
+                {
+                    if (resp[3] == 0x10)
+                    {
+                        return (RETURN_CODE)((resp[5] << 8) + resp[6]);
+                    }
+                }
+                return RETURN_CODE.RETURN_CODE_RESP_BAD;
+            }
+            // The chain type is the byte after the status.
+            type = resp[5];
             return errCode;
         }
 
@@ -313,6 +336,7 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[3];
             byte[] cmd = new byte[0];
+            cmd = certCommand("798A82", Encoding.ASCII.GetBytes(name), IDTechSDK.Common.getByteArray(dataDER), IDTechSDK.Common.getByteArray(signature));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -334,12 +358,13 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[1];
             byte[] cmd = new byte[0];
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("5B8A82"));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, "");
             return errCode;
         }
 
@@ -351,19 +376,21 @@ namespace SpectrumPro_ws
             //Receipt Variables
             byte[] resp = new byte[256];
             byte[] cmd = new byte[4];
-            cmd = IDTechSDK.Common.getByteArray("0681");
+            // The request carries the time the device has to answer, framed (7E, length, command,
+            // LRC, 7E).
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("0681" + IDTechSDK.Common.getTimeout(60)));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 60, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 60, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -389,7 +416,7 @@ namespace SpectrumPro_ws
             }
             encCSR = new byte[encLength];
             signCSR = new byte[signLength];
-            Array.Copy(resp, 9, encCSR, 0, encCSR.Length);
+            Array.Copy(resp, 7, encCSR, 0, encCSR.Length);
             Array.Copy(resp, 9 + encCSR.Length, signCSR, 0, signCSR.Length);
             return errCode;
         }
@@ -429,7 +456,7 @@ namespace SpectrumPro_ws
             cmd[1] = (byte)0x8A;
             cmd[2] = (byte)0x82;
             cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
-            cmd[4] = (byte)(cmd.Length - 5 >> 8 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
             // Lengths are little-endian. A 300-byte CEK gives cmd[5]=0x2C and cmd[6]=0x01.
             cmd[5] = (byte)(encLength & 0xFF);
             cmd[6] = (byte)(encLength >> 8 & 0xFF);
@@ -449,9 +476,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -471,20 +498,20 @@ namespace SpectrumPro_ws
             //Receipt Variables
             byte[] resp = new byte[256];
             byte[] cmd = new byte[6];
-            cmd = IDTechSDK.Common.getByteArray("1A86000102");
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("1A86000102" + IDTechSDK.Common.getTimeout(60)));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 60, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 60, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -528,6 +555,8 @@ namespace SpectrumPro_ws
             cmd[0] = (byte)0x7A;
             cmd[1] = (byte)0x8A;
             cmd[2] = (byte)0x82;
+            cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
             // The certificate length is written at bytes 5–6, and the certificate itself starts at
             // byte 7.
             cmd[5] = (byte)(certLength & 0xFF);
@@ -544,9 +573,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -595,6 +624,7 @@ namespace SpectrumPro_ws
                 String _newPassword = _certServ.AuthenticateUser().ToString();
                 sign.userPassword = _newPassword;
                 sign.responseXML = _certServ.Signing(_strHex).ToString();
+                returncode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
             catch (Exception ex)
             {
@@ -636,9 +666,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -683,7 +713,7 @@ namespace SpectrumPro_ws
             cmd[1] = (byte)0x8E;
             cmd[2] = (byte)0x82;
             cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
-            cmd[4] = (byte)(cmd.Length - 8 >> 8 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
             cmd[5] = (byte)0x00; //Key Type
             cmd[6] = (byte)0x00; //Key ID
             cmd[7] = (byte)keyRemain; //keyRemain
@@ -719,9 +749,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -768,9 +798,9 @@ namespace SpectrumPro_ws
             // that come the signature length and signature, then the nonce length and nonce, each
             // length being 2 bytes little-endian.
             int index = 7;
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -815,11 +845,11 @@ namespace SpectrumPro_ws
             //Receipt Variables
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
-            cmd = IDTechSDK.Common.getByteArray("0682");
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("0682" + IDTechSDK.Common.getTimeout(20)));
             // The asymmetric flag picks a different command from the default one.
             if (isAsymmetric)
             {
-                cmd = IDTechSDK.Common.getByteArray("5A8E8200");
+                cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("5A8E8200" + IDTechSDK.Common.getTimeout(20)));
             }
 
             if (cmd.Length < 8)
@@ -827,14 +857,14 @@ namespace SpectrumPro_ws
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 20, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 20, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -848,6 +878,26 @@ namespace SpectrumPro_ws
         #endregion
 
         #region Customized private methods 
+
+        /*
+         * Builds a certificate command in the form of ws_sendCertificates: the three command bytes,
+         * the length at 3–4, then each field after its own 2-byte little-endian length.
+         */
+        private static byte[] certCommand(String code, params byte[][] fields)
+        {
+            MemoryStream cmd = new MemoryStream();
+            cmd.Write(IDTechSDK.Common.getByteArray(code + "0000"), 0, 5);
+            foreach (byte[] field in fields)
+            {
+                cmd.WriteByte((byte)(field.Length & 0xFF));
+                cmd.WriteByte((byte)(field.Length >> 8 & 0xFF));
+                cmd.Write(field, 0, field.Length);
+            }
+            byte[] result = cmd.ToArray();
+            result[3] = (byte)(result.Length - 4 & 0xFF);
+            result[4] = (byte)(result.Length - 4 >> 8 & 0xFF);
+            return result;
+        }
 
 
         /// <summary>
