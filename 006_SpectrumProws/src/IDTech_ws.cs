@@ -946,13 +946,13 @@ namespace SpectrumPro_ws
                 {
                     StreamReader reader = new StreamReader(response.GetResponseStream());
                     _responseBody = reader.ReadToEnd();
-                    // The body is checked for "access_token", but the value is read from an
-                    // element named accessToken after converting the JSON to XML with
-                    // JsonReaderWriterFactory.
+                    response.Close();
+                    // The body is checked for "access_token", and the value is read from that
+                    // element after converting the JSON to XML with JsonReaderWriterFactory.
                     if (_responseBody.Contains("access_token"))
                     {
                         // The value that is found is cached in rkiurl for every later call.
-                        rkiurl = XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(UTF8Encoding.UTF8.GetBytes(_responseBody), new XmlDictionaryReaderQuotas())).XPathSelectElement("accessToken").Value;
+                        rkiurl = XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(UTF8Encoding.UTF8.GetBytes(_responseBody), new XmlDictionaryReaderQuotas())).XPathSelectElement("access_token").Value;
                         return rkiurl;
                     }
                     else
@@ -961,8 +961,9 @@ namespace SpectrumPro_ws
                     }
                 }           
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Close();
                 return "";
             }
             return "";
@@ -1064,7 +1065,7 @@ namespace SpectrumPro_ws
             //The sent payload is in request URL format (not JSON format)
             StringBuilder _request = new StringBuilder();
             _request.Append("grant_type=password");
-            _request.AppendFormat("&username={0}&password={1}&scope={2}&REQUESTIPADDRESS={3}", clientSecret, clientID, scope, myIP());
+            _request.AppendFormat("&username={0}&password={1}&scope={2}&REQUESTIPADDRESS={3}", clientID, clientSecret, scope, myIP());
             _request.Append(";");
             String requestString = _request.ToString();
             byte[] data = new ASCIIEncoding().GetBytes(requestString);
@@ -1094,6 +1095,7 @@ namespace SpectrumPro_ws
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    response.Close();
                     char[] chars = new char[1];
                     chars[0] = (char)0x0A;
                     // The body is split on line feeds and read as alternating name and value
@@ -1104,7 +1106,7 @@ namespace SpectrumPro_ws
                     {
                         return null;
                     }
-                    for (int i = 0; i < parsed.Length - 2; i = i + 2)
+                    for (int i = 0; i < parsed.Length - 1; i = i + 2)
                     {
                         if (parsed[i].ToUpper().Equals("ACCESS_TOKEN"))
                         {
@@ -1116,6 +1118,7 @@ namespace SpectrumPro_ws
             }
             catch (Exception e)
             {
+                (e as WebException)?.Response?.Close();
                 _lastdatapowertokenerror = (e.InnerException ?? e).ToString();
                 return "";
             }
@@ -1206,12 +1209,15 @@ namespace SpectrumPro_ws
                     // The reply is parsed only for its side effect on the static x* fields. The
                     // method then returns the api token that was passed in, not a value taken from
                     // the reply.
-                    parseXML2(new StreamReader(response.GetResponseStream()).ReadToEnd());
+                    String _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    response.Close();
+                    parseXML2(_responseBody);
                     return token;
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Close();
                 return "";
             }
             return "";
@@ -1274,15 +1280,18 @@ namespace SpectrumPro_ws
         private static String rStreamError(String message)
         {
             // This builds the same FAILURE receipt shape used by the worker, with the message as
-            // failureMessageRKI. The message is appended without escaping, so markup inside it
-            // becomes part of the document.
+            // failureMessageRKI and TextResponse, and CmdStatus FAILURE so that a run that gets it
+            // as the server's reply stops there. The message is appended without escaping, so
+            // markup inside it becomes part of the document.
             StringBuilder xml = new StringBuilder();
             xml.AppendFormat("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>", new object[1]);
             xml.Append("<successfulRKI>");
             xml.Append("FAILURE");
             xml.Append("</successfulRKI><failureMessageRKI>");
             xml.Append(message);
-            xml.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+            xml.Append("</failureMessageRKI><CmdStatus>FAILURE</CmdStatus><TextResponse>");
+            xml.Append(message);
+            xml.Append("</TextResponse><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
             xml.Append("<PaymentInformation/></DeviceResponse>");
             return xml.ToString();
         }
@@ -1348,6 +1357,9 @@ namespace SpectrumPro_ws
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    // The response is closed once read, so its connection is free for the next
+                    // request.
+                    response.Close();
                     // Only a reply that contains a DeviceResponse element is passed through. Any
                     // other 200 body is wrapped into a FAILURE receipt.
                     if (_responseBody.Contains("<DeviceResponse>"))
@@ -1362,6 +1374,7 @@ namespace SpectrumPro_ws
             }
             catch (WebException webEx)
             {
+                webEx.Response?.Close();
                 return rStreamError(webEx.Message);
             }
             // Null is reached only on a non-200 status that did not raise WebException.
@@ -1544,13 +1557,13 @@ namespace SpectrumPro_ws
                 //TWS Request xml
                 StringBuilder theSB = new StringBuilder();
                 theSB.Append("<PaymentRequest><Parameters>");
-                if (IDTech_ws.kioskNumber.Length == 0)
+                if (IDTech_ws.kioskNumber.Length > 0)
                 {
                     theSB.Append("<KioskNumber>");
                     theSB.Append(IDTech_ws.kioskNumber);
                     theSB.Append("</KioskNumber>");
                 }
-                if (IDTech_ws.kioskLocation.Length == 0)
+                if (IDTech_ws.kioskLocation.Length > 0)
                 {
                     theSB.Append("<KioskLocation>");
                     theSB.Append(IDTech_ws.kioskLocation);
@@ -1836,7 +1849,7 @@ namespace SpectrumPro_ws
                     return;
                 }
                 // Convert.ToInt32 throws on a NumKeys value that is not numeric. That exception
-                // ends the worker without a receipt and without clearing rkiUpdate.
+                // ends the worker, and RunWorkerCompleted logs its FAILURE receipt.
                 returncode = ws_keyLoading(Convert.ToInt32(IDTech_ws.xNumKeys), true, IDTechSDK.Common.getByteArray(IDTech_ws.xSKT), IDTechSDK.Common.getByteArray(IDTech_ws.xEKS),
                                         IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), IDTechSDK.Common.getByteArray(IDTech_ws.xSign2));
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -1893,12 +1906,12 @@ namespace SpectrumPro_ws
                 _nonceD = null;
 
                 //Verify KEYS Encrypted and Signed
-                returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _sign3, ref _nonceD);
+                returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _nonceD, ref _sign3);
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
                     //try one more;
-                    returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _sign3, ref _nonceD);
+                    returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _nonceD, ref _sign3);
                 }
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS || _sign3 == null || _nonceD == null || _KVS == null)
                 {
@@ -2044,6 +2057,11 @@ namespace SpectrumPro_ws
             };
             pluginbgWorker.RunWorkerCompleted += delegate(object o, RunWorkerCompletedEventArgs args)
             {
+                // An exception that ended the worker is reported with its own FAILURE receipt.
+                if (args.Error == null) { return; }
+                IDTechSDK.IDTechComm _thecomm = IDTechSDK.IDTechComm.currentComm(ip);
+                if (_thecomm != null) { _thecomm.rkiUpdate = false; }
+                IDT_Device.logXML(IDTech_ws.cleanXML(rStreamError("JumpStart - Exception - " + System.Security.SecurityElement.Escape(args.Error.Message))));
             };
             // This call does not wait for the worker. The static receipt fields and settings are
             // shared, so a second call made while a worker is still running overwrites them for
