@@ -7,6 +7,7 @@ using SpectrumPro_ctls;
 using SpectrumPro_device;
 using SpectrumPro_emv;
 using SpectrumPro_lcd;
+using SpectrumPro_ws;
 
 namespace Example
 {
@@ -48,6 +49,13 @@ namespace Example
             string version = "";
             rc = IDTech_device.device_getFirmwareVersion(ref version);
             Console.WriteLine("Device firmware version: " + version + " (" + rc + ")");
+
+            // Part 006: a key request; the device answers with 3 keys, its nonce and signature.
+            StandInDevice.QueueReply("7C8E820000030400AABBCCDD0002001122");
+            int keys = 0;
+            byte[] sign1 = null, nonceD = null;
+            rc = IDTech_ws.ws_keyRequest(new byte[] { 1, 2, 3, 4 }, ref keys, ref sign1, ref nonceD);
+            Console.WriteLine("Key request: " + rc + ", keys: " + keys + ", device nonce: " + Common.getHexStringFromBytes(nonceD));
             return 0;
         }
     }

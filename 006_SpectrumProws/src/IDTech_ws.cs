@@ -101,12 +101,12 @@ namespace SpectrumPro_ws
             byte[] resp = new byte[0];
             byte[] cmd = new byte[0];
             RETURN_CODE errCode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            // For a 14-character yyyyMMddHHmmss stamp, Substring(8, 6) is the HHmmss part that is
-            // appended to the command.
+            // The whole yyyyMMddHHmmss stamp (7 bytes, its digits read as hex) is appended to the
+            // command.
             String dt = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             //Sends command to initialize the device (x31)
-            cmd = IDTechSDK.Common.getByteArray("128031" + dt.Substring(8, 6));
+            cmd = IDTechSDK.Common.getByteArray("128031" + dt);
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -117,11 +117,11 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            // The status byte sits at resp[4]. A 6–8 byte reply whose resp[3] is 0x10 carries a
+            // The status byte sits at resp[4]. A 7–8 byte reply whose resp[3] is 0x10 carries a
             // device error code in resp[5..6], read big-endian: 0x01 and 0x23 give 0x0123.
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -145,7 +145,7 @@ namespace SpectrumPro_ws
             System.DateTime dt = System.DateTime.Now;
             String theDT = dt.ToString("yyyyMMddHHmmss");
 
-            cmd = IDTechSDK.Common.getByteArray("0380008B8400");
+            cmd = IDTechSDK.Common.getByteArray("0380008B8400" + theDT);
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -155,9 +155,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -193,9 +193,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -223,6 +223,8 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
+            // The name goes as ASCII and the certificate (DER, as hex) as bytes.
+            cmd = certCommand("7B8A82", Encoding.ASCII.GetBytes(name), IDTechSDK.Common.getByteArray(dataDER));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -247,6 +249,7 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
+            cmd = certCommand("7D8A82", Encoding.ASCII.GetBytes(name));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -272,6 +275,7 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
+            cmd = certCommand("7F8A82", Encoding.ASCII.GetBytes(name));
 
             if (cmd.Length < 8)
             {
@@ -289,11 +293,30 @@ namespace SpectrumPro_ws
         {
             byte[] resp = new byte[1];
             byte[] cmd = new byte[0];
+            // A command with no data goes framed (7E, length, command, LRC, 7E).
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("5D8A82"));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, "");
+            if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return errCode;
+            }
+            if (resp.Length < 8 || resp[4] != 0x00)
+            {
+                if (resp.Length == 7 || resp.Length == 8)
+                {
+                    if (resp[3] == 0x10)
+                    {
+                        return (RETURN_CODE)((resp[5] << 8) + resp[6]);
+                    }
+                }
+                return RETURN_CODE.RETURN_CODE_RESP_BAD;
+            }
+            // The chain type is the byte after the status.
+            type = resp[5];
             return errCode;
         }
 
@@ -313,6 +336,7 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[3];
             byte[] cmd = new byte[0];
+            cmd = certCommand("798A82", Encoding.ASCII.GetBytes(name), IDTechSDK.Common.getByteArray(dataDER), IDTechSDK.Common.getByteArray(signature));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -334,12 +358,13 @@ namespace SpectrumPro_ws
 
             byte[] resp = new byte[1];
             byte[] cmd = new byte[0];
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("5B8A82"));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, "");
             return errCode;
         }
 
@@ -351,19 +376,20 @@ namespace SpectrumPro_ws
             //Receipt Variables
             byte[] resp = new byte[256];
             byte[] cmd = new byte[4];
-            cmd = IDTechSDK.Common.getByteArray("0681");
+            // The request is framed (7E, length, command, LRC, 7E).
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("0681"));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 60, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 60, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -389,7 +415,7 @@ namespace SpectrumPro_ws
             }
             encCSR = new byte[encLength];
             signCSR = new byte[signLength];
-            Array.Copy(resp, 9, encCSR, 0, encCSR.Length);
+            Array.Copy(resp, 7, encCSR, 0, encCSR.Length);
             Array.Copy(resp, 9 + encCSR.Length, signCSR, 0, signCSR.Length);
             return errCode;
         }
@@ -429,7 +455,7 @@ namespace SpectrumPro_ws
             cmd[1] = (byte)0x8A;
             cmd[2] = (byte)0x82;
             cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
-            cmd[4] = (byte)(cmd.Length - 5 >> 8 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
             // Lengths are little-endian. A 300-byte CEK gives cmd[5]=0x2C and cmd[6]=0x01.
             cmd[5] = (byte)(encLength & 0xFF);
             cmd[6] = (byte)(encLength >> 8 & 0xFF);
@@ -449,9 +475,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -471,20 +497,20 @@ namespace SpectrumPro_ws
             //Receipt Variables
             byte[] resp = new byte[256];
             byte[] cmd = new byte[6];
-            cmd = IDTechSDK.Common.getByteArray("1A86000102");
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("1A86000102"));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 60, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 60, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -528,6 +554,8 @@ namespace SpectrumPro_ws
             cmd[0] = (byte)0x7A;
             cmd[1] = (byte)0x8A;
             cmd[2] = (byte)0x82;
+            cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
             // The certificate length is written at bytes 5–6, and the certificate itself starts at
             // byte 7.
             cmd[5] = (byte)(certLength & 0xFF);
@@ -544,9 +572,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -595,6 +623,7 @@ namespace SpectrumPro_ws
                 String _newPassword = _certServ.AuthenticateUser().ToString();
                 sign.userPassword = _newPassword;
                 sign.responseXML = _certServ.Signing(_strHex).ToString();
+                returncode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
             catch (Exception ex)
             {
@@ -636,9 +665,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -683,7 +712,7 @@ namespace SpectrumPro_ws
             cmd[1] = (byte)0x8E;
             cmd[2] = (byte)0x82;
             cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
-            cmd[4] = (byte)(cmd.Length - 8 >> 8 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
             cmd[5] = (byte)0x00; //Key Type
             cmd[6] = (byte)0x00; //Key ID
             cmd[7] = (byte)keyRemain; //keyRemain
@@ -719,9 +748,9 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -768,9 +797,9 @@ namespace SpectrumPro_ws
             // that come the signature length and signature, then the nonce length and nonce, each
             // length being 2 bytes little-endian.
             int index = 7;
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -815,11 +844,11 @@ namespace SpectrumPro_ws
             //Receipt Variables
             byte[] resp = new byte[2];
             byte[] cmd = new byte[0];
-            cmd = IDTechSDK.Common.getByteArray("0682");
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("0682"));
             // The asymmetric flag picks a different command from the default one.
             if (isAsymmetric)
             {
-                cmd = IDTechSDK.Common.getByteArray("5A8E8200");
+                cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("5A8E8200"));
             }
 
             if (cmd.Length < 8)
@@ -827,14 +856,14 @@ namespace SpectrumPro_ws
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 20, "");
+            RETURN_CODE errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 20, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
-                if (resp.Length == 6 || resp.Length == 7 || resp.Length == 8)
+                if (resp.Length == 7 || resp.Length == 8)
                 {
                     if (resp[3] == 0x10)
                     {
@@ -848,6 +877,26 @@ namespace SpectrumPro_ws
         #endregion
 
         #region Customized private methods 
+
+        /*
+         * Builds a certificate command in the form of ws_sendCertificates: the three command bytes,
+         * the length at 3–4, then each field after its own 2-byte little-endian length.
+         */
+        private static byte[] certCommand(String code, params byte[][] fields)
+        {
+            MemoryStream cmd = new MemoryStream();
+            cmd.Write(IDTechSDK.Common.getByteArray(code + "0000"), 0, 5);
+            foreach (byte[] field in fields)
+            {
+                cmd.WriteByte((byte)(field.Length & 0xFF));
+                cmd.WriteByte((byte)(field.Length >> 8 & 0xFF));
+                cmd.Write(field, 0, field.Length);
+            }
+            byte[] result = cmd.ToArray();
+            result[3] = (byte)(result.Length - 4 & 0xFF);
+            result[4] = (byte)(result.Length - 4 >> 8 & 0xFF);
+            return result;
+        }
 
 
         /// <summary>
@@ -896,13 +945,13 @@ namespace SpectrumPro_ws
                 {
                     StreamReader reader = new StreamReader(response.GetResponseStream());
                     _responseBody = reader.ReadToEnd();
-                    // The body is checked for "access_token", but the value is read from an
-                    // element named accessToken after converting the JSON to XML with
-                    // JsonReaderWriterFactory.
+                    response.Close();
+                    // The body is checked for "access_token", and the value is read from that
+                    // element after converting the JSON to XML with JsonReaderWriterFactory.
                     if (_responseBody.Contains("access_token"))
                     {
                         // The value that is found is cached in rkiurl for every later call.
-                        rkiurl = XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(UTF8Encoding.UTF8.GetBytes(_responseBody), new XmlDictionaryReaderQuotas())).XPathSelectElement("accessToken").Value;
+                        rkiurl = XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(UTF8Encoding.UTF8.GetBytes(_responseBody), new XmlDictionaryReaderQuotas())).XPathSelectElement("access_token").Value;
                         return rkiurl;
                     }
                     else
@@ -911,8 +960,9 @@ namespace SpectrumPro_ws
                     }
                 }           
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Close();
                 return "";
             }
             return "";
@@ -1014,7 +1064,7 @@ namespace SpectrumPro_ws
             //The sent payload is in request URL format (not JSON format)
             StringBuilder _request = new StringBuilder();
             _request.Append("grant_type=password");
-            _request.AppendFormat("&username={0}&password={1}&scope={2}&REQUESTIPADDRESS={3}", clientSecret, clientID, scope, myIP());
+            _request.AppendFormat("&username={0}&password={1}&scope={2}&REQUESTIPADDRESS={3}", clientID, clientSecret, scope, myIP());
             _request.Append(";");
             String requestString = _request.ToString();
             byte[] data = new ASCIIEncoding().GetBytes(requestString);
@@ -1044,6 +1094,7 @@ namespace SpectrumPro_ws
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    response.Close();
                     char[] chars = new char[1];
                     chars[0] = (char)0x0A;
                     // The body is split on line feeds and read as alternating name and value
@@ -1054,7 +1105,7 @@ namespace SpectrumPro_ws
                     {
                         return null;
                     }
-                    for (int i = 0; i < parsed.Length - 2; i = i + 2)
+                    for (int i = 0; i < parsed.Length - 1; i = i + 2)
                     {
                         if (parsed[i].ToUpper().Equals("ACCESS_TOKEN"))
                         {
@@ -1066,6 +1117,7 @@ namespace SpectrumPro_ws
             }
             catch (Exception e)
             {
+                (e as WebException)?.Response?.Close();
                 _lastdatapowertokenerror = (e.InnerException ?? e).ToString();
                 return "";
             }
@@ -1156,12 +1208,15 @@ namespace SpectrumPro_ws
                     // The reply is parsed only for its side effect on the static x* fields. The
                     // method then returns the api token that was passed in, not a value taken from
                     // the reply.
-                    parseXML2(new StreamReader(response.GetResponseStream()).ReadToEnd());
+                    String _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    response.Close();
+                    parseXML2(_responseBody);
                     return token;
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Close();
                 return "";
             }
             return "";
@@ -1224,15 +1279,18 @@ namespace SpectrumPro_ws
         private static String rStreamError(String message)
         {
             // This builds the same FAILURE receipt shape used by the worker, with the message as
-            // failureMessageRKI. The message is appended without escaping, so markup inside it
-            // becomes part of the document.
+            // failureMessageRKI and TextResponse, and CmdStatus FAILURE so that a run that gets it
+            // as the server's reply stops there. The message is appended without escaping, so
+            // markup inside it becomes part of the document.
             StringBuilder xml = new StringBuilder();
             xml.AppendFormat("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>", new object[1]);
             xml.Append("<successfulRKI>");
             xml.Append("FAILURE");
             xml.Append("</successfulRKI><failureMessageRKI>");
             xml.Append(message);
-            xml.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+            xml.Append("</failureMessageRKI><CmdStatus>FAILURE</CmdStatus><TextResponse>");
+            xml.Append(message);
+            xml.Append("</TextResponse><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
             xml.Append("<PaymentInformation/></DeviceResponse>");
             return xml.ToString();
         }
@@ -1298,6 +1356,9 @@ namespace SpectrumPro_ws
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    // The response is closed once read, so its connection is free for the next
+                    // request.
+                    response.Close();
                     // Only a reply that contains a DeviceResponse element is passed through. Any
                     // other 200 body is wrapped into a FAILURE receipt.
                     if (_responseBody.Contains("<DeviceResponse>"))
@@ -1312,6 +1373,7 @@ namespace SpectrumPro_ws
             }
             catch (WebException webEx)
             {
+                webEx.Response?.Close();
                 return rStreamError(webEx.Message);
             }
             // Null is reached only on a non-200 status that did not raise WebException.
@@ -1494,13 +1556,13 @@ namespace SpectrumPro_ws
                 //TWS Request xml
                 StringBuilder theSB = new StringBuilder();
                 theSB.Append("<PaymentRequest><Parameters>");
-                if (IDTech_ws.kioskNumber.Length == 0)
+                if (IDTech_ws.kioskNumber.Length > 0)
                 {
                     theSB.Append("<KioskNumber>");
                     theSB.Append(IDTech_ws.kioskNumber);
                     theSB.Append("</KioskNumber>");
                 }
-                if (IDTech_ws.kioskLocation.Length == 0)
+                if (IDTech_ws.kioskLocation.Length > 0)
                 {
                     theSB.Append("<KioskLocation>");
                     theSB.Append(IDTech_ws.kioskLocation);
@@ -1786,7 +1848,7 @@ namespace SpectrumPro_ws
                     return;
                 }
                 // Convert.ToInt32 throws on a NumKeys value that is not numeric. That exception
-                // ends the worker without a receipt and without clearing rkiUpdate.
+                // ends the worker, and RunWorkerCompleted logs its FAILURE receipt.
                 returncode = ws_keyLoading(Convert.ToInt32(IDTech_ws.xNumKeys), true, IDTechSDK.Common.getByteArray(IDTech_ws.xSKT), IDTechSDK.Common.getByteArray(IDTech_ws.xEKS),
                                         IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), IDTechSDK.Common.getByteArray(IDTech_ws.xSign2));
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -1843,12 +1905,12 @@ namespace SpectrumPro_ws
                 _nonceD = null;
 
                 //Verify KEYS Encrypted and Signed
-                returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _sign3, ref _nonceD);
+                returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _nonceD, ref _sign3);
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
                     //try one more;
-                    returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _sign3, ref _nonceD);
+                    returncode = ws_verifyKeys(IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), ref _KVS, ref _nonceD, ref _sign3);
                 }
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS || _sign3 == null || _nonceD == null || _KVS == null)
                 {
@@ -1994,6 +2056,11 @@ namespace SpectrumPro_ws
             };
             pluginbgWorker.RunWorkerCompleted += delegate(object o, RunWorkerCompletedEventArgs args)
             {
+                // An exception that ended the worker is reported with its own FAILURE receipt.
+                if (args.Error == null) { return; }
+                IDTechSDK.IDTechComm _thecomm = IDTechSDK.IDTechComm.currentComm(ip);
+                if (_thecomm != null) { _thecomm.rkiUpdate = false; }
+                IDT_Device.logXML(IDTech_ws.cleanXML(rStreamError("JumpStart - Exception - " + System.Security.SecurityElement.Escape(args.Error.Message))));
             };
             // This call does not wait for the worker. The static receipt fields and settings are
             // shared, so a second call made while a worker is still running overwrites them for
