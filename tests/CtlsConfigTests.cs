@@ -153,7 +153,7 @@ namespace Tests
         {
             StandInDevice.QueueReply(Reply());
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_startTransaction(12.34, 1.5, 2, 9, 30, Bytes("9F1A020840"), true));
-            Assert.StartsWith(Frame("D501" + "1E000000" + "9F1A020840" + "DF3106000000001234" + "DF0B06000000000150" + "9C0109" + "DF230101"), StandInDevice.Last.Hex);
+            Assert.StartsWith(Frame("D501" + "1E000000" + "9F1A020840" + "DF3106000000001234" + "DF0B06000000000150" + "9C0109" + "DF23020000"), StandInDevice.Last.Hex);
             Assert.True(IDTechComm.currentComm().emvEvent);
         }
 
@@ -183,7 +183,7 @@ namespace Tests
             Assert.StartsWith(Frame("D501" + "E7030000" + "DF3106000000000100" + "DF0B06000000000000" + "9C0100" + "DF230100"), StandInDevice.Last.Hex);
 
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_activateTransactionKIII(30, null, true));
-            Assert.StartsWith(Frame("D502" + "E7030000" + "DF230101"), StandInDevice.Last.Hex);
+            Assert.StartsWith(Frame("D502" + "E7030000" + "DF23020000"), StandInDevice.Last.Hex);
         }
 
         // ---- after online authorisation, L2 application ----

@@ -630,7 +630,7 @@ namespace SpectrumPro_ctls
         }
 
         /// <summary>
-        /// Lists the AIDs as byte arrays built from "DFEE2C" + DFDF23 value + "9F06" + AID.
+        /// Lists the AIDs as byte arrays built from "DFEE2C" + DFDF23 value + "9F06" + AID length + AID.
         /// </summary>
         public static RETURN_CODE ctls_retrieveAIDList(ref byte[][] response)
         {
@@ -1773,8 +1773,9 @@ namespace SpectrumPro_ctls
             return value;
         }
 
-        // A transaction command: its code, the timeout (2 bytes), then the caller's tags followed by
-        // each tag/value pair given and DF23 (01 when forced online) that the caller's tags lack.
+        // A transaction command: its code, the timeout (4 bytes, low byte first), then the caller's
+        // tags, then each given tag/value pair and DF23 (0000 when forced online, else 00, as the
+        // EMV part builds it) that the caller's tags lack.
         private static byte[] transactionCommand(string code, int timeout, byte[] tags, bool forceOnline, params string[] tagValues)
         {
             Dictionary<string, string> dict = Common.processTLVUnencrypted(tags ?? new byte[0]);
@@ -1784,7 +1785,7 @@ namespace SpectrumPro_ctls
                     dict.Add(tagValues[i], tagValues[i + 1]);
             }
             if (!dict.ContainsKey("DF23"))
-                dict.Add("DF23", forceOnline ? "01" : "00");
+                dict.Add("DF23", forceOnline ? "0000" : "00");
             return Common.makeCommand(Common.getByteArray(code + Common.getTimeout(timeout) + Common.getHexStringFromBytes(Common.encodeTags(dict))));
         }
 
