@@ -70,6 +70,8 @@ namespace Tests
             // Signing forms: length is the item count plus 3, then AD (and the signature).
             Assert.True(helper.createCMDStringForSigning_2017_12_22(one, "0x21", "0x35", ref packet));
             Assert.Equal("217635070000020102AD", packet);
+            Assert.False(helper.createCMDStringForSigning_2017_12_22(null, "0x21", "0x35", ref packet));
+            Assert.Equal("217635AD", packet);
             Assert.True(helper.createCMDStringWithSignData_2017_12_22(one, "0x21", "0x35", ref packet, "5152"));
             Assert.Equal("217635070000020102AD5152", packet);
             Assert.False(helper.createCMDStringWithSignData_2017_12_22(null, "0x21", "0x35", ref packet, "5152"));

@@ -12,17 +12,13 @@ namespace RKIUtility
         /// <summary>One item as two hex digits: "0x21" gives "21", "0x5" gives "05".</summary>
         public string Formatx2(string item)
         {
-            string s = (item ?? "").Trim();
-            if (s.StartsWith("0x") || s.StartsWith("0X"))
-            {
-                s = s.Substring(2);
-            }
+            string s = item.StartsWith("0x") ? item.Substring(2) : item;
             return s.PadLeft(2, '0').ToUpper();
         }
 
         /// <summary>
         /// Splits a hex string into two-digit items: "0102AB" gives {"01","02","AB"}, "0x21" gives
-        /// {"21"}. An empty string gives an empty array; null gives false.
+        /// {"21"}. An empty string gives an empty array; null gives an empty array and false.
         /// </summary>
         public bool StringToArray(string hex, ref string[] items)
         {
@@ -31,11 +27,7 @@ namespace RKIUtility
                 items = new string[0];
                 return false;
             }
-            string s = hex.Replace("0x", "").Replace("0X", "").Replace(",", "").Replace(" ", "");
-            if (s.Length % 2 != 0)
-            {
-                s = "0" + s;
-            }
+            string s = hex.Replace("0x", "");
             List<string> list = new List<string>();
             for (int i = 0; i < s.Length; i += 2)
             {
@@ -59,7 +51,7 @@ namespace RKIUtility
         /// </summary>
         public string CleanStringArray(string csv)
         {
-            return string.Join(",", (csv ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Select(Formatx2));
+            return string.Join(",", csv.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Select(Formatx2));
         }
     }
 }
