@@ -19,7 +19,7 @@ namespace Tests
             Assert.Equal("05090021762704000002010275C776", packet);
             // No data: header with zero length.
             Assert.True(helper.cmdGetCertificates(ref packet));
-            Assert.Equal("2176320000", packet);
+            Assert.Equal("2176320000" + "65C9", packet);
             Assert.True(helper.getCMDGetKeyVerificationWithFunctionID("0102", "0x22", ref packet));
             Assert.Equal("227644040000020102", packet);
             Assert.True(helper.getCMD_UMFG_FWVersion1(ref packet));
@@ -62,29 +62,29 @@ namespace Tests
         {
             string[] one = { "0102" };
             Assert.True(helper.createCMDString_2017_12_22(one, "0x21", "0x35", ref packet));
-            Assert.Equal("21763500020102", packet);
+            Assert.Equal("21763500020102" + "63D1", packet);
             Assert.True(helper.createCMDString_2017_12_22(new[] { "01", "0203" }, "0x21", "0x27", ref packet));
             Assert.Equal("050C00217627070000010100020203" + "74CE76", packet);
             Assert.False(helper.createCMDString_2017_12_22(new string[0], "0x21", "0x32", ref packet));
-            Assert.Equal("2176320000", packet);
-            // Signing forms: length is the item count plus 3, then AD (and the signature).
+            Assert.Equal("2176320000" + "65C9", packet);
+            // Signing forms: length is the item count plus 3, then AD; with a signature, framed.
             Assert.True(helper.createCMDStringForSigning_2017_12_22(one, "0x21", "0x35", ref packet));
             Assert.Equal("217635070000020102AD", packet);
             Assert.False(helper.createCMDStringForSigning_2017_12_22(null, "0x21", "0x35", ref packet));
             Assert.Equal("217635AD", packet);
             Assert.True(helper.createCMDStringWithSignData_2017_12_22(one, "0x21", "0x35", ref packet, "5152"));
-            Assert.Equal("217635070000020102AD5152", packet);
+            Assert.Equal("050C00" + "217635070000020102AD5152" + "CA2876", packet);
             Assert.False(helper.createCMDStringWithSignData_2017_12_22(null, "0x21", "0x35", ref packet, "5152"));
-            Assert.Equal("217635AD5152", packet);
+            Assert.Equal("050600" + "217635AD5152" + "CC1C76", packet);
         }
 
         [Fact]
         public void LegacyAndDataForms()
         {
             Assert.True(helper.createLegacyCommand("0x02,0x10,0x51", ref packet));
-            Assert.Equal("0300021051", packet);
+            Assert.Equal("0300021051" + "4066", packet);
             Assert.True(helper.createLegacyCommand("021051", ref packet));
-            Assert.Equal("0300021051", packet);
+            Assert.Equal("0300021051" + "4066", packet);
             Assert.False(helper.createLegacyCommand("", ref packet));
             string[] items = null;
             Assert.True(helper.getDataCommand(new[] { "0x01", "0x02" }, ref items));

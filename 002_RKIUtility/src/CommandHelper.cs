@@ -318,6 +318,8 @@ namespace RKIUtility
             int resCS = calculateCS(longPackt.ToArray());
 
             List<string> _commandPacket = longPackt.ToList<string>();
+            _commandPacket.Add(string.Format("{0:X2}", resLRC));      // end of packet LRC
+            _commandPacket.Add(string.Format("{0:X2}", resCS));      // end of packet CS
 
             StringBuilder strBuilder = new StringBuilder();
             foreach (string str in _commandPacket)
@@ -325,7 +327,8 @@ namespace RKIUtility
                 strBuilder.Append(str);
             }
 
-            // The output is all items concatenated and uppercased.
+            // The output is all items, then the LRC and CS of the length and data, concatenated and
+            // uppercased.
             _commandString = strBuilder.ToString().ToUpper();
 
             return true;
@@ -1081,7 +1084,8 @@ namespace RKIUtility
         }
 
         /// <summary>
-        /// Builds the signing layout, then adds the signature items after "AD".
+        /// Builds the signing layout, then adds the signature items after "AD", and frames it as
+        /// packageCommandNonce does: marker, outer length, the items, LRC, CS, 0x76.
         /// </summary>
         private string packageCommandDataWithSignature(string command_DATA, string _functionID, string _taskID, string _signData)
         {
@@ -1142,11 +1146,14 @@ namespace RKIUtility
             int resLRC = calculateLRC(allPackets);
             int resCS = calculateCS(allPackets);
 
-            string cmdString = "\x05" + "," + _int_cmdstring + "," + _cmdstring + "," + _commandString;
+            string cmdString = "05" + "," + _int_cmdstring + "," + _cmdstring + "," + _commandString;
 
             string[] allPackets_version = cmdString.Split(',');
 
-            List<string> _commandPacket = allPackets.ToList<string>();
+            List<string> _commandPacket = allPackets_version.ToList<string>();
+            _commandPacket.Add(string.Format("{0:X2}", resLRC));      // end of packet LRC
+            _commandPacket.Add(string.Format("{0:X2}", resCS));      // end of packet CS
+            _commandPacket.Add(string.Format("{0:X2}", HOST_TO_CHIPCARDREADER));
 
             StringBuilder strBuilder = new StringBuilder();
             foreach (string str in _commandPacket)
@@ -1226,8 +1233,8 @@ namespace RKIUtility
             return strBuilder.ToString().ToUpper();
         }
         /// <summary>
-        /// Layout: PCB, 0x76, function, data. This form has no length items and nothing after the
-        /// data.
+        /// Layout: PCB, 0x76, function, data, then the LRC and CS of those items. This form has no
+        /// length items.
         /// </summary>
         private string packageCommandOneParam(string command_DATA, string _functionID, string _taskID)
         {
@@ -1268,6 +1275,8 @@ namespace RKIUtility
             int resCS = calculateCS(allPackets);
 
             List<string> _commandPacket = allPackets.ToList<string>();
+            _commandPacket.Add(string.Format("{0:X2}", resLRC));      // end of packet LRC
+            _commandPacket.Add(string.Format("{0:X2}", resCS));      // end of packet CS
 
             StringBuilder strBuilder = new StringBuilder();
             foreach (string str in _commandPacket)
@@ -1330,8 +1339,8 @@ namespace RKIUtility
         }
 
         /// <summary>
-        /// Same header layout as packageCommandWithFunctionID. The output is the inner items only,
-        /// uppercased.
+        /// Same header layout as packageCommandWithFunctionID. The output is the inner items, then
+        /// their LRC and CS, uppercased.
         /// </summary>
         private string packageCommandNO_Param(string command_DATA, string _functionID, string _taskID)
         {
@@ -1373,6 +1382,8 @@ namespace RKIUtility
             int resCS = calculateCS(allPackets);
 
             List<string> _commandPacket = allPackets.ToList<string>();
+            _commandPacket.Add(string.Format("{0:X2}", resLRC));      // end of packet LRC
+            _commandPacket.Add(string.Format("{0:X2}", resCS));      // end of packet CS
 
             StringBuilder strBuilder = new StringBuilder();
             foreach (string str in _commandPacket)
