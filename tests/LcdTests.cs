@@ -175,6 +175,11 @@ namespace Tests
             Assert.Equal(OK, IDTech_lcd.lcd_cloneScreen("Main", "Copy", ref cloneID, ""));
             Assert.Equal(OK, IDTech_lcd.lcd_addItem("Main", "Go", 0, 0, 0, 0, 0, 0, 0, null, "Go", ref item));
             Assert.Equal(new ushort[] { 7, 8, 5, 9, 0 }, new[] { id, cloneID, item.screenID, item.objectID, item.topLeftX });
+            // Longer-form replies that end before their status byte, and a short-form reply with none.
+            StandInDevice.QueueReply("000100000000000000000000", "0000646700000000", "");
+            Assert.Equal(OK, IDTech_lcd.lcd_destroyScreen("Main", ""));
+            Assert.Equal(OK, IDTech_lcd.lcd_getInputEvent(30));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS, IDTech_lcd.lcd_clearAllLines());
         }
 
         [Fact]
@@ -187,6 +192,8 @@ namespace Tests
             Assert.Equal(OK, IDTech_lcd.lcd_getButtonEvent(ref screenID, ref objectID, ref screen, ref obj, ref longPress, ""));
             Assert.Equal("D206", Last);
             Assert.Equal("2 7 Main OK True", screenID + " " + objectID + " " + screen + " " + obj + " " + longPress);
+            StandInDevice.QueueReply("0A0B00000500");
+            Assert.Equal(Common.getIDGError(0x0A, 0x0B), IDTech_lcd.lcd_getButtonEvent(ref screenID, ref objectID, ref screen, ref obj, ref longPress, ""));
 
             lcdItem item = null;
             List<string> pressed = new List<string>();
@@ -203,9 +210,10 @@ namespace Tests
         {
             List<string> got = new List<string>();
             IDT_Device.setCallback((t, state, data, card, ip) => got.Add(state + " " + Common.getHexStringFromBytes(data)));
-            StandInDevice.QueueReply("D6020000000000003333", Done);
+            StandInDevice.QueueReply("D6020000000000003333", "0000F00A000005", Done);
             Assert.Equal(OK, IDTech_lcd.lcd_getInputEvent(10));
             Assert.Equal(F("D6021E"), Last); // the wait is at least 30 s
+            Assert.Equal(Common.getIDGError(0xF0, 0x0A), IDTech_lcd.lcd_getInputEvent(60));
             StandInDevice.QueueUnasked("5349474E");
             Assert.Equal(OK, IDTech_lcd.lcd_captureSignature(20, 1));
             Assert.Equal(F("D6031400000001"), Last);
@@ -264,9 +272,11 @@ namespace Tests
         public void BacklightIsSetEnabledAndRead()
         {
             bool on = false;
-            StandInDevice.QueueReply(Done, "00", "0001");
+            StandInDevice.QueueReply(Done, Done, "00", "0001");
             Assert.Equal(OK, IDTech_lcd.lcd_setBacklight(80, ""));
             Assert.Equal("D50150", Last);
+            Assert.Equal(OK, IDTech_lcd.lcd_setBacklight(0, ""));
+            Assert.Equal("D50101", Last); // 1 is the lowest setting
             Assert.Equal(OK, IDTech_lcd.lcd_enableBacklight(false));
             Assert.Equal(F("D50200"), Last);
             Assert.Equal(OK, IDTech_lcd.lcd_getBacklightStatus(ref on));

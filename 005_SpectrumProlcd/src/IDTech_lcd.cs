@@ -66,7 +66,7 @@ namespace SpectrumPro_lcd
 
         /// <summary>
         /// The reply status sits at offset 8, or at offset 12 when the reply carries the longer
-        /// error-code form. A reply of 8 bytes or fewer is treated as success.
+        /// error-code form. A reply that ends before its status byte is treated as success.
         /// </summary>
         public static RETURN_CODE lcd_customDisplayMode(bool enable)
         {
@@ -89,7 +89,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -190,7 +190,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 6)
+            if (response != null && response.Length > 6 + extraEC)
             {
                 if (response[6 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                 {
@@ -304,7 +304,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -395,7 +395,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -456,7 +456,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -511,7 +511,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -581,7 +581,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -957,7 +957,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1052,7 +1052,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1118,7 +1118,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1191,7 +1191,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1251,7 +1251,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1426,7 +1426,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1480,7 +1480,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1534,7 +1534,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1590,7 +1590,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1683,7 +1683,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1769,7 +1769,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1832,7 +1832,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1914,7 +1914,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1986,7 +1986,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2036,7 +2036,6 @@ namespace SpectrumPro_lcd
         private RETURN_CODE lcd_setBacklight(byte backlightVal, string ip, IDTechComm comm)
         {
             byte[] response = new byte[10];
-            byte[] payload = Common.getByteArray("D501" + backlightVal.ToString("X2"));
 
             // The brightness must be 0–100. Zero is raised to 1, so this call cannot turn the
             // light fully off; the code's own comment treats 1 as the lowest setting.
@@ -2045,6 +2044,7 @@ namespace SpectrumPro_lcd
 
             if (backlightVal < 1) //Just in case it is careless to engage the back light, since this setting will consume energy...
                 backlightVal = 1;   //1 is the lowest intensity you can set...
+            byte[] payload = Common.getByteArray("D501" + backlightVal.ToString("X2"));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2060,7 +2060,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2149,7 +2149,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2255,7 +2255,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2291,7 +2291,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2335,7 +2335,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2388,7 +2388,7 @@ namespace SpectrumPro_lcd
                 rt = IDTechComm.sendCommand(null, ref response, true);
             }
             // Even on success, a non-zero first reply byte causes one more empty send.
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response[0] != 0 && clearFlag) 
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 0 && response[0] != 0 && clearFlag) 
             {
                 rt = IDTechComm.sendCommand(null, ref response, true);
             }
@@ -2425,7 +2425,7 @@ namespace SpectrumPro_lcd
             // In this shorter reply form the status is byte 0. When an 8- or 10-byte reply has
             // 0x64 0x67 at 2–3, the big-endian bytes 4–5 are returned directly as the RETURN_CODE.
             // For example, 0x01 0x02 gives 258. Any other failure becomes DO_NOT_SUCCESS.
-            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2467,7 +2467,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2504,7 +2504,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2547,7 +2547,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2583,7 +2583,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2622,7 +2622,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2690,7 +2690,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2811,7 +2811,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2943,7 +2943,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8)
+            if (response != null && response.Length > 8 + extraEC)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
