@@ -76,12 +76,8 @@ namespace IDTechSDK
     /// <summary>The device's status byte; 0x00 means the command succeeded.</summary>
     public enum CMN_STATUSCODE { CMN_SUCCESS = 0x00 }
 
-    /// <summary>
-    /// The object types that make a screen object a button. They lie in the display part's button-type
-    /// range (0-4) and clear of its other object types (1 image, 3 text, 4 LED, 5 Ethernet), which
-    /// leaves 0 and 2: start and end buttons share 2.
-    /// </summary>
-    public enum LCD_OBJ_STATUS { LCD_BUTTON = 0, LCD_BUTTON_START = 2, LCD_BUTTON_END = 2 }
+    /// <summary>The button types that take a callback, in the display part's order Regular/Start/End/Next/Previous.</summary>
+    public enum LCD_OBJ_STATUS { LCD_BUTTON = 0, LCD_BUTTON_START = 1, LCD_BUTTON_END = 2 }
 
     public enum EMV_LCD_DISPLAY_MODE { LCD_MODE_NONE = 0, LCD_MODE_HYBRID_MSR = 0x10 }
 
