@@ -120,14 +120,20 @@ namespace Tests
         }
 
         [Fact]
-        public void FirmwareOfOtherTypesGoesByBlocks()
+        public void FirmwareOfOtherTypesAndFromBytesGoesByBlocks()
         {
             byte[] firmware = Firmware(300);
+            string[] frames = { WithLrc("0101E2" + Common.getHexStringFromBytes(firmware.Take(25).ToArray())), WithLrc("0101E40100FA" + Common.getHexStringFromBytes(firmware.Skip(50).ToArray())), WithLrc("0101E5") };
             StandInDevice.QueueReply(Ok, Ok, Ok);
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_updateFirmwareType(WriteFile(firmware), FIRMWARE_TYPE.FWUT_DEVICE_FW, Callback, ""));
             Assert.Equal(4, WaitFor(c => c.Count == 4).Count(x => x.rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS));
-            Assert.Equal(new[] { WithLrc("0101E2" + Common.getHexStringFromBytes(firmware.Take(25).ToArray())), WithLrc("0101E40100FA" + Common.getHexStringFromBytes(firmware.Skip(50).ToArray())), WithLrc("0101E5") },
-                StandInDevice.Sent.Select(f => f.Hex));
+            Assert.Equal(frames, StandInDevice.Sent.Select(f => f.Hex));
+
+            Assert.Equal(RETURN_CODE.RETURN_CODE_INCOMPLETE_CERTIFICATE_ERROR, IDTech_device.device_updateDeviceFirmware(new byte[6], ""));
+            StandInDevice.QueueReply(Ok, Ok, Ok);
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_updateDeviceFirmware(firmware, ""));
+            Assert.Equal(8, WaitFor(c => c.Count == 8).Count(x => x.rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS));
+            Assert.Equal(frames.Concat(frames), StandInDevice.Sent.Select(f => f.Hex));
         }
 
         [Fact]

@@ -277,7 +277,7 @@ namespace SpectrumPro_device
             int port = 69;
 
             // Bracket form handles IPv6 with a port, e.g. "[fe80::1]:70" splits to "fe80::1" and
-            // ":70"; ":70" fails int parsing, so the port stays 69.
+            // ":70", whose colon is dropped before the port is read.
             string[] data = server.Split(new[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
             if (data.Length != 0)
             {
@@ -285,7 +285,7 @@ namespace SpectrumPro_device
                 {
                     if (data.Length > 1)
                     {
-                        port = convert_port(data[1], 69);
+                        port = convert_port(data[1].TrimStart(':'), 69);
                     }
 
                     endpoint = new IPEndPoint(address, port);
@@ -726,7 +726,7 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
             }
 
-            // 6201, min, max, timeout (2 bytes) and the 12 digits as ASCII.
+            // 6201, min, max, timeout (4 bytes, low byte first) and the 12 digits as ASCII.
             sendPacket = Common.makeCommand(Common.getByteArray("6201" + min.ToString("X2") + max.ToString("X2") + Common.getTimeout(timeout) + Common.stringToHexString(last12)));
             if (sendPacket.Length < 5)
             {
