@@ -125,7 +125,7 @@ namespace Tests
         public void ServerDownGivesAFailureReceipt()
         {
             QueueDevice(false);
-            string receipt = Run(Record("http://127.0.0.1:" + FreePort() + "/rki"));
+            string receipt = Run(Record(new UriBuilder(Server.KeyInjectionUrl) { Port = FreePort() }.ToString()));
             Assert.Contains("<successfulRKI>FAILURE</successfulRKI>", receipt);
             // The run stops at the unanswered request, with the transport's error as its reason.
             Assert.Contains("Command Receipt", receipt);

@@ -29,7 +29,7 @@ namespace Tests
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_initializeDevice());
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_ValidateCertificateTree());
             string today = DateTime.Now.ToString("yyyyMMdd");
-            Assert.Matches("^128031" + today + @"\d{6}[0-9A-F]{2}$", Sent(0));
+            Assert.Matches(@"^7E0006128031\d{6}[0-9A-F]{2}7E0*$", Sent(0));
             Assert.Matches("^0380008B8400" + today + @"\d{6}[0-9A-F]{2}$", Sent(1));
         }
 

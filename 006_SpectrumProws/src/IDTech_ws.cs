@@ -101,18 +101,18 @@ namespace SpectrumPro_ws
             byte[] resp = new byte[0];
             byte[] cmd = new byte[0];
             RETURN_CODE errCode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            // The whole yyyyMMddHHmmss stamp (7 bytes, its digits read as hex) is appended to the
-            // command.
+            // For a 14-character yyyyMMddHHmmss stamp, Substring(8, 6) is the HHmmss part that is
+            // appended to the command, which goes framed (7E, length, command, LRC, 7E).
             String dt = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             //Sends command to initialize the device (x31)
-            cmd = IDTechSDK.Common.getByteArray("128031" + dt);
+            cmd = IDTechSDK.Common.makeCommand(IDTechSDK.Common.getByteArray("128031" + dt.Substring(8, 6)));
             if (cmd.Length < 8)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
 
-            errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, true, 20, "");
+            errCode = IDTechSDK.IDTechComm.sendCommand(cmd, ref resp, false, 20, "");
             if (errCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return errCode;
