@@ -24,8 +24,6 @@ namespace IDTechSDK
         readonly Dictionary<string, buttonCallback> buttons = new Dictionary<string, buttonCallback>();
         readonly Dictionary<string, tenKeyCallback> tenKeys = new Dictionary<string, tenKeyCallback>();
 
-        static bool waitingForData;
-
         public IDTechComm(string ip, IDT_DEVICE_Types type)
         {
             IP = ip ?? "";
@@ -134,10 +132,11 @@ namespace IDTechSDK
 
         // ---- listener and bus controls ----
 
-        public static void waitForAdditionalData() => waitingForData = true;
-        public static void cancelWaitForAdditionalData() => waitingForData = false;
-        public static void cancelWaitForAdditionalDataKIII() => waitingForData = false;
-        public static bool isWaitingForAdditionalData() => waitingForData;
+        // The stand-in's listener always hands on what the device sends unasked (StandInDevice delivers it
+        // after the next reply), so waiting for it and cancelling the wait need no state of their own.
+        public static void waitForAdditionalData() { }
+        public static void cancelWaitForAdditionalData() { }
+        public static void cancelWaitForAdditionalDataKIII() { }
         public static void setFastEMV(bool fast) { }
         public static void setListenTimeout(int ms) { }
         public static void noResponse() { }

@@ -52,22 +52,16 @@ namespace IDTechSDK
             if (comm != null) comm.parseData(Common.getByteArray(hex));
         }
 
-        static readonly HashSet<string> addresses = new HashSet<string>();
-
-        /// <summary>Makes the device answer (ping) at another address too.</summary>
-        public static void AnswerAt(string ip) { lock (sync) addresses.Add(ip); }
-
-        /// <summary>True when the device answers at this address: the selected device's, or one set by AnswerAt.</summary>
+        /// <summary>True when the device answers at this address: the selected device's.</summary>
         public static bool Answers(string ip)
         {
-            if (string.IsNullOrEmpty(ip) || ip == IDT_Device._ip) return IDT_Device.getDeviceType() != IDT_DEVICE_Types.IDT_DEVICE_UNKNOWN;
-            lock (sync) return addresses.Contains(ip);
+            return (string.IsNullOrEmpty(ip) || ip == IDT_Device._ip) && IDT_Device.getDeviceType() != IDT_DEVICE_Types.IDT_DEVICE_UNKNOWN;
         }
 
         /// <summary>Forgets every frame, reply, chunk, unasked frame and connection.</summary>
         public static void Reset()
         {
-            lock (sync) { sent.Clear(); replies.Clear(); chunks.Clear(); unasked.Clear(); addresses.Clear(); }
+            lock (sync) { sent.Clear(); replies.Clear(); chunks.Clear(); unasked.Clear(); }
             Profile.clear();
         }
 
