@@ -289,11 +289,11 @@ namespace Tests
         {
             StandInDevice.QueueReply(Done, Done, Done);
             Assert.Equal(OK, IDTech_lcd.lcd_setBackgroundImage("bg.bmp", true));
-            Assert.Equal(F("D901" + Common.stringToHexString("true,bg.bmp,0")), Last);
+            Assert.Equal(F(Common.stringToHexString("true,bg.bmp,0")), Last);
             Assert.Equal(OK, IDTech_lcd.lcd_setDisplayImage("a.bmp", 1, 2, 1, true, true));
-            Assert.Equal(F("D902" + Common.stringToHexString("1,2,98,a.bmp,")), Last);
+            Assert.Equal(F(Common.stringToHexString("1,2,98,a.bmp,")), Last);
             Assert.Equal(OK, IDTech_lcd.lcd_startSlideShow("a.jpg,b.jpg", 1, 2, 2, false, false, true, 5000, 0, false));
-            Assert.Equal(F("D903" + Common.stringToHexString("1,2,142,5000,0,a.jpg,b.jpg,")), Last);
+            Assert.Equal(F(Common.stringToHexString("1,2,142,5000,0,a.jpg,b.jpg,")), Last);
         }
 
         [Fact]

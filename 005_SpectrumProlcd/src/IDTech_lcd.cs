@@ -339,7 +339,8 @@ namespace SpectrumPro_lcd
         /// A name or text as the commands carry it: the hex of its zero-terminated ASCII bytes. A
         /// null string goes out as an empty one. Each command starts with its own two-byte code:
         /// D1 screens, D2 objects, D3 stored screen info, D4 queries, D5 backlight, D6 input,
-        /// D7 drawing, D8 line text and prompts, D9 images; the second byte names the operation.
+        /// D7 drawing, D8 line text and prompts; the second byte names the operation. The image
+        /// commands keep their text form, told apart by the option their send names.
         /// </summary>
         private static string cHex(string str)
         {
@@ -2669,11 +2670,11 @@ namespace SpectrumPro_lcd
                 if (file.Length == 0 || file.Length > 128)
                     return RETURN_CODE.RETURN_CODE_PARAMETERS_INVALID;
 
-                payload = Common.getByteArray("D901" + Common.stringToHexString("true," + file + ",0"));
+                payload = Common.EncodeStringToBytes(("true," + file + ",0"));
             }
             else
             {
-                payload = Common.getByteArray("D901" + Common.stringToHexString("false"));
+                payload = Common.EncodeStringToBytes("false");
             }
 
             if (payload.Length < 1)
@@ -2794,8 +2795,8 @@ namespace SpectrumPro_lcd
                 }
             }
 
-            // After the code D9 02, the request text is "x,y,option,file," with a trailing comma.
-            payload = Common.getByteArray("D902" + Common.stringToHexString(("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + file + ",")));
+            // The request text is "x,y,option,file," with a trailing comma.
+            payload = Common.EncodeStringToBytes(("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + file + ","));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -2925,9 +2926,9 @@ namespace SpectrumPro_lcd
             // screen and touch enable gives 64 + 16 + 8 + 128 = 216, sent as "D8"; posMode 2 gives "140".
             string mixedValueStr = mixedValue.ToString("X2");
 
-            // After the code D9 03, the request text is "x,y,option,delay,loops,files,". The delay
-            // is in milliseconds, and loops of 0 or less means loop forever.
-            payload = Common.getByteArray("D903" + Common.stringToHexString("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + System.Convert.ToString(delay) + "," + System.Convert.ToString(loops) + "," + files + ","));
+            // The request text is "x,y,option,delay,loops,files,". The delay is in milliseconds,
+            // and loops of 0 or less means loop forever.
+            payload = Common.EncodeStringToBytes("" + System.Convert.ToString(posX) + "," + System.Convert.ToString(posY) + "," + mixedValueStr + "," + System.Convert.ToString(delay) + "," + System.Convert.ToString(loops) + "," + files + ",");
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
