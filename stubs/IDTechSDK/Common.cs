@@ -192,13 +192,11 @@ namespace IDTechSDK
 
         /// <summary>
         /// Reads a transaction's TLV stream into its data: every tag, with the tags inside constructed
-        /// tags too, goes into Tags; the raw stream is kept.
+        /// tags too, goes into Tags.
         /// </summary>
         public static void processTLVStream(byte[] stream, ref IDTTransactionData data, bool encrypted)
         {
             if (data == null) data = new IDTTransactionData();
-            data.unencryptedTags = stream ?? new byte[0];
-            data.encrypted = encrypted;
             addTags(parseTLV(stream), data.Tags);
         }
 

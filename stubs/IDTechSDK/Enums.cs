@@ -81,7 +81,7 @@ namespace IDTechSDK
 
     public enum EMV_LCD_DISPLAY_MODE { LCD_MODE_NONE = 0, LCD_MODE_HYBRID_MSR = 0x10 }
 
-    public enum EMV_PIN_MODE { PIN_MODE_CANCEL = 0, PIN_MODE_ONLINE_PIN_DUKPT = 1, PIN_MODE_ONLINE_PIN_MKSK = 2, PIN_MODE_OFFLINE_PIN = 3, PIN_MODE_CLEARED = 4 }
+    public enum EMV_PIN_MODE { PIN_MODE_ONLINE_PIN_DUKPT = 1, PIN_MODE_OFFLINE_PIN = 3, PIN_MODE_CLEARED = 4 }
 
     /// <summary>What an unasked message from the device carries, as handed to the app's callback.</summary>
     public enum DeviceState { TransactionData, EMVCallback, InputEvent, Signature, DataSent }

@@ -18,7 +18,6 @@ namespace IDTechSDK
         public bool isPAE;
         public bool rkiUpdate;
         public bool getEvent;
-        public bool listening = true;
         public IDTech_parse parse = new IDTech_parse();
         internal IDT_DEVICE_Types deviceType;
         readonly Dictionary<string, buttonCallback> buttons = new Dictionary<string, buttonCallback>();
@@ -117,10 +116,10 @@ namespace IDTechSDK
             return IDT_Device.raise(deviceType, DeviceState.EMVCallback, tlv, data, IP);
         }
 
-        public bool pauseEMVListen() { bool was = listening; listening = false; return was; }
-        public void resumeEMVListen() => listening = true;
-        public void pauseListen(bool pause) => listening = !pause;
-        public void resumeListen() => listening = true;
+        public bool pauseEMVListen() => true;
+        public void resumeEMVListen() { }
+        public void pauseListen(bool pause) { }
+        public void resumeListen() { }
 
         // ---- buttons registered by the display part ----
 

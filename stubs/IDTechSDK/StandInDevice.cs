@@ -14,7 +14,6 @@ namespace IDTechSDK
         public string Ip;
         public string Route;
         public string Hex => Common.getHexStringFromBytes(Data);
-        public override string ToString() => Route + " " + Ip + " " + Hex;
     }
 
     public static class StandInDevice

@@ -7,12 +7,10 @@ namespace IDTechSDK
     public delegate void buttonCallback(ushort screenID, ushort objectID, string screenName, string objectName, bool isLongPress);
     public delegate void tenKeyCallback(string screenName, byte key);
 
-    /// <summary>A transaction's data as the device reported it: every tag (hex to hex) and the raw stream.</summary>
+    /// <summary>A transaction's data as the device reported it: every tag (hex to hex).</summary>
     public class IDTTransactionData
     {
         public Dictionary<string, string> Tags = new Dictionary<string, string>();
-        public byte[] unencryptedTags = new byte[0];
-        public bool encrypted;
     }
 
     /// <summary>Reads what the device sent unasked and hands it to the app's callback.</summary>
