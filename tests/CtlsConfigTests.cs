@@ -45,13 +45,13 @@ namespace Tests
         {
             // The second group spans the reply and two follow-up chunks, each with its header; a
             // record that is no group ends the last chunk.
-            StandInDevice.QueueReply(Reply("DFEF2709DFEE2D0200019C0100" + "DFEF2709"));
+            StandInDevice.QueueReply(Reply("DFEF2713DFEE2D0200019C01009F0602A0655F2A020840" + "DFEF2709"));
             StandInDevice.QueueChunk(Reply("DFEE2D020002"));
             StandInDevice.QueueChunk(Reply("9C0120" + "DFEF2800"));
             byte[][] groups = null;
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_getAllConfigurationGroups(ref groups));
             Assert.StartsWith(Frame("D203"), StandInDevice.Last.Hex);
-            Assert.Equal(new[] { "DFEE2D0200019C0100", "DFEE2D0200029C0120" }, groups.Select(Hex));
+            Assert.Equal(new[] { "DFEE2D0200019C01009F0602A0655F2A020840", "DFEE2D0200029C0120" }, groups.Select(Hex));
         }
 
         [Fact]
@@ -105,16 +105,16 @@ namespace Tests
         }
 
         [Fact]
-        public void RetrieveCapkReturnsTheKeyWithItsLengthBytesSwapped()
+        public void RetrieveCapkTakesRidAndIndexAndReturnsTheKeyUnaltered()
         {
-            string head = Rid + "99" + Repeat("11", 26);
-            StandInDevice.QueueReply(Reply(head + "0102" + "33333333"));
+            string stored = Rid + "99" + Repeat("11", 26) + "0102" + "33333333";
+            StandInDevice.QueueReply(Reply(stored));
             byte[] key = null;
-            Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_retrieveCAPK(Bytes(Rid), ref key));
-            Assert.StartsWith(Frame("D402" + Rid), StandInDevice.Last.Hex);
-            Assert.Equal(head + "0201" + "33333333", Hex(key));
+            Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_retrieveCAPK(Bytes(Rid + "99"), ref key));
+            Assert.StartsWith(Frame("D402" + Rid + "99"), StandInDevice.Last.Hex);
+            Assert.Equal(stored, Hex(key));
 
-            Assert.Equal(RETURN_CODE.INVALID_LENGTH_RETURN, IDTech_ctls.ctls_retrieveCAPK(Bytes(Rid + "99"), ref key));
+            Assert.Equal(RETURN_CODE.INVALID_LENGTH_RETURN, IDTech_ctls.ctls_retrieveCAPK(Bytes(Rid), ref key));
             Assert.Single(StandInDevice.Sent);
         }
 
@@ -132,17 +132,17 @@ namespace Tests
         }
 
         [Fact]
-        public void RemoveCapkSendsTheRidAndReportsADeviceError()
+        public void RemoveCapkSendsRidAndIndexAndReportsADeviceError()
         {
             StandInDevice.QueueReply(Reply(), Reply());
-            Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_removeCAPK(Bytes(Rid)));
-            Assert.StartsWith(Frame("D405" + Rid), StandInDevice.Last.Hex);
+            Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_removeCAPK(Bytes(Rid + "01")));
+            Assert.StartsWith(Frame("D405" + Rid + "01"), StandInDevice.Last.Hex);
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_removeAllCAPK());
             Assert.StartsWith(Frame("D406"), StandInDevice.Last.Hex);
 
             StandInDevice.QueueReply(Reply(status: "08", error: "0C03"));
-            Assert.Equal(Common.getIDGError(0x0C, 0x03), IDTech_ctls.ctls_removeCAPK(Bytes(Rid)));
-            Assert.Equal(RETURN_CODE.INVALID_LENGTH_RETURN, IDTech_ctls.ctls_removeCAPK(new byte[4]));
+            Assert.Equal(Common.getIDGError(0x0C, 0x03), IDTech_ctls.ctls_removeCAPK(Bytes(Rid + "01")));
+            Assert.Equal(RETURN_CODE.INVALID_LENGTH_RETURN, IDTech_ctls.ctls_removeCAPK(Bytes(Rid)));
             Assert.Equal(3, StandInDevice.Sent.Count);
         }
 
@@ -250,8 +250,8 @@ namespace Tests
             StandInDevice.QueueReply(Reply(), Reply("01020304"));
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.fls_write(Bytes("04"), Bytes(block)));
             Assert.StartsWith(Frame("D70304" + block), StandInDevice.Last.Hex);
-            byte[] response = null;
-            Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.fls_writeWithMac(0x04, Bytes(block), ref response));
+            byte[] response = new byte[4];
+            Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.fls_writeWithMac(0x04, Bytes(block), response));
             Assert.StartsWith(Frame("D70504" + block), StandInDevice.Last.Hex);
             Assert.Equal("01020304", Hex(response));
         }

@@ -14,9 +14,9 @@ namespace Tests
         // The frame that carries a command: 7E, length, command, data, LRC, 7E, zero padding.
         internal static string Frame(string body) => "7E00" + (body.Length / 2).ToString("X2") + body;
 
-        const string Visa = "DFEF2713" + "4F07A0000000031010" + "DFEF260100" + "DFDF230101";
+        const string Enabled = "DFEF2713" + "4F07A0000000031010" + "DFEF260100" + "DFDF230101";
         const string Disabled = "DFEF2716" + "4F07A0000000041010" + "CA0108" + "DFEF260100" + "DFDF230102";
-        const string NoStatus = "DFEF2711" + "4F07A0000000651010" + "DFDF230103" + "CA0100";
+        const string NoStatus = "DFEF271B" + "4F07A0000000651010" + "DFDF230103" + "CA0100" + "9F0602A065" + "5F2A020840";
 
         [Fact]
         public void DllVersionNamesTheProductAndVersion()
@@ -35,17 +35,17 @@ namespace Tests
         [Fact]
         public void RetrieveApplicationDataAsksForTheAidAndReturnsItsRecord()
         {
-            StandInDevice.QueueReply(Reply(Visa + NoStatus));
+            StandInDevice.QueueReply(Reply(Enabled + NoStatus));
             byte[] tlv = null;
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_retrieveApplicationData(Common.getByteArray("A0000000651010"), ref tlv));
             Assert.StartsWith(Frame("D102A0000000651010"), StandInDevice.Last.Hex);
-            Assert.Equal("4F07A0000000651010DFDF230103CA0100", Common.getHexStringFromBytes(tlv));
+            Assert.Equal("4F07A0000000651010DFDF230103CA01009F0602A0655F2A020840", Common.getHexStringFromBytes(tlv));
         }
 
         [Fact]
         public void RetrieveAidListSkipsDisabledAidsAndKeepsTheAidLength()
         {
-            StandInDevice.QueueReply(Reply(Visa + Disabled + NoStatus));
+            StandInDevice.QueueReply(Reply(Enabled + Disabled + NoStatus));
             byte[][] list = null;
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_retrieveAIDList(ref list));
             Assert.StartsWith(Frame("D103"), StandInDevice.Last.Hex);

@@ -126,7 +126,7 @@ namespace SpectrumPro_ctls
         }
 
         /// <summary>
-        /// The CAPK identifier must be exactly 5 bytes. Null and wrong length give different codes.
+        /// The CAPK identifier must be exactly 6 bytes, the RID and the key index. Null and wrong length give different codes.
         /// </summary>
         public static RETURN_CODE ctls_removeCAPK(byte[] capk)
         {
@@ -134,7 +134,7 @@ namespace SpectrumPro_ctls
             {
                 return RETURN_CODE.INVALID_DATA_RETURN;
             }
-            if (capk.Length != 5)
+            if (capk.Length != 6)
             {
                 return RETURN_CODE.INVALID_LENGTH_RETURN;
             }
@@ -385,8 +385,16 @@ namespace SpectrumPro_ctls
                 if (devices.Count() > 0)
                 {
                     // The array is sized to the DFEF27 entries, so no null slots are returned.
-                    response = new byte[devices.Count(d => d.ContainsKey("DFEF27"))][];
                     int count = 0;
+                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    {
+                        if (device.ContainsKey("DFEF27"))
+                        {
+                            count++;
+                        }
+                    }
+                    response = new byte[count][];
+                    count = 0;
                     foreach (Dictionary<string, Dictionary<string, string>> device in devices)
                     {
                         Dictionary<string, string> messages = null;
@@ -986,7 +994,7 @@ namespace SpectrumPro_ctls
         }
 
         /// <summary>
-        /// capk must be exactly 5 bytes. The key is read from offset 27 + addition.
+        /// capk must be exactly 6 bytes, the RID and the key index. The key is read from offset 27 + addition.
         /// </summary>
         public static RETURN_CODE ctls_retrieveCAPK(byte[] capk, ref byte[] key)
         {
@@ -994,7 +1002,7 @@ namespace SpectrumPro_ctls
             {
                 return RETURN_CODE.INVALID_DATA_RETURN;
             }
-            if (capk.Length != 5)
+            if (capk.Length != 6)
             {
                 return RETURN_CODE.INVALID_LENGTH_RETURN;
             }
@@ -1034,12 +1042,6 @@ namespace SpectrumPro_ctls
 
                 key = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, key, 0, key.Length);
-                // Bytes 32 and 33 of the returned key are swapped before it is handed back. This
-                // needs a key of at least 34 bytes.
-                byte[] temp = new byte[1];
-                temp[0] = key[32];
-                key[32] = key[33];
-                key[33] = temp[0];
             }
             return result;
         }
@@ -1165,10 +1167,13 @@ namespace SpectrumPro_ctls
                 byte[] RID = rids.Skip(i).Take(5).ToArray();
                 byte[] indexes = null;
                 result = ctls_retrieveCAPKRIDIndexes(RID, ref indexes);
-                foreach (byte index in indexes ?? new byte[0])
+                if (indexes != null)
                 {
-                    list.AddRange(RID);
-                    list.Add(index);
+                    foreach (byte index in indexes)
+                    {
+                        list.AddRange(RID);
+                        list.Add(index);
+                    }
                 }
             }
             if (result == RETURN_CODE.EXEC_SUCCESS)
@@ -1353,7 +1358,7 @@ namespace SpectrumPro_ctls
             return result;
         }
 
-        public static RETURN_CODE fls_writeWithMac(byte blockNum, byte[] blockData, ref byte[] response)
+        public static RETURN_CODE fls_writeWithMac(byte blockNum, byte[] blockData, byte[] response)
         {
             byte[] resMessage = new byte[256];
 
@@ -1388,8 +1393,11 @@ namespace SpectrumPro_ctls
                 {
                     return Common.getIDGError(resMessage[22 + addition], resMessage[23 + addition]);
                 }
-                response = new byte[resMessage.Length - (27 + addition)];
-                Array.Copy(resMessage, 27 + addition, response, 0, response.Length);
+                // The reply's data, from 27 + addition, fills the caller's array as far as both reach.
+                if (response != null)
+                {
+                    Array.Copy(resMessage, 27 + addition, response, 0, Math.Min(response.Length, resMessage.Length - (27 + addition)));
+                }
 
             }
             return result;
@@ -1778,14 +1786,22 @@ namespace SpectrumPro_ctls
         // EMV part builds it) that the caller's tags lack.
         private static byte[] transactionCommand(string code, int timeout, byte[] tags, bool forceOnline, params string[] tagValues)
         {
-            Dictionary<string, string> dict = Common.processTLVUnencrypted(tags ?? new byte[0]);
+            if (tags == null)
+            {
+                tags = new byte[0];
+            }
+            Dictionary<string, string> dict = Common.processTLVUnencrypted(tags);
             for (int i = 0; i + 1 < tagValues.Length; i += 2)
             {
                 if (!dict.ContainsKey(tagValues[i]))
+                {
                     dict.Add(tagValues[i], tagValues[i + 1]);
+                }
             }
             if (!dict.ContainsKey("DF23"))
+            {
                 dict.Add("DF23", forceOnline ? "0000" : "00");
+            }
             return Common.makeCommand(Common.getByteArray(code + Common.getTimeout(timeout) + Common.getHexStringFromBytes(Common.encodeTags(dict))));
         }
 

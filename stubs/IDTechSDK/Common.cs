@@ -175,7 +175,10 @@ namespace IDTechSDK
             return d;
         }
 
-        /// <summary>Encodes tag (hex), BER length and value (hex) for each entry, in the dictionary's order.</summary>
+        /// <summary>
+        /// Encodes tag (hex), BER length and value (hex) for each entry, in the dictionary's order; a
+        /// named key (TAG_NAME, as processTLVByFFE4 gives) is encoded by its tag.
+        /// </summary>
         public static byte[] encodeTags(Dictionary<string, string> tags)
         {
             List<byte> o = new List<byte>();
@@ -183,7 +186,7 @@ namespace IDTechSDK
             foreach (KeyValuePair<string, string> kv in tags)
             {
                 byte[] v = getByteArray(kv.Value);
-                o.AddRange(getByteArray(kv.Key));
+                o.AddRange(getByteArray(kv.Key.Split('_')[0]));
                 o.AddRange(berLength(v.Length));
                 o.AddRange(v);
             }
