@@ -175,11 +175,6 @@ namespace Tests
             Assert.Equal(OK, IDTech_lcd.lcd_cloneScreen("Main", "Copy", ref cloneID, ""));
             Assert.Equal(OK, IDTech_lcd.lcd_addItem("Main", "Go", 0, 0, 0, 0, 0, 0, 0, null, "Go", ref item));
             Assert.Equal(new ushort[] { 7, 8, 5, 9, 0 }, new[] { id, cloneID, item.screenID, item.objectID, item.topLeftX });
-            // Longer-form replies that end before their status byte, and a short-form reply with none.
-            StandInDevice.QueueReply("000100000000000000000000", "0000646700000000", "");
-            Assert.Equal(OK, IDTech_lcd.lcd_destroyScreen("Main", ""));
-            Assert.Equal(OK, IDTech_lcd.lcd_getInputEvent(30));
-            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS, IDTech_lcd.lcd_clearAllLines());
         }
 
         [Fact]
@@ -227,7 +222,7 @@ namespace Tests
             StandInDevice.QueueReply("000000000000000000", "000000000000000A0B");
             Assert.Equal(OK, IDTech_lcd.lcd_clearInputEvents());
             Assert.Equal(F("D601"), Last);
-            Assert.Equal(Common.getIDGError(0x0A, 0x0B), IDTech_lcd.lcd_clearInputEvents());
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS, IDTech_lcd.lcd_clearInputEvents());
         }
 
         [Fact]

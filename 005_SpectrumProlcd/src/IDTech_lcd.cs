@@ -66,7 +66,7 @@ namespace SpectrumPro_lcd
 
         /// <summary>
         /// The reply status sits at offset 8, or at offset 12 when the reply carries the longer
-        /// error-code form. A reply that ends before its status byte is treated as success.
+        /// error-code form. A reply of 8 bytes or fewer is treated as success.
         /// </summary>
         public static RETURN_CODE lcd_customDisplayMode(bool enable)
         {
@@ -89,7 +89,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -104,7 +104,7 @@ namespace SpectrumPro_lcd
         /// The peripheral has an input event buffer that keeps a record of the last peripheral event that occurred. 
         /// Clearing the buffer will remove this history stored in the SATURN LCD. 
         /// </summary>	
-        /// <returns>RETURN_CODE_DO_SUCCESS if the operation is successful, otherwise the device's error (Common.getIDGError).</returns>
+        /// <returns>RETURN_CODE_DO_SUCCESS if the operation is successful, otherwise RETURN_CODE_DO_NOT_SUCCESS.</returns>
         /// <remarks>Function updated, version 5.2.1</remarks>
         public static RETURN_CODE lcd_clearInputEvents()
         {
@@ -123,7 +123,8 @@ namespace SpectrumPro_lcd
                 if (response[7] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                 {
                     byte ecByte = (byte)response[8];
-                    return Common.getIDGError(response[7], ecByte); //Device error: its status and raw error code
+                    //Not a known IDG tag, return error..for these command raw EC is placed in the first byte
+                    return RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS;
                 }
             }
 
@@ -190,7 +191,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 6 + extraEC)
+            if (response != null && response.Length > 6)
             {
                 if (response[6 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                 {
@@ -304,7 +305,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -344,7 +345,9 @@ namespace SpectrumPro_lcd
         /// </summary>
         private static string cHex(string str)
         {
-            return Common.getHexStringFromBytes(convertCString(str ?? ""));
+            if (str == null)
+                str = "";
+            return Common.getHexStringFromBytes(convertCString(str));
         }
 
         /// <summary>
@@ -396,7 +399,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -457,7 +460,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -512,7 +515,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -582,7 +585,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -940,9 +943,13 @@ namespace SpectrumPro_lcd
 
 
             byte[] response = new byte[16];
+            if (color == null)
+                color = new byte[6];
+            if (LED == null)
+                LED = new byte[2];
             // Screen and object names, type, alignment, x, y, width, height, font, colour (6 bytes), LED (2 bytes), label.
             byte[] payload = Common.getByteArray("D201" + cHex(screenName) + cHex(objectName) + type.ToString("X2") + alignment.ToString("X2") + xCord.ToString("X4") + yCord.ToString("X4")
-                + width.ToString("X4") + height.ToString("X4") + fontID.ToString("X2") + Common.getHexStringFromBytes(color ?? new byte[6]) + Common.getHexStringFromBytes(LED ?? new byte[2]) + cHex(label));
+                + width.ToString("X4") + height.ToString("X4") + fontID.ToString("X2") + Common.getHexStringFromBytes(color) + Common.getHexStringFromBytes(LED) + cHex(label));
 
             if (payload.Length < 1)
                 return (RETURN_CODE.RETURN_CODE_FAILED_LENGTH_ERROR);
@@ -958,7 +965,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -990,7 +997,7 @@ namespace SpectrumPro_lcd
             // objectName joined with no separator, so "ab"+"c" and "a"+"bc" map to the same key.
             if ((type == (byte)LCD_OBJ_STATUS.LCD_BUTTON) || (type == (byte)LCD_OBJ_STATUS.LCD_BUTTON_START) || (type == (byte)LCD_OBJ_STATUS.LCD_BUTTON_END))
             {
-                comm.addButtonToDict((screenName + objectName), callback);
+                IDTechComm.currentComm(ip).addButtonToDict((screenName + objectName), callback);
             }
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -1053,7 +1060,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1119,7 +1126,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1192,7 +1199,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1252,7 +1259,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1261,8 +1268,8 @@ namespace SpectrumPro_lcd
             // Once the device confirms the removal, the local callbacks are dropped. Button
             // callbacks use the same joined key as when they were added. Ten-key callbacks are
             // keyed by screen name only, so every ten-key entry for that screen is removed.
-            comm.removeButtonFromDict(screenName + objectName);
-            comm.removeTenKeyFromDict(screenName);
+            IDTechComm.currentComm(ip).removeButtonFromDict(screenName + objectName);
+            IDTechComm.currentComm(ip).removeTenKeyFromDict(screenName);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
@@ -1427,7 +1434,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1481,7 +1488,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1535,7 +1542,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1591,7 +1598,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1684,7 +1691,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1770,7 +1777,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1833,7 +1840,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1915,7 +1922,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -1987,7 +1994,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2061,7 +2068,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2150,7 +2157,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2256,7 +2263,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2292,7 +2299,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2336,7 +2343,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2389,7 +2396,7 @@ namespace SpectrumPro_lcd
                 rt = IDTechComm.sendCommand(null, ref response, true);
             }
             // Even on success, a non-zero first reply byte causes one more empty send.
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 0 && response[0] != 0 && clearFlag) 
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response[0] != 0 && clearFlag) 
             {
                 rt = IDTechComm.sendCommand(null, ref response, true);
             }
@@ -2426,7 +2433,7 @@ namespace SpectrumPro_lcd
             // In this shorter reply form the status is byte 0. When an 8- or 10-byte reply has
             // 0x64 0x67 at 2–3, the big-endian bytes 4–5 are returned directly as the RETURN_CODE.
             // For example, 0x01 0x02 gives 258. Any other failure becomes DO_NOT_SUCCESS.
-            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2468,7 +2475,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2505,7 +2512,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2548,7 +2555,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2584,7 +2591,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2623,7 +2630,7 @@ namespace SpectrumPro_lcd
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return rt;
 
-            if (response.Length == 0 || response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
+            if (response[0] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
             {
                 if (response.Length == 8 || response.Length == 10)
                     if (response[2] == 0x64 && response[3] == 0x67)
@@ -2633,8 +2640,7 @@ namespace SpectrumPro_lcd
             }
 
             // The state is the byte after the status: non-zero is enabled.
-            if (response.Length > 1)
-                enabled = (response[1] == 0) ? false : true;
+            enabled = (response[1] == 0) ? false : true;
 
             return rt;
         }
@@ -2691,7 +2697,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2812,7 +2818,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
@@ -2944,7 +2950,7 @@ namespace SpectrumPro_lcd
                     extraEC = 4; //Two EC bytes
             }
 
-            if (response != null && response.Length > 8 + extraEC)
+            if (response != null && response.Length > 8)
             {
                 if (response[8 + extraEC] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                     return Common.getIDGError(response[4], response[5 + extraEC]);
