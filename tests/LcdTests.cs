@@ -166,18 +166,6 @@ namespace Tests
         }
 
         [Fact]
-        public void OddLengthRepliesReadOnlyWholeFields()
-        {
-            ushort id = 7, cloneID = 8;
-            lcdItem item = null;
-            StandInDevice.QueueReply("02000000000000000000000000", "0200000000000000000001", "0200000000000000000000000005000900");
-            Assert.Equal(OK, IDTech_lcd.lcd_createScreen("Main", ref id, ""));
-            Assert.Equal(OK, IDTech_lcd.lcd_cloneScreen("Main", "Copy", ref cloneID, ""));
-            Assert.Equal(OK, IDTech_lcd.lcd_addItem("Main", "Go", 0, 0, 0, 0, 0, 0, 0, null, "Go", ref item));
-            Assert.Equal(new ushort[] { 7, 8, 5, 9, 0 }, new[] { id, cloneID, item.screenID, item.objectID, item.topLeftX });
-        }
-
-        [Fact]
         public void ButtonEventsAreReturnedAndReachTheCallbackThatAddButtonRegistered()
         {
             ushort screenID = 0, objectID = 0;

@@ -313,7 +313,7 @@ namespace SpectrumPro_lcd
 
             // The clone ID is big-endian at bytes 10–11. For example, 0x01 0x2C gives 300. If the
             // reply is shorter than that, cloneID keeps the caller's value.
-            if (response.Length > 11)
+            if (response.Length > 10)
                 cloneID = (ushort)((response[10] * 256) + response[11]);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -407,7 +407,7 @@ namespace SpectrumPro_lcd
 
             // The screen ID is big-endian at bytes 12–13. For example, 0x00 0x05 gives ID 5. If
             // the reply is too short, screenID is left untouched.
-            if (response.Length > 13)
+            if (response.Length > 12)
                 screenID = (ushort)((response[12] * 256) + response[13]);
 
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -980,17 +980,17 @@ namespace SpectrumPro_lcd
             // Each field is a big-endian ushort at a fixed offset: screen ID at 12, object ID at
             // 14, then top-left x and y and bottom-right x and y. A field is filled only if the
             // reply reaches that offset.
-            if(response.Length > 13)
+            if(response.Length > 12)
                 returnItem.screenID = (ushort)((response[12] * 256) + response[13]);
-            if(response.Length > 15)
+            if(response.Length > 14)
                 returnItem.objectID = (ushort)((response[14] * 256) + response[15]);
-            if(response.Length > 17)
+            if(response.Length > 16)
                 returnItem.topLeftX = (ushort)((response[16] * 256) + response[17]);
-            if(response.Length > 19)
+            if(response.Length > 18)
                 returnItem.topLeftY = (ushort)((response[18] * 256) + response[19]);
-            if(response.Length > 21)
+            if(response.Length > 20)
                 returnItem.bottomRightX = (ushort)((response[20] * 256) + response[21]);
-            if(response.Length > 23)
+            if(response.Length > 22)
                 returnItem.bottomRightY = (ushort)((response[22] * 256) + response[23]);
 
             // Only plain, start and end buttons get a callback entry. The key is screenName and
