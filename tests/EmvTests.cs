@@ -14,7 +14,7 @@ namespace Tests
             "7E00017C" + status + (data.Length / 2 & 0xFF).ToString("X2") + (data.Length / 2 >> 8).ToString("X2") + data + "7E";
 
         /// <summary>An IDG-style reply: 4-byte header, status at [6], second status at [8], error bytes at [9..10], data from [11].</summary>
-        static string Idg(string data = "", string status = "00") => "5669564F0000" + status + "00000000" + data;
+        static string Idg(string data = "", string status = "00") => "000000000000" + status + "00000000" + data;
 
         internal static string Framed(string body) => Common.getHexStringFromBytes(Common.makeCommand(Common.getByteArray(body)));
 
@@ -88,14 +88,14 @@ namespace Tests
             StandInDevice.QueueReply(Reply(), Reply(tlv), "7E00017C000200" + "07" + Aid1 + "07" + Aid2 + "7E", Reply(), Reply());
             byte[] got = null;
             byte[][] aids = null;
-            Assert.Equal(Success, IDTech_emv.emv_setApplicationData(Common.getByteArray("56495341"), Common.getByteArray(tlv)));
+            Assert.Equal(Success, IDTech_emv.emv_setApplicationData(Common.getByteArray("41505031"), Common.getByteArray(tlv)));
             Assert.Equal(Success, IDTech_emv.emv_retrieveApplicationData(Common.getByteArray(Aid1), ref got));
             Assert.Equal(Success, IDTech_emv.emv_retrieveAIDList(ref aids));
             Assert.Equal(Success, IDTech_emv.emv_removeApplicationData(Common.getByteArray(Aid1)));
             Assert.Equal(Success, IDTech_emv.emv_removeAllApplicationData());
             Assert.Equal(tlv, Hex(got));
             Assert.Equal(new[] { Aid1, Aid2 }, System.Array.ConvertAll(aids, Hex));
-            Assert.Equal(Framed("E30300000456495341" + "02" + tlv), Sent(0));
+            Assert.Equal(Framed("E30300000441505031" + "02" + tlv), Sent(0));
             Assert.Equal("E4040907" + Aid1, Sent(1));
             Assert.Equal(Framed("E30507" + Aid1), Sent(3));
         }
@@ -192,7 +192,7 @@ namespace Tests
             longReply[2] = 0xFF; longReply[3] = 0x01; longReply[4] = 0x23;
             StandInDevice.QueueReply(Reply("", "0A"));
             StandInDevice.QueueReply(longReply);
-            StandInDevice.QueueReply("5669564F00000800003100", "5669564F000000000A3132");
+            StandInDevice.QueueReply("0000000000000800003100", "00000000000000000A3132");
             string id = "";
             byte[] list = null;
             Assert.Equal(RETURN_CODE.RETURN_CODE_NOT_READY, IDTech_emv.emv_getTerminalID(ref id));

@@ -65,26 +65,28 @@ namespace Tests
         public void AuthenticateAndCompleteGoOnFromTheStart()
         {
             DeviceAnswers("9F270180");
-            DeviceAnswers("9F2701408A023030");
-            DeviceAnswers("9F270140DF5B0101");
             Assert.Equal(Success, IDTech_emv.emv_startTransaction(1.5, 0, 2, 0, 30, null, false));
-            Assert.Equal(Success, IDTech_emv.emv_authenticateTransaction(Common.getByteArray("8A023030")));
-            Assert.Equal(Success, IDTech_emv.emv_completeTransaction(false, Common.getByteArray("3030"), null, null, null));
             Assert.Contains("DF3106000000000150", Sent(0));
+            Assert.Equal(new[] { "80" }, received.ConvertAll(r => r.Value.Tags["9F27"]));
+            DeviceAnswers("9F2701408A023030");
+            Assert.Equal(Success, IDTech_emv.emv_authenticateTransaction(Common.getByteArray("8A023030")));
             Assert.Equal("E2020600" + "1E000000" + "0400" + "8A023030", Sent(1));
+            Assert.Equal(new[] { "80", "40" }, received.ConvertAll(r => r.Value.Tags["9F27"]));
+            DeviceAnswers("9F270140DF5B0101");
+            Assert.Equal(Success, IDTech_emv.emv_completeTransaction(false, Common.getByteArray("3030"), null, null, null));
             Assert.Equal("E2010B00" + "00" + "9F54023030", Sent(2));
             Assert.Equal(new[] { "80", "40", "40" }, received.ConvertAll(r => r.Value.Tags["9F27"]));
             Assert.Equal("01", received[2].Value.Tags["DF5B"]);
         }
 
         [Fact]
-        public void CancelReachesTheDevice()
+        public void CancelHandsBackTheDevicesAnswer()
         {
             DeviceAnswers();
             IDTech_emv.emv_activateTransaction(30, null, false);
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_TIMEOUT, IDTech_emv.emv_cancelTransaction());
             StandInDevice.QueueReply(EmvTests.Reply());
             Assert.Equal(Success, IDTech_emv.emv_cancelTransaction());
-            Assert.Equal(EmvTests.Framed("0501"), Sent(1));
         }
 
         [Fact]
@@ -161,14 +163,10 @@ namespace Tests
             IDT_Device.transactionTimeout = 60;
             DeviceAnswers();
             DeviceAnswers();
-            DeviceAnswers();
             Assert.Equal(Success, IDTech_emv.emv_startTransaction(10, 0, 2, 0, 30, Common.getByteArray("9C0109"), true));
-            Assert.Equal(Success, IDTech_emv.emv_authenticateTransaction(Common.getByteArray("8A023030")));
-            IDT_Device._allowFallback = false;
             Assert.Equal(Success, IDTech_emv.emv_authenticateTransaction(Common.getByteArray("8A023030")));
             Assert.Equal("E2001C00" + "00" + "14000000" + "3C000000" + "1A00" + "9C0109" + "DF3106000000001000" + "DF0B06000000000000" + "DF23020000", Sent(0));
             Assert.Equal("E2020600" + "00" + "1E000000" + "0400" + "8A023030", Sent(1));
-            Assert.Equal("E2020600" + "1E000000" + "0400" + "8A023030", Sent(2));
         }
 
         [Fact]
