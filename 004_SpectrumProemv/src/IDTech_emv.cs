@@ -903,13 +903,6 @@ namespace SpectrumPro_emv
             if (tempBuffer == null)
                 return rt;
 
-            if (IDT_Device.allowEncrypt)
-            {
-                // When encryption is allowed, every fourth byte is XORed with 0x20 before parsing.
-                for (int x = 0; x < tempBuffer.Length; x += 1 + 1 + 1 + 1)
-                    tempBuffer[x] = (byte)(tempBuffer[x] ^ 32);
-            }
-
             // Fire notifications for user with values
             Common.processTLVStream(tempBuffer, ref tlv, false);
 
