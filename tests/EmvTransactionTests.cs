@@ -164,10 +164,14 @@ namespace Tests
             IDT_Device.transactionTimeout = 60;
             DeviceAnswers();
             DeviceAnswers();
+            DeviceAnswers();
             Assert.Equal(Success, IDTech_emv.emv_startTransaction(10, 0, 2, 0, 30, Common.getByteArray("9C0109"), true));
             Assert.Equal(Success, IDTech_emv.emv_authenticateTransaction(Common.getByteArray("8A023030")));
+            IDT_Device._allowFallback = false;
+            Assert.Equal(Success, IDTech_emv.emv_authenticateTransaction(null));
             Assert.Equal("E2001C00" + "00" + "14000000" + "3C000000" + "1A00" + "9C0109" + "DF3106000000001000" + "DF0B06000000000000" + "DF23020000", Sent(0));
             Assert.Equal("E2020600" + "00" + "1E000000" + "0400" + "8A023030", Sent(1));
+            Assert.Equal("E2020200" + "1E000000" + "0000", Sent(2));
         }
 
         [Fact]

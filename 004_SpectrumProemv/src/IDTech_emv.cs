@@ -3143,7 +3143,7 @@ namespace SpectrumPro_emv
             int pl3e1 = (cur_length >> 8) & 0xFF;
 
             cmdBuffer = Common.getByteArray("E202" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
-            if (cmdBuffer.Length < 11)
+            if (cmdBuffer.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             // EMV listening is paused before the send so that the reply goes to sendCommand and
