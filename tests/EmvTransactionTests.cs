@@ -27,7 +27,7 @@ namespace Tests
             IDTechComm.currentComm().processingEMV = false;
             IDTechComm.cancelWaitForAdditionalData();
             IDT_Device.setCallback(null);
-            IDT_Device._allowFallback = IDT_Device._autoAuthenticate = IDT_Device._forceOnline = IDT_Device.allowEncrypt = false;
+            IDT_Device._allowFallback = IDT_Device._autoAuthenticate = IDT_Device._forceOnline = false;
             IDT_Device.insertTimeout = IDT_Device.transactionTimeout = 0;
         }
 
@@ -92,7 +92,6 @@ namespace Tests
         [Fact]
         public void TransactionResultHandsBackTheTagsRead()
         {
-            IDT_Device.allowEncrypt = true;
             StandInDevice.QueueReply(EmvTests.Reply("9F2608AABBCCDDEEFF00119F270180"));
             IDTTransactionData result = null;
             Assert.Equal(Success, IDTech_emv.emv_retrieveTransactionResult(Common.getByteArray("9F269F27"), ref result));

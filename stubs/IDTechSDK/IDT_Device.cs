@@ -31,7 +31,6 @@ namespace IDTechSDK
         public static bool _autoAuthenticate;
         public static byte[] _autoAuthenticateTags;
         public static bool _bypassCompletion;
-        public static bool allowEncrypt;
         public static bool clearArrays;
         public static int insertTimeout;
         public static int removalTimeout;
