@@ -903,13 +903,6 @@ namespace SpectrumPro_emv
             if (tempBuffer == null)
                 return rt;
 
-            if (IDT_Device.allowEncrypt)
-            {
-                // When encryption is allowed, every fourth byte is XORed with 0x20 before parsing.
-                for (int x = 0; x < tempBuffer.Length; x += 1 + 1 + 1 + 1)
-                    tempBuffer[x] = (byte)(tempBuffer[x] ^ 32);
-            }
-
             // Fire notifications for user with values
             Common.processTLVStream(tempBuffer, ref tlv, false);
 
@@ -3150,7 +3143,7 @@ namespace SpectrumPro_emv
             int pl3e1 = (cur_length >> 8) & 0xFF;
 
             cmdBuffer = Common.getByteArray("E202" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
-            if (cmdBuffer.Length < 11)
+            if (cmdBuffer.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             // EMV listening is paused before the send so that the reply goes to sendCommand and
