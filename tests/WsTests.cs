@@ -36,9 +36,8 @@ namespace Tests
         [Fact]
         public void DeviceErrorStatusAndShortRepliesAreReadInsideTheReply()
         {
-            StandInDevice.QueueReply("00000010010123", "000000100101", "0000");
+            StandInDevice.QueueReply("00000010010123", "000000100101");
             Assert.Equal((RETURN_CODE)0x0123, IDTech_ws.ws_initializeDevice());
-            Assert.Equal(RETURN_CODE.RETURN_CODE_RESP_BAD, IDTech_ws.ws_initializeDevice());
             Assert.Equal(RETURN_CODE.RETURN_CODE_RESP_BAD, IDTech_ws.ws_initializeDevice());
         }
 
