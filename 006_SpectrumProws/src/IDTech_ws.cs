@@ -884,18 +884,24 @@ namespace SpectrumPro_ws
          */
         private static byte[] certCommand(String code, params byte[][] fields)
         {
-            MemoryStream cmd = new MemoryStream();
-            cmd.Write(IDTechSDK.Common.getByteArray(code + "0000"), 0, 5);
-            foreach (byte[] field in fields)
+            int length = 5;
+            for (int i = 0; i < fields.Length; i++)
             {
-                cmd.WriteByte((byte)(field.Length & 0xFF));
-                cmd.WriteByte((byte)(field.Length >> 8 & 0xFF));
-                cmd.Write(field, 0, field.Length);
+                length = length + 2 + fields[i].Length;
             }
-            byte[] result = cmd.ToArray();
-            result[3] = (byte)(result.Length - 4 & 0xFF);
-            result[4] = (byte)(result.Length - 4 >> 8 & 0xFF);
-            return result;
+            byte[] cmd = new byte[length];
+            Array.Copy(IDTechSDK.Common.getByteArray(code), 0, cmd, 0, 3);
+            cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
+            int index = 5;
+            for (int i = 0; i < fields.Length; i++)
+            {
+                cmd[index] = (byte)(fields[i].Length & 0xFF);
+                cmd[index + 1] = (byte)(fields[i].Length >> 8 & 0xFF);
+                Array.Copy(fields[i], 0, cmd, index + 2, fields[i].Length);
+                index = index + 2 + fields[i].Length;
+            }
+            return cmd;
         }
 
 
@@ -962,7 +968,10 @@ namespace SpectrumPro_ws
             }
             catch (WebException ex)
             {
-                ex.Response?.Close();
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                }
                 return "";
             }
             return "";
@@ -1117,7 +1126,11 @@ namespace SpectrumPro_ws
             }
             catch (Exception e)
             {
-                (e as WebException)?.Response?.Close();
+                WebException webEx = e as WebException;
+                if (webEx != null && webEx.Response != null)
+                {
+                    webEx.Response.Close();
+                }
                 _lastdatapowertokenerror = (e.InnerException ?? e).ToString();
                 return "";
             }
@@ -1216,7 +1229,10 @@ namespace SpectrumPro_ws
             }
             catch (WebException ex)
             {
-                ex.Response?.Close();
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                }
                 return "";
             }
             return "";
@@ -1373,7 +1389,10 @@ namespace SpectrumPro_ws
             }
             catch (WebException webEx)
             {
-                webEx.Response?.Close();
+                if (webEx.Response != null)
+                {
+                    webEx.Response.Close();
+                }
                 return rStreamError(webEx.Message);
             }
             // Null is reached only on a non-200 status that did not raise WebException.
