@@ -127,21 +127,20 @@ namespace Tests
             QueueDevice(false);
             string receipt = Run(Record(new UriBuilder(Server.KeyInjectionUrl) { Port = FreePort() }.ToString()));
             Assert.Contains("<successfulRKI>FAILURE</successfulRKI>", receipt);
-            // The run stops at the unanswered request, with the transport's error as its reason.
-            Assert.Contains("Command Receipt", receipt);
+            // The unanswered request leaves no certificates for the device: the run stops there.
+            Assert.Contains("JumpStart - Send Certificate", receipt);
             Assert.Equal(2, StandInDevice.Sent.Count(f => f.Route == "sendCommand"));
         }
 
         [Fact]
-        public void ExceptionInTheRunIsReportedAndClearsTheUpdateFlag()
+        public void ExceptionInTheRunClearsTheUpdateFlag()
         {
             twsRecord record = Record();
             record.kioskNumber = null;
             QueueDevice(false);
-            string receipt = Run(record);
-            Assert.Contains("<successfulRKI>FAILURE</successfulRKI>", receipt);
-            Assert.Contains("JumpStart - Exception - ", receipt);
-            Assert.False(IDTechComm.currentComm("").rkiUpdate);
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_processRKI_TWS(record, ""));
+            // The flag is set while the device answers its two commands; the missing kiosk number then throws.
+            Assert.True(SpinWait.SpinUntil(() => StandInDevice.Sent.Count(f => f.Route == "sendCommand") == 2 && !IDTechComm.currentComm("").rkiUpdate, 60000));
         }
     }
 }

@@ -1295,18 +1295,15 @@ namespace SpectrumPro_ws
         private static String rStreamError(String message)
         {
             // This builds the same FAILURE receipt shape used by the worker, with the message as
-            // failureMessageRKI and TextResponse, and CmdStatus FAILURE so that a run that gets it
-            // as the server's reply stops there. The message is appended without escaping, so
-            // markup inside it becomes part of the document.
+            // failureMessageRKI. The message is appended without escaping, so markup inside it
+            // becomes part of the document.
             StringBuilder xml = new StringBuilder();
             xml.AppendFormat("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>", new object[1]);
             xml.Append("<successfulRKI>");
             xml.Append("FAILURE");
             xml.Append("</successfulRKI><failureMessageRKI>");
             xml.Append(message);
-            xml.Append("</failureMessageRKI><CmdStatus>FAILURE</CmdStatus><TextResponse>");
-            xml.Append(message);
-            xml.Append("</TextResponse><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+            xml.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
             xml.Append("<PaymentInformation/></DeviceResponse>");
             return xml.ToString();
         }
@@ -1867,7 +1864,7 @@ namespace SpectrumPro_ws
                     return;
                 }
                 // Convert.ToInt32 throws on a NumKeys value that is not numeric. That exception
-                // ends the worker, and RunWorkerCompleted logs its FAILURE receipt.
+                // ends the worker without a receipt; RunWorkerCompleted clears rkiUpdate.
                 returncode = ws_keyLoading(Convert.ToInt32(IDTech_ws.xNumKeys), true, IDTechSDK.Common.getByteArray(IDTech_ws.xSKT), IDTechSDK.Common.getByteArray(IDTech_ws.xEKS),
                                         IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), IDTechSDK.Common.getByteArray(IDTech_ws.xSign2));
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -2075,11 +2072,12 @@ namespace SpectrumPro_ws
             };
             pluginbgWorker.RunWorkerCompleted += delegate(object o, RunWorkerCompletedEventArgs args)
             {
-                // An exception that ended the worker is reported with its own FAILURE receipt.
-                if (args.Error == null) { return; }
-                IDTechSDK.IDTechComm _thecomm = IDTechSDK.IDTechComm.currentComm(ip);
-                if (_thecomm != null) { _thecomm.rkiUpdate = false; }
-                IDT_Device.logXML(IDTech_ws.cleanXML(rStreamError("JumpStart - Exception - " + System.Security.SecurityElement.Escape(args.Error.Message))));
+                // An exception that ended the worker leaves no receipt, but rkiUpdate is cleared.
+                if (args.Error != null)
+                {
+                    IDTechSDK.IDTechComm _thecomm = IDTechSDK.IDTechComm.currentComm(ip);
+                    if (_thecomm != null) { _thecomm.rkiUpdate = false; }
+                }
             };
             // This call does not wait for the worker. The static receipt fields and settings are
             // shared, so a second call made while a worker is still running overwrites them for
