@@ -25,10 +25,10 @@ namespace Tests
         [Fact]
         public void InitializeAndValidateSendTheDateAndTime()
         {
+            string today = DateTime.Now.ToString("yyyyMMdd");
             StandInDevice.QueueReply(OK, OK);
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_initializeDevice());
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_ValidateCertificateTree());
-            string today = DateTime.Now.ToString("yyyyMMdd");
             Assert.Matches(@"^7E0006128031\d{6}[0-9A-F]{2}7E0*$", Sent(0));
             Assert.Matches("^0380008B8400" + today + @"\d{6}[0-9A-F]{2}$", Sent(1));
         }
