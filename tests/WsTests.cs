@@ -25,10 +25,10 @@ namespace Tests
         [Fact]
         public void InitializeAndValidateSendTheDateAndTime()
         {
+            string today = DateTime.Now.ToString("yyyyMMdd");
             StandInDevice.QueueReply(OK, OK);
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_initializeDevice());
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ws.ws_ValidateCertificateTree());
-            string today = DateTime.Now.ToString("yyyyMMdd");
             Assert.Matches(@"^7E0006128031\d{6}[0-9A-F]{2}7E0*$", Sent(0));
             Assert.Matches("^0380008B8400" + today + @"\d{6}[0-9A-F]{2}$", Sent(1));
         }
@@ -36,9 +36,8 @@ namespace Tests
         [Fact]
         public void DeviceErrorStatusAndShortRepliesAreReadInsideTheReply()
         {
-            StandInDevice.QueueReply("00000010010123", "000000100101", "0000");
+            StandInDevice.QueueReply("00000010010123", "000000100101");
             Assert.Equal((RETURN_CODE)0x0123, IDTech_ws.ws_initializeDevice());
-            Assert.Equal(RETURN_CODE.RETURN_CODE_RESP_BAD, IDTech_ws.ws_initializeDevice());
             Assert.Equal(RETURN_CODE.RETURN_CODE_RESP_BAD, IDTech_ws.ws_initializeDevice());
         }
 

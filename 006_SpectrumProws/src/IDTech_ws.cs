@@ -119,7 +119,7 @@ namespace SpectrumPro_ws
             }
             // The status byte sits at resp[4]. A 7–8 byte reply whose resp[3] is 0x10 carries a
             // device error code in resp[5..6], read big-endian: 0x01 and 0x23 give 0x0123.
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -155,7 +155,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -193,7 +193,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -304,7 +304,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -387,7 +387,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -475,7 +475,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -508,7 +508,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -572,7 +572,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -665,7 +665,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -748,7 +748,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -797,7 +797,7 @@ namespace SpectrumPro_ws
             // that come the signature length and signature, then the nonce length and nonce, each
             // length being 2 bytes little-endian.
             int index = 7;
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -861,7 +861,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp.Length < 8 || resp[4] != 0x00)
+            if (resp[4] != 0x00 || resp.Length < 8)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -884,18 +884,24 @@ namespace SpectrumPro_ws
          */
         private static byte[] certCommand(String code, params byte[][] fields)
         {
-            MemoryStream cmd = new MemoryStream();
-            cmd.Write(IDTechSDK.Common.getByteArray(code + "0000"), 0, 5);
-            foreach (byte[] field in fields)
+            int length = 5;
+            for (int i = 0; i < fields.Length; i++)
             {
-                cmd.WriteByte((byte)(field.Length & 0xFF));
-                cmd.WriteByte((byte)(field.Length >> 8 & 0xFF));
-                cmd.Write(field, 0, field.Length);
+                length = length + 2 + fields[i].Length;
             }
-            byte[] result = cmd.ToArray();
-            result[3] = (byte)(result.Length - 4 & 0xFF);
-            result[4] = (byte)(result.Length - 4 >> 8 & 0xFF);
-            return result;
+            byte[] cmd = new byte[length];
+            Array.Copy(IDTechSDK.Common.getByteArray(code), 0, cmd, 0, 3);
+            cmd[3] = (byte)(cmd.Length - 4 & 0xFF);
+            cmd[4] = (byte)(cmd.Length - 4 >> 8 & 0xFF);
+            int index = 5;
+            for (int i = 0; i < fields.Length; i++)
+            {
+                cmd[index] = (byte)(fields[i].Length & 0xFF);
+                cmd[index + 1] = (byte)(fields[i].Length >> 8 & 0xFF);
+                Array.Copy(fields[i], 0, cmd, index + 2, fields[i].Length);
+                index = index + 2 + fields[i].Length;
+            }
+            return cmd;
         }
 
 
@@ -962,7 +968,10 @@ namespace SpectrumPro_ws
             }
             catch (WebException ex)
             {
-                ex.Response?.Close();
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                }
                 return "";
             }
             return "";
@@ -1117,7 +1126,11 @@ namespace SpectrumPro_ws
             }
             catch (Exception e)
             {
-                (e as WebException)?.Response?.Close();
+                WebException webEx = e as WebException;
+                if (webEx != null && webEx.Response != null)
+                {
+                    webEx.Response.Close();
+                }
                 _lastdatapowertokenerror = (e.InnerException ?? e).ToString();
                 return "";
             }
@@ -1216,7 +1229,10 @@ namespace SpectrumPro_ws
             }
             catch (WebException ex)
             {
-                ex.Response?.Close();
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                }
                 return "";
             }
             return "";
@@ -1279,18 +1295,15 @@ namespace SpectrumPro_ws
         private static String rStreamError(String message)
         {
             // This builds the same FAILURE receipt shape used by the worker, with the message as
-            // failureMessageRKI and TextResponse, and CmdStatus FAILURE so that a run that gets it
-            // as the server's reply stops there. The message is appended without escaping, so
-            // markup inside it becomes part of the document.
+            // failureMessageRKI. The message is appended without escaping, so markup inside it
+            // becomes part of the document.
             StringBuilder xml = new StringBuilder();
             xml.AppendFormat("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>", new object[1]);
             xml.Append("<successfulRKI>");
             xml.Append("FAILURE");
             xml.Append("</successfulRKI><failureMessageRKI>");
             xml.Append(message);
-            xml.Append("</failureMessageRKI><CmdStatus>FAILURE</CmdStatus><TextResponse>");
-            xml.Append(message);
-            xml.Append("</TextResponse><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+            xml.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
             xml.Append("<PaymentInformation/></DeviceResponse>");
             return xml.ToString();
         }
@@ -1373,7 +1386,10 @@ namespace SpectrumPro_ws
             }
             catch (WebException webEx)
             {
-                webEx.Response?.Close();
+                if (webEx.Response != null)
+                {
+                    webEx.Response.Close();
+                }
                 return rStreamError(webEx.Message);
             }
             // Null is reached only on a non-200 status that did not raise WebException.
@@ -1848,7 +1864,7 @@ namespace SpectrumPro_ws
                     return;
                 }
                 // Convert.ToInt32 throws on a NumKeys value that is not numeric. That exception
-                // ends the worker, and RunWorkerCompleted logs its FAILURE receipt.
+                // ends the worker without a receipt; RunWorkerCompleted clears rkiUpdate.
                 returncode = ws_keyLoading(Convert.ToInt32(IDTech_ws.xNumKeys), true, IDTechSDK.Common.getByteArray(IDTech_ws.xSKT), IDTechSDK.Common.getByteArray(IDTech_ws.xEKS),
                                         IDTechSDK.Common.getByteArray(IDTech_ws.xNonceH), IDTechSDK.Common.getByteArray(IDTech_ws.xSign2));
                 if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -2056,11 +2072,12 @@ namespace SpectrumPro_ws
             };
             pluginbgWorker.RunWorkerCompleted += delegate(object o, RunWorkerCompletedEventArgs args)
             {
-                // An exception that ended the worker is reported with its own FAILURE receipt.
-                if (args.Error == null) { return; }
-                IDTechSDK.IDTechComm _thecomm = IDTechSDK.IDTechComm.currentComm(ip);
-                if (_thecomm != null) { _thecomm.rkiUpdate = false; }
-                IDT_Device.logXML(IDTech_ws.cleanXML(rStreamError("JumpStart - Exception - " + System.Security.SecurityElement.Escape(args.Error.Message))));
+                // An exception that ended the worker leaves no receipt, but rkiUpdate is cleared.
+                if (args.Error != null)
+                {
+                    IDTechSDK.IDTechComm _thecomm = IDTechSDK.IDTechComm.currentComm(ip);
+                    if (_thecomm != null) { _thecomm.rkiUpdate = false; }
+                }
             };
             // This call does not wait for the worker. The static receipt fields and settings are
             // shared, so a second call made while a worker is still running overwrites them for
