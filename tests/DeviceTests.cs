@@ -28,7 +28,7 @@ namespace Tests
             StandInDevice.QueueReply("0101190600" + Ascii("1.02;2.01;HW3"));
             SpectrumInfoExt info = null;
             Assert.Equal(RETURN_CODE.RETURN_CODE_OK, IDTech_device.device_getVersions(ref info));
-            Assert.Equal(WithLrc(Framed("1906")), StandInDevice.Last.Hex);
+            Assert.Equal(Framed("1906"), StandInDevice.Last.Hex);
             Assert.Equal(new[] { "1.02", "2.01", "HW3" }, new[] { info.firmwareVersion, info.bootloaderVersion, info.hardwareVersion });
         }
 
@@ -81,7 +81,7 @@ namespace Tests
         {
             StandInDevice.QueueReply("010153020000", "010153030000");
             Assert.Equal(RETURN_CODE.RETURN_CODE_OK, IDTech_device.device_cardNotification(true, 0x05, true));
-            Assert.Equal(new[] { WithLrc(Framed("5302")), WithLrc(Framed("530305")) }, StandInDevice.Sent.Select(f => f.Hex));
+            Assert.Equal(new[] { Framed("5302"), Framed("530305") }, StandInDevice.Sent.Select(f => f.Hex));
             Assert.True(IDTechComm.currentComm().hasNotifications);
 
             IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, ID_AUGUSTA_CONNECTION_Types.ID_AUGUSTA_CONNECTION_IP, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, "127.0.0.1");

@@ -543,7 +543,6 @@ namespace SpectrumPro_device
             sendPacket = Common.getByteArray("5302");
             sendPacket = Common.makeCommand(sendPacket);
 
-            addLRC = true;
             RETURN_CODE status = RETURN_CODE.RETURN_CODE_OK;
             if (sendPacket.Length < 5)
             {
@@ -565,7 +564,6 @@ namespace SpectrumPro_device
             }
             // The option follows the "5303" code in the framed command.
             sendPacket = Common.makeCommand(new byte[] { sendPacket[0], sendPacket[1], option });
-            addLRC = true;
             status = IDTechComm.sendCommand(sendPacket, ref recv, addLRC, 2000, "");
             if (status != RETURN_CODE.RETURN_CODE_OK)
             {
@@ -620,7 +618,6 @@ namespace SpectrumPro_device
             sendPacket = Common.getByteArray("1906");
             sendPacket = Common.makeCommand(sendPacket);
 
-            addLRC = true;
             RETURN_CODE status = RETURN_CODE.RETURN_CODE_OK;
             if (sendPacket.Length < 5)
             {
