@@ -478,7 +478,7 @@ namespace SpectrumPro_device
             }
             else
             {
-                KSN = new byte[Math.Min(response[5], response.Length - 6)];
+                KSN = new byte[response[5]];
                 if (KSN.Length != 0)
                 {
                     Array.Copy(response, 6, KSN, 0, KSN.Length);
@@ -518,7 +518,7 @@ namespace SpectrumPro_device
             // As for the KSN above: status at byte 4, length at byte 5, the KSN from byte 6.
             if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
             {
-                KSN = new byte[Math.Min(response[5], response.Length - 6)];
+                KSN = new byte[response[5]];
                 Array.Copy(response, 6, KSN, 0, KSN.Length);
             }
 
@@ -541,7 +541,7 @@ namespace SpectrumPro_device
             // Status at byte 4, length at byte 5, the DRS code from byte 6.
             if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
             {
-                codeDRS = new byte[Math.Min(response[5], response.Length - 6)];
+                codeDRS = new byte[response[5]];
                 Array.Copy(response, 6, codeDRS, 0, codeDRS.Length);
             }
 
