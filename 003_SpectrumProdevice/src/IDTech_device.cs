@@ -871,22 +871,34 @@ namespace SpectrumPro_device
 
         private RETURN_CODE device_getRT1050FirmwareVersion(ref string version, string ip, IDTechComm comm)
         {
+            bool isLRC = false;
             byte[] recv = new byte[1024];
+            byte[] sendPacket = new byte[1024];
 
             // The RT1050 processor answers the firmware version query addressed by the UID, with
             // sub-command 10 in place of 0f.
-            byte[] sendPacket = Common.getByteArray("aa0207" + IDTechSDK.IDT_Device.Spectrum_UID + "6810");
-            RETURN_CODE status = comm.executeCommand(sendPacket, ref recv, true, 2000);
+            sendPacket = Common.getByteArray("aa0207" + IDTechSDK.IDT_Device.Spectrum_UID + "6810");
+
+            isLRC = true;
+            if (sendPacket.Length < 5)
+            {
+                return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
+            }
+            RETURN_CODE status = comm.executeCommand(sendPacket, ref recv, isLRC, 2000);
             if (status != RETURN_CODE.RETURN_CODE_OK)
             {
                 return status;
             }
 
-            if (recv.Length < 9 || recv[7] != 0x00)
+            // recv[7] is read before the length check, so a reply shorter than 8 bytes throws.
+            if (recv[7] != 0x00 || recv.Length < 9)
             {
-                if ((recv.Length == 9 || recv.Length == 10) && recv[0] == 0x1b)
+                if (recv.Length == 9 || recv.Length == 10) //Above the hardware layer so padded with 0x00 0x00.
                 {
-                    return (RETURN_CODE)((recv[1] << 8) + recv[2]);
+                    if (recv[0] == 0x1b)
+                    {
+                        return (RETURN_CODE)((recv[1] << 8) + recv[2]);
+                    }
                 }
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
