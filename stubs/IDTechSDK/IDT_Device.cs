@@ -81,7 +81,7 @@ namespace IDTechSDK
         public static void sendFirmwareUpdateCallback(IDT_DEVICE_Types type, byte[] data, RETURN_CODE rc, string ip = "")
         {
             FirmwareUpdateCallback cb;
-            lock (fwCallbacks) { if (!fwCallbacks.TryGetValue(ip ?? "", out cb)) cb = lastFwCallback; }
+            lock (fwCallbacks) { if (!fwCallbacks.TryGetValue(ip ?? "", out cb) && string.IsNullOrEmpty(ip)) cb = lastFwCallback; }
             cb?.Invoke(type, data, rc, ip ?? "");
         }
 
