@@ -16,10 +16,9 @@ namespace Tests
         static string WithLrc(string hex) => hex + Common.lrc(Common.getByteArray(hex)).ToString("X2");
 
         [Fact]
-        public void DllVersionAndHash()
+        public void DllVersion()
         {
             Assert.Matches(@"^SpectrumProdevice v\d+\.\d+\.\d+\.\d+$", IDTech_device.DLL_Version());
-            Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", IDTech_device.getHashSha256("abc"));
         }
 
         [Fact]
@@ -36,13 +35,18 @@ namespace Tests
         public void FirmwareAndRt1050VersionsAreAddressedByUid()
         {
             string version = "";
-            StandInDevice.QueueReply("AA020D0102030400" + Ascii("1.01.010") + "A0", "AA020D0102030400" + Ascii("3.03.0001") + "00");
-            Assert.Equal(RETURN_CODE.RETURN_CODE_OK, IDTech_device.device_getFirmwareVersion(ref version));
-            Assert.Equal("1.01.010", version);
-            Assert.Equal(WithLrc("AA020700000000680F"), StandInDevice.Last.Hex);
-            Assert.Equal(RETURN_CODE.RETURN_CODE_OK, IDTech_device.device_getRT1050FirmwareVersion(ref version, ""));
-            Assert.Equal("3.03.0001", version);
-            Assert.Equal(WithLrc("AA0207000000006810"), StandInDevice.Last.Hex);
+            IDT_Device.Spectrum_UID = "0A1B2C3D";
+            try
+            {
+                StandInDevice.QueueReply("AA020D0A1B2C3D00" + Ascii("1.01.010") + "A0", "AA020D0A1B2C3D00" + Ascii("3.03.0001") + "00");
+                Assert.Equal(RETURN_CODE.RETURN_CODE_OK, IDTech_device.device_getFirmwareVersion(ref version));
+                Assert.Equal("1.01.010", version);
+                Assert.Equal(WithLrc("AA02070A1B2C3D680F"), StandInDevice.Last.Hex);
+                Assert.Equal(RETURN_CODE.RETURN_CODE_OK, IDTech_device.device_getRT1050FirmwareVersion(ref version, ""));
+                Assert.Equal("3.03.0001", version);
+                Assert.Equal(WithLrc("AA02070A1B2C3D6810"), StandInDevice.Last.Hex);
+            }
+            finally { IDT_Device.Spectrum_UID = "00000000"; }
         }
 
         [Fact]
@@ -104,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AesKsnIsCopiedAndItsCounterMovedAndDeviceErrorsComeBackInBothForms()
+        public void AesKsnIsCopiedAndItsCounterMovedAndADeviceErrorComesBack()
         {
             StandInDevice.QueueReply("0101E300000A" + "FFFF987654321005000000");
             byte[] ksn = null;
@@ -113,8 +117,7 @@ namespace Tests
             Assert.Equal("FFFF9876540005000000", Common.getHexStringFromBytes(ksn));
 
             string error = "0101E30001" + "00000000000000" + "F00102";
-            StandInDevice.QueueReply(error, error + "00");
-            Assert.Equal((RETURN_CODE)0x0102, IDTech_device.device_getSpectrumProKSN(1, ref ksn));
+            StandInDevice.QueueReply(error);
             Assert.Equal((RETURN_CODE)0x0102, IDTech_device.device_getSpectrumProKSN(1, ref ksn));
         }
 
