@@ -516,7 +516,7 @@ namespace SpectrumPro_device
 
             RETURN_CODE result = IDTechComm.sendCommand ( command, ref response, debug);
             // As for the KSN above: status at byte 4, length at byte 5, the KSN from byte 6.
-            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response[4] == 0x00)
             {
                 KSN = new byte[response[5]];
                 Array.Copy(response, 6, KSN, 0, KSN.Length);
@@ -539,7 +539,7 @@ namespace SpectrumPro_device
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, debug);
             // Status at byte 4, length at byte 5, the DRS code from byte 6.
-            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length > 6 && response[4] == 0x00)
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response[4] == 0x00)
             {
                 codeDRS = new byte[response[5]];
                 Array.Copy(response, 6, codeDRS, 0, codeDRS.Length);
