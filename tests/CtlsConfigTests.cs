@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void KiiiFormsSendTimeout999AndTakeNoAnswerAsSuccess()
+        public void KiiiFormsSendTimeout999TakeNoAnswerAsSuccessAndReturnAShortError()
         {
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_startTransactionKIII(1, 0, 2, 0, 30, null, false));
             Assert.Equal("sendCommandKIII", StandInDevice.Last.Route);
@@ -184,6 +184,11 @@ namespace Tests
 
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_activateTransactionKIII(30, null, true));
             Assert.StartsWith(Frame("D502" + "E7030000" + "DF23020000"), StandInDevice.Last.Hex);
+
+            // A short error reply gives the reader's error.
+            StandInDevice.QueueReply(new string('0', 42) + "080A01", new string('0', 42) + "080A01");
+            Assert.Equal(Common.getIDGError(0x0A, 0x01), IDTech_ctls.ctls_startTransactionKIII(1, 0, 2, 0, 30, null, false));
+            Assert.Equal(Common.getIDGError(0x0A, 0x01), IDTech_ctls.ctls_activateTransactionKIII(30, null, false));
         }
 
         // ---- after online authorisation, L2 application ----

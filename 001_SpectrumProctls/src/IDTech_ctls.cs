@@ -1677,8 +1677,14 @@ namespace SpectrumPro_ctls
             else
             {
                 // An error reply cancels the pending wait for additional data before the error is
-                // returned.
-                if (resMessage.Length > 20 && resMessage[21] != 0 && resMessage[25] == 0x07)
+                // returned. One too short to carry the error at 30 and 31 gives it from 22 and 23,
+                // where the other commands read it.
+                if (resMessage.Length > 23 && resMessage.Length < 32 && resMessage[21] != 0)
+                {
+                    IDTechComm.cancelWaitForAdditionalDataKIII();
+                    return Common.getIDGError(resMessage[22], resMessage[23]);
+                }
+                if (resMessage.Length > 31 && resMessage[21] != 0 && resMessage[25] == 0x07)
                 {
                     IDTechComm.cancelWaitForAdditionalDataKIII();
                     return Common.getIDGError(resMessage[30], resMessage[31]);
@@ -1763,8 +1769,14 @@ namespace SpectrumPro_ctls
             else
             {
                 // An error reply cancels the pending wait for additional data before returning the
-                // decoded error.
-                if (resMessage.Length > 20 && resMessage[21] != 0 && resMessage[25] == 0x07)
+                // decoded error. One too short to carry the error at 30 and 31 gives it from 22 and
+                // 23, where the other commands read it.
+                if (resMessage.Length > 23 && resMessage.Length < 32 && resMessage[21] != 0)
+                {
+                    IDTechComm.cancelWaitForAdditionalDataKIII();
+                    return Common.getIDGError(resMessage[22], resMessage[23]);
+                }
+                if (resMessage.Length > 31 && resMessage[21] != 0 && resMessage[25] == 0x07)
                 {
                     IDTechComm.cancelWaitForAdditionalDataKIII();
                     return Common.getIDGError(resMessage[30], resMessage[31]);
