@@ -17,6 +17,7 @@ namespace Tests
         const string Enabled = "DFEF2713" + "4F07A0000000031010" + "DFEF260100" + "DFDF230101";
         const string Disabled = "DFEF2716" + "4F07A0000000041010" + "CA0108" + "DFEF260100" + "DFDF230102";
         const string NoStatus = "DFEF271B" + "4F07A0000000651010" + "DFDF230103" + "CA0100" + "9F0602A065" + "5F2A020840";
+        const string Bare = "DFEF270E" + "4F07A0000000991010" + "DFDF230104";
 
         [Fact]
         public void DllVersionNamesTheProductAndVersion()
@@ -45,11 +46,11 @@ namespace Tests
         [Fact]
         public void RetrieveAidListSkipsDisabledAidsAndKeepsTheAidLength()
         {
-            StandInDevice.QueueReply(Reply(Enabled + Disabled + NoStatus));
+            StandInDevice.QueueReply(Reply(Enabled + Disabled + NoStatus + Bare));
             byte[][] list = null;
             Assert.Equal(RETURN_CODE.EXEC_SUCCESS, IDTech_ctls.ctls_retrieveAIDList(ref list));
             Assert.StartsWith(Frame("D103"), StandInDevice.Last.Hex);
-            Assert.Equal(new[] { "DFEE2C019F0607A0000000031010", "DFEE2C039F0607A0000000651010" },
+            Assert.Equal(new[] { "DFEE2C019F0607A0000000031010", "DFEE2C039F0607A0000000651010", "DFEE2C049F0607A0000000991010" },
                 System.Array.ConvertAll(list, Common.getHexStringFromBytes));
         }
 
