@@ -34,6 +34,9 @@ namespace Tests
             Assert.True(helper.getCMDSetKeys("01", "", "0A", "5152", "0C", "9000", ref packet));
             Assert.Equal("0519002176361400" + "000101" + "00029000" + "000100" + "00010A" + "00010C" + "00025152" + "E13376", packet);
             Assert.False(helper.getCMDSetKeys("01", "", "0A", "5152", "", "9000", ref packet));
+            // Caller's PCB, no outer frame or checksums.
+            Assert.True(helper.getCMDSetKeysWithFunctionID("0x22", "01", "", "0A", "5152", "0C", "9000", ref packet));
+            Assert.Equal("2276361400" + "000101" + "00029000" + "000100" + "00010A" + "00010C" + "00025152", packet);
         }
 
         [Fact]
