@@ -15,9 +15,11 @@ namespace Tests
         const string Ok = "01010000000000000000000000";
         readonly List<(RETURN_CODE rc, string data)> calls = new List<(RETURN_CODE, string)>();
         readonly List<string> files = new List<string>();
+        int progressDelay;
 
         void Callback(IDT_DEVICE_Types type, byte[] data, RETURN_CODE rc, string ip)
         {
+            if (rc == RETURN_CODE.RETURN_CODE_PROGRESS_STATUS && data != null) Thread.Sleep(progressDelay);
             lock (calls) calls.Add((rc, data == null ? null : Common.getHexStringFromBytes(data)));
         }
 
@@ -75,6 +77,10 @@ namespace Tests
                 Assert.Equal(new (RETURN_CODE, string)[] { (RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, null), (RETURN_CODE.RETURN_CODE_STATUS, null) }, c.Take(2));
                 Assert.All(c.Skip(2).Take(c.Count - 4), x => Assert.Equal(RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, x.rc));
                 Assert.Equal(new (RETURN_CODE, string)[] { (RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, "00030003"), (RETURN_CODE.RETURN_CODE_STATUS, null), (RETURN_CODE.RETURN_CODE_OK, "01") }, c.Skip(c.Count - 3));
+
+                // A transfer whose progress report holds it past ten seconds still waits for the device's status.
+                progressDelay = 10500;
+                Assert.Equal((RETURN_CODE.RETURN_CODE_OK, "01"), UpdateOverTftp(device, WriteFile(Firmware(700))).Last());
             }
         }
 

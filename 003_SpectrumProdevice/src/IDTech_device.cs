@@ -355,10 +355,6 @@ namespace SpectrumPro_device
                     settings.Retries = 3;
                     settings.Ttl = 64;
 
-                    // Sets the deadline for the post-transfer firmware check in OnProgress,
-                    // measured from the start of the transfer.
-                    tftpClock = DateTime.Now.AddSeconds(10.0);
-
                     // NOTE: Any return code that would be returned from here is already being sent as a response to the callback, return code no longer necessary
                     task = Task.Factory.StartNew(() => TFTPClient.TransferFile(endpoint, remoteFilename, localFilename, isDownload, settings), TaskCreationOptions.LongRunning)
                         .ContinueWith(t => { if (t.Exception != null) { HandleException(t.Exception.InnerException); } task = null; });
@@ -397,6 +393,9 @@ namespace SpectrumPro_device
             {
                 if (e.Transferred == e.TransferSize)
                 {
+                    // The deadline for the post-transfer firmware check is measured from the end
+                    // of the transfer.
+                    tftpClock = DateTime.Now.AddSeconds(10.0);
                     // Send completion response
                     IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(transferType, null, RETURN_CODE.RETURN_CODE_STATUS, transferIP);
                     // This loop runs on the TFTP worker thread inside the progress callback,
