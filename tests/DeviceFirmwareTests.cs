@@ -171,6 +171,12 @@ namespace Tests
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_updateFirmware(Firmware(300), "1TE12345678", 0, Common.getByteArray("AABB"), ""));
             Assert.Equal((RETURN_CODE)0x0102, WaitFor(c => c.Count == 1)[0].rc);
             Assert.Equal(new[] { "08", "08" }, StandInDevice.Sent.Select(f => f.Hex.Substring(0, 2)));
+
+            // A 12-byte error reply, to the header or to a step, is a failure.
+            StandInDevice.QueueReply("0111E00001" + "00000000000000", Ok, "0101E20001" + "00000000000000");
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAILURE, IDTech_device.device_updateFirmware(Firmware(300), "1T1234567", 0, null, ""));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_updateFirmware(Firmware(300), "1T1234567", 0, null, ""));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAILURE, WaitFor(c => c.Count == 2)[1].rc);
         }
     }
 }
