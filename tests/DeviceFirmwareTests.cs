@@ -15,9 +15,11 @@ namespace Tests
         const string Ok = "01010000000000000000000000";
         readonly List<(RETURN_CODE rc, string data)> calls = new List<(RETURN_CODE, string)>();
         readonly List<string> files = new List<string>();
+        int progressDelay;
 
         void Callback(IDT_DEVICE_Types type, byte[] data, RETURN_CODE rc, string ip)
         {
+            if (rc == RETURN_CODE.RETURN_CODE_PROGRESS_STATUS && data != null) Thread.Sleep(progressDelay);
             lock (calls) calls.Add((rc, data == null ? null : Common.getHexStringFromBytes(data)));
         }
 
@@ -75,6 +77,10 @@ namespace Tests
                 Assert.Equal(new (RETURN_CODE, string)[] { (RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, null), (RETURN_CODE.RETURN_CODE_STATUS, null) }, c.Take(2));
                 Assert.All(c.Skip(2).Take(c.Count - 4), x => Assert.Equal(RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, x.rc));
                 Assert.Equal(new (RETURN_CODE, string)[] { (RETURN_CODE.RETURN_CODE_PROGRESS_STATUS, "00030003"), (RETURN_CODE.RETURN_CODE_STATUS, null), (RETURN_CODE.RETURN_CODE_OK, "01") }, c.Skip(c.Count - 3));
+
+                // A transfer whose progress report holds it past ten seconds still waits for the device's status.
+                progressDelay = 10500;
+                Assert.Equal((RETURN_CODE.RETURN_CODE_OK, "01"), UpdateOverTftp(device, WriteFile(Firmware(700))).Last());
             }
         }
 
@@ -165,6 +171,12 @@ namespace Tests
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_updateFirmware(Firmware(300), "1TE12345678", 0, Common.getByteArray("AABB"), ""));
             Assert.Equal((RETURN_CODE)0x0102, WaitFor(c => c.Count == 1)[0].rc);
             Assert.Equal(new[] { "08", "08" }, StandInDevice.Sent.Select(f => f.Hex.Substring(0, 2)));
+
+            // A 12-byte error reply, to the header or to a step, is a failure.
+            StandInDevice.QueueReply("0111E00001" + "00000000000000", Ok, "0101E20001" + "00000000000000");
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAILURE, IDTech_device.device_updateFirmware(Firmware(300), "1T1234567", 0, null, ""));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_updateFirmware(Firmware(300), "1T1234567", 0, null, ""));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAILURE, WaitFor(c => c.Count == 2)[1].rc);
         }
     }
 }
