@@ -3007,6 +3007,10 @@ namespace SpectrumPro_emv
                     return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                 }
             }
+            else
+            {
+                return RETURN_CODE.RETURN_CODE_DO_FAIL;
+            }
 
             device.pauseEMVListen();
             device.usb_com_Write(response);
