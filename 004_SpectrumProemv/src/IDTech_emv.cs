@@ -736,7 +736,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            byte[] tempBuffer = new byte[responseBuffer.Length - 6 - size];
+            byte[] tempBuffer = new byte[responseBuffer.Length - 7 - size];
             Array.Copy(responseBuffer, 7 + size, tempBuffer, 0, tempBuffer.Length);
 
             Dictionary<string, Dictionary<string, string>>[] tagCollection = Common.processTLVByFFE4(tempBuffer);
@@ -1489,7 +1489,7 @@ namespace SpectrumPro_emv
             // Succesful?
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                record = new byte[responseBuffer.Length - (6 + size)];
+                record = new byte[responseBuffer.Length - (7 + size)];
                 Array.Copy(responseBuffer, 6 + size + 1, record, 0, record.Length);
             }
 
@@ -1984,7 +1984,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            tlv = new byte[responseBuffer.Length - (6 + size)];
+            tlv = new byte[responseBuffer.Length - (7 + size)];
             Array.Copy(responseBuffer, 6 + size + 1, tlv, 0, tlv.Length);
 
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -2081,7 +2081,7 @@ namespace SpectrumPro_emv
                 return Common.getIDGError(responseBuffer[4], responseBuffer[5 + size]);
             }
 
-            key = new byte[responseBuffer.Length - (6 + size)];
+            key = new byte[responseBuffer.Length - (7 + size)];
 
             Array.Copy(responseBuffer, 6 + size + 1, key, 0, key.Length);
 
@@ -2252,7 +2252,7 @@ namespace SpectrumPro_emv
             }
 
             // Succesful?
-            keys = new byte[responseBuffer.Length - (6 + size)];
+            keys = new byte[responseBuffer.Length - (7 + size)];
             Array.Copy(responseBuffer, 7 + size, keys, 0, keys.Length);
 
             return rt;
