@@ -36,8 +36,10 @@ namespace Tests
         [Fact]
         public void DeviceErrorStatusAndShortRepliesAreReadInsideTheReply()
         {
-            StandInDevice.QueueReply("00000010010123", "000000100101");
+            StandInDevice.QueueReply("00000010010123", "000000100101", "00000010");
             Assert.Equal((RETURN_CODE)0x0123, IDTech_ws.ws_initializeDevice());
+            Assert.Equal(RETURN_CODE.RETURN_CODE_RESP_BAD, IDTech_ws.ws_initializeDevice());
+            // Too short to hold the status byte.
             Assert.Equal(RETURN_CODE.RETURN_CODE_RESP_BAD, IDTech_ws.ws_initializeDevice());
         }
 

@@ -119,7 +119,7 @@ namespace SpectrumPro_ws
             }
             // The status byte sits at resp[4]. A 7–8 byte reply whose resp[3] is 0x10 carries a
             // device error code in resp[5..6], read big-endian: 0x01 and 0x23 give 0x0123.
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -155,7 +155,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -193,7 +193,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -304,7 +304,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -387,7 +387,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -475,7 +475,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -508,7 +508,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -572,7 +572,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -665,7 +665,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -748,7 +748,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -797,7 +797,7 @@ namespace SpectrumPro_ws
             // that come the signature length and signature, then the nonce length and nonce, each
             // length being 2 bytes little-endian.
             int index = 7;
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -861,7 +861,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
