@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using IDTechSDK;
 using KeyInjectionServer;
@@ -130,6 +131,36 @@ namespace Tests
             // The unanswered request leaves no certificates for the device: the run stops there.
             Assert.Contains("JumpStart - Send Certificate", receipt);
             Assert.Equal(2, StandInDevice.Sent.Count(f => f.Route == "sendCommand"));
+        }
+
+        /// <summary>A server on 127.0.0.1 that answers every request with this body.</summary>
+        static HttpListener Page(string body)
+        {
+            HttpListener page = new HttpListener();
+            page.Prefixes.Add("http://127.0.0.1:" + FreePort() + "/");
+            page.Start();
+            byte[] data = Encoding.ASCII.GetBytes(body);
+            new Thread(() =>
+            {
+                try { while (true) { HttpListenerContext c = page.GetContext(); c.Response.OutputStream.Write(data, 0, data.Length); c.Response.Close(); } }
+                catch { }
+            }) { IsBackground = true }.Start();
+            return page;
+        }
+
+        [Fact]
+        public void MarkupAndAmpersandsFromTheServerStillGiveAFailureReceipt()
+        {
+            using (HttpListener page = Page("<html><body>Bad gateway & proxy</body></html>"))
+            {
+                QueueDevice(false);
+                Assert.Contains("JumpStart - Send Certificate", Run(Record(page.Prefixes.First())));
+            }
+            using (HttpListener page = Page("<DeviceResponse><CmdStatus>FAILURE</CmdStatus><Stage>S1</Stage><TextResponse>Kiosk &amp; key unknown</TextResponse></DeviceResponse>"))
+            {
+                QueueDevice(false);
+                Assert.Contains("S1  Command Receipt  No CEK.  Kiosk &amp; key unknown", Run(Record(page.Prefixes.First())));
+            }
         }
 
         [Fact]

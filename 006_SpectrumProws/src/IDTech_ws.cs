@@ -1295,14 +1295,14 @@ namespace SpectrumPro_ws
         private static String rStreamError(String message)
         {
             // This builds the same FAILURE receipt shape used by the worker, with the message as
-            // failureMessageRKI. The message is appended without escaping, so markup inside it
-            // becomes part of the document.
+            // failureMessageRKI. The message is escaped, so markup or ampersands inside it stay
+            // text.
             StringBuilder xml = new StringBuilder();
             xml.AppendFormat("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>", new object[1]);
             xml.Append("<successfulRKI>");
             xml.Append("FAILURE");
             xml.Append("</successfulRKI><failureMessageRKI>");
-            xml.Append(message);
+            xml.Append(System.Security.SecurityElement.Escape(message));
             xml.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
             xml.Append("<PaymentInformation/></DeviceResponse>");
             return xml.ToString();
@@ -1648,7 +1648,7 @@ namespace SpectrumPro_ws
                 }
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse;
+                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
@@ -1850,7 +1850,7 @@ namespace SpectrumPro_ws
                 }
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse;
+                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmmetho0dreceipt = new StringBuilder();
                     _strmmetho0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmmetho0dreceipt.Append("<successfulRKI>");
@@ -2014,7 +2014,7 @@ namespace SpectrumPro_ws
                 IDTech_ws.parseXML2(responseString);
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse;
+                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strreceptmetho = new StringBuilder();
                     _strreceptmetho.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strreceptmetho.Append("<successfulRKI>");
