@@ -67,12 +67,15 @@ namespace Tests
         public void RunLogsASuccessReceipt()
         {
             QueueDevice(true);
-            string receipt = Run(Record());
+            twsRecord record = Record();
+            record.kioskLocation = "Lobby & Hall";
+            string receipt = Run(record);
             Assert.Contains("<successfulRKI>SUCCESS</successfulRKI>", receipt);
             Assert.Contains("<KioskNumber>K42</KioskNumber>", receipt);
             ServerRequest[] rki = NewRequests("rki");
             Assert.Equal(3, rki.Length);
             Assert.Contains("<KioskNumber>K42</KioskNumber>", rki[0].Body);
+            Assert.Contains("<KioskLocation>Lobby &amp; Hall</KioskLocation>", rki[0].Body);
             Assert.Contains("<CertificateKEK>112233</CertificateKEK>", rki[0].Body);
             Assert.Contains("<SerialNumber>SN00000000000001</SerialNumber>", rki[0].Body);
             Assert.Contains("<SIGN2>1122</SIGN2>", rki[1].Body);

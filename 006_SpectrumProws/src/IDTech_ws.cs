@@ -1405,13 +1405,14 @@ namespace SpectrumPro_ws
         public static RETURN_CODE ws_processRKI_TWS(twsRecord record, String ip)
         {
             // Settings are copied into static fields that the token and post helpers read. Because
-            // of this, they must be assigned before any of those helpers run.
+            // of this, they must be assigned before any of those helpers run. The kiosk location
+            // and number go only into XML, so they are kept escaped.
             if (record == null)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
-            kioskLocation = record.kioskLocation ; 
-            kioskNumber = record.kioskNumber ;
+            kioskLocation = System.Security.SecurityElement.Escape(record.kioskLocation) ; 
+            kioskNumber = System.Security.SecurityElement.Escape(record.kioskNumber) ;
             remoteKeyInjectionURL = record.remoteKeyInjectionURL ;
             connectionTimeout = record.connectionTimeout ;
             remoteKeyInjectionDiscoveryURL = record.remoteKeyInjectionDiscoveryURL ;
