@@ -1606,7 +1606,7 @@ namespace SpectrumPro_ws
                 // and no exception, so null is treated as an empty reply here.
                 if (responseString == null) { responseString = ""; }
                 // A reply shorter than 2 characters is logged as "MAC Error.". A reply that starts
-                // with the empty Message/html fragment is logged as it is, prefixed with
+                // with the empty Message/html fragment is logged escaped, prefixed with
                 // "FAILURE".
                 if (responseString.Length < 2 || responseString.StartsWith("<Message></Message></html>"))
                 {
@@ -1614,7 +1614,7 @@ namespace SpectrumPro_ws
                     {
                         responseString = "MAC Error.";
                     }
-                    String _reason2 = "FAILURE" + responseString;
+                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strMethodCont2 = new StringBuilder();
                     _strMethodCont2.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strMethodCont2.Append("<successfulRKI>");
@@ -1806,9 +1806,9 @@ namespace SpectrumPro_ws
                 responseString = "";
                 _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
                 responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
-                if (responseString.StartsWith("<Message></Message></html>"))
+                if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
-                    String _reason2 = "FAILURE" + responseString;
+                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmeth0dreceipt = new StringBuilder();
                     _strmeth0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmeth0dreceipt.Append("<successfulRKI>");
@@ -1996,9 +1996,9 @@ namespace SpectrumPro_ws
                 responseString = "";
                 _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
                 responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
-                if (responseString.StartsWith("<Message></Message></html>"))
+                if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
-                    String _reason2 = "FAILURE" + responseString;
+                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmethosreceoipt0 = new StringBuilder();
                     _strmethosreceoipt0.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethosreceoipt0.Append("<successfulRKI>");
