@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using IDTechSDK;
 using KeyInjectionServer;
@@ -66,12 +67,15 @@ namespace Tests
         public void RunLogsASuccessReceipt()
         {
             QueueDevice(true);
-            string receipt = Run(Record());
+            twsRecord record = Record();
+            record.kioskLocation = "Lobby & Hall";
+            string receipt = Run(record);
             Assert.Contains("<successfulRKI>SUCCESS</successfulRKI>", receipt);
             Assert.Contains("<KioskNumber>K42</KioskNumber>", receipt);
             ServerRequest[] rki = NewRequests("rki");
             Assert.Equal(3, rki.Length);
             Assert.Contains("<KioskNumber>K42</KioskNumber>", rki[0].Body);
+            Assert.Contains("<KioskLocation>Lobby &amp; Hall</KioskLocation>", rki[0].Body);
             Assert.Contains("<CertificateKEK>112233</CertificateKEK>", rki[0].Body);
             Assert.Contains("<SerialNumber>SN00000000000001</SerialNumber>", rki[0].Body);
             Assert.Contains("<SIGN2>1122</SIGN2>", rki[1].Body);
@@ -130,6 +134,36 @@ namespace Tests
             // The unanswered request leaves no certificates for the device: the run stops there.
             Assert.Contains("JumpStart - Send Certificate", receipt);
             Assert.Equal(2, StandInDevice.Sent.Count(f => f.Route == "sendCommand"));
+        }
+
+        /// <summary>A server on 127.0.0.1 that answers every request with this body.</summary>
+        static HttpListener Page(string body)
+        {
+            HttpListener page = new HttpListener();
+            page.Prefixes.Add("http://127.0.0.1:" + FreePort() + "/");
+            page.Start();
+            byte[] data = Encoding.ASCII.GetBytes(body);
+            new Thread(() =>
+            {
+                try { while (true) { HttpListenerContext c = page.GetContext(); c.Response.OutputStream.Write(data, 0, data.Length); c.Response.Close(); } }
+                catch { }
+            }) { IsBackground = true }.Start();
+            return page;
+        }
+
+        [Fact]
+        public void MarkupAndAmpersandsFromTheServerStillGiveAFailureReceipt()
+        {
+            using (HttpListener page = Page("<html><body>Bad gateway & proxy</body></html>"))
+            {
+                QueueDevice(false);
+                Assert.Contains("JumpStart - Send Certificate", Run(Record(page.Prefixes.First())));
+            }
+            using (HttpListener page = Page("<DeviceResponse><CmdStatus>FAILURE</CmdStatus><Stage>S1</Stage><TextResponse>Kiosk &amp; key unknown</TextResponse></DeviceResponse>"))
+            {
+                QueueDevice(false);
+                Assert.Contains("S1  Command Receipt  No CEK.  Kiosk &amp; key unknown", Run(Record(page.Prefixes.First())));
+            }
         }
 
         [Fact]

@@ -119,7 +119,7 @@ namespace SpectrumPro_ws
             }
             // The status byte sits at resp[4]. A 7–8 byte reply whose resp[3] is 0x10 carries a
             // device error code in resp[5..6], read big-endian: 0x01 and 0x23 give 0x0123.
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -155,7 +155,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -193,7 +193,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -304,7 +304,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -387,7 +387,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -475,7 +475,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -508,7 +508,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -572,7 +572,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -665,7 +665,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -748,7 +748,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -797,7 +797,7 @@ namespace SpectrumPro_ws
             // that come the signature length and signature, then the nonce length and nonce, each
             // length being 2 bytes little-endian.
             int index = 7;
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -861,7 +861,7 @@ namespace SpectrumPro_ws
             {
                 return errCode;
             }
-            if (resp[4] != 0x00 || resp.Length < 8)
+            if (resp.Length < 8 || resp[4] != 0x00)
             {
                 if (resp.Length == 7 || resp.Length == 8)
                 {
@@ -1295,14 +1295,14 @@ namespace SpectrumPro_ws
         private static String rStreamError(String message)
         {
             // This builds the same FAILURE receipt shape used by the worker, with the message as
-            // failureMessageRKI. The message is appended without escaping, so markup inside it
-            // becomes part of the document.
+            // failureMessageRKI. The message is escaped, so markup or ampersands inside it stay
+            // text.
             StringBuilder xml = new StringBuilder();
             xml.AppendFormat("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>", new object[1]);
             xml.Append("<successfulRKI>");
             xml.Append("FAILURE");
             xml.Append("</successfulRKI><failureMessageRKI>");
-            xml.Append(message);
+            xml.Append(System.Security.SecurityElement.Escape(message));
             xml.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
             xml.Append("<PaymentInformation/></DeviceResponse>");
             return xml.ToString();
@@ -1405,13 +1405,14 @@ namespace SpectrumPro_ws
         public static RETURN_CODE ws_processRKI_TWS(twsRecord record, String ip)
         {
             // Settings are copied into static fields that the token and post helpers read. Because
-            // of this, they must be assigned before any of those helpers run.
+            // of this, they must be assigned before any of those helpers run. The kiosk location
+            // and number go only into XML, so they are kept escaped.
             if (record == null)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
             }
-            kioskLocation = record.kioskLocation ; 
-            kioskNumber = record.kioskNumber ;
+            kioskLocation = System.Security.SecurityElement.Escape(record.kioskLocation) ; 
+            kioskNumber = System.Security.SecurityElement.Escape(record.kioskNumber) ;
             remoteKeyInjectionURL = record.remoteKeyInjectionURL ;
             connectionTimeout = record.connectionTimeout ;
             remoteKeyInjectionDiscoveryURL = record.remoteKeyInjectionDiscoveryURL ;
@@ -1605,7 +1606,7 @@ namespace SpectrumPro_ws
                 // and no exception, so null is treated as an empty reply here.
                 if (responseString == null) { responseString = ""; }
                 // A reply shorter than 2 characters is logged as "MAC Error.". A reply that starts
-                // with the empty Message/html fragment is logged as it is, prefixed with
+                // with the empty Message/html fragment is logged escaped, prefixed with
                 // "FAILURE".
                 if (responseString.Length < 2 || responseString.StartsWith("<Message></Message></html>"))
                 {
@@ -1613,7 +1614,7 @@ namespace SpectrumPro_ws
                     {
                         responseString = "MAC Error.";
                     }
-                    String _reason2 = "FAILURE" + responseString;
+                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strMethodCont2 = new StringBuilder();
                     _strMethodCont2.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strMethodCont2.Append("<successfulRKI>");
@@ -1648,7 +1649,7 @@ namespace SpectrumPro_ws
                 }
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse;
+                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
@@ -1805,9 +1806,9 @@ namespace SpectrumPro_ws
                 responseString = "";
                 _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
                 responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
-                if (responseString.StartsWith("<Message></Message></html>"))
+                if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
-                    String _reason2 = "FAILURE" + responseString;
+                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmeth0dreceipt = new StringBuilder();
                     _strmeth0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmeth0dreceipt.Append("<successfulRKI>");
@@ -1850,7 +1851,7 @@ namespace SpectrumPro_ws
                 }
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse;
+                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmmetho0dreceipt = new StringBuilder();
                     _strmmetho0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmmetho0dreceipt.Append("<successfulRKI>");
@@ -1995,9 +1996,9 @@ namespace SpectrumPro_ws
                 responseString = "";
                 _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
                 responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
-                if (responseString.StartsWith("<Message></Message></html>"))
+                if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
-                    String _reason2 = "FAILURE" + responseString;
+                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmethosreceoipt0 = new StringBuilder();
                     _strmethosreceoipt0.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethosreceoipt0.Append("<successfulRKI>");
@@ -2014,7 +2015,7 @@ namespace SpectrumPro_ws
                 IDTech_ws.parseXML2(responseString);
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse;
+                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strreceptmetho = new StringBuilder();
                     _strreceptmetho.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strreceptmetho.Append("<successfulRKI>");
