@@ -396,8 +396,7 @@ namespace RKIUtility
         private void cmdGetUID(ref string _commandString)
         {
             // packaging the command for GET_UID with the given function ID.
-            string _functionID = "0x21"; //GET_UID
-            _commandString = packageCommand(_functionID, GET_UID, GET_UID);
+            _commandString = packageCommand(GET_UID, GET_UID, GET_UID);
         }
 
         // This method is used to get the command string for getNonce.
