@@ -1138,14 +1138,14 @@ namespace RKIUtility
 
             string[] allPackets = _commandString.Split(',');
 
-            var _cmdstring = "0x00";
-            var _int_cmdstring = "0x00";
-            bool _getHexLength = getLenCommand(allPackets, ref _cmdstring, ref _int_cmdstring);
+            string _packetLen_H = "0x00";
+            string _packetLen_L = "0x00";
+            getLenCommand(allPackets, ref _packetLen_H, ref _packetLen_L);
 
             int resLRC = calculateLRC(allPackets);
             int resCS = calculateCS(allPackets);
 
-            string cmdString = "05" + "," + _int_cmdstring + "," + _cmdstring + "," + _commandString;
+            string cmdString = "05" + "," + _packetLen_L + "," + _packetLen_H + "," + _commandString;
 
             string[] allPackets_version = cmdString.Split(',');
 
