@@ -158,8 +158,6 @@ namespace RKIUtility
 
             calcData = String.Join("", my_array);
 
-            string strCommand = string.Join(",", my_array);
-
             result = true;
 
             return result;
@@ -301,7 +299,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref arrPacket);
-                    List<string> _mypacket = new List<string>(arrPacket);
                     commandpara = stringUtil.ParseHexWithComma(command_DATA);
                 }
              
@@ -500,9 +497,6 @@ namespace RKIUtility
                             _SIGNHosts.CopyTo(_combinedArray, i);
 
 
-                            string command_DATA_Noparam = String.Join(",", _combinedArray);
-                            int g_noParamDataCount = _combinedArray.Count();
-
                             // The IDG variant sends the merged items concatenated with no header
                             // or checksums. Exceptions go to responselog.
                             try
@@ -604,7 +598,6 @@ namespace RKIUtility
 
 
                             string command_DATA_Noparam = String.Join(",", _combinedArray);
-                            int g_noParamDataCount = _combinedArray.Count();
 
                             _commandString = packageCommandWithFunctionID(command_DATA_Noparam, functionID, SET_KEYS);
 
@@ -689,7 +682,6 @@ namespace RKIUtility
 
 
                             string command_DATA_Noparam = String.Join(",", _combinedArray);
-                            int g_noParamDataCount = _combinedArray.Count();
 
                             _commandString = packageCommandNonce(command_DATA_Noparam, GET_UID, SET_KEYS);
 
@@ -803,8 +795,6 @@ namespace RKIUtility
 
                 command_DATA = String.Join(",", _MythreeParam);
 
-                int paramDataCount = _MythreeParam.Count();
-
                 if (_dataArray.Count() == 1)
                 {
                     _commandString = packageCommandOneParam(command_DATA, _task, _function);
@@ -867,9 +857,6 @@ namespace RKIUtility
 
                 command_DATA = String.Join(",", _MythreeParam);
 
-                int paramDataCount = _MythreeParam.Count();
-                int _inputArrayCount = _dataArray.Count();
-
 
                 _commandString = packageCommandDataForSigning(command_DATA, _task, _function);
 
@@ -921,9 +908,6 @@ namespace RKIUtility
 
                 command_DATA = String.Join(",", _MythreeParam);
 
-                int paramDataCount = _MythreeParam.Count();
-                int _inputArrayCount = _dataArray.Count();
-
 
 
                 _commandString = packageCommandDataWithSignature(command_DATA, _task, _function, _signdata);
@@ -956,7 +940,6 @@ namespace RKIUtility
                 bool result3 = setStringDataCommand(_encrCert, ref _encrCertificate);
 
                 int signData_count = _signCertificate.Count();
-                int encrDataCount = _encrCertificate.Count();
 
                 string[] _MythreeParam = new string[_signCertificate.Count() + _encrCertificate.Count()];
 
@@ -964,8 +947,6 @@ namespace RKIUtility
                 _encrCertificate.CopyTo(_MythreeParam, signData_count);
 
                 command_DATA = String.Join(",", _MythreeParam);
-
-                int paramDataCount = _MythreeParam.Count();
 
                 _commandString = packageCommandNonce(command_DATA, GET_UID, "0x2F");
 
@@ -1004,7 +985,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommandWithSignature(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1055,7 +1035,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommandWithSignature(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1108,7 +1087,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommandWithSignature(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1123,12 +1101,6 @@ namespace RKIUtility
             _commandString = _commandString + ",AD";
 
             //---sign data
-
-            string[] _signData_1 = null;
-
-            stringUtil.StringToArray(_signData, ref _signData_1);
-
-            List<string> signData_Array = new List<string>(_signData_1);
 
             string str_signData = "";
 
@@ -1188,7 +1160,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1257,7 +1228,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 _commandString = _PCB + "," + _hostDefined + "," + _functionID_t + "," + command_forLenDetermination + "";
@@ -1312,7 +1282,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1363,7 +1332,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1418,7 +1386,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
