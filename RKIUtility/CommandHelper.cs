@@ -451,18 +451,18 @@ namespace RKIUtility
                             int arrayCount5 = 0x00;
                             int arrayCount6 = 0x00;
                             int arrayCount7 = 0x00;
-                            bool result1 = setStringDataCommandIDG(_KeysRemaining, ref _KeysRemainings);
-                            bool result2 = setStringDataCommandIDG(_successCode, ref _successCodes);
+                            setStringDataCommandIDG(_KeysRemaining, ref _KeysRemainings);
+                            setStringDataCommandIDG(_successCode, ref _successCodes);
 
                             if (!string.IsNullOrEmpty(_SKT))
                             {
                                 _host_SKT = _SKT;
                             }
 
-                            bool result3 = setStringDataCommandIDG(_host_SKT, ref _Host_SKTs);
-                            bool resultASN = setStringDataCommandIDG(_ASN, ref _ASNs);
-                            bool result4 = setStringDataCommandIDG(_RD, ref _RDs);
-                            bool result5 = setStringDataCommandIDG(_SIGNHost, ref _SIGNHosts);
+                            setStringDataCommandIDG(_host_SKT, ref _Host_SKTs);
+                            setStringDataCommandIDG(_ASN, ref _ASNs);
+                            setStringDataCommandIDG(_RD, ref _RDs);
+                            setStringDataCommandIDG(_SIGNHost, ref _SIGNHosts);
 
 
                             arrayCount2 = _KeysRemainings.Count();
@@ -553,18 +553,18 @@ namespace RKIUtility
                             int arrayCount5 = 0x00;
                             int arrayCount6 = 0x00;
                             int arrayCount7 = 0x00;
-                            bool result1 = setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
-                            bool result2 = setStringDataCommand(_successCode, ref _successCodes);
+                            setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
+                            setStringDataCommand(_successCode, ref _successCodes);
 
                             if (!string.IsNullOrEmpty(_SKT))
                             {
                                 _host_SKT = _SKT;
                             }
 
-                            bool result3 = setStringDataCommand(_host_SKT, ref _Host_SKTs);
-                            bool resultASN = setStringDataCommand(_ASN, ref _ASNs);
-                            bool result4 = setStringDataCommand(_RD, ref _RDs);
-                            bool result5 = setStringDataCommand(_SIGNHost, ref _SIGNHosts);
+                            setStringDataCommand(_host_SKT, ref _Host_SKTs);
+                            setStringDataCommand(_ASN, ref _ASNs);
+                            setStringDataCommand(_RD, ref _RDs);
+                            setStringDataCommand(_SIGNHost, ref _SIGNHosts);
 
 
                             arrayCount2 = _KeysRemainings.Count();
@@ -637,18 +637,18 @@ namespace RKIUtility
                             int arrayCount5 = 0x00;
                             int arrayCount6 = 0x00;
                             int arrayCount7 = 0x00;
-                            bool result1 = setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
-                            bool result2 = setStringDataCommand(_successCode, ref _successCodes);
+                            setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
+                            setStringDataCommand(_successCode, ref _successCodes);
 
                             if (!string.IsNullOrEmpty(_SKT))
                             {
                                 _host_SKT = _SKT;
                             }
 
-                            bool result3 = setStringDataCommand(_host_SKT, ref _Host_SKTs);
-                            bool resultASN = setStringDataCommand(_ASN, ref _ASNs);
-                            bool result4 = setStringDataCommand(_RD, ref _RDs);
-                            bool result5 = setStringDataCommand(_SIGNHost, ref _SIGNHosts);
+                            setStringDataCommand(_host_SKT, ref _Host_SKTs);
+                            setStringDataCommand(_ASN, ref _ASNs);
+                            setStringDataCommand(_RD, ref _RDs);
+                            setStringDataCommand(_SIGNHost, ref _SIGNHosts);
 
 
                             arrayCount2 = _KeysRemainings.Count();
