@@ -780,7 +780,7 @@ namespace RKIUtility
 
                 }
 
-                string[] _MythreeParam = new string[_totalDataCount];
+                string[] _combinedArray = new string[_totalDataCount];
                 int _paramCount = 0;
 
                 foreach (string _data in _dataArray)
@@ -788,12 +788,12 @@ namespace RKIUtility
                     arraydata = null;
                     bool result2 = setStringDataCommand(_data, ref arraydata);
                     arrayCount = arraydata.Count();
-                    arraydata.CopyTo(_MythreeParam, _paramCount);
+                    arraydata.CopyTo(_combinedArray, _paramCount);
                     _paramCount += arrayCount;
 
                 }
 
-                command_DATA = String.Join(",", _MythreeParam);
+                command_DATA = String.Join(",", _combinedArray);
 
                 if (_dataArray.Count() == 1)
                 {
@@ -842,7 +842,7 @@ namespace RKIUtility
 
                 }
 
-                string[] _MythreeParam = new string[_totalDataCount];
+                string[] _combinedArray = new string[_totalDataCount];
                 int _paramCount = 0;
 
                 foreach (string _data in _dataArray)
@@ -850,12 +850,12 @@ namespace RKIUtility
                     arraydata = null;
                     setStringDataCommand(_data, ref arraydata);
                     arrayCount = arraydata.Count();
-                    arraydata.CopyTo(_MythreeParam, _paramCount);
+                    arraydata.CopyTo(_combinedArray, _paramCount);
                     _paramCount += arrayCount;
 
                 }
 
-                command_DATA = String.Join(",", _MythreeParam);
+                command_DATA = String.Join(",", _combinedArray);
 
 
                 _commandString = packageCommandDataForSigning(command_DATA, _task, _function);
@@ -893,7 +893,7 @@ namespace RKIUtility
 
                 }
 
-                string[] _MythreeParam = new string[_totalDataCount];
+                string[] _combinedArray = new string[_totalDataCount];
                 int _paramCount = 0;
 
                 foreach (string _data in _dataArray)
@@ -901,12 +901,12 @@ namespace RKIUtility
                     arraydata = null;
                     bool result2 = setStringDataCommand(_data, ref arraydata);
                     arrayCount = arraydata.Count();
-                    arraydata.CopyTo(_MythreeParam, _paramCount);
+                    arraydata.CopyTo(_combinedArray, _paramCount);
                     _paramCount += arrayCount;
 
                 }
 
-                command_DATA = String.Join(",", _MythreeParam);
+                command_DATA = String.Join(",", _combinedArray);
 
 
 
@@ -941,12 +941,12 @@ namespace RKIUtility
 
                 int signData_count = _signCertificate.Count();
 
-                string[] _MythreeParam = new string[_signCertificate.Count() + _encrCertificate.Count()];
+                string[] _combinedArray = new string[_signCertificate.Count() + _encrCertificate.Count()];
 
-                _signCertificate.CopyTo(_MythreeParam, 0);
-                _encrCertificate.CopyTo(_MythreeParam, signData_count);
+                _signCertificate.CopyTo(_combinedArray, 0);
+                _encrCertificate.CopyTo(_combinedArray, signData_count);
 
-                command_DATA = String.Join(",", _MythreeParam);
+                command_DATA = String.Join(",", _combinedArray);
 
                 _commandString = packageCommandNonce(command_DATA, GET_UID, "0x2F");
 
