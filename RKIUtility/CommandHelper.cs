@@ -158,8 +158,6 @@ namespace RKIUtility
 
             calcData = String.Join("", my_array);
 
-            string strCommand = string.Join(",", my_array);
-
             result = true;
 
             return result;
@@ -301,7 +299,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref arrPacket);
-                    List<string> _mypacket = new List<string>(arrPacket);
                     commandpara = stringUtil.ParseHexWithComma(command_DATA);
                 }
              
@@ -396,8 +393,7 @@ namespace RKIUtility
         private void cmdGetUID(ref string _commandString)
         {
             // packaging the command for GET_UID with the given function ID.
-            string _functionID = "0x21"; //GET_UID
-            _commandString = packageCommand(_functionID, GET_UID, GET_UID);
+            _commandString = packageCommand(GET_UID, GET_UID, GET_UID);
         }
 
         // This method is used to get the command string for getNonce.
@@ -455,18 +451,18 @@ namespace RKIUtility
                             int arrayCount5 = 0x00;
                             int arrayCount6 = 0x00;
                             int arrayCount7 = 0x00;
-                            bool result1 = setStringDataCommandIDG(_KeysRemaining, ref _KeysRemainings);
-                            bool result2 = setStringDataCommandIDG(_successCode, ref _successCodes);
+                            setStringDataCommandIDG(_KeysRemaining, ref _KeysRemainings);
+                            setStringDataCommandIDG(_successCode, ref _successCodes);
 
                             if (!string.IsNullOrEmpty(_SKT))
                             {
                                 _host_SKT = _SKT;
                             }
 
-                            bool result3 = setStringDataCommandIDG(_host_SKT, ref _Host_SKTs);
-                            bool resultASN = setStringDataCommandIDG(_ASN, ref _ASNs);
-                            bool result4 = setStringDataCommandIDG(_RD, ref _RDs);
-                            bool result5 = setStringDataCommandIDG(_SIGNHost, ref _SIGNHosts);
+                            setStringDataCommandIDG(_host_SKT, ref _Host_SKTs);
+                            setStringDataCommandIDG(_ASN, ref _ASNs);
+                            setStringDataCommandIDG(_RD, ref _RDs);
+                            setStringDataCommandIDG(_SIGNHost, ref _SIGNHosts);
 
 
                             arrayCount2 = _KeysRemainings.Count();
@@ -500,9 +496,6 @@ namespace RKIUtility
 
                             _SIGNHosts.CopyTo(_combinedArray, i);
 
-
-                            string command_DATA_Noparam = String.Join(",", _combinedArray);
-                            int g_noParamDataCount = _combinedArray.Count();
 
                             // The IDG variant sends the merged items concatenated with no header
                             // or checksums. Exceptions go to responselog.
@@ -560,18 +553,18 @@ namespace RKIUtility
                             int arrayCount5 = 0x00;
                             int arrayCount6 = 0x00;
                             int arrayCount7 = 0x00;
-                            bool result1 = setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
-                            bool result2 = setStringDataCommand(_successCode, ref _successCodes);
+                            setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
+                            setStringDataCommand(_successCode, ref _successCodes);
 
                             if (!string.IsNullOrEmpty(_SKT))
                             {
                                 _host_SKT = _SKT;
                             }
 
-                            bool result3 = setStringDataCommand(_host_SKT, ref _Host_SKTs);
-                            bool resultASN = setStringDataCommand(_ASN, ref _ASNs);
-                            bool result4 = setStringDataCommand(_RD, ref _RDs);
-                            bool result5 = setStringDataCommand(_SIGNHost, ref _SIGNHosts);
+                            setStringDataCommand(_host_SKT, ref _Host_SKTs);
+                            setStringDataCommand(_ASN, ref _ASNs);
+                            setStringDataCommand(_RD, ref _RDs);
+                            setStringDataCommand(_SIGNHost, ref _SIGNHosts);
 
 
                             arrayCount2 = _KeysRemainings.Count();
@@ -605,7 +598,6 @@ namespace RKIUtility
 
 
                             string command_DATA_Noparam = String.Join(",", _combinedArray);
-                            int g_noParamDataCount = _combinedArray.Count();
 
                             _commandString = packageCommandWithFunctionID(command_DATA_Noparam, functionID, SET_KEYS);
 
@@ -645,18 +637,18 @@ namespace RKIUtility
                             int arrayCount5 = 0x00;
                             int arrayCount6 = 0x00;
                             int arrayCount7 = 0x00;
-                            bool result1 = setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
-                            bool result2 = setStringDataCommand(_successCode, ref _successCodes);
+                            setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
+                            setStringDataCommand(_successCode, ref _successCodes);
 
                             if (!string.IsNullOrEmpty(_SKT))
                             {
                                 _host_SKT = _SKT;
                             }
 
-                            bool result3 = setStringDataCommand(_host_SKT, ref _Host_SKTs);
-                            bool resultASN = setStringDataCommand(_ASN, ref _ASNs);
-                            bool result4 = setStringDataCommand(_RD, ref _RDs);
-                            bool result5 = setStringDataCommand(_SIGNHost, ref _SIGNHosts);
+                            setStringDataCommand(_host_SKT, ref _Host_SKTs);
+                            setStringDataCommand(_ASN, ref _ASNs);
+                            setStringDataCommand(_RD, ref _RDs);
+                            setStringDataCommand(_SIGNHost, ref _SIGNHosts);
 
 
                             arrayCount2 = _KeysRemainings.Count();
@@ -690,7 +682,6 @@ namespace RKIUtility
 
 
                             string command_DATA_Noparam = String.Join(",", _combinedArray);
-                            int g_noParamDataCount = _combinedArray.Count();
 
                             _commandString = packageCommandNonce(command_DATA_Noparam, GET_UID, SET_KEYS);
 
@@ -789,7 +780,7 @@ namespace RKIUtility
 
                 }
 
-                string[] _MythreeParam = new string[_totalDataCount];
+                string[] _combinedArray = new string[_totalDataCount];
                 int _paramCount = 0;
 
                 foreach (string _data in _dataArray)
@@ -797,14 +788,12 @@ namespace RKIUtility
                     arraydata = null;
                     bool result2 = setStringDataCommand(_data, ref arraydata);
                     arrayCount = arraydata.Count();
-                    arraydata.CopyTo(_MythreeParam, _paramCount);
+                    arraydata.CopyTo(_combinedArray, _paramCount);
                     _paramCount += arrayCount;
 
                 }
 
-                command_DATA = String.Join(",", _MythreeParam);
-
-                int paramDataCount = _MythreeParam.Count();
+                command_DATA = String.Join(",", _combinedArray);
 
                 if (_dataArray.Count() == 1)
                 {
@@ -853,7 +842,7 @@ namespace RKIUtility
 
                 }
 
-                string[] _MythreeParam = new string[_totalDataCount];
+                string[] _combinedArray = new string[_totalDataCount];
                 int _paramCount = 0;
 
                 foreach (string _data in _dataArray)
@@ -861,15 +850,12 @@ namespace RKIUtility
                     arraydata = null;
                     setStringDataCommand(_data, ref arraydata);
                     arrayCount = arraydata.Count();
-                    arraydata.CopyTo(_MythreeParam, _paramCount);
+                    arraydata.CopyTo(_combinedArray, _paramCount);
                     _paramCount += arrayCount;
 
                 }
 
-                command_DATA = String.Join(",", _MythreeParam);
-
-                int paramDataCount = _MythreeParam.Count();
-                int _inputArrayCount = _dataArray.Count();
+                command_DATA = String.Join(",", _combinedArray);
 
 
                 _commandString = packageCommandDataForSigning(command_DATA, _task, _function);
@@ -907,7 +893,7 @@ namespace RKIUtility
 
                 }
 
-                string[] _MythreeParam = new string[_totalDataCount];
+                string[] _combinedArray = new string[_totalDataCount];
                 int _paramCount = 0;
 
                 foreach (string _data in _dataArray)
@@ -915,15 +901,12 @@ namespace RKIUtility
                     arraydata = null;
                     bool result2 = setStringDataCommand(_data, ref arraydata);
                     arrayCount = arraydata.Count();
-                    arraydata.CopyTo(_MythreeParam, _paramCount);
+                    arraydata.CopyTo(_combinedArray, _paramCount);
                     _paramCount += arrayCount;
 
                 }
 
-                command_DATA = String.Join(",", _MythreeParam);
-
-                int paramDataCount = _MythreeParam.Count();
-                int _inputArrayCount = _dataArray.Count();
+                command_DATA = String.Join(",", _combinedArray);
 
 
 
@@ -957,16 +940,13 @@ namespace RKIUtility
                 bool result3 = setStringDataCommand(_encrCert, ref _encrCertificate);
 
                 int signData_count = _signCertificate.Count();
-                int encrDataCount = _encrCertificate.Count();
 
-                string[] _MythreeParam = new string[_signCertificate.Count() + _encrCertificate.Count()];
+                string[] _combinedArray = new string[_signCertificate.Count() + _encrCertificate.Count()];
 
-                _signCertificate.CopyTo(_MythreeParam, 0);
-                _encrCertificate.CopyTo(_MythreeParam, signData_count);
+                _signCertificate.CopyTo(_combinedArray, 0);
+                _encrCertificate.CopyTo(_combinedArray, signData_count);
 
-                command_DATA = String.Join(",", _MythreeParam);
-
-                int paramDataCount = _MythreeParam.Count();
+                command_DATA = String.Join(",", _combinedArray);
 
                 _commandString = packageCommandNonce(command_DATA, GET_UID, "0x2F");
 
@@ -1005,7 +985,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommandWithSignature(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1056,7 +1035,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommandWithSignature(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1109,7 +1087,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommandWithSignature(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1125,12 +1102,6 @@ namespace RKIUtility
 
             //---sign data
 
-            string[] _signData_1 = null;
-
-            stringUtil.StringToArray(_signData, ref _signData_1);
-
-            List<string> signData_Array = new List<string>(_signData_1);
-
             string str_signData = "";
 
             str_signData = stringUtil.ParseHexWithComma(_signData);
@@ -1139,14 +1110,14 @@ namespace RKIUtility
 
             string[] allPackets = _commandString.Split(',');
 
-            var _cmdstring = "0x00";
-            var _int_cmdstring = "0x00";
-            bool _getHexLength = getLenCommand(allPackets, ref _cmdstring, ref _int_cmdstring);
+            string _packetLen_H = "0x00";
+            string _packetLen_L = "0x00";
+            getLenCommand(allPackets, ref _packetLen_H, ref _packetLen_L);
 
             int resLRC = calculateLRC(allPackets);
             int resCS = calculateCS(allPackets);
 
-            string cmdString = "05" + "," + _int_cmdstring + "," + _cmdstring + "," + _commandString;
+            string cmdString = "05" + "," + _packetLen_L + "," + _packetLen_H + "," + _commandString;
 
             string[] allPackets_version = cmdString.Split(',');
 
@@ -1189,7 +1160,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1258,7 +1228,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 _commandString = _PCB + "," + _hostDefined + "," + _functionID_t + "," + command_forLenDetermination + "";
@@ -1313,7 +1282,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1364,7 +1332,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
@@ -1419,7 +1386,6 @@ namespace RKIUtility
                 else
                 {
                     bool result = stringUtil.StringToArray(command_DATA, ref commandPacket);
-                    List<string> _mypacket = new List<string>(commandPacket);
                     command_forLenDetermination = stringUtil.ParseHexWithComma(command_DATA);
                 }
                 bool resultLength = getLenCommand(commandPacket, ref _lenCommand_H, ref _lenCommand_L);
