@@ -692,7 +692,7 @@ namespace SpectrumPro_ctls
                             // TryGetValue sets SttsIn to null when DFEF26 is missing, so it is
                             // reset to "00" (not skipped) before conversion.
                             string SttsIn = "";
-                            bool test = messages.TryGetValue("DFEF26", out SttsIn);
+                            messages.TryGetValue("DFEF26", out SttsIn);
                             if (messages.TryGetValue("CA", out disableAID))
                             {
                                 if (disableAID == null)
@@ -712,7 +712,7 @@ namespace SpectrumPro_ctls
                                     string stringAID = null;
                                     if (messages.TryGetValue("4F", out stringAID))
                                     {
-                                        bool test2 = messages.TryGetValue("DFDF23", out disableAID);
+                                        messages.TryGetValue("DFDF23", out disableAID);
                                         // The length byte after 9F06 is the AID byte length, which is
                                         // half its hex length. Example: "A0000000031010" has 14 hex
                                         // digits, so 7 bytes.
@@ -731,7 +731,7 @@ namespace SpectrumPro_ctls
                                 int SttsIn_int = Convert.ToInt32(SttsIn, 16);
                                 if (messages.TryGetValue("4F", out stringAID) && SttsIn_int != 0xFF)
                                 {
-                                    bool test2 = messages.TryGetValue("DFDF23", out disableAID);
+                                    messages.TryGetValue("DFDF23", out disableAID);
                                     byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + (stringAID.Length / 2).ToString("X2") + stringAID);
                                     response[count++] = AID;
                                 }
@@ -1633,13 +1633,12 @@ namespace SpectrumPro_ctls
             byte[] resMessage = new byte[256];
 
             byte[] cmdMessage = transactionCommand("D502", timeout, tags, forceOnline);
-            bool result = false;
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
             }
-            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, result);
+            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, false);
             if (value != RETURN_CODE.EXEC_SUCCESS)
             {
                 return value;
@@ -1656,7 +1655,6 @@ namespace SpectrumPro_ctls
         public static RETURN_CODE ctls_activateTransactionKIII(int timeout, byte[] tags, bool forceOnline)
         {
             byte[] resMessage = new byte[256];
-            bool result = false;
             // The timeout passed in is always replaced with 999.
             timeout = 999;
             byte[] cmdMessage = transactionCommand("D502", timeout, tags, forceOnline);
@@ -1668,7 +1666,7 @@ namespace SpectrumPro_ctls
             }
             // The USB bus is reset before every send on this path.
             IDTechComm.forceResetUSBBusKIII();
-            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, result, 5000);
+            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, false, 5000);
             // A response timeout is reported as success on this path.
             if (value == RETURN_CODE.RSP_TIMEOUT_RETURN)
             {
@@ -1721,13 +1719,12 @@ namespace SpectrumPro_ctls
             IDTechComm comm = IDTechComm.currentComm();
             byte[] resMessage = new byte[256];
             byte[] cmdMessage = transactionCommand("D501", timeout, tags, forceOnline, "DF31", amountDigits(amount, exponent), "DF0B", amountDigits(amtOther, exponent), "9C", type.ToString("X2"));
-            bool result = false;
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
             }
-            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, result);
+            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, false);
             if (value != RETURN_CODE.EXEC_SUCCESS)
             {
                 // A failed send clears emvEvent, and a successful one sets it.
@@ -1750,7 +1747,6 @@ namespace SpectrumPro_ctls
         public static RETURN_CODE ctls_startTransactionKIII(double amount, double amtOther, int exponent, int type, int timeout, byte[] tags, bool forceOnline)
         {
             byte[] resMessage = new byte[256];
-            bool result = false;
             // The timeout passed in is always replaced with 999. A response timeout is treated as
             // success below.
             timeout = 999;
@@ -1761,7 +1757,7 @@ namespace SpectrumPro_ctls
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
             }
             IDTechComm.forceResetUSBBusKIII();
-            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, result, 5000);
+            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, false, 5000);
             if (value == RETURN_CODE.RSP_TIMEOUT_RETURN)
             {
                 value = RETURN_CODE.EXEC_SUCCESS;
