@@ -1114,7 +1114,7 @@ namespace SpectrumPro_ctls
         {
             // The 6-byte buffer starts with byte 5 set to 2.
             byte[] resMessage = new byte[6];
-            resMessage[5] = (byte)2;
+            resMessage[5] = 2;
 
             byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D403"));
             if (cmdMessage.Length < 21 + 16)
