@@ -689,25 +689,25 @@ namespace SpectrumPro_ctls
                         if (device.TryGetValue("DFEF27", out messages))
                         {
                             string disableAID = null;
-                            // TryGetValue sets SttsIn to null when DFEF26 is missing, so it is
+                            // TryGetValue sets status to null when DFEF26 is missing, so it is
                             // reset to "00" (not skipped) before conversion.
-                            string SttsIn = "";
-                            messages.TryGetValue("DFEF26", out SttsIn);
+                            string status = "";
+                            messages.TryGetValue("DFEF26", out status);
                             if (messages.TryGetValue("CA", out disableAID))
                             {
                                 if (disableAID == null)
                                 {
                                     disableAID = "";
                                 }
-                                int disableAID_1 = Convert.ToInt32(disableAID, 16);
-                                if (SttsIn == null)
+                                int disableAIDValue = Convert.ToInt32(disableAID, 16);
+                                if (status == null)
                                 {
-                                    SttsIn = "00";
+                                    status = "00";
                                 }
-                                int SttsIn_int = Convert.ToInt32(SttsIn, 16);
+                                int statusValue = Convert.ToInt32(status, 16);
                                 // When CA is present, entries with CA equal to 0x08 (disabled) are
                                 // not listed. Entries with DFEF26 equal to 0xFF are always skipped.
-                                if (disableAID_1 != 0x08 && SttsIn_int != 0xFF)
+                                if (disableAIDValue != 0x08 && statusValue != 0xFF)
                                 {
                                     string stringAID = null;
                                     if (messages.TryGetValue("4F", out stringAID))
@@ -724,12 +724,12 @@ namespace SpectrumPro_ctls
                             else
                             {
                                 string stringAID = null;
-                                if (SttsIn == null)
+                                if (status == null)
                                 {
-                                    SttsIn = "00";
+                                    status = "00";
                                 }
-                                int SttsIn_int = Convert.ToInt32(SttsIn, 16);
-                                if (messages.TryGetValue("4F", out stringAID) && SttsIn_int != 0xFF)
+                                int statusValue = Convert.ToInt32(status, 16);
+                                if (messages.TryGetValue("4F", out stringAID) && statusValue != 0xFF)
                                 {
                                     messages.TryGetValue("DFDF23", out disableAID);
                                     byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + (stringAID.Length / 2).ToString("X2") + stringAID);
@@ -740,15 +740,15 @@ namespace SpectrumPro_ctls
                     }
           // The result is trimmed to the filled count so that no null slots are returned. Example:
           // 5 parsed entries with 3 listed give an array of length 3.
-          byte[][] result2 = new byte[count][];
+          byte[][] listed = new byte[count][];
           for (int i = 0; i < count; i += 1)
           {
-            result2[i] = response[i];
+            listed[i] = response[i];
           }
           response = new byte[count][];
           for (int i = 0; i < count; i += 1)
           {
-            response[i] = result2[i];
+            response[i] = listed[i];
           }
         }
             }
