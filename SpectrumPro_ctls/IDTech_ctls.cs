@@ -381,26 +381,26 @@ namespace SpectrumPro_ctls
                 Array.Copy(message_11, 0, message, offset, message_11.Length);
                 offset += message_11.Length;
                 Array.Copy(message_12, 0, message, offset, message_12.Length);
-                Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
-                if (devices.Count() > 0)
+                Dictionary<string, Dictionary<string, string>>[] records = Common.processTLVByFFE4(message);
+                if (records.Count() > 0)
                 {
                     // The array is sized to the DFEF27 entries, so no null slots are returned.
                     int count = 0;
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        if (device.ContainsKey("DFEF27"))
+                        if (record.ContainsKey("DFEF27"))
                         {
                             count++;
                         }
                     }
                     response = new byte[count][];
                     count = 0;
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        Dictionary<string, string> messages = null;
-                        if (device.TryGetValue("DFEF27", out messages))
+                        Dictionary<string, string> entry = null;
+                        if (record.TryGetValue("DFEF27", out entry))
                         {
-                            response[count++] = Common.encodeTags(messages);
+                            response[count++] = Common.encodeTags(entry);
                         }
                     }
                 }
@@ -587,31 +587,31 @@ namespace SpectrumPro_ctls
                 byte[] message = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, message, 0, message.Length);
 
-                Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
-                if (devices.Count() > 0)
+                Dictionary<string, Dictionary<string, string>>[] records = Common.processTLVByFFE4(message);
+                if (records.Count() > 0)
                 {
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        Dictionary<string, string> messages = null;
-                        if (device.TryGetValue("DFEF27", out messages))
+                        Dictionary<string, string> entry = null;
+                        if (record.TryGetValue("DFEF27", out entry))
                         {
-                            string deviceStatus = null;
-                            if (messages.TryGetValue("CA", out deviceStatus))
+                            string disableAID = null;
+                            if (entry.TryGetValue("CA", out disableAID))
                             {
-                                if (deviceStatus == null)
+                                if (disableAID == null)
                                 {
-                                    deviceStatus = "";
+                                    disableAID = "";
                                 }
                                 // An entry whose CA value equals 0x08 is never returned by this
                                 // lookup.
-                                if (Convert.ToInt32(deviceStatus, 16) != 0x08)
+                                if (Convert.ToInt32(disableAID, 16) != 0x08)
                                 {
                                     string stringAID = null;
-                                    if (messages.TryGetValue("4F", out stringAID))
+                                    if (entry.TryGetValue("4F", out stringAID))
                                     {
                                         if (stringAID.ToUpper().Equals(Common.getHexStringFromBytes(AID).ToUpper()))
                                         {
-                                            tlv = Common.encodeTags(messages);
+                                            tlv = Common.encodeTags(entry);
                                             return result;
                                         }
                                     }
@@ -620,11 +620,11 @@ namespace SpectrumPro_ctls
                             else
                             {
                                 string stringAID = null;
-                                if (messages.TryGetValue("4F", out stringAID))
+                                if (entry.TryGetValue("4F", out stringAID))
                                 {
                                     if (stringAID.ToUpper().Equals(Common.getHexStringFromBytes(AID).ToUpper()))
                                     {
-                                        tlv = Common.encodeTags(messages);
+                                        tlv = Common.encodeTags(entry);
                                         return result;
                                     }
                                 }
@@ -678,22 +678,22 @@ namespace SpectrumPro_ctls
                 byte[] message = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, message, 0, message.Length);
 
-                Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
-                if (devices.Count() > 0)
+                Dictionary<string, Dictionary<string, string>>[] records = Common.processTLVByFFE4(message);
+                if (records.Count() > 0)
                 {
-                    response = new byte[devices.Count()][];
+                    response = new byte[records.Count()][];
                     int count = 0;
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        Dictionary<string, string> messages = null;
-                        if (device.TryGetValue("DFEF27", out messages))
+                        Dictionary<string, string> entry = null;
+                        if (record.TryGetValue("DFEF27", out entry))
                         {
                             string disableAID = null;
                             // TryGetValue sets status to null when DFEF26 is missing, so it is
                             // reset to "00" (not skipped) before conversion.
                             string status = "";
-                            messages.TryGetValue("DFEF26", out status);
-                            if (messages.TryGetValue("CA", out disableAID))
+                            entry.TryGetValue("DFEF26", out status);
+                            if (entry.TryGetValue("CA", out disableAID))
                             {
                                 if (disableAID == null)
                                 {
@@ -710,9 +710,9 @@ namespace SpectrumPro_ctls
                                 if (disableAIDValue != 0x08 && statusValue != 0xFF)
                                 {
                                     string stringAID = null;
-                                    if (messages.TryGetValue("4F", out stringAID))
+                                    if (entry.TryGetValue("4F", out stringAID))
                                     {
-                                        messages.TryGetValue("DFDF23", out disableAID);
+                                        entry.TryGetValue("DFDF23", out disableAID);
                                         // The length byte after 9F06 is the AID byte length, which is
                                         // half its hex length. Example: "A0000000031010" has 14 hex
                                         // digits, so 7 bytes.
@@ -729,9 +729,9 @@ namespace SpectrumPro_ctls
                                     status = "00";
                                 }
                                 int statusValue = Convert.ToInt32(status, 16);
-                                if (messages.TryGetValue("4F", out stringAID) && statusValue != 0xFF)
+                                if (entry.TryGetValue("4F", out stringAID) && statusValue != 0xFF)
                                 {
-                                    messages.TryGetValue("DFDF23", out disableAID);
+                                    entry.TryGetValue("DFDF23", out disableAID);
                                     byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + (stringAID.Length / 2).ToString("X2") + stringAID);
                                     response[count++] = AID;
                                 }
