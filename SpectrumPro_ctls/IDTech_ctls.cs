@@ -436,11 +436,11 @@ namespace SpectrumPro_ctls
                     return RETURN_CODE.INVALID_LENGTH_RETURN;
                 }
             }
-            byte[] tempCmd = new byte[1];
-            tempCmd[0] = statusCode;
+            byte[] statusBytes = new byte[1];
+            statusBytes[0] = statusCode;
             // The payload begins with the status byte as hex. Each present field follows with its
             // own one-byte marker, 01, 02 or 03.
-            string cmd = Common.getHexStringFromBytes(tempCmd);
+            string cmd = Common.getHexStringFromBytes(statusBytes);
             if (authCode != null)
             {
                 // Example: status 0x00 plus a 4-byte authCode builds "00" + "01" + 8 hex digits,
