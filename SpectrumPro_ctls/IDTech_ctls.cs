@@ -381,26 +381,26 @@ namespace SpectrumPro_ctls
                 Array.Copy(message_11, 0, message, offset, message_11.Length);
                 offset += message_11.Length;
                 Array.Copy(message_12, 0, message, offset, message_12.Length);
-                Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
-                if (devices.Count() > 0)
+                Dictionary<string, Dictionary<string, string>>[] records = Common.processTLVByFFE4(message);
+                if (records.Count() > 0)
                 {
                     // The array is sized to the DFEF27 entries, so no null slots are returned.
                     int count = 0;
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        if (device.ContainsKey("DFEF27"))
+                        if (record.ContainsKey("DFEF27"))
                         {
                             count++;
                         }
                     }
                     response = new byte[count][];
                     count = 0;
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        Dictionary<string, string> messages = null;
-                        if (device.TryGetValue("DFEF27", out messages))
+                        Dictionary<string, string> entry = null;
+                        if (record.TryGetValue("DFEF27", out entry))
                         {
-                            response[count++] = Common.encodeTags(messages);
+                            response[count++] = Common.encodeTags(entry);
                         }
                     }
                 }
@@ -436,11 +436,11 @@ namespace SpectrumPro_ctls
                     return RETURN_CODE.INVALID_LENGTH_RETURN;
                 }
             }
-            byte[] tempCmd = new byte[1];
-            tempCmd[0] = statusCode;
+            byte[] statusBytes = new byte[1];
+            statusBytes[0] = statusCode;
             // The payload begins with the status byte as hex. Each present field follows with its
             // own one-byte marker, 01, 02 or 03.
-            string cmd = Common.getHexStringFromBytes(tempCmd);
+            string cmd = Common.getHexStringFromBytes(statusBytes);
             if (authCode != null)
             {
                 // Example: status 0x00 plus a 4-byte authCode builds "00" + "01" + 8 hex digits,
@@ -587,31 +587,31 @@ namespace SpectrumPro_ctls
                 byte[] message = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, message, 0, message.Length);
 
-                Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
-                if (devices.Count() > 0)
+                Dictionary<string, Dictionary<string, string>>[] records = Common.processTLVByFFE4(message);
+                if (records.Count() > 0)
                 {
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        Dictionary<string, string> messages = null;
-                        if (device.TryGetValue("DFEF27", out messages))
+                        Dictionary<string, string> entry = null;
+                        if (record.TryGetValue("DFEF27", out entry))
                         {
-                            string deviceStatus = null;
-                            if (messages.TryGetValue("CA", out deviceStatus))
+                            string disableAID = null;
+                            if (entry.TryGetValue("CA", out disableAID))
                             {
-                                if (deviceStatus == null)
+                                if (disableAID == null)
                                 {
-                                    deviceStatus = "";
+                                    disableAID = "";
                                 }
                                 // An entry whose CA value equals 0x08 is never returned by this
                                 // lookup.
-                                if (Convert.ToInt32(deviceStatus, 16) != 0x08)
+                                if (Convert.ToInt32(disableAID, 16) != 0x08)
                                 {
                                     string stringAID = null;
-                                    if (messages.TryGetValue("4F", out stringAID))
+                                    if (entry.TryGetValue("4F", out stringAID))
                                     {
                                         if (stringAID.ToUpper().Equals(Common.getHexStringFromBytes(AID).ToUpper()))
                                         {
-                                            tlv = Common.encodeTags(messages);
+                                            tlv = Common.encodeTags(entry);
                                             return result;
                                         }
                                     }
@@ -620,11 +620,11 @@ namespace SpectrumPro_ctls
                             else
                             {
                                 string stringAID = null;
-                                if (messages.TryGetValue("4F", out stringAID))
+                                if (entry.TryGetValue("4F", out stringAID))
                                 {
                                     if (stringAID.ToUpper().Equals(Common.getHexStringFromBytes(AID).ToUpper()))
                                     {
-                                        tlv = Common.encodeTags(messages);
+                                        tlv = Common.encodeTags(entry);
                                         return result;
                                     }
                                 }
@@ -678,41 +678,41 @@ namespace SpectrumPro_ctls
                 byte[] message = new byte[resMessage.Length - (27 + addition)];
                 Array.Copy(resMessage, 27 + addition, message, 0, message.Length);
 
-                Dictionary<string, Dictionary<string, string>>[] devices = Common.processTLVByFFE4(message);
-                if (devices.Count() > 0)
+                Dictionary<string, Dictionary<string, string>>[] records = Common.processTLVByFFE4(message);
+                if (records.Count() > 0)
                 {
-                    response = new byte[devices.Count()][];
+                    response = new byte[records.Count()][];
                     int count = 0;
-                    foreach (Dictionary<string, Dictionary<string, string>> device in devices)
+                    foreach (Dictionary<string, Dictionary<string, string>> record in records)
                     {
-                        Dictionary<string, string> messages = null;
-                        if (device.TryGetValue("DFEF27", out messages))
+                        Dictionary<string, string> entry = null;
+                        if (record.TryGetValue("DFEF27", out entry))
                         {
                             string disableAID = null;
-                            // TryGetValue sets SttsIn to null when DFEF26 is missing, so it is
+                            // TryGetValue sets status to null when DFEF26 is missing, so it is
                             // reset to "00" (not skipped) before conversion.
-                            string SttsIn = "";
-                            bool test = messages.TryGetValue("DFEF26", out SttsIn);
-                            if (messages.TryGetValue("CA", out disableAID))
+                            string status = "";
+                            entry.TryGetValue("DFEF26", out status);
+                            if (entry.TryGetValue("CA", out disableAID))
                             {
                                 if (disableAID == null)
                                 {
                                     disableAID = "";
                                 }
-                                int disableAID_1 = Convert.ToInt32(disableAID, 16);
-                                if (SttsIn == null)
+                                int disableAIDValue = Convert.ToInt32(disableAID, 16);
+                                if (status == null)
                                 {
-                                    SttsIn = "00";
+                                    status = "00";
                                 }
-                                int SttsIn_int = Convert.ToInt32(SttsIn, 16);
+                                int statusValue = Convert.ToInt32(status, 16);
                                 // When CA is present, entries with CA equal to 0x08 (disabled) are
                                 // not listed. Entries with DFEF26 equal to 0xFF are always skipped.
-                                if (disableAID_1 != 0x08 && SttsIn_int != 0xFF)
+                                if (disableAIDValue != 0x08 && statusValue != 0xFF)
                                 {
                                     string stringAID = null;
-                                    if (messages.TryGetValue("4F", out stringAID))
+                                    if (entry.TryGetValue("4F", out stringAID))
                                     {
-                                        bool test2 = messages.TryGetValue("DFDF23", out disableAID);
+                                        entry.TryGetValue("DFDF23", out disableAID);
                                         // The length byte after 9F06 is the AID byte length, which is
                                         // half its hex length. Example: "A0000000031010" has 14 hex
                                         // digits, so 7 bytes.
@@ -724,14 +724,14 @@ namespace SpectrumPro_ctls
                             else
                             {
                                 string stringAID = null;
-                                if (SttsIn == null)
+                                if (status == null)
                                 {
-                                    SttsIn = "00";
+                                    status = "00";
                                 }
-                                int SttsIn_int = Convert.ToInt32(SttsIn, 16);
-                                if (messages.TryGetValue("4F", out stringAID) && SttsIn_int != 0xFF)
+                                int statusValue = Convert.ToInt32(status, 16);
+                                if (entry.TryGetValue("4F", out stringAID) && statusValue != 0xFF)
                                 {
-                                    bool test2 = messages.TryGetValue("DFDF23", out disableAID);
+                                    entry.TryGetValue("DFDF23", out disableAID);
                                     byte[] AID = Common.getByteArray("DFEE2C" + disableAID + "9F06" + (stringAID.Length / 2).ToString("X2") + stringAID);
                                     response[count++] = AID;
                                 }
@@ -740,15 +740,15 @@ namespace SpectrumPro_ctls
                     }
           // The result is trimmed to the filled count so that no null slots are returned. Example:
           // 5 parsed entries with 3 listed give an array of length 3.
-          byte[][] result2 = new byte[count][];
+          byte[][] listed = new byte[count][];
           for (int i = 0; i < count; i += 1)
           {
-            result2[i] = response[i];
+            listed[i] = response[i];
           }
           response = new byte[count][];
           for (int i = 0; i < count; i += 1)
           {
-            response[i] = result2[i];
+            response[i] = listed[i];
           }
         }
             }
@@ -1114,7 +1114,7 @@ namespace SpectrumPro_ctls
         {
             // The 6-byte buffer starts with byte 5 set to 2.
             byte[] resMessage = new byte[6];
-            resMessage[5] = (byte)2;
+            resMessage[5] = 2;
 
             byte[] cmdMessage = Common.makeCommand(Common.getByteArray("D403"));
             if (cmdMessage.Length < 21 + 16)
@@ -1633,13 +1633,12 @@ namespace SpectrumPro_ctls
             byte[] resMessage = new byte[256];
 
             byte[] cmdMessage = transactionCommand("D502", timeout, tags, forceOnline);
-            bool result = false;
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
             }
-            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, result);
+            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, false);
             if (value != RETURN_CODE.EXEC_SUCCESS)
             {
                 return value;
@@ -1656,7 +1655,6 @@ namespace SpectrumPro_ctls
         public static RETURN_CODE ctls_activateTransactionKIII(int timeout, byte[] tags, bool forceOnline)
         {
             byte[] resMessage = new byte[256];
-            bool result = false;
             // The timeout passed in is always replaced with 999.
             timeout = 999;
             byte[] cmdMessage = transactionCommand("D502", timeout, tags, forceOnline);
@@ -1668,7 +1666,7 @@ namespace SpectrumPro_ctls
             }
             // The USB bus is reset before every send on this path.
             IDTechComm.forceResetUSBBusKIII();
-            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, result, 5000);
+            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, false, 5000);
             // A response timeout is reported as success on this path.
             if (value == RETURN_CODE.RSP_TIMEOUT_RETURN)
             {
@@ -1721,13 +1719,12 @@ namespace SpectrumPro_ctls
             IDTechComm comm = IDTechComm.currentComm();
             byte[] resMessage = new byte[256];
             byte[] cmdMessage = transactionCommand("D501", timeout, tags, forceOnline, "DF31", amountDigits(amount, exponent), "DF0B", amountDigits(amtOther, exponent), "9C", type.ToString("X2"));
-            bool result = false;
             RETURN_CODE value = RETURN_CODE.DEFAULT_GENERIC_ERROR_RETURN;
             if (cmdMessage.Length < 5 + 16)
             {
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
             }
-            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, result);
+            value = IDTechComm.sendCommand(cmdMessage, ref resMessage, false);
             if (value != RETURN_CODE.EXEC_SUCCESS)
             {
                 // A failed send clears emvEvent, and a successful one sets it.
@@ -1750,7 +1747,6 @@ namespace SpectrumPro_ctls
         public static RETURN_CODE ctls_startTransactionKIII(double amount, double amtOther, int exponent, int type, int timeout, byte[] tags, bool forceOnline)
         {
             byte[] resMessage = new byte[256];
-            bool result = false;
             // The timeout passed in is always replaced with 999. A response timeout is treated as
             // success below.
             timeout = 999;
@@ -1761,7 +1757,7 @@ namespace SpectrumPro_ctls
                 return RETURN_CODE.INVALID_RESPONSE_COMMAND_RETURN;
             }
             IDTechComm.forceResetUSBBusKIII();
-            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, result, 5000);
+            value = IDTechComm.sendCommandKIII(cmdMessage, ref resMessage, false, 5000);
             if (value == RETURN_CODE.RSP_TIMEOUT_RETURN)
             {
                 value = RETURN_CODE.EXEC_SUCCESS;
