@@ -284,9 +284,6 @@ namespace SpectrumPro_device
         }
         private RETURN_CODE _device_updateDeviceFirmware(byte[] firmwareData, string ip, IDTechComm comm)
         {
-            byte[] command = new byte[0];
-            byte[] response = new byte[0];
-
             // Data under 7 bytes is rejected. Any longer array goes to the device in blocks on a
             // background task (version check, blocks, end), as in _device_updateFirmware.
             if (firmwareData == null || firmwareData.Length < 7)
@@ -303,9 +300,6 @@ namespace SpectrumPro_device
         }
         private RETURN_CODE _device_updateFirmwareType2(FIRMWARE_TYPE type, byte[] firmwareData, string ip, IDTechComm comm)
         {
-            byte[] command = new byte[0];
-            byte[] response = new byte[0];
-
             if (firmwareData == null || firmwareData.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_INCOMPLETE_CERTIFICATE_ERROR;
@@ -604,8 +598,7 @@ namespace SpectrumPro_device
                                 // Each entry is laid out as 0F, then 9F06 with the AID, 5F2A with
                                 // the currency code when there is one, and 9F09 with the version,
                                 // each tag with its length. An AID with no version tag is skipped.
-                                byte[] cur = Common.getByteArray ("0F" + "9F06" + (tag_9F06.Length / 2).ToString("X2") + tag_9F06 + (gotTag ? "5F2A" + (tag_5F2A.Length / 2).ToString("X2") + tag_5F2A : "") + "9F09" + (tag_9F09.Length / 2).ToString("X2") + tag_9F09);
-                                response[count++] = cur;
+                                response[count++] = Common.getByteArray ("0F" + "9F06" + (tag_9F06.Length / 2).ToString("X2") + tag_9F06 + (gotTag ? "5F2A" + (tag_5F2A.Length / 2).ToString("X2") + tag_5F2A : "") + "9F09" + (tag_9F09.Length / 2).ToString("X2") + tag_9F09);
                         }
 				    }
                 }
@@ -637,8 +630,7 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
             }
 
-            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, IDT_Device.debug, IDT_Device.debugOption);
-            return result;
+            return IDTechComm.sendCommand(command, ref response, IDT_Device.debug, IDT_Device.debugOption);
         }
         public static RETURN_CODE device_verifyBackdoorKey()
         {
@@ -651,8 +643,7 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
             }
 
-            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, IDT_Device.debug);
-            return result;
+            return IDTechComm.sendCommand(command, ref response, IDT_Device.debug);
         }
 
         /// <summary>

@@ -406,9 +406,8 @@ namespace SpectrumPro_device
                         {
                             if (transferComm.fwResponseCode > 0)
                             {
-                                IDT_DEVICE_Types iconnType = transferType;
                                 byte[] fwUpdateStatus = new byte[] { (byte)transferComm.fwResponseCode };
-                                IDT_Device.sendFirmwareUpdateCallback(iconnType, fwUpdateStatus, 0, transferIP);
+                                IDT_Device.sendFirmwareUpdateCallback(transferType, fwUpdateStatus, 0, transferIP);
                                 transferComm.firmwareUpdate = false;
                                 transferComm.fwResponseCode = 0;
                                 return;
@@ -422,12 +421,12 @@ namespace SpectrumPro_device
                     if ((int)IDTechSDK.IDT_Device.getConnectionType() != (int)ID_AUGUSTA_CONNECTION_Types.ID_AUGUSTA_CONNECTION_BLACKCHIRP_USB)
                     {
                         // Stop using the TCP connection
-                        bool clos = IDTechSDK.IDT_Device.ip_closeSocket(transferIP, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
+                        IDTechSDK.IDT_Device.ip_closeSocket(transferIP, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
                         Common.pause(1000);
 
                         // Try to remake the socket
 
-                        bool connect = IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(transferIP, isSecure, 1, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
+                        IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(transferIP, isSecure, 1, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
 
                         // Set the device type back
                         IDTechSDK.IDT_Device.setDeviceType(IDTechSDK.IDT_Device.getDeviceType(), IDTechSDK.IDT_Device.getConnectionType(), IDTechSDK.IDT_Device.getProtocolType(), transferIP);
