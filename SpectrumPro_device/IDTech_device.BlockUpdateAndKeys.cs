@@ -484,11 +484,11 @@ namespace SpectrumPro_device
                         // bits of byte 4 and bytes 5 and 6, and only the top 3 bits of byte 7 are
                         // kept. Example: bytes 7 to 9 = 05 00 00 gives counter 5, so byte 6
                         // becomes 05 and byte 7 becomes 00.
-                        int tlvCounter = KSN[7] | KSN[8] << 8 | (KSN[9] & 0x1F) << 16;
+                        int ksnCounter = KSN[7] | KSN[8] << 8 | (KSN[9] & 0x1F) << 16;
                         KSN[7] = (byte)(0xE0 & KSN[7]);
-                        KSN[4] = (byte)(KSN[4] | ((byte)(tlvCounter >> 16) & 0x1F));
-                        KSN[5] = (byte)((tlvCounter >> 8) & 0xFF);
-                        KSN[6] = (byte)(tlvCounter & 0xFF);
+                        KSN[4] = (byte)(KSN[4] | ((byte)(ksnCounter >> 16) & 0x1F));
+                        KSN[5] = (byte)((ksnCounter >> 8) & 0xFF);
+                        KSN[6] = (byte)(ksnCounter & 0xFF);
                     }
                 }
             }

@@ -501,8 +501,8 @@ namespace SpectrumPro_device
             // The text is hashed as UTF-8 and returned as 64 lowercase hex characters; null text
             // throws.
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            SHA256Managed hashstring = new SHA256Managed();
-            byte[] hashBytes = hashstring.ComputeHash(bytes);
+            SHA256Managed sha256 = new SHA256Managed();
+            byte[] hashBytes = sha256.ComputeHash(bytes);
 
             hash = string.Empty;
             foreach (byte x in hashBytes)
@@ -802,9 +802,9 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
 
-            byte[] send = new byte[length];
-            Array.Copy(recv, start, send, 0, send.Length);
-            version = Encoding.ASCII.GetString(send);
+            byte[] versionBytes = new byte[length];
+            Array.Copy(recv, start, versionBytes, 0, versionBytes.Length);
+            version = Encoding.ASCII.GetString(versionBytes);
             return status;
         }
 
@@ -978,11 +978,11 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
 
-            byte[] send = new byte[length];
-            Array.Copy(recv, 3 + start, send, 0, send.Length);
+            byte[] timeBytes = new byte[length];
+            Array.Copy(recv, 3 + start, timeBytes, 0, timeBytes.Length);
             // The time bytes are ASCII text parsed against the date pattern; a parse failure sets
             // MinValue but still returns the command status.
-            var stime = Encoding.ASCII.GetString(send);
+            var stime = Encoding.ASCII.GetString(timeBytes);
             if (string.IsNullOrEmpty(stime))
             {
                 time = DateTime.MinValue;
