@@ -29,7 +29,7 @@ namespace SpectrumPro_device
             // The callbacks name the updated connection's address, under which the app registered.
             string fwIp = fwComm != null ? fwComm.IP : "";
             byte[] response_1 = new byte[260];
-            byte[] command2 = new byte[512];
+            byte[] command = new byte[512];
 
             /* split firmware to command data
              * the max command size is 512, header size is 16.
@@ -56,9 +56,9 @@ namespace SpectrumPro_device
             // data starts at offset 0x32 (50).
             Array.Copy(firmwareFile, firmware_ver, 25);
 
-            command2 = Common.getByteArray(deviceType + "01E2" + Common.getHexStringFromBytes(firmware_ver));
+            command = Common.getByteArray(deviceType + "01E2" + Common.getHexStringFromBytes(firmware_ver));
 
-            RETURN_CODE rt = IDTechComm.sendCommand(command2, ref response_1, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response_1, true);
             // A failed version check ends the update before any block is sent, with the block
             // counters still zero in the callback header.
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -118,17 +118,17 @@ namespace SpectrumPro_device
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
                 /*try send continue 4 times if time out */
-                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
+                command = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
                 // The first attempt uses an explicit 0x3e8 timeout. Up to three more attempts
                 // follow with the default timeout, and only a timeout triggers a retry. Any other
                 // failure ends the update at once.
-                rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
+                rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
             
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -185,16 +185,16 @@ namespace SpectrumPro_device
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
                 // The length field carries the remaining byte count, e.g. 58 gives 003A.
-                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
+                command = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
                         Common.getHexStringFromBytes(cmd_data));
                 
-                rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
+                rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
@@ -238,8 +238,8 @@ namespace SpectrumPro_device
             IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
                                 RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             /* finally send FFE5 */
-            command2 = Common.getByteArray(deviceType + "01E5");
-            rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
+            command = Common.getByteArray(deviceType + "01E5");
+            rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
             // The reply is decoded only when the send succeeded; the callback below reports the
             // resulting code in either case.
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && (response_1[4] != (byte)0x00 || response_1.Length < 13))
@@ -700,7 +700,7 @@ namespace SpectrumPro_device
         /// length little-endian at bytes 5 and 6, the certificate from byte 7. The signature is
         /// left as it is.
         /// </summary>
-        private static RETURN_CODE GetDeviceCert2(ref byte[] certificate, ref byte[] signature)
+        private static RETURN_CODE GetDeviceCert(ref byte[] certificate, ref byte[] signature)
         {
             byte[] response = new byte[0];
             byte[] command = Common.getByteArray("1A86000102");
@@ -771,10 +771,10 @@ namespace SpectrumPro_device
                 {
                     if (comm != null) { comm.rkiUpdate = true; }
 
-                    RETURN_CODE returncode0 = IDT_Device.SharedController.config_getSerialNumber(ref deviceSerialNum, "");
+                    RETURN_CODE retryReturncode = IDT_Device.SharedController.config_getSerialNumber(ref deviceSerialNum, "");
                     if (comm != null) { comm.rkiUpdate = false; }
 
-                    if (returncode0 != RETURN_CODE.RETURN_CODE_DO_SUCCESS || deviceSerialNum == null
+                    if (retryReturncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS || deviceSerialNum == null
                             || deviceSerialNum.Length == 0)
                     {
                         IDT_Device.sendRKICallback(IDT_Device._deviceType, null, RETURN_CODE.RETURN_CODE_ERR_REGISTRATION_MISSING_RESPONSE_DATA, _ip);
@@ -789,8 +789,8 @@ namespace SpectrumPro_device
                 byte[] signature = null;
                 // A missing or empty device certificate ends the task before the key server is
                 // contacted.
-                RETURN_CODE returncode2 = GetDeviceCert2(ref certificate, ref signature);
-                if (returncode2 == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                RETURN_CODE certReturncode = GetDeviceCert(ref certificate, ref signature);
+                if (certReturncode == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     if (certificate.Length == 0)
                     {
