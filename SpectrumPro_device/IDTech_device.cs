@@ -933,7 +933,7 @@ namespace SpectrumPro_device
             byte[] recv = new byte[1024];
             byte[] sendPacket = new byte[1024];
 
-            sendPacket = Common.grsiP2Command((byte)0x02, (byte)0x02);
+            sendPacket = Common.grsiP2Command(0x02, 0x02);
             if (sendPacket.Length < 5)
             {
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
