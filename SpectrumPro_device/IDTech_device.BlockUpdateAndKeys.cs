@@ -29,7 +29,7 @@ namespace SpectrumPro_device
             // The callbacks name the updated connection's address, under which the app registered.
             string fwIp = fwComm != null ? fwComm.IP : "";
             byte[] response_1 = new byte[260];
-            byte[] command2 = new byte[512];
+            byte[] command = new byte[512];
 
             /* split firmware to command data
              * the max command size is 512, header size is 16.
@@ -56,9 +56,9 @@ namespace SpectrumPro_device
             // data starts at offset 0x32 (50).
             Array.Copy(firmwareFile, firmware_ver, 25);
 
-            command2 = Common.getByteArray(deviceType + "01E2" + Common.getHexStringFromBytes(firmware_ver));
+            command = Common.getByteArray(deviceType + "01E2" + Common.getHexStringFromBytes(firmware_ver));
 
-            RETURN_CODE rt = IDTechComm.sendCommand(command2, ref response_1, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response_1, true);
             // A failed version check ends the update before any block is sent, with the block
             // counters still zero in the callback header.
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -118,17 +118,17 @@ namespace SpectrumPro_device
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
                 /*try send continue 4 times if time out */
-                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
+                command = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + "01F0" + Common.getHexStringFromBytes(cmd_data));
                 // The first attempt uses an explicit 0x3e8 timeout. Up to three more attempts
                 // follow with the default timeout, and only a timeout triggers a retry. Any other
                 // failure ends the update at once.
-                rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
+                rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
             
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -185,16 +185,16 @@ namespace SpectrumPro_device
                 cmd_header[6] = (byte)i;
                 cmd_header[7] = cmd_continue;
                 // The length field carries the remaining byte count, e.g. 58 gives 003A.
-                command2 = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
+                command = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
                         Common.getHexStringFromBytes(cmd_data));
                 
-                rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
+                rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command2, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response_1, true);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
@@ -238,8 +238,8 @@ namespace SpectrumPro_device
             IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,
                                 RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             /* finally send FFE5 */
-            command2 = Common.getByteArray(deviceType + "01E5");
-            rt = IDTechComm.sendCommand(command2, ref response_1, true, 0x3e8);
+            command = Common.getByteArray(deviceType + "01E5");
+            rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
             // The reply is decoded only when the send succeeded; the callback below reports the
             // resulting code in either case.
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && (response_1[4] != (byte)0x00 || response_1.Length < 13))
@@ -284,9 +284,6 @@ namespace SpectrumPro_device
         }
         private RETURN_CODE _device_updateDeviceFirmware(byte[] firmwareData, string ip, IDTechComm comm)
         {
-            byte[] command = new byte[0];
-            byte[] response = new byte[0];
-
             // Data under 7 bytes is rejected. Any longer array goes to the device in blocks on a
             // background task (version check, blocks, end), as in _device_updateFirmware.
             if (firmwareData == null || firmwareData.Length < 7)
@@ -303,9 +300,6 @@ namespace SpectrumPro_device
         }
         private RETURN_CODE _device_updateFirmwareType2(FIRMWARE_TYPE type, byte[] firmwareData, string ip, IDTechComm comm)
         {
-            byte[] command = new byte[0];
-            byte[] response = new byte[0];
-
             if (firmwareData == null || firmwareData.Length < 7)
             {
                 return RETURN_CODE.RETURN_CODE_INCOMPLETE_CERTIFICATE_ERROR;
@@ -490,11 +484,11 @@ namespace SpectrumPro_device
                         // bits of byte 4 and bytes 5 and 6, and only the top 3 bits of byte 7 are
                         // kept. Example: bytes 7 to 9 = 05 00 00 gives counter 5, so byte 6
                         // becomes 05 and byte 7 becomes 00.
-                        int tlvCounter = KSN[7] | KSN[8] << 8 | (KSN[9] & 0x1F) << 16;
+                        int ksnCounter = KSN[7] | KSN[8] << 8 | (KSN[9] & 0x1F) << 16;
                         KSN[7] = (byte)(0xE0 & KSN[7]);
-                        KSN[4] = (byte)(KSN[4] | ((byte)(tlvCounter >> 16) & 0x1F));
-                        KSN[5] = (byte)((tlvCounter >> 8) & 0xFF);
-                        KSN[6] = (byte)(tlvCounter & 0xFF);
+                        KSN[4] = (byte)(KSN[4] | ((byte)(ksnCounter >> 16) & 0x1F));
+                        KSN[5] = (byte)((ksnCounter >> 8) & 0xFF);
+                        KSN[6] = (byte)(ksnCounter & 0xFF);
                     }
                 }
             }
@@ -604,8 +598,7 @@ namespace SpectrumPro_device
                                 // Each entry is laid out as 0F, then 9F06 with the AID, 5F2A with
                                 // the currency code when there is one, and 9F09 with the version,
                                 // each tag with its length. An AID with no version tag is skipped.
-                                byte[] cur = Common.getByteArray ("0F" + "9F06" + (tag_9F06.Length / 2).ToString("X2") + tag_9F06 + (gotTag ? "5F2A" + (tag_5F2A.Length / 2).ToString("X2") + tag_5F2A : "") + "9F09" + (tag_9F09.Length / 2).ToString("X2") + tag_9F09);
-                                response[count++] = cur;
+                                response[count++] = Common.getByteArray ("0F" + "9F06" + (tag_9F06.Length / 2).ToString("X2") + tag_9F06 + (gotTag ? "5F2A" + (tag_5F2A.Length / 2).ToString("X2") + tag_5F2A : "") + "9F09" + (tag_9F09.Length / 2).ToString("X2") + tag_9F09);
                         }
 				    }
                 }
@@ -637,8 +630,7 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
             }
 
-            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, IDT_Device.debug, IDT_Device.debugOption);
-            return result;
+            return IDTechComm.sendCommand(command, ref response, IDT_Device.debug, IDT_Device.debugOption);
         }
         public static RETURN_CODE device_verifyBackdoorKey()
         {
@@ -651,8 +643,7 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_REQ_PARAM_INVALID;
             }
 
-            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, IDT_Device.debug);
-            return result;
+            return IDTechComm.sendCommand(command, ref response, IDT_Device.debug);
         }
 
         /// <summary>
@@ -709,7 +700,7 @@ namespace SpectrumPro_device
         /// length little-endian at bytes 5 and 6, the certificate from byte 7. The signature is
         /// left as it is.
         /// </summary>
-        private static RETURN_CODE GetDeviceCert2(ref byte[] certificate, ref byte[] signature)
+        private static RETURN_CODE GetDeviceCert(ref byte[] certificate, ref byte[] signature)
         {
             byte[] response = new byte[0];
             byte[] command = Common.getByteArray("1A86000102");
@@ -780,10 +771,10 @@ namespace SpectrumPro_device
                 {
                     if (comm != null) { comm.rkiUpdate = true; }
 
-                    RETURN_CODE returncode0 = IDT_Device.SharedController.config_getSerialNumber(ref deviceSerialNum, "");
+                    RETURN_CODE retryReturncode = IDT_Device.SharedController.config_getSerialNumber(ref deviceSerialNum, "");
                     if (comm != null) { comm.rkiUpdate = false; }
 
-                    if (returncode0 != RETURN_CODE.RETURN_CODE_DO_SUCCESS || deviceSerialNum == null
+                    if (retryReturncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS || deviceSerialNum == null
                             || deviceSerialNum.Length == 0)
                     {
                         IDT_Device.sendRKICallback(IDT_Device._deviceType, null, RETURN_CODE.RETURN_CODE_ERR_REGISTRATION_MISSING_RESPONSE_DATA, _ip);
@@ -798,8 +789,8 @@ namespace SpectrumPro_device
                 byte[] signature = null;
                 // A missing or empty device certificate ends the task before the key server is
                 // contacted.
-                RETURN_CODE returncode2 = GetDeviceCert2(ref certificate, ref signature);
-                if (returncode2 == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                RETURN_CODE certReturncode = GetDeviceCert(ref certificate, ref signature);
+                if (certReturncode == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     if (certificate.Length == 0)
                     {

@@ -406,9 +406,8 @@ namespace SpectrumPro_device
                         {
                             if (transferComm.fwResponseCode > 0)
                             {
-                                IDT_DEVICE_Types iconnType = transferType;
                                 byte[] fwUpdateStatus = new byte[] { (byte)transferComm.fwResponseCode };
-                                IDT_Device.sendFirmwareUpdateCallback(iconnType, fwUpdateStatus, 0, transferIP);
+                                IDT_Device.sendFirmwareUpdateCallback(transferType, fwUpdateStatus, 0, transferIP);
                                 transferComm.firmwareUpdate = false;
                                 transferComm.fwResponseCode = 0;
                                 return;
@@ -422,12 +421,12 @@ namespace SpectrumPro_device
                     if ((int)IDTechSDK.IDT_Device.getConnectionType() != (int)ID_AUGUSTA_CONNECTION_Types.ID_AUGUSTA_CONNECTION_BLACKCHIRP_USB)
                     {
                         // Stop using the TCP connection
-                        bool clos = IDTechSDK.IDT_Device.ip_closeSocket(transferIP, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
+                        IDTechSDK.IDT_Device.ip_closeSocket(transferIP, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
                         Common.pause(1000);
 
                         // Try to remake the socket
 
-                        bool connect = IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(transferIP, isSecure, 1, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
+                        IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(transferIP, isSecure, 1, IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG);
 
                         // Set the device type back
                         IDTechSDK.IDT_Device.setDeviceType(IDTechSDK.IDT_Device.getDeviceType(), IDTechSDK.IDT_Device.getConnectionType(), IDTechSDK.IDT_Device.getProtocolType(), transferIP);
@@ -502,8 +501,8 @@ namespace SpectrumPro_device
             // The text is hashed as UTF-8 and returned as 64 lowercase hex characters; null text
             // throws.
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            SHA256Managed hashstring = new SHA256Managed();
-            byte[] hashBytes = hashstring.ComputeHash(bytes);
+            SHA256Managed sha256 = new SHA256Managed();
+            byte[] hashBytes = sha256.ComputeHash(bytes);
 
             hash = string.Empty;
             foreach (byte x in hashBytes)
@@ -803,9 +802,9 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
 
-            byte[] send = new byte[length];
-            Array.Copy(recv, start, send, 0, send.Length);
-            version = Encoding.ASCII.GetString(send);
+            byte[] versionBytes = new byte[length];
+            Array.Copy(recv, start, versionBytes, 0, versionBytes.Length);
+            version = Encoding.ASCII.GetString(versionBytes);
             return status;
         }
 
@@ -934,7 +933,7 @@ namespace SpectrumPro_device
             byte[] recv = new byte[1024];
             byte[] sendPacket = new byte[1024];
 
-            sendPacket = Common.grsiP2Command((byte)0x02, (byte)0x02);
+            sendPacket = Common.grsiP2Command(0x02, 0x02);
             if (sendPacket.Length < 5)
             {
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMETER;
@@ -979,11 +978,11 @@ namespace SpectrumPro_device
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
 
-            byte[] send = new byte[length];
-            Array.Copy(recv, 3 + start, send, 0, send.Length);
+            byte[] timeBytes = new byte[length];
+            Array.Copy(recv, 3 + start, timeBytes, 0, timeBytes.Length);
             // The time bytes are ASCII text parsed against the date pattern; a parse failure sets
             // MinValue but still returns the command status.
-            var stime = Encoding.ASCII.GetString(send);
+            var stime = Encoding.ASCII.GetString(timeBytes);
             if (string.IsNullOrEmpty(stime))
             {
                 time = DateTime.MinValue;
