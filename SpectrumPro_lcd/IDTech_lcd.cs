@@ -122,7 +122,6 @@ namespace SpectrumPro_lcd
             {
                 if (response[7] != (byte)CMN_STATUSCODE.CMN_SUCCESS)
                 {
-                    byte ecByte = (byte)response[8];
                     //Not a known IDG tag, return error..for these command raw EC is placed in the first byte
                     return RETURN_CODE.RETURN_CODE_DO_NOT_SUCCESS;
                 }
@@ -2308,7 +2307,7 @@ namespace SpectrumPro_lcd
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             // After the colors are set, the display is cleared. The result of the clear does not
             // change the returned code.
-            RETURN_CODE tempRT = lcd_clearDisplay(0);
+            lcd_clearDisplay(0);
 
             return rt;
         }
