@@ -326,9 +326,9 @@ namespace SpectrumPro_lcd
         /// </summary>
         private static byte[] convertCString( string str)
         {
-            byte[] utf8Bytes = System.Text.Encoding.ASCII.GetBytes(str);
-            byte[] cString = new byte[utf8Bytes.Length + 1];   //Include NULL character
-            Array.Copy(utf8Bytes, cString, utf8Bytes.Length);
+            byte[] asciiBytes = System.Text.Encoding.ASCII.GetBytes(str);
+            byte[] cString = new byte[asciiBytes.Length + 1];   //Include NULL character
+            Array.Copy(asciiBytes, cString, asciiBytes.Length);
             // The last byte is already zero from the allocation. Setting it again keeps the
             // terminator explicit whatever the copy above wrote.
             cString[cString.Length - 1] = (byte)'\0';	//Verify NULL termination
