@@ -1360,24 +1360,24 @@ namespace SpectrumPro_lcd
                     }
                     else
                     {
-                        // temp is the big-endian length at 12–13, and it bounds the scan. The
+                        // dataLength is the big-endian length at 12–13, and it bounds the scan. The
                         // screen name runs from byte 14 to the first zero byte, but never past
-                        // index 16 + temp. For example, temp 5 stops the scan by index 21.
-                        int temp = ((screenInfo[12] * 256) + screenInfo[13]);
+                        // index 16 + dataLength. For example, dataLength 5 stops the scan by index 21.
+                        int dataLength = ((screenInfo[12] * 256) + screenInfo[13]);
                         int index = 14;
 
-                        for (; index < screenInfo.Length && (screenInfo[index] != 0) && index <= (16 + temp); ++index) ;
+                        for (; index < screenInfo.Length && (screenInfo[index] != 0) && index <= (16 + dataLength); ++index) ;
                         byte[] nameBuffer = new byte[Math.Min(index - 14, screenInfo.Length - 14 - extraEC)];
                         Array.Copy(screenInfo, 14 + extraEC, nameBuffer, 0, nameBuffer.Length);
                         screenName = Encoding.UTF8.GetString(nameBuffer);
 
                         // The object name starts two bytes past the end of the screen name, capped
                         // at the reply length. It runs to the next zero byte, but never past 18 +
-                        // temp.
-                        int others = index = Math.Min(index + 2, screenInfo.Length);
-                        for (; index < screenInfo.Length && (screenInfo[index] != 0) && index <= (18 + temp); ++index) ;
-                        byte[] buttonBuffer = new byte[index - others];
-                        Array.Copy(screenInfo, others, buttonBuffer, 0, buttonBuffer.Length);
+                        // dataLength.
+                        int objectNameStart = index = Math.Min(index + 2, screenInfo.Length);
+                        for (; index < screenInfo.Length && (screenInfo[index] != 0) && index <= (18 + dataLength); ++index) ;
+                        byte[] buttonBuffer = new byte[index - objectNameStart];
+                        Array.Copy(screenInfo, objectNameStart, buttonBuffer, 0, buttonBuffer.Length);
                         objectName = Encoding.UTF8.GetString(buttonBuffer);            
                     }
 
@@ -1613,12 +1613,12 @@ namespace SpectrumPro_lcd
             returnScreens = new Dictionary<ushort, string>();
             if (response.Length > 14)
             {
-                // temp is the big-endian length of the entry list starting at byte 16. Each entry
-                // is a 2-byte ID followed by a zero-terminated name. For example, temp 0x000A
+                // dataLength is the big-endian length of the entry list starting at byte 16. Each entry
+                // is a 2-byte ID followed by a zero-terminated name. For example, dataLength 0x000A
                 // stops reading at min(28, reply length).
-                int temp = ((response[12] * 256) + response[13]);
-                int end = Math.Min(18 + temp, response.Length);
-                for (int index = 16; index < (16 + temp) && index + 2 <= end; index++)
+                int dataLength = ((response[12] * 256) + response[13]);
+                int end = Math.Min(18 + dataLength, response.Length);
+                for (int index = 16; index < (16 + dataLength) && index + 2 <= end; index++)
                 {
                     // The two post-increments consume the ID bytes. The loop's own index++ then
                     // steps over the name's zero terminator.
@@ -1703,9 +1703,9 @@ namespace SpectrumPro_lcd
             returnObjects = new Dictionary<ushort, string>();
             if (response.Length > 14)
             {
-                int temp = ((response[12] * 256) + response[13]);
-                int end = Math.Min(18 + temp, response.Length);
-                for (int index = 16; index < (16 + temp) && index + 2 <= end; index++)
+                int dataLength = ((response[12] * 256) + response[13]);
+                int end = Math.Min(18 + dataLength, response.Length);
+                for (int index = 16; index < (16 + dataLength) && index + 2 <= end; index++)
                 {
                     ushort id = (ushort)((response[index++] * 256) + response[index++]);
                     int start = index;
@@ -1852,11 +1852,11 @@ namespace SpectrumPro_lcd
             returnItems = new List<string>();
             if (response.Length > 14)
             {
-                int temp = ((response[12] * 256) + response[13]);
+                int dataLength = ((response[12] * 256) + response[13]);
                 // Here the entries are bare zero-terminated names with no ID, read in the same
                 // window. Duplicate names are kept, because this is a list.
-                int end = Math.Min(16 + 2 + temp, response.Length);
-                for (int index = 16; index < (16 + temp) && index < end; index++)
+                int end = Math.Min(16 + 2 + dataLength, response.Length);
+                for (int index = 16; index < (16 + dataLength) && index < end; index++)
                 {
                     int start = index;
                     for (; index < end && (response[index] != 0); index++) ;
@@ -2005,9 +2005,9 @@ namespace SpectrumPro_lcd
             returnItems = new List<string>();
             if (response.Length > 14)
             {
-                int temp = ((response[12] * 256) + response[13]);
-                int end = Math.Min(18 + temp, response.Length);
-                for (int index = 16; index < (16 + temp) && index < end; index++)
+                int dataLength = ((response[12] * 256) + response[13]);
+                int end = Math.Min(18 + dataLength, response.Length);
+                for (int index = 16; index < (16 + dataLength) && index < end; index++)
                 {
                     int start = index;
                     for (; index < end && (response[index] != 0); index++) ;
