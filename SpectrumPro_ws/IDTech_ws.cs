@@ -1223,7 +1223,7 @@ namespace SpectrumPro_ws
                     // the reply.
                     String _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
                     response.Close();
-                    parseXML2(_responseBody);
+                    parseXML(_responseBody);
                     return token;
                 }
             }
@@ -1627,9 +1627,9 @@ namespace SpectrumPro_ws
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
-                // parseXML2 first clears every x* field. Each check that follows sees only what
+                // parseXML first clears every x* field. Each check that follows sees only what
                 // this reply contained.
-                IDTech_ws.parseXML2(responseString);
+                IDTech_ws.parseXML(responseString);
                 // A missing CEK, CSK or host nonce only marks xTranCode and adds to xTextResponse.
                 // The run stops here only when the server's own CmdStatus is FAILURE.
                 if (IDTech_ws.xE_Cert.Length < 2)
@@ -1823,7 +1823,7 @@ namespace SpectrumPro_ws
                 }
                 // This reply replaces every x* field. From here on, xNonceH is the nonce from the
                 // second reply, not the first.
-                IDTech_ws.parseXML2(responseString);
+                IDTech_ws.parseXML(responseString);
                 if (IDTech_ws.xSign2.Length < 2)
                 {
                     IDTech_ws.xTranCode = "FAILURE";
@@ -2012,7 +2012,7 @@ namespace SpectrumPro_ws
                     return;
                 }
                 //Parse Response from server
-                IDTech_ws.parseXML2(responseString);
+                IDTech_ws.parseXML(responseString);
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
                     String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
@@ -2090,10 +2090,10 @@ namespace SpectrumPro_ws
         }
         
         /// <summary>
-        /// parseXML2
+        /// parseXML
         /// </summary>
         /// <param name="xmlRequest"></param>
-        private static void parseXML2(String xmlRequest)
+        private static void parseXML(String xmlRequest)
         {
             // All fields are cleared before parsing. An element missing from this reply therefore
             // reads as "" and never as a value from an earlier reply.
