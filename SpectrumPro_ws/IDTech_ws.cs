@@ -1758,15 +1758,15 @@ namespace SpectrumPro_ws
                     _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
                     responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
                     String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strmethdreceipt2 = new StringBuilder();
-                    _strmethdreceipt2.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmethdreceipt2.Append("<successfulRKI>");
-                    _strmethdreceipt2.Append("FAILURE");
-                    _strmethdreceipt2.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethdreceipt2.Append(_reason3);
-                    _strmethdreceipt2.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmethdreceipt2.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethdreceipt2.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1809,15 +1809,15 @@ namespace SpectrumPro_ws
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
-                    StringBuilder _strmeth0dreceipt = new StringBuilder();
-                    _strmeth0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmeth0dreceipt.Append("<successfulRKI>");
-                    _strmeth0dreceipt.Append("FAILURE");
-                    _strmeth0dreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmeth0dreceipt.Append(_reason2);
-                    _strmeth0dreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmeth0dreceipt.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmeth0dreceipt.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1852,15 +1852,15 @@ namespace SpectrumPro_ws
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
                     String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
-                    StringBuilder _strmmetho0dreceipt = new StringBuilder();
-                    _strmmetho0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmmetho0dreceipt.Append("<successfulRKI>");
-                    _strmmetho0dreceipt.Append("FAILURE");
-                    _strmmetho0dreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmmetho0dreceipt.Append(_reason2);
-                    _strmmetho0dreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmmetho0dreceipt.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmmetho0dreceipt.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1953,15 +1953,15 @@ namespace SpectrumPro_ws
                     _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
                     responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
                     String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strmethosreceipt = new StringBuilder();
-                    _strmethosreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmethosreceipt.Append("<successfulRKI>");
-                    _strmethosreceipt.Append("FAILURE");
-                    _strmethosreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethosreceipt.Append(_reason3);
-                    _strmethosreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmethosreceipt.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethosreceipt.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1999,15 +1999,15 @@ namespace SpectrumPro_ws
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
-                    StringBuilder _strmethosreceoipt0 = new StringBuilder();
-                    _strmethosreceoipt0.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmethosreceoipt0.Append("<successfulRKI>");
-                    _strmethosreceoipt0.Append("FAILURE");
-                    _strmethosreceoipt0.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethosreceoipt0.Append(_reason2);
-                    _strmethosreceoipt0.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmethosreceoipt0.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethosreceoipt0.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -2016,56 +2016,56 @@ namespace SpectrumPro_ws
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
                     String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
-                    StringBuilder _strreceptmetho = new StringBuilder();
-                    _strreceptmetho.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strreceptmetho.Append("<successfulRKI>");
-                    _strreceptmetho.Append("FAILURE");
-                    _strreceptmetho.Append("</successfulRKI><failureMessageRKI>");
-                    _strreceptmetho.Append(_reason2);
-                    _strreceptmetho.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strreceptmetho.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strreceptmetho.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
 
                 //TWS Receipt xml
-                StringBuilder _strmetho00receipt = new StringBuilder();
-                _strmetho00receipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                _strmetho00receipt.Append("<successfulRKI>");
-                _strmetho00receipt.Append("SUCCESS");
-                _strmetho00receipt.Append("</successfulRKI><failureMessageRKI>");
-                _strmetho00receipt.Append("</failureMessageRKI>");
-                _strmetho00receipt.Append("<UnitInformation>");
+                StringBuilder _strsuccessreceipt = new StringBuilder();
+                _strsuccessreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                _strsuccessreceipt.Append("<successfulRKI>");
+                _strsuccessreceipt.Append("SUCCESS");
+                _strsuccessreceipt.Append("</successfulRKI><failureMessageRKI>");
+                _strsuccessreceipt.Append("</failureMessageRKI>");
+                _strsuccessreceipt.Append("<UnitInformation>");
                 if (IDTech_ws.xKioskNumber.Length == 0)
                 {
-                    _strmetho00receipt.Append("<KioskNumber>");
-                    _strmetho00receipt.Append(IDTech_ws.kioskNumber);
-                    _strmetho00receipt.Append("</KioskNumber>");
+                    _strsuccessreceipt.Append("<KioskNumber>");
+                    _strsuccessreceipt.Append(IDTech_ws.kioskNumber);
+                    _strsuccessreceipt.Append("</KioskNumber>");
                 }
                 else
                 {
                     // StringBuilder.Replace inserts the empty element right after the opening
                     // UnitInformation tag. The receipt therefore always holds a KioskNumber
                     // element, filled or empty.
-                    _strmetho00receipt = _strmetho00receipt.Replace("<UnitInformation>", "<UnitInformation><KioskNumber></KioskNumber>");
+                    _strsuccessreceipt = _strsuccessreceipt.Replace("<UnitInformation>", "<UnitInformation><KioskNumber></KioskNumber>");
                 }
                 if (IDTech_ws.xKioskLocation.Length == 0)
                 {
-                    _strmetho00receipt.Append("<KioskLocation>");
-                    _strmetho00receipt.Append(IDTech_ws.kioskLocation);
-                    _strmetho00receipt.Append("</KioskLocation>");
+                    _strsuccessreceipt.Append("<KioskLocation>");
+                    _strsuccessreceipt.Append(IDTech_ws.kioskLocation);
+                    _strsuccessreceipt.Append("</KioskLocation>");
                 }
                 else
                 {
                     // Same as above for KioskLocation. Because it is inserted later, it lands
                     // before any KioskNumber element that was inserted.
-                    _strmetho00receipt = _strmetho00receipt.Replace("<UnitInformation>", "<UnitInformation><KioskLocation></KioskLocation>");
+                    _strsuccessreceipt = _strsuccessreceipt.Replace("<UnitInformation>", "<UnitInformation><KioskLocation></KioskLocation>");
                 }
-                _strmetho00receipt.Append("</UnitInformation>");
-                _strmetho00receipt.Append("<PaymentInformation/></DeviceResponse>");
+                _strsuccessreceipt.Append("</UnitInformation>");
+                _strsuccessreceipt.Append("<PaymentInformation/></DeviceResponse>");
                 //Log the receipt xml
-                IDT_Device.logXML(IDTech_ws.cleanXML(_strmetho00receipt.ToString()));
+                IDT_Device.logXML(IDTech_ws.cleanXML(_strsuccessreceipt.ToString()));
                 if (_thecomm != null) { _thecomm.rkiUpdate = false; }
             };
             pluginbgWorker.ProgressChanged += delegate(object o, ProgressChangedEventArgs args)
