@@ -176,7 +176,6 @@ namespace SpectrumPro_ws
         {
             //Receipt Variables
             byte[] resp = new byte[5];
-            byte[] cmd = new byte[4];
             if (serialNumber == null)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -620,14 +619,13 @@ namespace SpectrumPro_ws
                 _certServ.SecuredWebServiceHeaderValue = _certHeader;
                 // The value from AuthenticateUser replaces userPassword in the request. Because
                 // sign is passed by ref, the caller sees the new value.
-                String _newPassword = _certServ.AuthenticateUser().ToString();
-                sign.userPassword = _newPassword;
+                sign.userPassword = _certServ.AuthenticateUser().ToString();
                 sign.responseXML = _certServ.Signing(_strHex).ToString();
                 returncode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
             catch (Exception ex)
             {
-                sign.errorMessage = ex.Message.ToString();
+                sign.errorMessage = ex.Message;
                 returncode = RETURN_CODE.RETURN_CODE_DO_FAILURE;
             }
             return returncode;
@@ -1472,12 +1470,7 @@ namespace SpectrumPro_ws
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR; //invalid URL
             }
-            String host = theURi.Host;
-            int port = theURi.Port;
 
-            string theappname = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
-            string theappversion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            String applicationDetails = String.Format("{0} v{1}", theappname, theappversion);
             BackgroundWorker pluginbgWorker = new BackgroundWorker();
             pluginbgWorker.WorkerReportsProgress = true;
             // The worker does all device and server traffic. The method itself returns success as
@@ -1590,8 +1583,8 @@ namespace SpectrumPro_ws
                 theSB.Append("<CertificateKEK>");
                 theSB.Append(Common.getHexStringFromBytes(_certificateCEK));
                 theSB.Append("</CertificateKEK>");
-                theSB.Append("<SerialNumber>"); String theSNRKI = Common.filterString(_serialNumber);
-                theSB.Append(theSNRKI);
+                theSB.Append("<SerialNumber>");
+                theSB.Append(Common.filterString(_serialNumber));
                 theSB.Append("</SerialNumber>");
                 theSB.Append("</Parameters>");
                 theSB.Append("</PaymentRequest>");
