@@ -1499,7 +1499,7 @@ namespace SpectrumPro_ws
                 if (_thecomm != null) { _thecomm.rkiUpdate = true; }
                 // Each device step is tried once more after a USB bus reset before it counts as
                 // failed. Only the second result is checked.
-                if(returncode != 0)
+                if(returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     //try one more:
                     IDTechComm.forceResetUSBBus();
@@ -1507,7 +1507,7 @@ namespace SpectrumPro_ws
                     returncode = IDT_Device.SharedController.config_getSerialNumber(ref _serialNumber, "");
                     if (_thecomm != null) { _thecomm.rkiUpdate = true; }
                 }
-                if (returncode != 0)
+                if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
                     //TWS Receipt xml                                    
