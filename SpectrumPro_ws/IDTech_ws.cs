@@ -1590,10 +1590,10 @@ namespace SpectrumPro_ws
                 theSB.Append("</PaymentRequest>");
                 if (_thecomm != null) { _thecomm.rkiUpdate = true; }
                 string responseString = "";
-                String _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
+                String requestXml = IDTech_ws.cleanXML(theSB.ToString());
                 // connectionTimeout is held in seconds, and HttpWebRequest.Timeout wants
                 // milliseconds. For example, 2 becomes 2000.
-                responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 Common.pause(400);
                 // postXMLData returns null when the server answers with a status other than 200
                 // and no exception, so null is treated as an empty reply here.
@@ -1692,8 +1692,8 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
                     String _reason = "JumpStart - Send Certificate - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strrkimethodreceipt1 = new StringBuilder();
@@ -1748,8 +1748,8 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                     String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
@@ -1797,8 +1797,8 @@ namespace SpectrumPro_ws
                 theSB.Append("</Parameters>");
                 theSB.Append("</PaymentRequest>");
                 responseString = "";
-                _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
@@ -1890,8 +1890,8 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
                     String _reason3 = "JumpStart - Loading Keys - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strMethodReceipt1 = new StringBuilder();
@@ -1943,8 +1943,8 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                     String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
@@ -1987,8 +1987,8 @@ namespace SpectrumPro_ws
                 theSB.Append("</Parameters>");
                 theSB.Append("</PaymentRequest>");
                 responseString = "";
-                _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
