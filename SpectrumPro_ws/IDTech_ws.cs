@@ -176,7 +176,6 @@ namespace SpectrumPro_ws
         {
             //Receipt Variables
             byte[] resp = new byte[5];
-            byte[] cmd = new byte[4];
             if (serialNumber == null)
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR;
@@ -620,14 +619,13 @@ namespace SpectrumPro_ws
                 _certServ.SecuredWebServiceHeaderValue = _certHeader;
                 // The value from AuthenticateUser replaces userPassword in the request. Because
                 // sign is passed by ref, the caller sees the new value.
-                String _newPassword = _certServ.AuthenticateUser().ToString();
-                sign.userPassword = _newPassword;
+                sign.userPassword = _certServ.AuthenticateUser().ToString();
                 sign.responseXML = _certServ.Signing(_strHex).ToString();
                 returncode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
             catch (Exception ex)
             {
-                sign.errorMessage = ex.Message.ToString();
+                sign.errorMessage = ex.Message;
                 returncode = RETURN_CODE.RETURN_CODE_DO_FAILURE;
             }
             return returncode;
@@ -1223,7 +1221,7 @@ namespace SpectrumPro_ws
                     // the reply.
                     String _responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
                     response.Close();
-                    parseXML2(_responseBody);
+                    parseXML(_responseBody);
                     return token;
                 }
             }
@@ -1472,12 +1470,7 @@ namespace SpectrumPro_ws
             {
                 return RETURN_CODE.RETURN_CODE_BADPARAM_ERR; //invalid URL
             }
-            String host = theURi.Host;
-            int port = theURi.Port;
 
-            string theappname = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
-            string theappversion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            String applicationDetails = String.Format("{0} v{1}", theappname, theappversion);
             BackgroundWorker pluginbgWorker = new BackgroundWorker();
             pluginbgWorker.WorkerReportsProgress = true;
             // The worker does all device and server traffic. The method itself returns success as
@@ -1506,7 +1499,7 @@ namespace SpectrumPro_ws
                 if (_thecomm != null) { _thecomm.rkiUpdate = true; }
                 // Each device step is tried once more after a USB bus reset before it counts as
                 // failed. Only the second result is checked.
-                if(returncode != 0)
+                if(returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     //try one more:
                     IDTechComm.forceResetUSBBus();
@@ -1514,7 +1507,7 @@ namespace SpectrumPro_ws
                     returncode = IDT_Device.SharedController.config_getSerialNumber(ref _serialNumber, "");
                     if (_thecomm != null) { _thecomm.rkiUpdate = true; }
                 }
-                if (returncode != 0)
+                if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
                     //TWS Receipt xml                                    
@@ -1590,17 +1583,17 @@ namespace SpectrumPro_ws
                 theSB.Append("<CertificateKEK>");
                 theSB.Append(Common.getHexStringFromBytes(_certificateCEK));
                 theSB.Append("</CertificateKEK>");
-                theSB.Append("<SerialNumber>"); String theSNRKI = Common.filterString(_serialNumber);
-                theSB.Append(theSNRKI);
+                theSB.Append("<SerialNumber>");
+                theSB.Append(Common.filterString(_serialNumber));
                 theSB.Append("</SerialNumber>");
                 theSB.Append("</Parameters>");
                 theSB.Append("</PaymentRequest>");
                 if (_thecomm != null) { _thecomm.rkiUpdate = true; }
                 string responseString = "";
-                String _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
+                String requestXml = IDTech_ws.cleanXML(theSB.ToString());
                 // connectionTimeout is held in seconds, and HttpWebRequest.Timeout wants
                 // milliseconds. For example, 2 becomes 2000.
-                responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 Common.pause(400);
                 // postXMLData returns null when the server answers with a status other than 200
                 // and no exception, so null is treated as an empty reply here.
@@ -1627,9 +1620,9 @@ namespace SpectrumPro_ws
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
-                // parseXML2 first clears every x* field. Each check that follows sees only what
+                // parseXML first clears every x* field. Each check that follows sees only what
                 // this reply contained.
-                IDTech_ws.parseXML2(responseString);
+                IDTech_ws.parseXML(responseString);
                 // A missing CEK, CSK or host nonce only marks xTranCode and adds to xTextResponse.
                 // The run stops here only when the server's own CmdStatus is FAILURE.
                 if (IDTech_ws.xE_Cert.Length < 2)
@@ -1699,8 +1692,8 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
                     String _reason = "JumpStart - Send Certificate - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strrkimethodreceipt1 = new StringBuilder();
@@ -1755,18 +1748,18 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                     String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strmethdreceipt2 = new StringBuilder();
-                    _strmethdreceipt2.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmethdreceipt2.Append("<successfulRKI>");
-                    _strmethdreceipt2.Append("FAILURE");
-                    _strmethdreceipt2.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethdreceipt2.Append(_reason3);
-                    _strmethdreceipt2.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmethdreceipt2.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethdreceipt2.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1804,26 +1797,26 @@ namespace SpectrumPro_ws
                 theSB.Append("</Parameters>");
                 theSB.Append("</PaymentRequest>");
                 responseString = "";
-                _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
-                    StringBuilder _strmeth0dreceipt = new StringBuilder();
-                    _strmeth0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmeth0dreceipt.Append("<successfulRKI>");
-                    _strmeth0dreceipt.Append("FAILURE");
-                    _strmeth0dreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmeth0dreceipt.Append(_reason2);
-                    _strmeth0dreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmeth0dreceipt.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmeth0dreceipt.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
                 // This reply replaces every x* field. From here on, xNonceH is the nonce from the
                 // second reply, not the first.
-                IDTech_ws.parseXML2(responseString);
+                IDTech_ws.parseXML(responseString);
                 if (IDTech_ws.xSign2.Length < 2)
                 {
                     IDTech_ws.xTranCode = "FAILURE";
@@ -1852,15 +1845,15 @@ namespace SpectrumPro_ws
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
                     String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
-                    StringBuilder _strmmetho0dreceipt = new StringBuilder();
-                    _strmmetho0dreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmmetho0dreceipt.Append("<successfulRKI>");
-                    _strmmetho0dreceipt.Append("FAILURE");
-                    _strmmetho0dreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmmetho0dreceipt.Append(_reason2);
-                    _strmmetho0dreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmmetho0dreceipt.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmmetho0dreceipt.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1897,8 +1890,8 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
                     String _reason3 = "JumpStart - Loading Keys - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strMethodReceipt1 = new StringBuilder();
@@ -1950,18 +1943,18 @@ namespace SpectrumPro_ws
                     theSB.Append("</Parameters>");
                     theSB.Append("</PaymentRequest>");
                     responseString = "";
-                    _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                    responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                    requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                    responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                     String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strmethosreceipt = new StringBuilder();
-                    _strmethosreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmethosreceipt.Append("<successfulRKI>");
-                    _strmethosreceipt.Append("FAILURE");
-                    _strmethosreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethosreceipt.Append(_reason3);
-                    _strmethosreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmethosreceipt.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethosreceipt.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1994,78 +1987,78 @@ namespace SpectrumPro_ws
                 theSB.Append("</Parameters>");
                 theSB.Append("</PaymentRequest>");
                 responseString = "";
-                _logtherequestxml = IDTech_ws.cleanXML(theSB.ToString());
-                responseString = IDTech_ws.postXMLData(url, _logtherequestxml, IDTech_ws.connectionTimeout * 1000, theToken);
+                requestXml = IDTech_ws.cleanXML(theSB.ToString());
+                responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
-                    StringBuilder _strmethosreceoipt0 = new StringBuilder();
-                    _strmethosreceoipt0.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strmethosreceoipt0.Append("<successfulRKI>");
-                    _strmethosreceoipt0.Append("FAILURE");
-                    _strmethosreceoipt0.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethosreceoipt0.Append(_reason2);
-                    _strmethosreceoipt0.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strmethosreceoipt0.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethosreceoipt0.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
                 //Parse Response from server
-                IDTech_ws.parseXML2(responseString);
+                IDTech_ws.parseXML(responseString);
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
                     String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
-                    StringBuilder _strreceptmetho = new StringBuilder();
-                    _strreceptmetho.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strreceptmetho.Append("<successfulRKI>");
-                    _strreceptmetho.Append("FAILURE");
-                    _strreceptmetho.Append("</successfulRKI><failureMessageRKI>");
-                    _strreceptmetho.Append(_reason2);
-                    _strreceptmetho.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strreceptmetho.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strreceptmetho.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
 
                 //TWS Receipt xml
-                StringBuilder _strmetho00receipt = new StringBuilder();
-                _strmetho00receipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                _strmetho00receipt.Append("<successfulRKI>");
-                _strmetho00receipt.Append("SUCCESS");
-                _strmetho00receipt.Append("</successfulRKI><failureMessageRKI>");
-                _strmetho00receipt.Append("</failureMessageRKI>");
-                _strmetho00receipt.Append("<UnitInformation>");
+                StringBuilder _strsuccessreceipt = new StringBuilder();
+                _strsuccessreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                _strsuccessreceipt.Append("<successfulRKI>");
+                _strsuccessreceipt.Append("SUCCESS");
+                _strsuccessreceipt.Append("</successfulRKI><failureMessageRKI>");
+                _strsuccessreceipt.Append("</failureMessageRKI>");
+                _strsuccessreceipt.Append("<UnitInformation>");
                 if (IDTech_ws.xKioskNumber.Length == 0)
                 {
-                    _strmetho00receipt.Append("<KioskNumber>");
-                    _strmetho00receipt.Append(IDTech_ws.kioskNumber);
-                    _strmetho00receipt.Append("</KioskNumber>");
+                    _strsuccessreceipt.Append("<KioskNumber>");
+                    _strsuccessreceipt.Append(IDTech_ws.kioskNumber);
+                    _strsuccessreceipt.Append("</KioskNumber>");
                 }
                 else
                 {
                     // StringBuilder.Replace inserts the empty element right after the opening
                     // UnitInformation tag. The receipt therefore always holds a KioskNumber
                     // element, filled or empty.
-                    _strmetho00receipt = _strmetho00receipt.Replace("<UnitInformation>", "<UnitInformation><KioskNumber></KioskNumber>");
+                    _strsuccessreceipt = _strsuccessreceipt.Replace("<UnitInformation>", "<UnitInformation><KioskNumber></KioskNumber>");
                 }
                 if (IDTech_ws.xKioskLocation.Length == 0)
                 {
-                    _strmetho00receipt.Append("<KioskLocation>");
-                    _strmetho00receipt.Append(IDTech_ws.kioskLocation);
-                    _strmetho00receipt.Append("</KioskLocation>");
+                    _strsuccessreceipt.Append("<KioskLocation>");
+                    _strsuccessreceipt.Append(IDTech_ws.kioskLocation);
+                    _strsuccessreceipt.Append("</KioskLocation>");
                 }
                 else
                 {
                     // Same as above for KioskLocation. Because it is inserted later, it lands
                     // before any KioskNumber element that was inserted.
-                    _strmetho00receipt = _strmetho00receipt.Replace("<UnitInformation>", "<UnitInformation><KioskLocation></KioskLocation>");
+                    _strsuccessreceipt = _strsuccessreceipt.Replace("<UnitInformation>", "<UnitInformation><KioskLocation></KioskLocation>");
                 }
-                _strmetho00receipt.Append("</UnitInformation>");
-                _strmetho00receipt.Append("<PaymentInformation/></DeviceResponse>");
+                _strsuccessreceipt.Append("</UnitInformation>");
+                _strsuccessreceipt.Append("<PaymentInformation/></DeviceResponse>");
                 //Log the receipt xml
-                IDT_Device.logXML(IDTech_ws.cleanXML(_strmetho00receipt.ToString()));
+                IDT_Device.logXML(IDTech_ws.cleanXML(_strsuccessreceipt.ToString()));
                 if (_thecomm != null) { _thecomm.rkiUpdate = false; }
             };
             pluginbgWorker.ProgressChanged += delegate(object o, ProgressChangedEventArgs args)
@@ -2090,10 +2083,10 @@ namespace SpectrumPro_ws
         }
         
         /// <summary>
-        /// parseXML2
+        /// parseXML
         /// </summary>
         /// <param name="xmlRequest"></param>
-        private static void parseXML2(String xmlRequest)
+        private static void parseXML(String xmlRequest)
         {
             // All fields are cleared before parsing. An element missing from this reply therefore
             // reads as "" and never as a value from an earlier reply.
