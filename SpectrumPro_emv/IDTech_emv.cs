@@ -3206,37 +3206,32 @@ namespace SpectrumPro_emv
             // no auth code, IAD or scripts are sent either.
             string Params = commError ? "" : "00";
 
-            string temp1, temp2, temp4;
+            string authCodeTlv, iadTlv, scriptsTlv;
 
-            if (tlvScripts != null && tlvScripts.Length > 0)
-            {
-                string tsString = Common.getHexStringFromBytes(tlvScripts);
-            }
+            string extraTlv = "";
 
-            string tempCompTlv = "";
-
-            temp1 = "";
-            temp2 = "";
-            temp4 = "";
+            authCodeTlv = "";
+            iadTlv = "";
+            scriptsTlv = "";
             if (!commError)
             {
                 if (authCode != null)
                 {
                     // The auth code is wrapped as tag 9F54 with a one-byte length. A value longer
                     // than 255 bytes would not fit in that length.
-                    temp1 = "9F54" + authCode.Length.ToString("X2") + Common.getHexStringFromBytes(authCode);
+                    authCodeTlv = "9F54" + authCode.Length.ToString("X2") + Common.getHexStringFromBytes(authCode);
                 }
 
                 if (iad != null)
                 {
                     // The issuer authentication data is wrapped as tag 9F56 with a one-byte
                     // length.
-                    temp2 = "9F56" + iad.Length.ToString("X2") + Common.getHexStringFromBytes(iad);
+                    iadTlv = "9F56" + iad.Length.ToString("X2") + Common.getHexStringFromBytes(iad);
                 }
 
                 if (tlvScripts != null)
                 {
-                    temp4 = Common.getHexStringFromBytes(tlvScripts);
+                    scriptsTlv = Common.getHexStringFromBytes(tlvScripts);
                 }
             }
 
@@ -3244,38 +3239,33 @@ namespace SpectrumPro_emv
             {
                 // The extra TLV is upper-cased, so the DF5601 search below matches regardless of
                 // the case of the hex.
-                tempCompTlv = Common.getHexStringFromBytes(tlv).ToUpper();
+                extraTlv = Common.getHexStringFromBytes(tlv).ToUpper();
             }
             // The DF5601 entry is an in-band flag. It sets _bypassCompletion and is removed before
             // the command is sent. The removal is a plain text replace, so any occurrence of that
             // hex sequence inside other data is removed too.
-            if (tempCompTlv.Contains("DF5601"))
+            if (extraTlv.Contains("DF5601"))
             {
                 IDT_Device._bypassCompletion = true;
-                tempCompTlv = tempCompTlv.Replace("DF5601", "");
+                extraTlv = extraTlv.Replace("DF5601", "");
             }
 
-            string f;
-            f = ("E2" + "01" + Params + temp1 + temp2 + temp4 + tempCompTlv);
-
-            byte[] headerString = Common.getByteArray("E2" + "01" + Params + temp1 + temp2 + temp4 + tempCompTlv);
-
-            string temp = temp1 + temp2 + temp4 + tempCompTlv;
+            string payload = authCodeTlv + iadTlv + scriptsTlv + extraTlv;
 
             IDTechComm.noResponse();
 
             // The length is the payload byte count (hex characters / 2) plus 6. For example, 40
             // hex characters give 26, written low byte first as 1A 00.
-            int Last_PER_Length = (temp.Length / 2) + 6;
+            int paramLength = (payload.Length / 2) + 6;
 
-            byte pl3e1 = (byte)((Last_PER_Length >> 8) & 0xFF);
-            byte pl3e = (byte)(Last_PER_Length & 0xFF);
+            byte paramLengthHigh = (byte)((paramLength >> 8) & 0xFF);
+            byte paramLengthLow = (byte)(paramLength & 0xFF);
 
-            cmdBuffer = Common.getByteArray("E2" + "01" + pl3e.ToString("X2") + pl3e1.ToString("X2") + Params + temp);
+            cmdBuffer = Common.getByteArray("E2" + "01" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + Params + payload);
             if (cmdBuffer.Length < 4)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-            bool temp5 = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).pauseEMVListen();
+            Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).pauseEMVListen();
 
             IDTechComm.waitForAdditionalData();
             RETURN_CODE rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
