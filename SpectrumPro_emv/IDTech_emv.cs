@@ -3130,23 +3130,21 @@ namespace SpectrumPro_emv
             // The timeout is the one saved by the last start or activate call.
             string sendingTo = Common.getTimeout(IDT_Device._timeout);
 
-            byte[] cmd = Common.getByteArray("E2" + fallback + sendingTo + Common.getHexStringFromBytes(updatedTLV));
-
             IDTechComm.noResponse();
 
-            int Last_PER_Length = updatedTLV.Length & 0xFF;
+            int tlvLengthLow = updatedTLV.Length & 0xFF;
 
-            int process_length_high = (updatedTLV.Length >> 8) & 0xFF;
+            int tlvLengthHigh = (updatedTLV.Length >> 8) & 0xFF;
 
             // The payload length adds 2 for the little-endian TLV length field. For example, a
             // 10-byte TLV gives 12, written as 0C 00.
-            int cur_length = updatedTLV.Length + 2;
+            int paramLength = updatedTLV.Length + 2;
 
-            int pl3e =
-                 (cur_length & 0xFF);
-            int pl3e1 = (cur_length >> 8) & 0xFF;
+            int paramLengthLow =
+                 (paramLength & 0xFF);
+            int paramLengthHigh = (paramLength >> 8) & 0xFF;
 
-            cmdBuffer = Common.getByteArray("E202" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
+            cmdBuffer = Common.getByteArray("E202" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + fallback + sendingTo + tlvLengthLow.ToString("X2") + tlvLengthHigh.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
             if (cmdBuffer.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
