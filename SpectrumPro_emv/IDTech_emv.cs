@@ -2525,7 +2525,7 @@ namespace SpectrumPro_emv
 
             RETURN_CODE rt;
 
-            byte[] cmdNoPrefix = new byte[256 + 8];
+            byte[] responseBuffer = new byte[256 + 8];
             byte[] cmdBuffer = new byte[256];
 
             // The listen timeout is derived from the timeout argument as (timeout + 1) * 10000.
@@ -2692,50 +2692,50 @@ namespace SpectrumPro_emv
             byte length1 = (byte)((newData.Length >> 8) & 0xFF);
 
             // This length counts the tag data plus the 2-byte length field that precedes it.
-            int Last_PER_Length = newData.Length + 2;
+            int paramLength = newData.Length + 2;
 
-            byte[] temp = new byte[2 + 1 + 1];
+            byte[] receivingToBytes = new byte[2 + 1 + 1];
             // Timeouts are packed little-endian into the first two bytes of a 4-byte field. The
             // last two bytes stay 0. For example, timeout 300 becomes 2C 01 00 00.
-            temp[0] = (byte)(timeout & 0xFF);
-            temp[1] = (byte)((timeout >> 8) & 0xFF);
+            receivingToBytes[0] = (byte)(timeout & 0xFF);
+            receivingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
-            byte[] insTemp = new byte[2 + 1 + 1];
-            insTemp[0] = (byte)(timeout & 0xFF);
-            insTemp[1] = (byte)((timeout >> 8) & 0xFF);
+            byte[] sendingToBytes = new byte[2 + 1 + 1];
+            sendingToBytes[0] = (byte)(timeout & 0xFF);
+            sendingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
             // If any of the device-level insert, removal or transaction timeouts is non-zero, they
             // replace the per-call timeout. Insert goes in the first field and transaction in the
             // second. Removal only takes part in the test.
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                temp = new byte[2 + 1 + 1];
-                temp[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
-                temp[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
+                receivingToBytes = new byte[2 + 1 + 1];
+                receivingToBytes[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
+                receivingToBytes[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
 
-                insTemp = new byte[2 + 1 + 1];
-                insTemp[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
-                insTemp[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
+                sendingToBytes = new byte[2 + 1 + 1];
+                sendingToBytes[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
+                sendingToBytes[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
             }
 
-            receivingTo = Common.getHexStringFromBytes(temp);
+            receivingTo = Common.getHexStringFromBytes(receivingToBytes);
 
-            sendingTo = Common.getHexStringFromBytes(insTemp);
+            sendingTo = Common.getHexStringFromBytes(sendingToBytes);
 
-            byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
-            byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
+            byte paramLengthLow = (byte)(paramLength & 0xFF);
+            byte paramLengthHigh = (byte)((paramLength >> 8) & 0xFF);
 
             // The field order is: command (E2 00 for a start), the 2-byte length, the optional
             // fallback, two 4-byte timeouts, the 2-byte TLV length, then the TLV. Each multi-byte
             // number is low byte first.
-            cmdBuffer = Common.getByteArray("E200" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            cmdBuffer = Common.getByteArray("E200" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             // The comm layer is told to expect further data before the send, so that the device's
             // follow-up messages for the transaction are not dropped.
             IDTechComm.waitForAdditionalData();
-            rt = IDTechComm.sendCommand(cmdBuffer, ref cmdNoPrefix, false, "");
+            rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
 
             // On a failed send, the processing flag is cleared and listening is resumed. This
             // stops the comm object from staying in EMV mode with no transaction running.
@@ -2780,7 +2780,7 @@ namespace SpectrumPro_emv
 
             RETURN_CODE rt;
 
-            byte[] cmdNoPrefix = new byte[256 + 8];
+            byte[] responseBuffer = new byte[256 + 8];
             byte[] cmdBuffer = new byte[256];
 
             IDTechComm.setListenTimeout((timeout + 1) * 10000);
@@ -2803,7 +2803,6 @@ namespace SpectrumPro_emv
 
             Dictionary<string, string> dict = Common.processTLVUnencrypted(tags);
 
-            char[] sepValues = { '.' };
             string value;
 
             if (IDT_Device._autoAuthenticate)
@@ -2823,40 +2822,40 @@ namespace SpectrumPro_emv
             byte length0 = (byte)(newData.Length & 0xFF);
             byte length1 = (byte)((newData.Length >> 8) & 0xFF);
 
-            int Last_PER_Length = newData.Length + 2;
+            int paramLength = newData.Length + 2;
 
-            byte[] temp = new byte[2 + 1 + 1];
-            temp[0] = (byte)(timeout & 0xFF);
-            temp[1] = (byte)((timeout >> 8) & 0xFF);
+            byte[] receivingToBytes = new byte[2 + 1 + 1];
+            receivingToBytes[0] = (byte)(timeout & 0xFF);
+            receivingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
-            byte[] insTemp = new byte[2 + 1 + 1];
-            insTemp[0] = (byte)(timeout & 0xFF);
-            insTemp[1] = (byte)((timeout >> 8) & 0xFF);
+            byte[] sendingToBytes = new byte[2 + 1 + 1];
+            sendingToBytes[0] = (byte)(timeout & 0xFF);
+            sendingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                temp = new byte[2 + 1 + 1];
-                temp[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
-                temp[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
+                receivingToBytes = new byte[2 + 1 + 1];
+                receivingToBytes[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
+                receivingToBytes[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
 
-                insTemp = new byte[2 + 1 + 1];
-                insTemp[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
-                insTemp[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
+                sendingToBytes = new byte[2 + 1 + 1];
+                sendingToBytes[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
+                sendingToBytes[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
             }
 
-            receivingTo = Common.getHexStringFromBytes(temp);
+            receivingTo = Common.getHexStringFromBytes(receivingToBytes);
 
-            sendingTo = Common.getHexStringFromBytes(insTemp);
+            sendingTo = Common.getHexStringFromBytes(sendingToBytes);
 
-            byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
-            byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
+            byte paramLengthLow = (byte)(paramLength & 0xFF);
+            byte paramLengthHigh = (byte)((paramLength >> 8) & 0xFF);
 
-            cmdBuffer = Common.getByteArray("E203" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            cmdBuffer = Common.getByteArray("E203" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             IDTechComm.waitForAdditionalData();
-            rt = IDTechComm.sendCommand(cmdBuffer, ref cmdNoPrefix, false, "");
+            rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
