@@ -10,8 +10,6 @@ namespace SpectrumPro_emv
 {
     class IDTech_emv
     {
-        private static int tempCounter = 0;
-
         /// <summary>
         /// This holds the time of the last start, activate, authenticate or complete command the
         /// device accepted.
@@ -55,9 +53,9 @@ namespace SpectrumPro_emv
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
                 // Byte 5 holds the payload length, and the payload starts at byte 7.
-                byte[] buffer = new byte[(int)responseBuffer[5]];
+                byte[] buffer = new byte[responseBuffer[5]];
 
-                Array.Copy(responseBuffer, (int)5 + 2, buffer, 0, buffer.Length);
+                Array.Copy(responseBuffer, 5 + 2, buffer, 0, buffer.Length);
 
                 response = System.Text.Encoding.UTF8.GetString(buffer);
 
@@ -111,7 +109,7 @@ namespace SpectrumPro_emv
                 byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < buffer.Length; x++)
-                    buffer[x] = responseBuffer[x + i + 0];
+                    buffer[x] = responseBuffer[x + i];
 
                 response = Common.getHexStringFromBytes(buffer);
 
@@ -159,7 +157,7 @@ namespace SpectrumPro_emv
                 byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < buffer.Length; x++)
-                    buffer[x] = responseBuffer[x + i + 0];
+                    buffer[x] = responseBuffer[x + i];
 
                 response = Common.getHexStringFromBytes(buffer);
 
@@ -202,9 +200,9 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                byte[] buffer = new byte[(int)responseBuffer[5]];
+                byte[] buffer = new byte[responseBuffer[5]];
 
-                Array.Copy(responseBuffer, (int)5 + 2, buffer, 0, buffer.Length);
+                Array.Copy(responseBuffer, 5 + 2, buffer, 0, buffer.Length);
 
                 response = System.Text.Encoding.ASCII.GetString(buffer);
 
@@ -761,7 +759,7 @@ namespace SpectrumPro_emv
                                 string value2 = null;
                                 if (childTag.TryGetValue("20", out value2))
                                 {
-                                    bool b = childTag.TryGetValue("04", out value);
+                                    childTag.TryGetValue("04", out value);
 
                                     // Each AID becomes a ready-made command. Byte 4 is then
                                     // overwritten with the AID byte length, which is half its hex
@@ -880,10 +878,8 @@ namespace SpectrumPro_emv
             {
                 // The TLV length is a 2-byte little-endian value at bytes 5–6, and the TLV starts
                 // at byte 7.
-                int doubleFF = 0;
-
                 tempBuffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
-                Array.Copy(responseBuffer, 5 + 2 + doubleFF, tempBuffer, 0, tempBuffer.Length);
+                Array.Copy(responseBuffer, 5 + 2, tempBuffer, 0, tempBuffer.Length);
             }
             else
             {
@@ -2438,7 +2434,7 @@ namespace SpectrumPro_emv
             if (paramBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-            RETURN_CODE rt = (RETURN_CODE)RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
             if (paramBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -2903,7 +2899,6 @@ namespace SpectrumPro_emv
             }
             else
             {
-                byte[] buffer = new byte[256];
                 byte[] response = new byte[300];
 
                 StringBuilder sb = new StringBuilder();
@@ -2929,8 +2924,8 @@ namespace SpectrumPro_emv
                     return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                 }
 
-                bool b = device.pauseEMVListen();
-                uint result = device.usb_com_Write(response);
+                device.pauseEMVListen();
+                device.usb_com_Write(response);
 
                 IDT_Device.sendDataSentCallback(device.getDeviceType(), response, device.IP);
 
@@ -2949,7 +2944,6 @@ namespace SpectrumPro_emv
         /// <returns>SUCCESS when the command is sent to the device.</returns>
         public static RETURN_CODE emv_callbackResponsePIN(EMV_PIN_MODE type, byte[] KSN, byte[] PIN)
         {
-            byte[] buffer = new byte[256];
             byte[] response = new byte[300];
 
             if (type != EMV_PIN_MODE.PIN_MODE_CLEARED)
@@ -3081,7 +3075,7 @@ namespace SpectrumPro_emv
 
             Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).parseData(responsePacket);
             // After local parsing, the EMV callback is raised with a fixed DF7B TLV.
-            bool result = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).parserEMVCallback(Common.getByteArray("DF7B020202"));
+            Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).parserEMVCallback(Common.getByteArray("DF7B020202"));
 
             return rt;
         }
