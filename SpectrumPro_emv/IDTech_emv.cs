@@ -756,17 +756,17 @@ namespace SpectrumPro_emv
                             // Only entries whose tag 00 value is 5 produce an AID command.
                             if (Convert.ToInt32(value, 16) == 5)
                             {
-                                string value2 = null;
-                                if (childTag.TryGetValue("20", out value2))
+                                string aid = null;
+                                if (childTag.TryGetValue("20", out aid))
                                 {
                                     childTag.TryGetValue("04", out value);
 
                                     // Each AID becomes a ready-made command. Byte 4 is then
                                     // overwritten with the AID byte length, which is half its hex
                                     // length.
-                                    byte[] temp = Common.getByteArray("7E0002E3020105" + value + "01" + value2);
-                                    temp[4] = (byte)(value2.Length / 2);
-                                    response[ctr++] = temp;
+                                    byte[] command = Common.getByteArray("7E0002E3020105" + value + "01" + aid);
+                                    command[4] = (byte)(aid.Length / 2);
+                                    response[ctr++] = command;
                                 }
                             }
                         }
@@ -1079,10 +1079,10 @@ namespace SpectrumPro_emv
             byte[] cmdBuffer = new byte[1024];
 
             // 7E000200E6010199567E
-            byte[] temp = Common.getByteArray("E601");
+            byte[] data = Common.getByteArray("E601");
             byte[] tags = (new byte[2] { 0x01, (byte)(0x30 + configuration) });
 
-            int length = IDT_Device.SharedController.commandLength(temp, tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1756,9 +1756,9 @@ namespace SpectrumPro_emv
 
             byte[] data = Common.getByteArray("E30A");
             // The parsed tag count is sent as a one-byte prefix to the raw TLV.
-            byte[] temp = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
+            byte[] tags = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
 
-            int length = IDT_Device.SharedController.commandLength(data, temp, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -2325,12 +2325,12 @@ namespace SpectrumPro_emv
             {
                 // The list length is a 2-byte little-endian value at bytes 5–6, and the list
                 // starts at byte 7.
-                int plus3 = 5 + 2;
+                int offset = 5 + 2;
 
                 list = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < list.Length; x++)
-                    list[x] = responseBuffer[x + plus3];
+                    list[x] = responseBuffer[x + offset];
 
                 return rt;
             }
@@ -2370,12 +2370,12 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                int plus3 = 5 + 2;
+                int offset = 5 + 2;
 
                 tlv = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < tlv.Length; x++)
-                    tlv[x] = responseBuffer[x + plus3];
+                    tlv[x] = responseBuffer[x + offset];
 
                 return rt;
             }
@@ -2902,17 +2902,17 @@ namespace SpectrumPro_emv
                 byte[] response = new byte[300];
 
                 StringBuilder sb = new StringBuilder();
-                string first = selection.ToString("X2");
-                string second = ((int)type).ToString("X2");
+                string selectionHex = selection.ToString("X2");
+                string modeHex = ((int)type).ToString("X2");
                 // With no LCD mode, only the mode byte is sent. Otherwise the mode and the
                 // selected item follow as two DF7E entries.
                 if (type == EMV_LCD_DISPLAY_MODE.LCD_MODE_NONE)
                 {
-                    sb.Append("DF7E0201" + second);
+                    sb.Append("DF7E0201" + modeHex);
                 }
                 else
                 {
-                    sb.Append("DF7E0202" + second + "DF7E0201" + first);
+                    sb.Append("DF7E0202" + modeHex + "DF7E0201" + selectionHex);
                 }
 
                 response = Common.makeCommand(Common.getByteArray(("E2010D" + sb.ToString())));
