@@ -2195,7 +2195,7 @@ namespace SpectrumPro_emv
 
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                for (int i = (0 + 2); i < indexes.Length; i += (1 + 1 + 1 + 1))
+                for (int i = 2; i < indexes.Length; i += 4)
                 {
                     indexes[i] = responseBuffer[i + 1 + size + 1];
                 }
@@ -2690,13 +2690,13 @@ namespace SpectrumPro_emv
             // This length counts the tag data plus the 2-byte length field that precedes it.
             int paramLength = newData.Length + 2;
 
-            byte[] receivingToBytes = new byte[2 + 1 + 1];
+            byte[] receivingToBytes = new byte[4];
             // Timeouts are packed little-endian into the first two bytes of a 4-byte field. The
             // last two bytes stay 0. For example, timeout 300 becomes 2C 01 00 00.
             receivingToBytes[0] = (byte)(timeout & 0xFF);
             receivingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
-            byte[] sendingToBytes = new byte[2 + 1 + 1];
+            byte[] sendingToBytes = new byte[4];
             sendingToBytes[0] = (byte)(timeout & 0xFF);
             sendingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
@@ -2705,11 +2705,11 @@ namespace SpectrumPro_emv
             // second. Removal only takes part in the test.
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                receivingToBytes = new byte[2 + 1 + 1];
+                receivingToBytes = new byte[4];
                 receivingToBytes[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
                 receivingToBytes[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
 
-                sendingToBytes = new byte[2 + 1 + 1];
+                sendingToBytes = new byte[4];
                 sendingToBytes[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
                 sendingToBytes[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
             }
@@ -2820,21 +2820,21 @@ namespace SpectrumPro_emv
 
             int paramLength = newData.Length + 2;
 
-            byte[] receivingToBytes = new byte[2 + 1 + 1];
+            byte[] receivingToBytes = new byte[4];
             receivingToBytes[0] = (byte)(timeout & 0xFF);
             receivingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
-            byte[] sendingToBytes = new byte[2 + 1 + 1];
+            byte[] sendingToBytes = new byte[4];
             sendingToBytes[0] = (byte)(timeout & 0xFF);
             sendingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                receivingToBytes = new byte[2 + 1 + 1];
+                receivingToBytes = new byte[4];
                 receivingToBytes[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
                 receivingToBytes[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
 
-                sendingToBytes = new byte[2 + 1 + 1];
+                sendingToBytes = new byte[4];
                 sendingToBytes[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
                 sendingToBytes[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
             }
