@@ -10,8 +10,6 @@ namespace SpectrumPro_emv
 {
     class IDTech_emv
     {
-        private static int tempCounter = 0;
-
         /// <summary>
         /// This holds the time of the last start, activate, authenticate or complete command the
         /// device accepted.
@@ -55,9 +53,9 @@ namespace SpectrumPro_emv
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
                 // Byte 5 holds the payload length, and the payload starts at byte 7.
-                byte[] buffer = new byte[(int)responseBuffer[5]];
+                byte[] buffer = new byte[responseBuffer[5]];
 
-                Array.Copy(responseBuffer, (int)5 + 2, buffer, 0, buffer.Length);
+                Array.Copy(responseBuffer, 5 + 2, buffer, 0, buffer.Length);
 
                 response = System.Text.Encoding.UTF8.GetString(buffer);
 
@@ -111,7 +109,7 @@ namespace SpectrumPro_emv
                 byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < buffer.Length; x++)
-                    buffer[x] = responseBuffer[x + i + 0];
+                    buffer[x] = responseBuffer[x + i];
 
                 response = Common.getHexStringFromBytes(buffer);
 
@@ -159,7 +157,7 @@ namespace SpectrumPro_emv
                 byte[] buffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < buffer.Length; x++)
-                    buffer[x] = responseBuffer[x + i + 0];
+                    buffer[x] = responseBuffer[x + i];
 
                 response = Common.getHexStringFromBytes(buffer);
 
@@ -202,9 +200,9 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                byte[] buffer = new byte[(int)responseBuffer[5]];
+                byte[] buffer = new byte[responseBuffer[5]];
 
-                Array.Copy(responseBuffer, (int)5 + 2, buffer, 0, buffer.Length);
+                Array.Copy(responseBuffer, 5 + 2, buffer, 0, buffer.Length);
 
                 response = System.Text.Encoding.ASCII.GetString(buffer);
 
@@ -758,17 +756,17 @@ namespace SpectrumPro_emv
                             // Only entries whose tag 00 value is 5 produce an AID command.
                             if (Convert.ToInt32(value, 16) == 5)
                             {
-                                string value2 = null;
-                                if (childTag.TryGetValue("20", out value2))
+                                string aid = null;
+                                if (childTag.TryGetValue("20", out aid))
                                 {
-                                    bool b = childTag.TryGetValue("04", out value);
+                                    childTag.TryGetValue("04", out value);
 
                                     // Each AID becomes a ready-made command. Byte 4 is then
                                     // overwritten with the AID byte length, which is half its hex
                                     // length.
-                                    byte[] temp = Common.getByteArray("7E0002E3020105" + value + "01" + value2);
-                                    temp[4] = (byte)(value2.Length / 2);
-                                    response[ctr++] = temp;
+                                    byte[] command = Common.getByteArray("7E0002E3020105" + value + "01" + aid);
+                                    command[4] = (byte)(aid.Length / 2);
+                                    response[ctr++] = command;
                                 }
                             }
                         }
@@ -880,10 +878,8 @@ namespace SpectrumPro_emv
             {
                 // The TLV length is a 2-byte little-endian value at bytes 5–6, and the TLV starts
                 // at byte 7.
-                int doubleFF = 0;
-
                 tempBuffer = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
-                Array.Copy(responseBuffer, 5 + 2 + doubleFF, tempBuffer, 0, tempBuffer.Length);
+                Array.Copy(responseBuffer, 5 + 2, tempBuffer, 0, tempBuffer.Length);
             }
             else
             {
@@ -1083,10 +1079,10 @@ namespace SpectrumPro_emv
             byte[] cmdBuffer = new byte[1024];
 
             // 7E000200E6010199567E
-            byte[] temp = Common.getByteArray("E601");
+            byte[] data = Common.getByteArray("E601");
             byte[] tags = (new byte[2] { 0x01, (byte)(0x30 + configuration) });
 
-            int length = IDT_Device.SharedController.commandLength(temp, tags, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -1760,9 +1756,9 @@ namespace SpectrumPro_emv
 
             byte[] data = Common.getByteArray("E30A");
             // The parsed tag count is sent as a one-byte prefix to the raw TLV.
-            byte[] temp = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
+            byte[] tags = Common.getByteArray(dict.Count.ToString("X2") + "" + Common.getHexStringFromBytes(tlv));
 
-            int length = IDT_Device.SharedController.commandLength(data, temp, ref cmdBuffer);
+            int length = IDT_Device.SharedController.commandLength(data, tags, ref cmdBuffer);
 
             if (cmdBuffer.Length < 8)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -2199,7 +2195,7 @@ namespace SpectrumPro_emv
 
             if (responseBuffer.Length > (5 + size) + 2)
             {
-                for (int i = (0 + 2); i < indexes.Length; i += (1 + 1 + 1 + 1))
+                for (int i = 2; i < indexes.Length; i += 4)
                 {
                     indexes[i] = responseBuffer[i + 1 + size + 1];
                 }
@@ -2329,12 +2325,12 @@ namespace SpectrumPro_emv
             {
                 // The list length is a 2-byte little-endian value at bytes 5–6, and the list
                 // starts at byte 7.
-                int plus3 = 5 + 2;
+                int offset = 5 + 2;
 
                 list = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < list.Length; x++)
-                    list[x] = responseBuffer[x + plus3];
+                    list[x] = responseBuffer[x + offset];
 
                 return rt;
             }
@@ -2374,12 +2370,12 @@ namespace SpectrumPro_emv
             // Successful
             if (responseBuffer[4] == 0x00 && responseBuffer.Length >= 8)
             {
-                int plus3 = 5 + 2;
+                int offset = 5 + 2;
 
                 tlv = new byte[responseBuffer[5] + responseBuffer[6] * 0x100];
 
                 for (int x = 0; x < tlv.Length; x++)
-                    tlv[x] = responseBuffer[x + plus3];
+                    tlv[x] = responseBuffer[x + offset];
 
                 return rt;
             }
@@ -2438,7 +2434,7 @@ namespace SpectrumPro_emv
             if (paramBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-            RETURN_CODE rt = (RETURN_CODE)RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
             if (paramBuffer.Length < 9)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -2525,7 +2521,7 @@ namespace SpectrumPro_emv
 
             RETURN_CODE rt;
 
-            byte[] cmdNoPrefix = new byte[256 + 8];
+            byte[] responseBuffer = new byte[256 + 8];
             byte[] cmdBuffer = new byte[256];
 
             // The listen timeout is derived from the timeout argument as (timeout + 1) * 10000.
@@ -2692,50 +2688,50 @@ namespace SpectrumPro_emv
             byte length1 = (byte)((newData.Length >> 8) & 0xFF);
 
             // This length counts the tag data plus the 2-byte length field that precedes it.
-            int Last_PER_Length = newData.Length + 2;
+            int paramLength = newData.Length + 2;
 
-            byte[] temp = new byte[2 + 1 + 1];
+            byte[] receivingToBytes = new byte[4];
             // Timeouts are packed little-endian into the first two bytes of a 4-byte field. The
             // last two bytes stay 0. For example, timeout 300 becomes 2C 01 00 00.
-            temp[0] = (byte)(timeout & 0xFF);
-            temp[1] = (byte)((timeout >> 8) & 0xFF);
+            receivingToBytes[0] = (byte)(timeout & 0xFF);
+            receivingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
-            byte[] insTemp = new byte[2 + 1 + 1];
-            insTemp[0] = (byte)(timeout & 0xFF);
-            insTemp[1] = (byte)((timeout >> 8) & 0xFF);
+            byte[] sendingToBytes = new byte[4];
+            sendingToBytes[0] = (byte)(timeout & 0xFF);
+            sendingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
             // If any of the device-level insert, removal or transaction timeouts is non-zero, they
             // replace the per-call timeout. Insert goes in the first field and transaction in the
             // second. Removal only takes part in the test.
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                temp = new byte[2 + 1 + 1];
-                temp[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
-                temp[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
+                receivingToBytes = new byte[4];
+                receivingToBytes[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
+                receivingToBytes[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
 
-                insTemp = new byte[2 + 1 + 1];
-                insTemp[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
-                insTemp[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
+                sendingToBytes = new byte[4];
+                sendingToBytes[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
+                sendingToBytes[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
             }
 
-            receivingTo = Common.getHexStringFromBytes(temp);
+            receivingTo = Common.getHexStringFromBytes(receivingToBytes);
 
-            sendingTo = Common.getHexStringFromBytes(insTemp);
+            sendingTo = Common.getHexStringFromBytes(sendingToBytes);
 
-            byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
-            byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
+            byte paramLengthLow = (byte)(paramLength & 0xFF);
+            byte paramLengthHigh = (byte)((paramLength >> 8) & 0xFF);
 
             // The field order is: command (E2 00 for a start), the 2-byte length, the optional
             // fallback, two 4-byte timeouts, the 2-byte TLV length, then the TLV. Each multi-byte
             // number is low byte first.
-            cmdBuffer = Common.getByteArray("E200" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            cmdBuffer = Common.getByteArray("E200" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             // The comm layer is told to expect further data before the send, so that the device's
             // follow-up messages for the transaction are not dropped.
             IDTechComm.waitForAdditionalData();
-            rt = IDTechComm.sendCommand(cmdBuffer, ref cmdNoPrefix, false, "");
+            rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
 
             // On a failed send, the processing flag is cleared and listening is resumed. This
             // stops the comm object from staying in EMV mode with no transaction running.
@@ -2780,7 +2776,7 @@ namespace SpectrumPro_emv
 
             RETURN_CODE rt;
 
-            byte[] cmdNoPrefix = new byte[256 + 8];
+            byte[] responseBuffer = new byte[256 + 8];
             byte[] cmdBuffer = new byte[256];
 
             IDTechComm.setListenTimeout((timeout + 1) * 10000);
@@ -2803,7 +2799,6 @@ namespace SpectrumPro_emv
 
             Dictionary<string, string> dict = Common.processTLVUnencrypted(tags);
 
-            char[] sepValues = { '.' };
             string value;
 
             if (IDT_Device._autoAuthenticate)
@@ -2823,40 +2818,40 @@ namespace SpectrumPro_emv
             byte length0 = (byte)(newData.Length & 0xFF);
             byte length1 = (byte)((newData.Length >> 8) & 0xFF);
 
-            int Last_PER_Length = newData.Length + 2;
+            int paramLength = newData.Length + 2;
 
-            byte[] temp = new byte[2 + 1 + 1];
-            temp[0] = (byte)(timeout & 0xFF);
-            temp[1] = (byte)((timeout >> 8) & 0xFF);
+            byte[] receivingToBytes = new byte[4];
+            receivingToBytes[0] = (byte)(timeout & 0xFF);
+            receivingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
-            byte[] insTemp = new byte[2 + 1 + 1];
-            insTemp[0] = (byte)(timeout & 0xFF);
-            insTemp[1] = (byte)((timeout >> 8) & 0xFF);
+            byte[] sendingToBytes = new byte[4];
+            sendingToBytes[0] = (byte)(timeout & 0xFF);
+            sendingToBytes[1] = (byte)((timeout >> 8) & 0xFF);
 
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                temp = new byte[2 + 1 + 1];
-                temp[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
-                temp[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
+                receivingToBytes = new byte[4];
+                receivingToBytes[0] = (byte)(IDT_Device.insertTimeout & 0xFF);
+                receivingToBytes[1] = (byte)((IDT_Device.insertTimeout >> 8) & 0xFF);
 
-                insTemp = new byte[2 + 1 + 1];
-                insTemp[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
-                insTemp[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
+                sendingToBytes = new byte[4];
+                sendingToBytes[0] = (byte)(IDT_Device.transactionTimeout & 0xFF);
+                sendingToBytes[1] = (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF);
             }
 
-            receivingTo = Common.getHexStringFromBytes(temp);
+            receivingTo = Common.getHexStringFromBytes(receivingToBytes);
 
-            sendingTo = Common.getHexStringFromBytes(insTemp);
+            sendingTo = Common.getHexStringFromBytes(sendingToBytes);
 
-            byte pl3e2010a = (byte)(Last_PER_Length & 0xFF);
-            byte pl3e2010b = (byte)((Last_PER_Length >> 8) & 0xFF);
+            byte paramLengthLow = (byte)(paramLength & 0xFF);
+            byte paramLengthHigh = (byte)((paramLength >> 8) & 0xFF);
 
-            cmdBuffer = Common.getByteArray("E203" + pl3e2010a.ToString("X2") + pl3e2010b.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
+            cmdBuffer = Common.getByteArray("E203" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + fallback + receivingTo + sendingTo + length0.ToString("X2") + length1.ToString("X2") + Common.getHexStringFromBytes(newData));
             if (cmdBuffer.Length < 11)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
             IDTechComm.waitForAdditionalData();
-            rt = IDTechComm.sendCommand(cmdBuffer, ref cmdNoPrefix, false, "");
+            rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -2904,21 +2899,20 @@ namespace SpectrumPro_emv
             }
             else
             {
-                byte[] buffer = new byte[256];
                 byte[] response = new byte[300];
 
                 StringBuilder sb = new StringBuilder();
-                string first = selection.ToString("X2");
-                string second = ((int)type).ToString("X2");
+                string selectionHex = selection.ToString("X2");
+                string modeHex = ((int)type).ToString("X2");
                 // With no LCD mode, only the mode byte is sent. Otherwise the mode and the
                 // selected item follow as two DF7E entries.
                 if (type == EMV_LCD_DISPLAY_MODE.LCD_MODE_NONE)
                 {
-                    sb.Append("DF7E0201" + second);
+                    sb.Append("DF7E0201" + modeHex);
                 }
                 else
                 {
-                    sb.Append("DF7E0202" + second + "DF7E0201" + first);
+                    sb.Append("DF7E0202" + modeHex + "DF7E0201" + selectionHex);
                 }
 
                 response = Common.makeCommand(Common.getByteArray(("E2010D" + sb.ToString())));
@@ -2930,8 +2924,8 @@ namespace SpectrumPro_emv
                     return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                 }
 
-                bool b = device.pauseEMVListen();
-                uint result = device.usb_com_Write(response);
+                device.pauseEMVListen();
+                device.usb_com_Write(response);
 
                 IDT_Device.sendDataSentCallback(device.getDeviceType(), response, device.IP);
 
@@ -2950,7 +2944,6 @@ namespace SpectrumPro_emv
         /// <returns>SUCCESS when the command is sent to the device.</returns>
         public static RETURN_CODE emv_callbackResponsePIN(EMV_PIN_MODE type, byte[] KSN, byte[] PIN)
         {
-            byte[] buffer = new byte[256];
             byte[] response = new byte[300];
 
             if (type != EMV_PIN_MODE.PIN_MODE_CLEARED)
@@ -3082,7 +3075,7 @@ namespace SpectrumPro_emv
 
             Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).parseData(responsePacket);
             // After local parsing, the EMV callback is raised with a fixed DF7B TLV.
-            bool result = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).parserEMVCallback(Common.getByteArray("DF7B020202"));
+            Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).parserEMVCallback(Common.getByteArray("DF7B020202"));
 
             return rt;
         }
@@ -3130,23 +3123,21 @@ namespace SpectrumPro_emv
             // The timeout is the one saved by the last start or activate call.
             string sendingTo = Common.getTimeout(IDT_Device._timeout);
 
-            byte[] cmd = Common.getByteArray("E2" + fallback + sendingTo + Common.getHexStringFromBytes(updatedTLV));
-
             IDTechComm.noResponse();
 
-            int Last_PER_Length = updatedTLV.Length & 0xFF;
+            int tlvLengthLow = updatedTLV.Length & 0xFF;
 
-            int process_length_high = (updatedTLV.Length >> 8) & 0xFF;
+            int tlvLengthHigh = (updatedTLV.Length >> 8) & 0xFF;
 
             // The payload length adds 2 for the little-endian TLV length field. For example, a
             // 10-byte TLV gives 12, written as 0C 00.
-            int cur_length = updatedTLV.Length + 2;
+            int paramLength = updatedTLV.Length + 2;
 
-            int pl3e =
-                 (cur_length & 0xFF);
-            int pl3e1 = (cur_length >> 8) & 0xFF;
+            int paramLengthLow =
+                 (paramLength & 0xFF);
+            int paramLengthHigh = (paramLength >> 8) & 0xFF;
 
-            cmdBuffer = Common.getByteArray("E202" + pl3e.ToString("X2") + pl3e1.ToString("X2") + fallback + sendingTo + Last_PER_Length.ToString("X2") + process_length_high.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
+            cmdBuffer = Common.getByteArray("E202" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + fallback + sendingTo + tlvLengthLow.ToString("X2") + tlvLengthHigh.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
             if (cmdBuffer.Length < 10)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -3206,37 +3197,32 @@ namespace SpectrumPro_emv
             // no auth code, IAD or scripts are sent either.
             string Params = commError ? "" : "00";
 
-            string temp1, temp2, temp4;
+            string authCodeTlv, iadTlv, scriptsTlv;
 
-            if (tlvScripts != null && tlvScripts.Length > 0)
-            {
-                string tsString = Common.getHexStringFromBytes(tlvScripts);
-            }
+            string extraTlv = "";
 
-            string tempCompTlv = "";
-
-            temp1 = "";
-            temp2 = "";
-            temp4 = "";
+            authCodeTlv = "";
+            iadTlv = "";
+            scriptsTlv = "";
             if (!commError)
             {
                 if (authCode != null)
                 {
                     // The auth code is wrapped as tag 9F54 with a one-byte length. A value longer
                     // than 255 bytes would not fit in that length.
-                    temp1 = "9F54" + authCode.Length.ToString("X2") + Common.getHexStringFromBytes(authCode);
+                    authCodeTlv = "9F54" + authCode.Length.ToString("X2") + Common.getHexStringFromBytes(authCode);
                 }
 
                 if (iad != null)
                 {
                     // The issuer authentication data is wrapped as tag 9F56 with a one-byte
                     // length.
-                    temp2 = "9F56" + iad.Length.ToString("X2") + Common.getHexStringFromBytes(iad);
+                    iadTlv = "9F56" + iad.Length.ToString("X2") + Common.getHexStringFromBytes(iad);
                 }
 
                 if (tlvScripts != null)
                 {
-                    temp4 = Common.getHexStringFromBytes(tlvScripts);
+                    scriptsTlv = Common.getHexStringFromBytes(tlvScripts);
                 }
             }
 
@@ -3244,38 +3230,33 @@ namespace SpectrumPro_emv
             {
                 // The extra TLV is upper-cased, so the DF5601 search below matches regardless of
                 // the case of the hex.
-                tempCompTlv = Common.getHexStringFromBytes(tlv).ToUpper();
+                extraTlv = Common.getHexStringFromBytes(tlv).ToUpper();
             }
             // The DF5601 entry is an in-band flag. It sets _bypassCompletion and is removed before
             // the command is sent. The removal is a plain text replace, so any occurrence of that
             // hex sequence inside other data is removed too.
-            if (tempCompTlv.Contains("DF5601"))
+            if (extraTlv.Contains("DF5601"))
             {
                 IDT_Device._bypassCompletion = true;
-                tempCompTlv = tempCompTlv.Replace("DF5601", "");
+                extraTlv = extraTlv.Replace("DF5601", "");
             }
 
-            string f;
-            f = ("E2" + "01" + Params + temp1 + temp2 + temp4 + tempCompTlv);
-
-            byte[] headerString = Common.getByteArray("E2" + "01" + Params + temp1 + temp2 + temp4 + tempCompTlv);
-
-            string temp = temp1 + temp2 + temp4 + tempCompTlv;
+            string payload = authCodeTlv + iadTlv + scriptsTlv + extraTlv;
 
             IDTechComm.noResponse();
 
             // The length is the payload byte count (hex characters / 2) plus 6. For example, 40
             // hex characters give 26, written low byte first as 1A 00.
-            int Last_PER_Length = (temp.Length / 2) + 6;
+            int paramLength = (payload.Length / 2) + 6;
 
-            byte pl3e1 = (byte)((Last_PER_Length >> 8) & 0xFF);
-            byte pl3e = (byte)(Last_PER_Length & 0xFF);
+            byte paramLengthHigh = (byte)((paramLength >> 8) & 0xFF);
+            byte paramLengthLow = (byte)(paramLength & 0xFF);
 
-            cmdBuffer = Common.getByteArray("E2" + "01" + pl3e.ToString("X2") + pl3e1.ToString("X2") + Params + temp);
+            cmdBuffer = Common.getByteArray("E2" + "01" + paramLengthLow.ToString("X2") + paramLengthHigh.ToString("X2") + Params + payload);
             if (cmdBuffer.Length < 4)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-            bool temp5 = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).pauseEMVListen();
+            Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType).pauseEMVListen();
 
             IDTechComm.waitForAdditionalData();
             RETURN_CODE rt = IDTechComm.sendCommand(cmdBuffer, ref responseBuffer, false, "");
