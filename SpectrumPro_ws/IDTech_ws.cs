@@ -1512,18 +1512,18 @@ namespace SpectrumPro_ws
                     IDTechComm.forceResetUSBBus();
                     //TWS Receipt xml                                    
                     String _reason = "Configuration - Get Serial Number - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strrkimethod = new StringBuilder();
-                    _strrkimethod.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strrkimethod.Append("<successfulRKI>");
-                    _strrkimethod.Append("FAILURE");
-                    _strrkimethod.Append("</successfulRKI><failureMessageRKI>");
-                    _strrkimethod.Append(_reason);
-                    _strrkimethod.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strrkimethod.Append("<PaymentInformation/></DeviceResponse>");
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     // Every failure receipt carries the same fixed UnitInformation block. The
                     // actual reason is only in failureMessageRKI.
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strrkimethod.ToString()));
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     return;
                 }
                 // A null serial number with a success code falls back to sixteen '0' characters,
@@ -1551,15 +1551,15 @@ namespace SpectrumPro_ws
                     {
                         _reason = "FAILURE - JumpStart - Certificate null";
                     }
-                    StringBuilder _strreceiptMethod = new StringBuilder();
-                    _strreceiptMethod.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strreceiptMethod.Append("<successfulRKI>");
-                    _strreceiptMethod.Append("FAILURE");
-                    _strreceiptMethod.Append("</successfulRKI><failureMessageRKI>");
-                    _strreceiptMethod.Append(_reason);
-                    _strreceiptMethod.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strreceiptMethod.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strreceiptMethod.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1608,15 +1608,15 @@ namespace SpectrumPro_ws
                         responseString = "MAC Error.";
                     }
                     String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
-                    StringBuilder _strMethodCont2 = new StringBuilder();
-                    _strMethodCont2.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strMethodCont2.Append("<successfulRKI>");
-                    _strMethodCont2.Append("FAILURE");
-                    _strMethodCont2.Append("</successfulRKI><failureMessageRKI>");
-                    _strMethodCont2.Append(_reason2);
-                    _strMethodCont2.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strMethodCont2.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strMethodCont2.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1696,15 +1696,15 @@ namespace SpectrumPro_ws
                     responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
                     String _reason = "JumpStart - Send Certificate - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strrkimethodreceipt1 = new StringBuilder();
-                    _strrkimethodreceipt1.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strrkimethodreceipt1.Append("<successfulRKI>");
-                    _strrkimethodreceipt1.Append("FAILURE");
-                    _strrkimethodreceipt1.Append("</successfulRKI><failureMessageRKI>");
-                    _strrkimethodreceipt1.Append(_reason);
-                    _strrkimethodreceipt1.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strrkimethodreceipt1.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strrkimethodreceipt1.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
@@ -1894,15 +1894,15 @@ namespace SpectrumPro_ws
                     responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
                     String _reason3 = "JumpStart - Loading Keys - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
-                    StringBuilder _strMethodReceipt1 = new StringBuilder();
-                    _strMethodReceipt1.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
-                    _strMethodReceipt1.Append("<successfulRKI>");
-                    _strMethodReceipt1.Append("FAILURE");
-                    _strMethodReceipt1.Append("</successfulRKI><failureMessageRKI>");
-                    _strMethodReceipt1.Append(_reason3);
-                    _strMethodReceipt1.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
-                    _strMethodReceipt1.Append("<PaymentInformation/></DeviceResponse>");
-                    IDT_Device.logXML(IDTech_ws.cleanXML(_strMethodReceipt1.ToString()));
+                    StringBuilder _strmethodreceipt = new StringBuilder();
+                    _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
+                    _strmethodreceipt.Append("<successfulRKI>");
+                    _strmethodreceipt.Append("FAILURE");
+                    _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
+                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
+                    _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
+                    IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
                     if (_thecomm != null) { _thecomm.rkiUpdate = false; }
                     return;
                 }
