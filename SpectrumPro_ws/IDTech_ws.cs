@@ -1607,13 +1607,13 @@ namespace SpectrumPro_ws
                     {
                         responseString = "MAC Error.";
                     }
-                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
+                    String _reason = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1642,13 +1642,13 @@ namespace SpectrumPro_ws
                 }
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
+                    String _reason = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1750,13 +1750,13 @@ namespace SpectrumPro_ws
                     responseString = "";
                     requestXml = IDTech_ws.cleanXML(theSB.ToString());
                     responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
-                    String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
+                    String _reason = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1801,13 +1801,13 @@ namespace SpectrumPro_ws
                 responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
-                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
+                    String _reason = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1844,13 +1844,13 @@ namespace SpectrumPro_ws
                 }
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
+                    String _reason = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1893,13 +1893,13 @@ namespace SpectrumPro_ws
                     requestXml = IDTech_ws.cleanXML(theSB.ToString());
                     responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
 
-                    String _reason3 = "JumpStart - Loading Keys - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
+                    String _reason = "JumpStart - Loading Keys - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1945,13 +1945,13 @@ namespace SpectrumPro_ws
                     responseString = "";
                     requestXml = IDTech_ws.cleanXML(theSB.ToString());
                     responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
-                    String _reason3 = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
+                    String _reason = "JumpStart - Request - return code: " + string.Format("0x{0:X2}", (UInt16)returncode) + " - " + errorCode.getErrorString(returncode);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason3);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -1991,13 +1991,13 @@ namespace SpectrumPro_ws
                 responseString = IDTech_ws.postXMLData(url, requestXml, IDTech_ws.connectionTimeout * 1000, theToken);
                 if (responseString == null || responseString.StartsWith("<Message></Message></html>"))
                 {
-                    String _reason2 = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
+                    String _reason = "FAILURE" + System.Security.SecurityElement.Escape(responseString);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
@@ -2008,13 +2008,13 @@ namespace SpectrumPro_ws
                 IDTech_ws.parseXML(responseString);
                 if (IDTech_ws.xCmdStatus.ToUpper().Equals("FAILURE"))
                 {
-                    String _reason2 = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
+                    String _reason = System.Security.SecurityElement.Escape(IDTech_ws.xStage + "  Command Receipt  " + IDTech_ws.xTextResponse);
                     StringBuilder _strmethodreceipt = new StringBuilder();
                     _strmethodreceipt.Append("<DeviceResponse><Field_39_Response_Code>R001</Field_39_Response_Code>");
                     _strmethodreceipt.Append("<successfulRKI>");
                     _strmethodreceipt.Append("FAILURE");
                     _strmethodreceipt.Append("</successfulRKI><failureMessageRKI>");
-                    _strmethodreceipt.Append(_reason2);
+                    _strmethodreceipt.Append(_reason);
                     _strmethodreceipt.Append("</failureMessageRKI><UnitInformation><modelName>SPplus</modelName> <SerialNumber>SN01234</SerialNumber></UnitInformation>");
                     _strmethodreceipt.Append("<PaymentInformation/></DeviceResponse>");
                     IDT_Device.logXML(IDTech_ws.cleanXML(_strmethodreceipt.ToString()));
