@@ -28,7 +28,7 @@ namespace SpectrumPro_device
             }
             // The callbacks name the updated connection's address, under which the app registered.
             string fwIp = fwComm != null ? fwComm.IP : "";
-            byte[] response_1 = new byte[260];
+            byte[] response = new byte[260];
             byte[] command = new byte[512];
 
             /* split firmware to command data
@@ -58,7 +58,7 @@ namespace SpectrumPro_device
 
             command = Common.getByteArray(deviceType + "01E2" + Common.getHexStringFromBytes(firmware_ver));
 
-            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response_1, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true);
             // A failed version check ends the update before any block is sent, with the block
             // counters still zero in the callback header.
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -71,15 +71,15 @@ namespace SpectrumPro_device
                 return; 
             }
             /* successfully got version. Firmware can be update if response[4] == 0 */
-            if (response_1[4] != (byte)0x00 || response_1.Length < 13)
+            if (response[4] != (byte)0x00 || response.Length < 13)
             {
-                if (response_1.Length == 15 || response_1.Length == 16)
+                if (response.Length == 15 || response.Length == 16)
                 {
                     // A device status reply carries 0xF0 at byte 12, followed by a big-endian
                     // error code in bytes 13 and 14. Example: 0x01 0x02 gives code 0x0102.
-                    if (response_1[12] == (byte)0xF0)
+                    if (response[12] == (byte)0xF0)
                     {
-                        rt = (RETURN_CODE)((response_1[13] << 8) + response_1[14]);
+                        rt = (RETURN_CODE)((response[13] << 8) + response[14]);
                     }
                     else
                     {
@@ -122,13 +122,13 @@ namespace SpectrumPro_device
                 // The first attempt uses an explicit 0x3e8 timeout. Up to three more attempts
                 // follow with the default timeout, and only a timeout triggers a retry. Any other
                 // failure ends the update at once.
-                rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
+                rt = IDTechComm.sendCommand(command, ref response, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response, true);
             
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -139,13 +139,13 @@ namespace SpectrumPro_device
                     }
                     return;
                 }
-                if (response_1[4] != (byte)0x00 || response_1.Length < 13)
+                if (response[4] != (byte)0x00 || response.Length < 13)
                 {
-                    if (response_1.Length == 15 || response_1.Length == 16)
+                    if (response.Length == 15 || response.Length == 16)
                     {
-                        if (response_1[12] == (byte)0xF0)
+                        if (response[12] == (byte)0xF0)
                         {
-                            rt = (RETURN_CODE)((response_1[13] << 8) + response_1[14]);
+                            rt = (RETURN_CODE)((response[13] << 8) + response[14]);
                         }
                         else
                         {
@@ -188,13 +188,13 @@ namespace SpectrumPro_device
                 command = Common.getByteArray(deviceType + "01E4" + (i & 0xFF).ToString("X2") + remain.ToString("X4") +
                         Common.getHexStringFromBytes(cmd_data));
                 
-                rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
+                rt = IDTechComm.sendCommand(command, ref response, true, 0x3e8);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response, true);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
-                    rt = IDTechComm.sendCommand(command, ref response_1, true);
+                    rt = IDTechComm.sendCommand(command, ref response, true);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_SpectrumPro, cmd_header,rt, fwIp);
@@ -204,13 +204,13 @@ namespace SpectrumPro_device
                     }
                     return;
                 }
-                if (response_1[4] != (byte)0x00 || response_1.Length < 13)
+                if (response[4] != (byte)0x00 || response.Length < 13)
                 {
-                    if (response_1.Length == 15 || response_1.Length == 16)
+                    if (response.Length == 15 || response.Length == 16)
                     {
-                        if (response_1[12] == (byte)0xF0)
+                        if (response[12] == (byte)0xF0)
                         {
-                            rt = (RETURN_CODE)((response_1[13] << 8) + response_1[14]);
+                            rt = (RETURN_CODE)((response[13] << 8) + response[14]);
                         }
                         else
                         {
@@ -239,16 +239,16 @@ namespace SpectrumPro_device
                                 RETURN_CODE.RETURN_CODE_DO_SUCCESS, fwIp);
             /* finally send FFE5 */
             command = Common.getByteArray(deviceType + "01E5");
-            rt = IDTechComm.sendCommand(command, ref response_1, true, 0x3e8);
+            rt = IDTechComm.sendCommand(command, ref response, true, 0x3e8);
             // The reply is decoded only when the send succeeded; the callback below reports the
             // resulting code in either case.
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && (response_1[4] != (byte)0x00 || response_1.Length < 13))
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && (response[4] != (byte)0x00 || response.Length < 13))
             {
-                if (response_1.Length == 15 || response_1.Length == 16)
+                if (response.Length == 15 || response.Length == 16)
                 {
-                    if (response_1[12] == (byte)0xF0)
+                    if (response[12] == (byte)0xF0)
                     {
-                        rt = (RETURN_CODE)((response_1[13] << 8) + response_1[14]);
+                        rt = (RETURN_CODE)((response[13] << 8) + response[14]);
                     }
                     else
                     {
