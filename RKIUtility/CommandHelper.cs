@@ -445,12 +445,12 @@ namespace RKIUtility
                             string[] _ASNs = null;
                             string[] _Host_SKTs = null;
                             string[] _SIGNHosts = null;
-                            int arrayCount2 = 0x00;
-                            int arrayCount3 = 0x00;
-                            int arrayCount4 = 0x00;
-                            int arrayCount5 = 0x00;
-                            int arrayCount6 = 0x00;
-                            int arrayCount7 = 0x00;
+                            int keysRemainingCount = 0x00;
+                            int successCodeCount = 0x00;
+                            int hostSKTCount = 0x00;
+                            int asnCount = 0x00;
+                            int rdCount = 0x00;
+                            int signHostCount = 0x00;
                             setStringDataCommandIDG(_KeysRemaining, ref _KeysRemainings);
                             setStringDataCommandIDG(_successCode, ref _successCodes);
 
@@ -465,14 +465,14 @@ namespace RKIUtility
                             setStringDataCommandIDG(_SIGNHost, ref _SIGNHosts);
 
 
-                            arrayCount2 = _KeysRemainings.Count();
-                            arrayCount3 = _successCodes.Count();
-                            arrayCount4 = _Host_SKTs.Count();
-                            arrayCount5 = _ASNs.Count();
-                            arrayCount6 = _RDs.Count();
-                            arrayCount7 = _SIGNHosts.Count();
+                            keysRemainingCount = _KeysRemainings.Count();
+                            successCodeCount = _successCodes.Count();
+                            hostSKTCount = _Host_SKTs.Count();
+                            asnCount = _ASNs.Count();
+                            rdCount = _RDs.Count();
+                            signHostCount = _SIGNHosts.Count();
 
-                            int totalCount = arrayCount2 + arrayCount3 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
+                            int totalCount = keysRemainingCount + successCodeCount + hostSKTCount + asnCount + rdCount + signHostCount;
 
 
                             int i = 0;
@@ -480,19 +480,19 @@ namespace RKIUtility
                             // ASN, RD, host signature.
                             string[] _combinedArray = new string[totalCount];
                             _KeysRemainings.CopyTo(_combinedArray, i);
-                            i += arrayCount2;
+                            i += keysRemainingCount;
 
                             _successCodes.CopyTo(_combinedArray, i);
-                            i += arrayCount3;
+                            i += successCodeCount;
 
                             _Host_SKTs.CopyTo(_combinedArray, i);
-                            i += arrayCount4;
+                            i += hostSKTCount;
 
                             _ASNs.CopyTo(_combinedArray, i);
-                            i += arrayCount5;
+                            i += asnCount;
 
                             _RDs.CopyTo(_combinedArray, i);
-                            i += arrayCount6;
+                            i += rdCount;
 
                             _SIGNHosts.CopyTo(_combinedArray, i);
 
@@ -547,12 +547,12 @@ namespace RKIUtility
                             string[] _ASNs = null;
                             string[] _Host_SKTs = null;
                             string[] _SIGNHosts = null;
-                            int arrayCount2 = 0x00;
-                            int arrayCount3 = 0x00;
-                            int arrayCount4 = 0x00;
-                            int arrayCount5 = 0x00;
-                            int arrayCount6 = 0x00;
-                            int arrayCount7 = 0x00;
+                            int keysRemainingCount = 0x00;
+                            int successCodeCount = 0x00;
+                            int hostSKTCount = 0x00;
+                            int asnCount = 0x00;
+                            int rdCount = 0x00;
+                            int signHostCount = 0x00;
                             setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
                             setStringDataCommand(_successCode, ref _successCodes);
 
@@ -567,32 +567,32 @@ namespace RKIUtility
                             setStringDataCommand(_SIGNHost, ref _SIGNHosts);
 
 
-                            arrayCount2 = _KeysRemainings.Count();
-                            arrayCount3 = _successCodes.Count();
-                            arrayCount4 = _Host_SKTs.Count();
-                            arrayCount5 = _ASNs.Count();
-                            arrayCount6 = _RDs.Count();
-                            arrayCount7 = _SIGNHosts.Count();
+                            keysRemainingCount = _KeysRemainings.Count();
+                            successCodeCount = _successCodes.Count();
+                            hostSKTCount = _Host_SKTs.Count();
+                            asnCount = _ASNs.Count();
+                            rdCount = _RDs.Count();
+                            signHostCount = _SIGNHosts.Count();
 
-                            int totalCount = arrayCount2 + arrayCount3 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
+                            int totalCount = keysRemainingCount + successCodeCount + hostSKTCount + asnCount + rdCount + signHostCount;
 
 
                             int i = 0;
                             string[] _combinedArray = new string[totalCount];
                             _KeysRemainings.CopyTo(_combinedArray, i);
-                            i += arrayCount2;
+                            i += keysRemainingCount;
 
                             _successCodes.CopyTo(_combinedArray, i);
-                            i += arrayCount3;
+                            i += successCodeCount;
 
                             _Host_SKTs.CopyTo(_combinedArray, i);
-                            i += arrayCount4;
+                            i += hostSKTCount;
 
                             _ASNs.CopyTo(_combinedArray, i);
-                            i += arrayCount5;
+                            i += asnCount;
 
                             _RDs.CopyTo(_combinedArray, i);
-                            i += arrayCount6;
+                            i += rdCount;
 
                             _SIGNHosts.CopyTo(_combinedArray, i);
 
@@ -631,12 +631,12 @@ namespace RKIUtility
                             string[] _ASNs = null;
                             string[] _Host_SKTs = null;
                             string[] _SIGNHosts = null;
-                            int arrayCount2 = 0x00;
-                            int arrayCount3 = 0x00;
-                            int arrayCount4 = 0x00;
-                            int arrayCount5 = 0x00;
-                            int arrayCount6 = 0x00;
-                            int arrayCount7 = 0x00;
+                            int keysRemainingCount = 0x00;
+                            int successCodeCount = 0x00;
+                            int hostSKTCount = 0x00;
+                            int asnCount = 0x00;
+                            int rdCount = 0x00;
+                            int signHostCount = 0x00;
                             setStringDataCommand(_KeysRemaining, ref _KeysRemainings);
                             setStringDataCommand(_successCode, ref _successCodes);
 
@@ -651,32 +651,32 @@ namespace RKIUtility
                             setStringDataCommand(_SIGNHost, ref _SIGNHosts);
 
 
-                            arrayCount2 = _KeysRemainings.Count();
-                            arrayCount3 = _successCodes.Count();
-                            arrayCount4 = _Host_SKTs.Count();
-                            arrayCount5 = _ASNs.Count();
-                            arrayCount6 = _RDs.Count();
-                            arrayCount7 = _SIGNHosts.Count();
+                            keysRemainingCount = _KeysRemainings.Count();
+                            successCodeCount = _successCodes.Count();
+                            hostSKTCount = _Host_SKTs.Count();
+                            asnCount = _ASNs.Count();
+                            rdCount = _RDs.Count();
+                            signHostCount = _SIGNHosts.Count();
 
-                            int totalCount = arrayCount2 + arrayCount3 + arrayCount4 + arrayCount5 + arrayCount6 + arrayCount7;
+                            int totalCount = keysRemainingCount + successCodeCount + hostSKTCount + asnCount + rdCount + signHostCount;
 
 
                             int i = 0;
                             string[] _combinedArray = new string[totalCount];
                             _KeysRemainings.CopyTo(_combinedArray, i);
-                            i += arrayCount2;
+                            i += keysRemainingCount;
 
                             _successCodes.CopyTo(_combinedArray, i);
-                            i += arrayCount3;
+                            i += successCodeCount;
 
                             _Host_SKTs.CopyTo(_combinedArray, i);
-                            i += arrayCount4;
+                            i += hostSKTCount;
 
                             _ASNs.CopyTo(_combinedArray, i);
-                            i += arrayCount5;
+                            i += asnCount;
 
                             _RDs.CopyTo(_combinedArray, i);
-                            i += arrayCount6;
+                            i += rdCount;
 
                             _SIGNHosts.CopyTo(_combinedArray, i);
 
